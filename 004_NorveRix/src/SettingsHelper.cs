@@ -127,6 +127,8 @@ namespace NorveRix
 				Console.WriteLine("LANDARIA_DATADIR_USERDATA " + userDataDirectory);
 			}
 
+			skinDirectory = dataDirectory + @"skin\Default\";
+
 			CheckConfigExists();
 
 			Reload();
@@ -634,6 +636,32 @@ namespace NorveRix
 		public XmlDocument GetBackingDocument()
 		{
 			return doc;
+		}
+
+		public T GetSetting<T>(string xpath, T defaultValue)
+		{
+			object value;
+			switch (defaultValue)
+			{
+				case bool b: value = GetSetting(xpath, b); break;
+				case int i: value = GetSetting(xpath, i); break;
+				case float f: value = GetSetting(xpath, f); break;
+				default: value = GetSetting(xpath, (string)(object)defaultValue); break;
+			}
+			return (T)value;
+		}
+
+		/// <summary>
+		/// The skin folder: data/skin/Default/ unless the /Settings/Skin override names another.
+		/// </summary>
+		public string GetSkinDirectory()
+		{
+			return skinDirectory.Replace('\\', Path.DirectorySeparatorChar);
+		}
+
+		public void ReloadWebTempDirectory()
+		{
+			EnsureExists(userDataDirectory + "web" + Path.DirectorySeparatorChar + "temp");
 		}
 
 		public void SetSetting(string xpath, int settingValue)

@@ -259,9 +259,9 @@ namespace NorveRix
                     string tuning = reader.GetString(reader.GetOrdinal("tuning"));
                     string cachedInfo = reader.GetString(reader.GetOrdinal("cached_info"));
 
-                    ChannelMapping mapping = new ChannelMapping(captureSourceOID, channelSourceNumber,
+                    ChannelMapping channelMapping = new ChannelMapping(captureSourceOID, channelSourceNumber,
                         tuning, serviceType, cachedInfo);
-                    channel.SetChannelMapping(captureSourceOID, mapping);
+                    channel.SetChannelMapping(captureSourceOID, channelMapping);
                 }
             }
             catch

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using NorveRix;
+using Xunit;
+
+namespace Tests
+{
+    public class NorveRixCoreTests
+    {
+        [Fact]
+        public void SettingSavedIsReadBackAfterReload()
+        {
+            SettingsHelper settings = SettingsHelper.GetInstance();
+            Assert.StartsWith(TestEnvironment.UserData, settings.GetUserDataDirectory());
+            Assert.Equal(8866, settings.GetSetting("/Settings/WebServer/Port", 0));
+
+            settings.SetSetting("/Settings/General/SlideshowDelay", 7000);
+            settings.Save();
+            settings.Reload();
+
+            Assert.Equal(7000, settings.GetSetting("/Settings/General/SlideshowDelay", 5000));
+            Assert.Contains("<SlideshowDelay>7000</SlideshowDelay>", File.ReadAllText(settings.GetUserDataDirectory() + "config.xml"));
+        }
+
+        [Fact]
+        public void TypedSettingsFallBackToTheirDefaults()
+        {
+            SettingsHelper settings = SettingsHelper.GetInstance();
+            Assert.True(settings.GetSetting<bool>("/Settings/General/AutoSkip", false));
+            Assert.Equal(42, settings.GetSetting<int>("/Settings/General/NoSuchNumber", 42));
+            // Only the lowercase words count as booleans.
+            settings.SetOverride("/Settings/General/NoSuchFlag", "True");
+            Assert.False(settings.GetSetting("/Settings/General/NoSuchFlag", false));
+        }
+
+        [Fact]
+        public void ChannelWithMappingComesBackFromLoadAll()
+        {
+            Channel channel = new Channel();
+            channel.Name = "Test One";
+            channel.Number = 101;
+            channel.SetChannelMapping(1, new ChannelMapping(1, 5, "<tuning><frequency>474000</frequency></tuning>", 1, ""));
+            Channel.SaveAll(new List<Channel> { channel });
+
+            Channel loaded = Channel.LoadAll().Single(c => c.Name == "Test One");
+            Assert.Equal(101, loaded.Number);
+            ChannelMapping mapping = loaded.GetChannelMapping(1);
+            Assert.NotNull(mapping);
+            Assert.Contains("474000", mapping.tuning);
+        }
+
+        [Fact]
+        public void LoggedLineReachesTheLogFile()
+        {
+            Logger.SetLogFileName("logs\\test.log");
+            Logger.Info("a line for the log file");
+            Logger.Flush();
+
+            string log = File.ReadAllText(Path.Combine(TestEnvironment.UserData, "logs", "test.log"));
+            Assert.Contains("INFO", log);
+            Assert.Contains("a line for the log file", log);
+        }
+    }
+}

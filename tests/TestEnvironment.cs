@@ -1,0 +1,23 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace Tests
+{
+    /// <summary>
+    /// Every test run gets a fresh user data folder, and the data folder shipped beside the tests.
+    /// </summary>
+    static class TestEnvironment
+    {
+        public static string UserData;
+
+        [ModuleInitializer]
+        internal static void Setup()
+        {
+            UserData = Path.Combine(Path.GetTempPath(), "landaria-tests-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(UserData);
+            Environment.SetEnvironmentVariable("LANDARIA_DATADIR_USERDATA", UserData);
+            Environment.SetEnvironmentVariable("LANDARIA_DATADIR", Path.Combine(AppContext.BaseDirectory, "data") + Path.DirectorySeparatorChar);
+        }
+    }
+}
