@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.Design;
 using System.Collections;
-using System.Windows.Forms;
 using ManagedUPnP;
 
 namespace TalneNia.Net

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
+using TalneNia.Extend.RequestHandlers;
 
 namespace TalneNia.Utility
 {

@@ -12,6 +12,7 @@ using System.Security.Principal;
 using System.Security.Policy;
 using System.Security.Cryptography;
 using NorveRix;
+using TalneNia.Extend.RequestHandlers;
 
 namespace TalneNia.Writer
 {

@@ -1,7 +1,7 @@
-using TalneNia.Interface.HTTP;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 
 namespace TalneNia.Extend.RequestHandlers
@@ -36,8 +36,42 @@ namespace TalneNia.Extend.RequestHandlers
             }
         }
 
+        /// <summary>
+        /// For a file that could not be deleted while a stream (handle; 0 for none) still used it.
+        /// </summary>
+        public void AddTempFile(int handle, string filename)
+        {
+            AddTempFile(filename);
+        }
+
         public void WorkerThread()
         {
+            // Deletes each file once its removal time has passed; one that still cannot be deleted
+            // is tried again twenty seconds later.
+            while (true)
+            {
+                Thread.Sleep(1000);
+                List<string> due = new List<string>();
+                lock (tempFiles)
+                {
+                    foreach (KeyValuePair<string, DateTime> entry in tempFiles)
+                    {
+                        if (entry.Value <= DateTime.Now) due.Add(entry.Key);
+                    }
+                }
+                foreach (string filename in due)
+                {
+                    try
+                    {
+                        if (File.Exists(filename)) File.Delete(filename);
+                        lock (tempFiles) tempFiles.Remove(filename);
+                    }
+                    catch (Exception)
+                    {
+                        AddTempFile(filename);
+                    }
+                }
+            }
         }
     }
 }
