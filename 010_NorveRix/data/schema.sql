@@ -50,6 +50,68 @@ CREATE TABLE EPG_EVENT (
     unique_id TEXT,
     original_air_date DATETIME,
     season INTEGER,
-    episode INTEGER
+    episode INTEGER,
+    genres TEXT,
+    aspect TEXT,
+    audio TEXT,
+    quality TEXT,
+    rating TEXT,
+    star_rating TEXT,
+    significance TEXT,
+    first_run TEXT,
+    cast_members TEXT,
+    crew_members TEXT
 );
 CREATE INDEX EPG_EVENT_CHANNEL_TIME ON EPG_EVENT (channel_oid, start_time);
+
+-- Data model (EPGEvent, ScheduledRecording, RecurringRecording, Remembered): guide genres,
+-- recordings, recurring recordings and per-client remembered values.
+CREATE INDEX EPG_EVENT_TITLE ON EPG_EVENT (title);
+
+CREATE TABLE EPG_GENRE (
+    name TEXT PRIMARY KEY,
+    epg_color TEXT NOT NULL DEFAULT '0'
+);
+
+CREATE TABLE SCHEDULED_RECORDING (
+    oid INTEGER PRIMARY KEY AUTOINCREMENT,
+    name TEXT,
+    channel_oid INTEGER NOT NULL DEFAULT 0,
+    channel_name TEXT,
+    capture_source_oid INTEGER NOT NULL DEFAULT 0,
+    event_oid INTEGER NOT NULL DEFAULT 0,
+    recurrence_oid INTEGER NOT NULL DEFAULT 0,
+    start_time DATETIME NOT NULL,
+    end_time DATETIME NOT NULL,
+    pre_padding INTEGER NOT NULL DEFAULT 0,
+    post_padding INTEGER NOT NULL DEFAULT 0,
+    priority INTEGER NOT NULL DEFAULT 0,
+    quality INTEGER NOT NULL DEFAULT 0,
+    status INTEGER NOT NULL DEFAULT 0,
+    filename TEXT,
+    event_details TEXT,
+    failure_reason TEXT,
+    match_rules TEXT,
+    size INTEGER NOT NULL DEFAULT 0,
+    red TEXT,
+    green TEXT,
+    yellow TEXT,
+    blue TEXT
+);
+CREATE INDEX SCHEDULED_RECORDING_FILENAME ON SCHEDULED_RECORDING (filename);
+CREATE INDEX SCHEDULED_RECORDING_RECURRENCE ON SCHEDULED_RECORDING (recurrence_oid);
+
+CREATE TABLE RECURRING_RECORDING (
+    oid INTEGER PRIMARY KEY AUTOINCREMENT,
+    name TEXT,
+    enabled TEXT NOT NULL DEFAULT 'Y',
+    priority INTEGER NOT NULL DEFAULT 0,
+    match_rules TEXT NOT NULL DEFAULT '<Rules />'
+);
+
+CREATE TABLE REMEMBERED (
+    client TEXT NOT NULL,
+    name TEXT NOT NULL,
+    value TEXT,
+    PRIMARY KEY (client, name)
+);
