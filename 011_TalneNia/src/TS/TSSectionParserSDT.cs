@@ -110,7 +110,6 @@ namespace TalneNia.TS
                     int taglen = data[pp++];
                     if (tag == 0x81 && taglen == 0x06)  //this is probably Ziggo
                     {
-                        pp += 2;
                         int lcn_id = (data[pp + 4]<<8 | data[pp + 5]);
                         s.lcn = lcn_id;
 
@@ -119,7 +118,6 @@ namespace TalneNia.TS
                     }
                    else if (tag == 0x48) // service_descriptor
                     {
-                        pp += 2;
                         int service_type = data[pp++];
                         int service_provider_length = data[pp++];
                         string provider = DVBString.ParseString(data, pp, service_provider_length);

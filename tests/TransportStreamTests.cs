@@ -1,0 +1,236 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using TalneNia.TS;
+using Xunit;
+
+namespace Tests
+{
+    public class TransportStreamTests
+    {
+        /// <summary>
+        /// Two programs (101 "Alpha" by ProvA, 202 "Bêta" by ProvB), each a video and an audio
+        /// stream, with the PMTs on 0x200/0x201 and the streams from 0x300 on.
+        /// </summary>
+        static string MakeTwoProgramStream()
+        {
+            string file = Path.Combine(TestEnvironment.UserData, "two-programs.ts");
+            if (File.Exists(file))
+                return file;
+            var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, UseShellExecute = false };
+            foreach (string a in new[] {
+                "-hide_banner", "-loglevel", "error", "-y",
+                "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=1",
+                "-f", "lavfi", "-i", "sine=frequency=440:duration=1",
+                "-f", "lavfi", "-i", "testsrc2=size=160x120:rate=25:duration=1",
+                "-f", "lavfi", "-i", "sine=frequency=880:duration=1",
+                "-map", "0", "-map", "1", "-map", "2", "-map", "3", "-c:v", "mpeg2video", "-c:a", "mp2",
+                "-program", "program_num=101:title=Alpha:st=0:st=1",
+                "-program", "program_num=202:title=Bêta:st=2:st=3",
+                "-metadata:p:0", "service_provider=ProvA", "-metadata:p:1", "service_provider=ProvB",
+                "-mpegts_pmt_start_pid", "0x200", "-mpegts_start_pid", "0x300",
+                "-f", "mpegts", file })
+                psi.ArgumentList.Add(a);
+            using (Process p = Process.Start(psi))
+            {
+                string err = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, "ffmpeg failed: " + err);
+            }
+            return file;
+        }
+
+        [Fact]
+        public void ProcessorReportsBothProgramsWithPidsAndNames()
+        {
+            byte[] ts = File.ReadAllBytes(MakeTwoProgramStream());
+            TSProcessor processor = new TSProcessor();
+            // Fed one packet at a time, as the -test diagnostic does.
+            for (int i = 0; i + 188 <= ts.Length; i += 188)
+                processor.AddData(ts, i, 188);
+
+            Assert.True(processor.HasPAT());
+            Assert.True(processor.HasPMT());
+            Assert.True(processor.HasSDT());
+
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(processor.GetXML());
+            var services = doc.SelectNodes("service_information/services/service").Cast<XmlNode>()
+                .ToDictionary(s => s.Attributes["id"].Value);
+            Assert.Equal(new[] { "101", "202" }, services.Keys.OrderBy(k => k));
+            Assert.Equal("Alpha", services["101"].SelectSingleNode("service_name").InnerText);
+            Assert.Equal("ProvA", services["101"].SelectSingleNode("provider_name").InnerText);
+            // ffmpeg marks a non-ASCII name as UTF-8 (table byte 0x15).
+            Assert.Equal("Bêta", services["202"].SelectSingleNode("service_name").InnerText);
+            Assert.Equal("ProvB", services["202"].SelectSingleNode("provider_name").InnerText);
+
+            XmlNode pmt1 = doc.SelectSingleNode("service_information/pmt[@service_id='101']");
+            XmlNode pmt2 = doc.SelectSingleNode("service_information/pmt[@service_id='202']");
+            Assert.Equal("512", pmt1.Attributes["pid"].Value);
+            Assert.Equal("513", pmt2.Attributes["pid"].Value);
+            Assert.Equal(new[] { "768", "769" }, pmt1.SelectNodes("stream").Cast<XmlNode>().Select(s => s.Attributes["pid"].Value));
+            Assert.Equal(new[] { "770", "771" }, pmt2.SelectNodes("stream").Cast<XmlNode>().Select(s => s.Attributes["pid"].Value));
+            // MPEG-2 video is stream type 2, MPEG audio 3.
+            Assert.Equal("2", pmt1.SelectSingleNode("stream[@pid='768']").Attributes["stream_type"].Value);
+            Assert.Equal("3", pmt1.SelectSingleNode("stream[@pid='769']").Attributes["stream_type"].Value);
+        }
+
+        [Fact]
+        public void Iso6937ServiceNameIsDecoded()
+        {
+            // No table byte, so the name is ISO 6937: 0xC2 (acute) + 'e' is é, 0xC1 (grave) + 'a'
+            // is à, 0xC8 (diaeresis) + 'o' is ö, and a lone byte is kept as it is.
+            byte[] name = { (byte)'C', (byte)'a', (byte)'f', 0xC2, (byte)'e', (byte)' ', 0xC1, (byte)'a', (byte)' ', (byte)'K', 0xC8, (byte)'o', (byte)'l', (byte)'n' };
+            TSSectionParserSDT sdt = new TSSectionParserSDT(0x11);
+            foreach (byte[] packet in Packets(0x11, 0, Sdt(0, 0, Service(7, name))))
+                sdt.AddData(packet, 0, 188);
+
+            Assert.Contains("<service_name>Café à Köln</service_name>", sdt.GetXML());
+            Assert.Equal("Café à Köln", new ISO6937().GetString(name));
+        }
+
+        [Fact]
+        public void SectionsAreReassembledAcrossPacketsAndDroppedOnAGap()
+        {
+            // Section 0 is longer than one packet; section 1 starts in the packet that ends
+            // section 0, after the pointer field.
+            byte[] longName = Encoding.ASCII.GetBytes(new string('N', 200));
+            List<byte[]> packets = Packets(0x11, 0, Sdt(0, 1, Service(1, longName)), Sdt(1, 1, Service(2, Encoding.ASCII.GetBytes("Second"))));
+            Assert.Equal(2, packets.Count);
+
+            // A skipped continuity counter drops the partial section, so nothing completes.
+            TSSectionParserSDT broken = new TSSectionParserSDT(0x11);
+            broken.AddData(packets[0], 0, 188);
+            byte[] late = (byte[])packets[1].Clone();
+            late[3] = (byte)((late[3] & 0xF0) | 2);
+            broken.AddData(late, 0, 188);
+            Assert.Null(broken.GetXML());
+
+            // A damaged packet (transport error indicator) is not used either.
+            TSSectionParserSDT damaged = new TSSectionParserSDT(0x11);
+            byte[] bad = (byte[])packets[0].Clone();
+            bad[1] |= 0x80;
+            damaged.AddData(bad, 0, 188);
+            damaged.AddData(packets[1], 0, 188);
+            Assert.Null(damaged.GetXML());
+
+            TSSectionParserSDT sdt = new TSSectionParserSDT(0x11);
+            foreach (byte[] packet in packets)
+                sdt.AddData(packet, 0, 188);
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(sdt.GetXML());
+            Assert.Equal(new string('N', 200), doc.SelectSingleNode("services/service[@id='1']/service_name").InnerText);
+            Assert.Equal("Second", doc.SelectSingleNode("services/service[@id='2']/service_name").InnerText);
+        }
+
+        [Fact]
+        public void NetworkTableGivesChannelNumbersOnceAllSectionsArrive()
+        {
+            // NIT section 0 of 1 names the network; section 1 carries a transport stream with two
+            // logical channel numbers (descriptor 0x83).
+            byte[] nameDescriptor = new byte[] { 0x40, 4 }.Concat(Encoding.ASCII.GetBytes("Test")).ToArray();
+            byte[] lcn = { 0x83, 8, 0x00, 0x65, 0xFC, 0x07, 0x00, 0xCA, 0xFC, 0x0C };
+            TSProcessor processor = new TSProcessor();
+            List<byte[]> first = Packets(0x10, 0, Nit(0, 1, nameDescriptor, new byte[0]));
+            List<byte[]> second = Packets(0x10, 1, Nit(1, 1, new byte[0], Transport(0x1234, 0x233A, lcn)));
+            processor.AddData(first[0], 0, 188);
+            Assert.DoesNotContain("<network", processor.GetXML());
+            processor.AddData(second[0], 0, 188);
+
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(processor.GetXML());
+            XmlNode ts = doc.SelectSingleNode("service_information/network[@name='Test']/ts[@id='4660']");
+            Assert.Equal("9018", ts.Attributes["onid"].Value);
+            Assert.Equal("7", ts.SelectSingleNode("service[@id='101']").Attributes["number"].Value);
+            Assert.Equal("12", ts.SelectSingleNode("service[@id='202']").Attributes["number"].Value);
+        }
+
+        static byte[] Service(int sid, byte[] name)
+        {
+            byte[] provider = Encoding.ASCII.GetBytes("P");
+            List<byte> d = new List<byte> { 0x48, (byte)(3 + provider.Length + name.Length), 0x01, (byte)provider.Length };
+            d.AddRange(provider);
+            d.Add((byte)name.Length);
+            d.AddRange(name);
+            List<byte> s = new List<byte> { (byte)(sid >> 8), (byte)sid, 0xFC, (byte)(0x80 | (d.Count >> 8)), (byte)d.Count };
+            s.AddRange(d);
+            return s.ToArray();
+        }
+
+        static byte[] Sdt(int section, int last, byte[] services)
+        {
+            // transport_stream_id 1, original_network_id 2, then the service loop.
+            byte[] body = new byte[] { 0x00, 0x02, 0xFF }.Concat(services).ToArray();
+            return Section(0x42, 1, section, last, body);
+        }
+
+        static byte[] Transport(int tsid, int onid, byte[] descriptors)
+        {
+            return new byte[] { (byte)(tsid >> 8), (byte)tsid, (byte)(onid >> 8), (byte)onid, (byte)(0xF0 | (descriptors.Length >> 8)), (byte)descriptors.Length }
+                .Concat(descriptors).ToArray();
+        }
+
+        static byte[] Nit(int section, int last, byte[] networkDescriptors, byte[] transports)
+        {
+            List<byte> body = new List<byte> { (byte)(0xF0 | (networkDescriptors.Length >> 8)), (byte)networkDescriptors.Length };
+            body.AddRange(networkDescriptors);
+            body.Add((byte)(0xF0 | (transports.Length >> 8)));
+            body.Add((byte)transports.Length);
+            body.AddRange(transports);
+            return Section(0x40, 0x3001, section, last, body.ToArray());
+        }
+
+        /// <summary>
+        /// A long-form section (ISO 13818-1 2.4.4.10) with version 1, current, and its CRC-32.
+        /// </summary>
+        static byte[] Section(int tableId, int extension, int section, int last, byte[] body)
+        {
+            int length = 5 + body.Length + 4;
+            List<byte> s = new List<byte> { (byte)tableId, (byte)(0xB0 | (length >> 8)), (byte)length, (byte)(extension >> 8), (byte)extension, 0xC3, (byte)section, (byte)last };
+            s.AddRange(body);
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in s)
+            {
+                crc ^= (uint)b << 24;
+                for (int i = 0; i < 8; i++)
+                    crc = (crc & 0x80000000) != 0 ? (crc << 1) ^ 0x04C11DB7 : crc << 1;
+            }
+            s.AddRange(new[] { (byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc });
+            return s.ToArray();
+        }
+
+        /// <summary>
+        /// Cuts sections into 188-byte packets. A packet in which a section starts has the payload
+        /// unit start flag and a pointer field to it; stuffing 0xFF follows the last byte.
+        /// </summary>
+        static List<byte[]> Packets(int pid, int continuity, params byte[][] sections)
+        {
+            byte[] data = sections.SelectMany(x => x).ToArray();
+            List<int> starts = new List<int>();
+            for (int i = 0, at = 0; i < sections.Length; at += sections[i].Length, i++)
+                starts.Add(at);
+            List<byte[]> packets = new List<byte[]>();
+            int pos = 0;
+            while (pos < data.Length)
+            {
+                byte[] p = Enumerable.Repeat((byte)0xFF, 188).ToArray();
+                int next = starts.Where(x => x >= pos && x < pos + 183).DefaultIfEmpty(-1).First();
+                p[0] = 0x47;
+                p[1] = (byte)((next >= 0 ? 0x40 : 0) | (pid >> 8));
+                p[2] = (byte)pid;
+                p[3] = (byte)(0x10 | (continuity++ & 0x0F));
+                int at = 4;
+                if (next >= 0)
+                    p[at++] = (byte)(next - pos);
+                int n = System.Math.Min(188 - at, data.Length - pos);
+                System.Array.Copy(data, pos, p, at, n);
+                pos += n;
+                packets.Add(p);
+            }
+            return packets;
+        }
+    }
+}
