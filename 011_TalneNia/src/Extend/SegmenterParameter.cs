@@ -1,3 +1,5 @@
+using WELTETIX.Misc.Media;
+
 namespace TalneNia.Extend
 {
     // Segmenter Parameters Defines the current works parameters

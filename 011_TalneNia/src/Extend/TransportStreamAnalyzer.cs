@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using NorveRix;
+using WELTETIX.Misc.Media;
 
 namespace TalneNia.Extend
 {
