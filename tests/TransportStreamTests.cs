@@ -148,6 +148,29 @@ namespace Tests
             Assert.Equal("12", ts.SelectSingleNode("service[@id='202']").Attributes["number"].Value);
         }
 
+        [Fact]
+        public void FreesatTextDecodesWithATableInTheDataFolder()
+        {
+            // A made-up table 2: each character's code depends on the one before; 'C' comes
+            // through ESCAPE as 8 literal bits.
+            string table = Path.Combine(NorveRix.SettingsHelper.GetInstance().GetDataDirectory(), "freesat.t2");
+            Directory.CreateDirectory(Path.GetDirectoryName(table));
+            File.WriteAllLines(table, new[] { "START:0:A:", "START:1:ESCAPE:", "A:0:B:", "A:1:STOP:", "B:0:A:", "B:1:STOP:", "0x43:1:A:", "0x43:0:STOP:" });
+            try
+            {
+                // "ABA": 0 0 0 1; "CA": 1 01000011 1 1.
+                TSSectionParserSDT sdt = new TSSectionParserSDT(0x11);
+                foreach (byte[] packet in Packets(0x11, 0, Sdt(0, 0, Service(1, new byte[] { 0x1F, 0x02, 0x10 }).Concat(Service(2, new byte[] { 0x1F, 0x02, 0xA1, 0xE0 })).ToArray())))
+                    sdt.AddData(packet, 0, 188);
+                Assert.Contains("<service_name>ABA</service_name>", sdt.GetXML());
+                Assert.Contains("<service_name>CA</service_name>", sdt.GetXML());
+            }
+            finally
+            {
+                File.Delete(table);
+            }
+        }
+
         static byte[] Service(int sid, byte[] name)
         {
             byte[] provider = Encoding.ASCII.GetBytes("P");
