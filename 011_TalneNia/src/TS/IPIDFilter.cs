@@ -1,8 +1,8 @@
 namespace TalneNia.TS
 {
     /// <summary>
-    /// A stream source that delivers only selected PIDs; TSProcessor asks it for each PMT PID
-    /// the PAT names.
+    /// A source that can be asked to deliver one more PID (RTSPHelper adds it to its SAT>IP
+    /// stream; TSProcessor asks for PMT PIDs it finds in the PAT).
     /// </summary>
     public interface IPIDFilter
     {
