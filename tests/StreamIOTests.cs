@@ -303,5 +303,21 @@ namespace Tests
             Assert.Equal("320x240", info.VideoResolution);
             Assert.InRange(info.Duration, 2.5, 3.5);
         }
+
+        [Fact]
+        public void ScriptGetsArgumentsWithQuotesAsPostProcessingWritesThem()
+        {
+            string script = NewFile("post process.sh");
+            string result = script + ".out";
+            File.WriteAllText(script, "#!/bin/sh\nprintf '%s|%s|%s' \"$1\" \"$2\" \"$3\" > \"$0.out\"\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+            // Outside Windows PostProcessing writes a single quote as '\''.
+            using (Process p = ProcessHelper.Start(script, "\"/rec/Bob'\\''s show.ts\" 101 \"It'\\''s on\""))
+            {
+                Assert.True(p.WaitForExit(10000));
+            }
+            Assert.Equal("/rec/Bob's show.ts|101|It's on", File.ReadAllText(result));
+        }
     }
 }
