@@ -115,3 +115,11 @@ CREATE TABLE REMEMBERED (
     value TEXT,
     PRIMARY KEY (client, name)
 );
+
+-- Video on demand streams an IPTV source offers (VOD.LoadAll, VODHelper), listed by group.
+CREATE TABLE VOD (
+    oid INTEGER PRIMARY KEY AUTOINCREMENT,
+    name TEXT NOT NULL DEFAULT '',
+    group_name TEXT NOT NULL DEFAULT '',
+    artwork_url TEXT NOT NULL DEFAULT ''
+);
