@@ -29,10 +29,10 @@ namespace NorveRix
         string GetResourceIdentifier();
 
         /// <summary>
-        /// A Device element for the server status XML, with one Recording or LiveTV child per
-        /// active stream.
+        /// A Device element for the server status XML, named by the capture source, with one
+        /// Recording or LiveTV child per active stream.
         /// </summary>
-        string GetStatus();
+        string GetStatus(string deviceFriendlyName);
 
         IChannelScanner GetDeviceScanner();
 

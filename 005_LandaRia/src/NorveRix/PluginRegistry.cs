@@ -35,6 +35,8 @@ namespace NorveRix
       metadataPlugins["pluginTheTVDB"] = new TalneNia.TheTVDBMetadataPlugin();
       metadataPlugins["pluginTheMovieDB"] = new TalneNia.TheMovieDBMetadataPlugin();
       metadataPlugins["pluginTVMaze"] = new TalneNia.TVMazeMetadataPlugin();
+      // MetadataManager is built below this registry, so the registry hands it the live table.
+      MetadataManager.GetInstance().SetMetadataPlugins(metadataPlugins);
     }
 
     public static PluginRegistry GetInstance()
