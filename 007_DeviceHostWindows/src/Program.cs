@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using NorveRix;
-using DeviceHostWindows.Native;
+using Native;
 using DeviceHostWindows.Devices;
 using System.Net.Sockets;
 using System.Net;
@@ -54,6 +54,8 @@ namespace DeviceHostWindows
         Logger.SetLogFileName("logs\\devices.log");
         Logger.AutoFlush();
         Logger.Debug("Doing device discovery");
+        // Settings print their start-up lines to the console: have them come before the XML.
+        NorveRix.SettingsHelper.GetInstance();
         Discover.FindAllDevices();
         return;
       }

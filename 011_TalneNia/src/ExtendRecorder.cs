@@ -217,7 +217,7 @@ namespace TalneNia
             if (recorderBase == null)
             {
                 Logger.Info("Creating graph");
-                recorderBase = new TalneNia.Native.ExtendRecorder();
+                recorderBase = new global::Native.ExtendRecorder();
                 if (!recorderBase.BuildGraph(input_url, ref reason))
                 {
                     recorderBase = null;
@@ -260,7 +260,7 @@ namespace TalneNia
 
         private int streamCount = 0;
 
-        TalneNia.Native.ExtendRecorder recorderBase = null;
+        global::Native.ExtendRecorder recorderBase = null;
 
         public bool StreamsAreActive()
         {

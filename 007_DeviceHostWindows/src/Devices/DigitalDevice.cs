@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using DeviceHostWindows.Native;
+using Native;
 using NorveRix;
 
 namespace DeviceHostWindows.Devices {

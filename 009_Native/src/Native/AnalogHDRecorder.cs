@@ -37,11 +37,11 @@ namespace Native
         /// <param name="inputSource">input source to use</param>
         /// <param name="message">tuning message</param>
         [return: MarshalAs(UnmanagedType.U1)]
-        public bool BuildGraph(string crossbarFilter, int deviceInstance, int inputSource, out string message)
+        public bool BuildGraph(string crossbarFilter, int deviceInstance, int inputSource, ref string message)
         {
             // The shorter overload passes -1 and a zero handle for the two trailing arguments and
             // leaves the choice to the fuller overload.
-            return BuildGraph(crossbarFilter, deviceInstance, inputSource, -1, IntPtr.Zero, out message);
+            return BuildGraph(crossbarFilter, deviceInstance, inputSource, -1, IntPtr.Zero, ref message);
         }
 
         #region helper functions

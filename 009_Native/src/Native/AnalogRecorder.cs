@@ -3,7 +3,7 @@ using NorveRix;
 
 namespace Native
 {
-    public unsafe class AnalogRecorder
+    public unsafe partial class AnalogRecorder
     {
 
         protected IGraphBuilder* pGB; //core DShow graph

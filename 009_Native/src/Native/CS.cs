@@ -39,7 +39,7 @@ namespace Native
 namespace Native
 {
 
-   public unsafe class Transcoder
+   public unsafe partial class Transcoder
    {
         IGraphBuilder* pGB = null;
 

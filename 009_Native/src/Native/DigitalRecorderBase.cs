@@ -6,7 +6,7 @@ using NorveRix;
 
 namespace Native
 {
-    public unsafe class DigitalRecorderBase
+    public unsafe partial class DigitalRecorderBase
     {
         protected IGraphBuilder* pGB;
         protected string currentTuning;

@@ -2,7 +2,7 @@ using NorveRix;
 
 namespace Native
 {
-    public unsafe class ExtendRecorder
+    public unsafe partial class ExtendRecorder
     {
         protected IGraphBuilder* pGB; //core DShow graph
 

@@ -3,7 +3,7 @@ using NorveRix;
 
 namespace Native
 {
-    public unsafe class HDHomeRunCapture
+    public unsafe partial class HDHomeRunCapture
     {
         protected IGraphBuilder* pGB; //core DShow graph
         protected string currentTuning;

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
-using Cassini.Native;
+using Native;
 using NorveRix;
 
 namespace Cassini

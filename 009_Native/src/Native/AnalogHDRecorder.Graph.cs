@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using NorveRix;
+
+namespace Native
+{
+    /// <summary>
+    /// The capture graph of an HD-PVR class device (crossbar and H.264 transport stream encoder),
+    /// and one stream per handle.
+    /// </summary>
+    public unsafe partial class AnalogHDRecorder
+    {
+        protected IBaseFilter* pCrossbar;
+        protected IBaseFilter* pEncoder;
+        private int nextStreamHandle = 1;
+        private Dictionary<int, string> streamTargets = new Dictionary<int, string>();
+
+        /// <summary>
+        /// The crossbar devices on this machine, as "name" or "name@device path".
+        /// </summary>
+        public static List<string> GetTunerList()
+        {
+            return FilterGraph.EnumerateDevices(FilterGraph.CrossbarDevices);
+        }
+
+        /// <param name="videoFormat">-1 keeps the device's format.</param>
+        /// <param name="previewWindow">IntPtr.Zero for no preview.</param>
+        /// <param name="message">In: the tuning. Out: why the graph could not be built.</param>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool BuildGraph(string crossbarFilter, int deviceInstance, int inputSource, int videoFormat, IntPtr previewWindow, ref string message)
+        {
+            string reason;
+            this.crossbarFilter = crossbarFilter;
+            pGB = FilterGraph.Create();
+            pCrossbar = FilterGraph.FindDevice(FilterGraph.CrossbarDevices, crossbarFilter, deviceInstance, out reason);
+            if (pCrossbar == null)
+            {
+                message = reason;
+                DestroyGraph();
+                return false;
+            }
+            FilterGraph.AddFilter(pGB, pCrossbar);
+            encoderFilterName = crossbarFilter + " Encoder";
+            pEncoder = FilterGraph.CreateFilter(encoderFilterName, out reason);
+            if (pEncoder == null)
+            {
+                message = reason;
+                DestroyGraph();
+                return false;
+            }
+            FilterGraph.AddFilter(pGB, pEncoder);
+            ConfigureH264Pin(pEncoder);
+            return DShowHelper.ConnectFilters(pCrossbar, pEncoder, 0) == 0;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool Run(ref string message)
+        {
+            string reason;
+            if (!FilterGraph.Run(pGB, out reason))
+            {
+                message = reason;
+                return false;
+            }
+            return true;
+        }
+
+        public void Stop()
+        {
+            FilterGraph.Stop(pGB);
+        }
+
+        public void DestroyGraph()
+        {
+            streamTargets.Clear();
+            FilterGraph.ReleaseFilter(pEncoder);
+            pEncoder = null;
+            FilterGraph.ReleaseFilter(pCrossbar);
+            pCrossbar = null;
+            FilterGraph.Release(pGB);
+            pGB = null;
+        }
+
+        /// <returns>The stream handle, or 0 when the graph is not running.</returns>
+        public int StartStream(string target)
+        {
+            if (pGB == null || pGB->State != 2)
+                return 0;
+            int handle = nextStreamHandle++;
+            streamTargets[handle] = target;
+            return handle;
+        }
+
+        public void StopStream(int handle)
+        {
+            streamTargets.Remove(handle);
+        }
+
+        /// <summary>
+        /// Sets the encoder's H.264 profile, level and bitrate; 0 keeps the encoder's own value.
+        /// The stand-in's encoder has no such settings to change.
+        /// </summary>
+        private void ConfigureH264Pin(IBaseFilter* pEncoderFilter, int profile, int level, int bitrate)
+        {
+        }
+
+        /// <summary>
+        /// No event on the bus concerns the capture graph.
+        /// </summary>
+        public void Notify(string eventName, object param)
+        {
+        }
+    }
+}

@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using NorveRix;
+
+namespace Native
+{
+    /// <summary>
+    /// The capture graph of an analog card: its crossbar on the chosen input, and one stream per
+    /// handle.
+    /// </summary>
+    public unsafe partial class AnalogRecorder
+    {
+        protected IBaseFilter* pCrossbar;
+        private int nextStreamHandle = 1;
+        private Dictionary<int, string> streamTargets = new Dictionary<int, string>();
+
+        /// <summary>
+        /// The crossbar devices on this machine, as "name" or "name@device path".
+        /// </summary>
+        public static List<string> GetTunerList()
+        {
+            return FilterGraph.EnumerateDevices(FilterGraph.CrossbarDevices);
+        }
+
+        /// <param name="message">In: the tuning. Out: why the graph could not be built.</param>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool BuildGraph(string crossbarFilter, int deviceInstance, int inputSource, ref string message)
+        {
+            string reason;
+            currentTuning = message;
+            this.crossbarFilter = crossbarFilter;
+            this.deviceInstance = deviceInstance;
+            pGB = FilterGraph.Create();
+            pCrossbar = FilterGraph.FindDevice(FilterGraph.CrossbarDevices, crossbarFilter, deviceInstance, out reason);
+            if (pCrossbar == null)
+            {
+                message = reason;
+                DestroyGraph();
+                return false;
+            }
+            FilterGraph.AddFilter(pGB, pCrossbar);
+            return AttachHardTSEncoder(pCrossbar, out message);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool Run(ref string message)
+        {
+            string reason;
+            running = FilterGraph.Run(pGB, out reason);
+            if (!running)
+                message = reason;
+            return running;
+        }
+
+        public void Stop()
+        {
+            FilterGraph.Stop(pGB);
+            running = false;
+        }
+
+        public void DestroyGraph()
+        {
+            streamTargets.Clear();
+            FilterGraph.ReleaseFilter(pCrossbar);
+            pCrossbar = null;
+            FilterGraph.Release(pGB);
+            pGB = null;
+        }
+
+        /// <returns>The stream handle, or 0 when the graph is not running.</returns>
+        public int StartStream(string target)
+        {
+            if (!running)
+                return 0;
+            int handle = nextStreamHandle++;
+            streamTargets[handle] = target;
+            return handle;
+        }
+
+        public void StopStream(int handle)
+        {
+            streamTargets.Remove(handle);
+        }
+    }
+}

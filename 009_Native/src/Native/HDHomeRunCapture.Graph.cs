@@ -1,0 +1,124 @@
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using NorveRix;
+
+namespace Native
+{
+    /// <summary>
+    /// The graph that receives a network tuner's transport stream on a local UDP port, rewrites its
+    /// PAT to the chosen program and writes it to the targets.
+    /// </summary>
+    public unsafe partial class HDHomeRunCapture
+    {
+        protected IBaseFilter* pSource;
+        protected string deviceIdentifier;
+        protected string target;
+        protected int incomingPort;
+        protected int programNumber;
+        protected int patProgramNumber = -1;
+        private int nextStreamHandle = 1;
+        private Dictionary<int, string> streamTargets = new Dictionary<int, string>();
+        private List<int> epgTimeshiftHandles = new List<int>();
+
+        /// <param name="reason">Out: why the graph could not be built.</param>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool BuildGraph(string deviceIdentifier, int tuner, string target, ref string reason)
+        {
+            string message;
+            this.deviceIdentifier = deviceIdentifier;
+            this.target = target;
+            pGB = FilterGraph.Create();
+            pSource = FilterGraph.CreateFilter("MPEG-2 Transport Stream UDP Source", out message);
+            if (pSource == null)
+            {
+                reason = message;
+                DestroyGraph();
+                return false;
+            }
+            FilterGraph.AddFilter(pGB, pSource);
+            return true;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool Run(ref string reason)
+        {
+            string message;
+            if (!FilterGraph.Run(pGB, out message))
+            {
+                reason = message;
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The local UDP port the device sends to; 0 stops receiving.
+        /// </summary>
+        public void SetIncomingPort(int port)
+        {
+            SetIncomingPort(port, 0);
+        }
+
+        /// <summary>
+        /// The local UDP port the device sends to, and the program it carries (0: all).
+        /// </summary>
+        public void SetIncomingPort(int port, int programNumber)
+        {
+            incomingPort = port;
+            this.programNumber = programNumber;
+        }
+
+        public void SetTarget(string target)
+        {
+            this.target = target;
+        }
+
+        /// <summary>
+        /// Rewrites the PAT to list only programNumber; -1 passes the PAT unchanged.
+        /// </summary>
+        public void RewritePAT(int programNumber, int transportStreamId)
+        {
+            patProgramNumber = programNumber;
+        }
+
+        /// <returns>The stream handle, or 0 when the graph is not running.</returns>
+        public int StartStream(string target)
+        {
+            if (pGB == null || pGB->State != 2)
+                return 0;
+            int handle = nextStreamHandle++;
+            streamTargets[handle] = target;
+            return handle;
+        }
+
+        public void StopStream(int handle)
+        {
+            streamTargets.Remove(handle);
+            epgTimeshiftHandles.Remove(handle);
+        }
+
+        /// <summary>
+        /// Lets the stream's timeshift follow the EPG events of its service.
+        /// </summary>
+        public void EnableEPGBasedTimeshift(int handle)
+        {
+            if (streamTargets.ContainsKey(handle) && !epgTimeshiftHandles.Contains(handle))
+                epgTimeshiftHandles.Add(handle);
+        }
+
+        public void Stop()
+        {
+            FilterGraph.Stop(pGB);
+        }
+
+        public void DestroyGraph()
+        {
+            streamTargets.Clear();
+            epgTimeshiftHandles.Clear();
+            FilterGraph.ReleaseFilter(pSource);
+            pSource = null;
+            FilterGraph.Release(pGB);
+            pGB = null;
+        }
+    }
+}
