@@ -36,19 +36,17 @@ namespace Native
         }
 
         /// <summary>
-        /// Bus events; SWITCH_DECODERS (with the decoder name) replays the current file so the
-        /// graph is built with the new decoder.
+        /// The audio stream type (Audio, AC3, EAC3, AAC) whose decoder the graph uses.
+        /// </summary>
+        private string audioDecoder = "Audio";
+
+        /// <summary>
+        /// Bus events; SWITCH_DECODERS names the audio stream type to decode from now on.
         /// </summary>
         public void Notify(string eventName, object param)
         {
-            if (eventName == "SWITCH_DECODERS" && pGB != null && currentFileName != null)
-            {
-                string message;
-                FilterGraph.Stop(pGB);
-                FilterGraph.Release(pGB);
-                pGB = null;
-                PlayLiveStream5((IntPtr)hwnd, currentFileName, 0, out message);
-            }
+            if (eventName == "SWITCH_DECODERS" && param is string)
+                audioDecoder = (string)param;
         }
     }
 }
