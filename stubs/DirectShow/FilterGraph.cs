@@ -47,7 +47,12 @@ public static unsafe class FilterGraph
         {
             string plain = name.Contains("@") ? name.Substring(0, name.IndexOf('@')) : name;
             if (plain == friendlyName && ++seen == Math.Max(instance, 1))
-                return NewFilter(out reason);
+            {
+                reason = null;
+                IBaseFilter* filter = (IBaseFilter*)Marshal.AllocHGlobal(sizeof(IBaseFilter));
+                *filter = new IBaseFilter();
+                return filter;
+            }
         }
         reason = "No device '" + friendlyName + "' (instance " + instance + ") found in " + category + ": this machine has no DirectShow devices";
         return null;
@@ -115,13 +120,5 @@ public static unsafe class FilterGraph
     {
         if (pGB != null)
             pGB->State = 0;
-    }
-
-    private static IBaseFilter* NewFilter(out string reason)
-    {
-        reason = null;
-        IBaseFilter* filter = (IBaseFilter*)Marshal.AllocHGlobal(sizeof(IBaseFilter));
-        *filter = new IBaseFilter();
-        return filter;
     }
 }
