@@ -71,9 +71,6 @@ namespace TalneNia.TS
             if (!events.TryGetValue(key, out epgEvent))
             {
                 epgEvent = new EPGEvent();
-                epgEvent.Title = "";
-                epgEvent.Description = "";
-                epgEvent.UniqueID = "";
                 Channel channel;
                 if (channels.TryGetValue(channel_id, out channel))
                     epgEvent.ChannelOID = channel.OID;
