@@ -171,6 +171,73 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void EventInformationBecomesListingsOfTheMappedChannel()
+        {
+            NorveRix.Channel channel = new NorveRix.Channel { OID = 5, Name = "Alpha" };
+            channel.SetChannelMapping(1, new NorveRix.ChannelMapping(1, 1, "<tuning><sid>101</sid><tsid>4660</tsid><onid>9018</onid></tuning>", 1));
+            TSSectionParserEIT eit = new TSSectionParserEIT(0x12, new List<NorveRix.Channel> { channel });
+
+            // One event on 2024-03-10 at 20:15:30 for 1h30: a short event descriptor (0x4D) and a
+            // content descriptor (0x54) for football.
+            int mjd = (new System.DateTime(2024, 3, 10) - new System.DateTime(1858, 11, 17)).Days;
+            List<byte> d = new List<byte> { 0x4D, 0 };
+            d.AddRange(Encoding.ASCII.GetBytes("eng"));
+            d.Add(5); d.AddRange(Encoding.ASCII.GetBytes("Match"));
+            d.Add(10); d.AddRange(Encoding.ASCII.GetBytes("Highlights"));
+            d[1] = (byte)(d.Count - 2);
+            d.AddRange(new byte[] { 0x54, 2, 0x43, 0x00 });
+            byte[] evt = new byte[] { 0x00, 0x01, (byte)(mjd >> 8), (byte)mjd, 0x20, 0x15, 0x30, 0x01, 0x30, 0x00, (byte)(0x80 | (d.Count >> 8)), (byte)d.Count }
+                .Concat(d).ToArray();
+            // Header after the extension: tsid, onid, segment_last_section_number, last_table_id.
+            byte[] header = { 0x12, 0x34, 0x23, 0x3A, 0x00, 0x50 };
+            foreach (byte[] packet in Packets(0x12, 0, Section(0x50, 101, 0, 0, header.Concat(evt).ToArray()), Section(0x50, 303, 0, 0, header.Concat(evt).ToArray())))
+                eit.AddData(packet, 0, 188);
+
+            // Service 303 has no channel, so only one listing comes back.
+            NorveRix.EPGEvent listing = Assert.Single(eit.GetListings());
+            Assert.Equal(5, listing.ChannelOID);
+            Assert.Equal("Match", listing.Title);
+            Assert.Equal("Highlights", listing.Description);
+            Assert.Equal(new System.DateTime(2024, 3, 10, 20, 15, 30), listing.StartTime);
+            Assert.Equal(new System.DateTime(2024, 3, 10, 21, 45, 30), listing.EndTime);
+            Assert.Equal(new[] { "Sports", "Football / Soccer" }, listing.Genres);
+        }
+
+        [Fact]
+        public void AtscEventTakesItsExtendedTextFromTheEtt()
+        {
+            // Source 3, event 5: "News" at 2024-03-10 20:00 UTC (GPS seconds) for 30 minutes; the
+            // ETT with ETM_id source<<16 | event<<2 | 2 carries the description.
+            long gps = (long)(new System.DateTime(2024, 3, 10, 20, 0, 0) - new System.DateTime(1980, 1, 6)).TotalSeconds;
+            byte[] title = Mss("News");
+            List<byte> evt = new List<byte> { 0x00, 0x05, (byte)(gps >> 24), (byte)(gps >> 16), (byte)(gps >> 8), (byte)gps, 0xD0, 0x07, 0x08, (byte)title.Length };
+            evt.AddRange(title);
+            evt.AddRange(new byte[] { 0xF0, 0x00 });
+            byte[] eitBody = new byte[] { 0x00, 0x01 }.Concat(evt).ToArray();
+            int etmId = (3 << 16) | (5 << 2) | 2;
+            byte[] ettBody = new byte[] { 0x00, (byte)(etmId >> 24), (byte)(etmId >> 16), (byte)(etmId >> 8), (byte)etmId }.Concat(Mss("Local news")).ToArray();
+
+            TSSectionParserEIT_ATSC parser = new TSSectionParserEIT_ATSC(0x1D00);
+            foreach (byte[] packet in Packets(0x1D00, 0, Section(0xCB, 3, 0, 0, eitBody), Section(0xCC, 0, 0, 0, ettBody)))
+                parser.AddData(packet, 0, 188);
+
+            NorveRix.EPGEvent listing = Assert.Single(parser.GetListings());
+            Assert.Equal(3, listing.ChannelOID);
+            Assert.Equal("News", listing.Title);
+            Assert.Equal("Local news", listing.Description);
+            Assert.Equal(new System.DateTime(2024, 3, 10, 20, 0, 0), listing.StartTime);
+            Assert.Equal(1800, (listing.EndTime - listing.StartTime).TotalSeconds);
+        }
+
+        /// <summary>
+        /// An ATSC multiple_string_structure: one English string in one uncompressed segment.
+        /// </summary>
+        static byte[] Mss(string text)
+        {
+            return new byte[] { 1, (byte)'e', (byte)'n', (byte)'g', 1, 0, 0, (byte)text.Length }.Concat(Encoding.ASCII.GetBytes(text)).ToArray();
+        }
+
         static byte[] Service(int sid, byte[] name)
         {
             byte[] provider = Encoding.ASCII.GetBytes("P");
