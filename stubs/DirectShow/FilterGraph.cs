@@ -104,9 +104,9 @@ public static unsafe class FilterGraph
     }
 
     /// <summary>IMediaControl.Run: a graph without filters has nothing to run.</summary>
-    public static bool Run(IGraphBuilder* pGB, out string reason)
+    /// <summary>Runs the graph; the reason is set only when it cannot run.</summary>
+    public static bool Run(IGraphBuilder* pGB, ref string reason)
     {
-        reason = null;
         if (pGB == null || pGB->FilterCount == 0)
         {
             reason = "The filter graph has no filters to run";

@@ -57,13 +57,7 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Run(ref string message)
         {
-            string reason;
-            if (!FilterGraph.Run(pGB, out reason))
-            {
-                message = reason;
-                return false;
-            }
-            return true;
+            return FilterGraph.Run(pGB, ref message);
         }
 
         public void Stop()

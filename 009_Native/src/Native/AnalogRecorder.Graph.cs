@@ -45,10 +45,7 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Run(ref string message)
         {
-            string reason;
-            running = FilterGraph.Run(pGB, out reason);
-            if (!running)
-                message = reason;
+            running = FilterGraph.Run(pGB, ref message);
             return running;
         }
 

@@ -42,13 +42,7 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Run(ref string reason)
         {
-            string message;
-            if (!FilterGraph.Run(pGB, out message))
-            {
-                reason = message;
-                return false;
-            }
-            return true;
+            return FilterGraph.Run(pGB, ref reason);
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace Native
             FilterGraph.AddFilter(pGB, pSource);
             videoRenderer = VideoRenderer.CreateVideoRendererHelper(pGB);
             videoRenderer.AddRendererToGraph(hwnd, 1);
-            if (!FilterGraph.Run(pGB, out message))
+            if (!FilterGraph.Run(pGB, ref message))
                 return false;
             videoRenderer.PostRun();
             return true;

@@ -28,9 +28,8 @@ namespace Native
                 return false;
             }
             FilterGraph.AddFilter(pGB, pSource);
-            if (!FilterGraph.Run(pGB, out reason))
+            if (!FilterGraph.Run(pGB, ref message))
             {
-                message = reason;
                 Stop();
                 return false;
             }
