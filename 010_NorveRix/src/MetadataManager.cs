@@ -111,30 +111,22 @@ namespace NorveRix
         /// </summary>
         public List<MetadataSearchResultImage> ArtworkOptions(ScheduledRecording recording)
         {
-            List<MetadataSearchResultImage> images = new List<MetadataSearchResultImage>();
-            foreach (IMetadataPlugin plugin in GetPluginsInOrder())
-            {
-                try
-                {
-                    foreach (MetadataSearchResult result in plugin.Search(recording))
-                        images.AddRange(result.images);
-                }
-                catch (Exception e)
-                {
-                    Logger.Error("Artwork search of " + plugin.GetName() + " failed: " + e.ToString());
-                }
-            }
-            return images;
+            return ArtworkOptions(plugin => plugin.Search(recording));
         }
 
         public List<MetadataSearchResultImage> ArtworkOptions(string text)
+        {
+            return ArtworkOptions(plugin => plugin.Search(text));
+        }
+
+        private List<MetadataSearchResultImage> ArtworkOptions(Func<IMetadataPlugin, List<MetadataSearchResult>> search)
         {
             List<MetadataSearchResultImage> images = new List<MetadataSearchResultImage>();
             foreach (IMetadataPlugin plugin in GetPluginsInOrder())
             {
                 try
                 {
-                    foreach (MetadataSearchResult result in plugin.Search(text))
+                    foreach (MetadataSearchResult result in search(plugin))
                         images.AddRange(result.images);
                 }
                 catch (Exception e)
