@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// The settings, the database and the log are process-wide singletons: the tests take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
