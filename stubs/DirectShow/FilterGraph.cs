@@ -37,10 +37,10 @@ public static unsafe class FilterGraph
     }
 
     /// <summary>
-    /// Binds the instance-th (1-based) device of a category with the friendly name; null and the
-    /// reason when there is no such device.
+    /// Binds the instance-th (1-based) device of a category with the friendly name; null, and the
+    /// reason set, when there is no such device.
     /// </summary>
-    public static IBaseFilter* FindDevice(string category, string friendlyName, int instance, out string reason)
+    public static IBaseFilter* FindDevice(string category, string friendlyName, int instance, ref string reason)
     {
         int seen = 0;
         foreach (string name in EnumerateDevices(category))
@@ -48,7 +48,6 @@ public static unsafe class FilterGraph
             string plain = name.Contains("@") ? name.Substring(0, name.IndexOf('@')) : name;
             if (plain == friendlyName && ++seen == Math.Max(instance, 1))
             {
-                reason = null;
                 IBaseFilter* filter = (IBaseFilter*)Marshal.AllocHGlobal(sizeof(IBaseFilter));
                 *filter = new IBaseFilter();
                 return filter;
@@ -58,8 +57,8 @@ public static unsafe class FilterGraph
         return null;
     }
 
-    /// <summary>CoCreateInstance of a filter by its name; no filter is registered here.</summary>
-    public static IBaseFilter* CreateFilter(string filterName, out string reason)
+    /// <summary>CoCreateInstance of a filter by its name; no filter is registered here, so the reason is set.</summary>
+    public static IBaseFilter* CreateFilter(string filterName, ref string reason)
     {
         reason = "DirectShow filter '" + filterName + "' is not registered on this machine";
         return null;

@@ -30,22 +30,19 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public bool BuildGraph(string crossbarFilter, int deviceInstance, int inputSource, int videoFormat, IntPtr previewWindow, ref string message)
         {
-            string reason;
             this.crossbarFilter = crossbarFilter;
             pGB = FilterGraph.Create();
-            pCrossbar = FilterGraph.FindDevice(FilterGraph.CrossbarDevices, crossbarFilter, deviceInstance, out reason);
+            pCrossbar = FilterGraph.FindDevice(FilterGraph.CrossbarDevices, crossbarFilter, deviceInstance, ref message);
             if (pCrossbar == null)
             {
-                message = reason;
                 DestroyGraph();
                 return false;
             }
             FilterGraph.AddFilter(pGB, pCrossbar);
             encoderFilterName = crossbarFilter + " Encoder";
-            pEncoder = FilterGraph.CreateFilter(encoderFilterName, out reason);
+            pEncoder = FilterGraph.CreateFilter(encoderFilterName, ref message);
             if (pEncoder == null)
             {
-                message = reason;
                 DestroyGraph();
                 return false;
             }

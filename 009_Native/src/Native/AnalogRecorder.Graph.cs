@@ -26,15 +26,13 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public bool BuildGraph(string crossbarFilter, int deviceInstance, int inputSource, ref string message)
         {
-            string reason;
             currentTuning = message;
             this.crossbarFilter = crossbarFilter;
             this.deviceInstance = deviceInstance;
             pGB = FilterGraph.Create();
-            pCrossbar = FilterGraph.FindDevice(FilterGraph.CrossbarDevices, crossbarFilter, deviceInstance, out reason);
+            pCrossbar = FilterGraph.FindDevice(FilterGraph.CrossbarDevices, crossbarFilter, deviceInstance, ref message);
             if (pCrossbar == null)
             {
-                message = reason;
                 DestroyGraph();
                 return false;
             }

@@ -32,8 +32,8 @@ namespace Native
         /// </summary>
         public static List<string> GetTunerModutorNodes(string filter)
         {
-            string reason;
-            IBaseFilter* pFilter = FilterGraph.FindDevice(FilterGraph.BdaNetworkTuners, filter, 1, out reason);
+            string reason = null;
+            IBaseFilter* pFilter = FilterGraph.FindDevice(FilterGraph.BdaNetworkTuners, filter, 1, ref reason);
             if (pFilter == null)
                 throw new InvalidOperationException(reason);
             List<string> nodes = FilterGraph.GetModulationNodes(pFilter);
@@ -48,29 +48,22 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public bool BuildGraph(string tunerFilter, int deviceInstance, int ciMethod, int ciInstances, ref string reason)
         {
-            string message;
             constructionLocator = reason;
             tunerFilterName = tunerFilter;
             commonInterfaceMethod = ciMethod;
             commonInterfaceInstances = ciInstances;
             pGB = FilterGraph.Create();
 
-            pTuner = FilterGraph.FindDevice(FilterGraph.BdaNetworkTuners, tunerFilter, deviceInstance, out message);
+            pTuner = FilterGraph.FindDevice(FilterGraph.BdaNetworkTuners, tunerFilter, deviceInstance, ref reason);
             if (pTuner == null)
-            {
-                reason = message;
                 return false;
-            }
 
             if (!UseGenericProvider())
                 pNetworkProvider = GetNetworkSpecificProvider();
             if (pNetworkProvider == null)
-                pNetworkProvider = FilterGraph.CreateFilter("Microsoft Network Provider", out message);
+                pNetworkProvider = FilterGraph.CreateFilter("Microsoft Network Provider", ref reason);
             if (pNetworkProvider == null)
-            {
-                reason = message;
                 return false;
-            }
 
             PreNetworkProviderConnect();
             FilterGraph.AddFilter(pGB, pNetworkProvider);

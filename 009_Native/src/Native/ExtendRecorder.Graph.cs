@@ -16,12 +16,10 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public bool BuildGraph(string url, ref string reason)
         {
-            string message;
             pGB = FilterGraph.Create();
-            pSource = FilterGraph.CreateFilter("File Source (URL)", out message);
+            pSource = FilterGraph.CreateFilter("File Source (URL)", ref reason);
             if (pSource == null)
             {
-                reason = message;
                 DestroyGraph();
                 return false;
             }

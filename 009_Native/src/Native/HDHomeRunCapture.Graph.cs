@@ -24,14 +24,12 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public bool BuildGraph(string deviceIdentifier, int tuner, string target, ref string reason)
         {
-            string message;
             this.deviceIdentifier = deviceIdentifier;
             this.target = target;
             pGB = FilterGraph.Create();
-            pSource = FilterGraph.CreateFilter("MPEG-2 Transport Stream UDP Source", out message);
+            pSource = FilterGraph.CreateFilter("MPEG-2 Transport Stream UDP Source", ref reason);
             if (pSource == null)
             {
-                reason = message;
                 DestroyGraph();
                 return false;
             }

@@ -18,7 +18,7 @@ namespace Native
             hwnd = (HWND__*)hwndIntPtr;
             currentFileName = filename;
             pGB = FilterGraph.Create();
-            IBaseFilter* pSource = FilterGraph.CreateFilter("MPEG-2 Transport Stream Source", out message);
+            IBaseFilter* pSource = FilterGraph.CreateFilter("MPEG-2 Transport Stream Source", ref message);
             if (pSource == null)
             {
                 Logger.Error("Cannot play " + filename + ": " + message);

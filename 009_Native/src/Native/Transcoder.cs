@@ -16,14 +16,12 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Transcode(IntPtr hwnd, string inputFile, string outputFile, int serviceType, int width, int height, int bitrate, ref string message)
         {
-            string reason;
             Stop();
             pGB = FilterGraph.Create();
-            pSource = FilterGraph.CreateFilter("File Source (Async.)", out reason);
+            pSource = FilterGraph.CreateFilter("File Source (Async.)", ref message);
             if (pSource == null)
             {
-                message = reason;
-                Logger.Error("Transcode of " + inputFile + " failed: " + reason);
+                Logger.Error("Transcode of " + inputFile + " failed: " + message);
                 Stop();
                 return false;
             }
