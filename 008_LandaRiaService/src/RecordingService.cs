@@ -82,9 +82,10 @@ namespace LandaRiaService
 		{
 			// Start the server process
 			string workDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-			if (!workDir.EndsWith("\\"))
-				workDir += "\\";
-			ProcessStartInfo startInfo = new ProcessStartInfo(workDir + "LandaRiaServer.exe");
+			if (!workDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+				workDir += Path.DirectorySeparatorChar;
+			// The server is LandaRiaServer.exe on Windows and the LandaRiaServer apphost elsewhere.
+			ProcessStartInfo startInfo = new ProcessStartInfo(workDir + (Path.DirectorySeparatorChar == '\\' ? "LandaRiaServer.exe" : "LandaRiaServer"));
 			startInfo.WorkingDirectory = workDir;
 			child = Process.Start(startInfo);
 			child.Exited += Child_Exited;
