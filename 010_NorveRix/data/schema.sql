@@ -123,3 +123,11 @@ CREATE TABLE VOD (
     group_name TEXT NOT NULL DEFAULT '',
     artwork_url TEXT NOT NULL DEFAULT ''
 );
+
+-- Logged-in /service sessions (SecurityHelper), so a session survives a restart for its address.
+CREATE TABLE SESSION (
+    sid TEXT PRIMARY KEY,
+    address TEXT NOT NULL,
+    permission INTEGER NOT NULL,
+    timestamp DATETIME NOT NULL
+);

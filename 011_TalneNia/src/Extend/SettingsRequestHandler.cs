@@ -3365,8 +3365,9 @@ namespace TalneNia.Extend
             {
                 string transaction = parameters["transaction"];
 
+                string updateServer = SettingsHelper.GetInstance().GetSetting("/Settings/Version/UpdateServer", "https://updates.example/");
                 WebClient2 client = new WebClient2();
-                var response = Newtonsoft.Json.Linq.JObject.Parse(client.DownloadString("https://updates.example/register_donation.php?transaction=" + Uri.EscapeDataString(transaction)));
+                var response = Newtonsoft.Json.Linq.JObject.Parse(client.DownloadString(updateServer + "register_donation.php?transaction=" + Uri.EscapeDataString(transaction)));
                 string license = (string)response["license"];
                 if (LicenseHelper.VerifyData(license) != null)
                 {
@@ -3496,21 +3497,22 @@ namespace TalneNia.Extend
                 string currentVersion = SettingsHelper.GetInstance().GetSetting("/Settings/Version/CurrentVersion", "0.0.0");
                 currentVersion = currentVersion + "." + SettingsHelper.GetInstance().GetSetting("/Settings/Version/BuildDate", "00000");
 
-                string url = "https://updates.example/version.php?os=win32";
+                string updateServer = SettingsHelper.GetInstance().GetSetting("/Settings/Version/UpdateServer", "https://updates.example/");
+                string url = updateServer + "version.php?os=win32";
                 if (RuntimePlatform.IsWindows())
                 {
                     if (Environment.Is64BitOperatingSystem)
                     {
-                        url = "https://updates.example/version.php?os=win64";
+                        url = updateServer + "version.php?os=win64";
                     }
                 }
                 else if (RuntimePlatform.IsLinux())
                 {
-                    url = "https://updates.example/version.php?os=linux";
+                    url = updateServer + "version.php?os=linux";
                 }
                 else if (RuntimePlatform.IsMacOS())
                 {
-                    url = "https://updates.example/version.php?os=mac";
+                    url = updateServer + "version.php?os=mac";
                 }
 
                 string license = SettingsHelper.GetInstance().GetSetting("/Settings/Version/License", "none");
@@ -3520,7 +3522,7 @@ namespace TalneNia.Extend
                 }
                 if(license == "RALREVIK" )
                 {
-                    url = "https://updates.example/ralrevik/linux/version.xml";
+                    url = updateServer + "ralrevik/linux/version.xml";
                 }
 
                 string hostname = "default";
