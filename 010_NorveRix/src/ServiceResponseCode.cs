@@ -5,7 +5,12 @@ namespace NorveRix
     /// </summary>
     public enum ServiceResponseCode
     {
+        UnexpectedError = 0,
         NoTunerAvailable = 1,
-        RecordingNotFound = 2
+        RecordingNotFound = 2,
+        InvalidSession = 3,
+        InvalidArguments = 4,
+        NotAllowed = 5,
+        NotImplemented = 6
     }
 }

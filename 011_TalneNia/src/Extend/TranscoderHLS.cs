@@ -65,7 +65,7 @@ namespace TalneNia.Extend
                 args += " -ss " + startSeconds;
             }
             args += " -i \"" + recording.Filename.Replace("\"", "\\\"") + "\" -map 0:v:0 -map 0:a:0? -sn";
-            args += " -c:v libx264 -preset veryfast -b:v " + bitrate + " -maxrate " + bitrate + " -bufsize " + bitrate;
+            args += " -c:v libx264 -preset veryfast -b:v " + bitrate + " -maxrate " + bitrate + " -bufsize " + bitrate + " -force_key_frames \"expr:gte(t,n_forced*4)\"";
             args += " -vf yadif=deint=interlaced,scale=-2:" + m.Groups[1].Value + " -c:a aac -b:a 128k -ac 2";
             args += " -f hls -hls_time 4 -hls_list_size 0 -hls_segment_filename \"" + tempDirectory + prefix + "-%05d.ts\" \"" + PlaylistFile + "\"";
 
