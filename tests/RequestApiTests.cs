@@ -103,6 +103,13 @@ namespace Tests
         }
 
         [Fact]
+        public void TempSessionServesInProcessRequests()
+        {
+            Dictionary<string, string> request = new Dictionary<string, string> { { "sid", SecurityHelper.GetInstance().CreateTempSession() }, { "format", "json" } };
+            Assert.Contains("\"stat\":\"ok\"", new SessionRequestHandler().ValidSession(request));
+        }
+
+        [Fact]
         public void UnknownMethodFamilyIsNotAnswered()
         {
             ServiceResponseStream response = new ServiceResponseStream(new MemoryStream());

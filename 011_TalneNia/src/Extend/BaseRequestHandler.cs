@@ -26,9 +26,11 @@ namespace TalneNia.Extend
 
         public bool SessionIsActive(Dictionary<string, string> parameters)
         {
-            if (!parameters.ContainsKey("sid") || !parameters.ContainsKey("client_ip"))
+            if (!parameters.ContainsKey("sid"))
                 return false;
-            return securityHelper.CheckSIDActive(parameters["client_ip"], parameters["sid"]);
+            // A request made in-process (a temp session's scan) has no client_ip: it is this machine.
+            string clientIP = parameters.ContainsKey("client_ip") ? parameters["client_ip"] : "127.0.0.1";
+            return securityHelper.CheckSIDActive(clientIP, parameters["sid"]);
         }
 
         public bool IsEmby(Dictionary<string, string> parameters)
