@@ -25,9 +25,10 @@ namespace TalneNia
 
             string exe = RuntimePlatform.IsWindows() ? SettingsHelper.GetInstance().GetInstallDirectory() + "Other\\ffprobe.exe" : "ffprobe";
             Logger.Debug("Generating timing: \"" + exe + "\" " + args);
+            StreamWriter timing = null;
             try
             {
-                StreamWriter timing = new StreamWriter(new FileStream(Path.ChangeExtension(filename, "timing"), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
+                timing = new StreamWriter(new FileStream(Path.ChangeExtension(filename, "timing"), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
                 timing.AutoFlush = true;
 
                 ProcessStartInfo start = new ProcessStartInfo(exe, args);
@@ -58,6 +59,8 @@ namespace TalneNia
             }
             catch (Exception e)
             {
+                if (timing != null)
+                    timing.Close();
                 Logger.Error("Unable to start timing extraction for " + filename + ": " + e.Message);
                 return null;
             }
