@@ -36,7 +36,10 @@ CREATE TABLE CAPTURE_SOURCE (
     oid INTEGER PRIMARY KEY AUTOINCREMENT,
     name TEXT NOT NULL DEFAULT '',
     enabled TEXT NOT NULL DEFAULT 'Y',
-    present TEXT NOT NULL DEFAULT 'Y'
+    present TEXT NOT NULL DEFAULT 'Y',
+    source_type TEXT NOT NULL DEFAULT '',
+    recorder_type TEXT NOT NULL DEFAULT '',
+    priority INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE EPG_EVENT (
@@ -122,4 +125,19 @@ CREATE TABLE VOD (
     name TEXT NOT NULL DEFAULT '',
     group_name TEXT NOT NULL DEFAULT '',
     artwork_url TEXT NOT NULL DEFAULT ''
+);
+
+-- Recorder settings per capture source (TalneNia.IPTVRecorder, TalneNia.ExtrasRecorder).
+CREATE TABLE IPTV_RECORDER (
+    capture_source_oid INTEGER PRIMARY KEY,
+    m3u TEXT NOT NULL DEFAULT '',
+    xmltv TEXT NOT NULL DEFAULT '',
+    groups TEXT NOT NULL DEFAULT 'all',
+    max_connections INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE EXTRA_RECORDER (
+    capture_source_oid INTEGER PRIMARY KEY,
+    device_identifier TEXT NOT NULL DEFAULT '',
+    max_connections INTEGER NOT NULL DEFAULT 1
 );

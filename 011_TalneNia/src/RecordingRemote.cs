@@ -110,6 +110,36 @@ namespace TalneNia
         {
             return RecordingService.GetInstance().GetLastRecordingListChangeTime();
         }
+
+		public DateTime GetLastResumeChangeTime()
+		{
+			return RecordingService.GetInstance().GetLastResumeChangeTime();
+		}
+
+		public void FlushLogs()
+		{
+			NorveRix.Logger.Flush();
+		}
+
+		public void GenerateThumbnails(int recordingOID)
+		{
+			RecordingService.GetInstance().GenerateThumbnails(recordingOID);
+		}
+
+		public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> GetMediaInfo(string filename)
+		{
+			return RecordingService.GetInstance().GetMediaInfo(filename);
+		}
+
+		public void OnResume()
+		{
+			RecordingService.GetInstance().Resume();
+		}
+
+		public void OnSleep()
+		{
+			RecordingService.GetInstance().Suspend();
+		}
 		#endregion
 	}
 }
