@@ -338,7 +338,7 @@ static class Program
 	{
 		return rendered.GetOrAdd(image.file, file =>
 		{
-			string colour = "0x" + (file.GetHashCode() & 0xFFFFFF).ToString("X6");
+			string colour = "0x" + (file.Aggregate(17u, (hash, c) => hash * 31 + c) & 0xFFFFFF).ToString("X6");
 			ProcessStartInfo start = new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i color=c=" + colour + ":s=" + image.width + "x" + image.height + " -frames:v 1 -c:v " + (file.EndsWith(".png") ? "png" : "mjpeg") + " -f image2pipe pipe:1");
 			start.RedirectStandardOutput = true;
 			using (Process ffmpeg = Process.Start(start))

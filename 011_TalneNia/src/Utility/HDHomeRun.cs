@@ -32,7 +32,17 @@ namespace TalneNia.Utility
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
             start.RedirectStandardOutput = true;
-            using (Process process = Process.Start(start))
+            Process started;
+            try
+            {
+                started = Process.Start(start);
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Unable to run hdhomerun_config (Debian package hdhomerun-config): " + e.Message);
+                return devices;
+            }
+            using (Process process = started)
             {
                 string line;
                 while ((line = process.StandardOutput.ReadLine()) != null)
