@@ -87,5 +87,22 @@ namespace Tests
                 }
             }
         }
+
+        [Fact]
+        public void AFrequencyWithoutATransponderHasNoLockAndNoData()
+        {
+            using (StandIn server = new StandIn("SatIpServer", "11954:h:4164:Test One"))
+            {
+                InputSourceRTSP source = new InputSourceRTSP("rtsp://127.0.0.1:" + server.Port + "/?src=1&freq=10714&pol=h&msys=dvbs&sr=22000&pids=all");
+                Collector collector = new Collector();
+                int handle = source.StartStream(collector);
+                WaitFor(() => source.GetSignalInfo() != null);
+                Thread.Sleep(1000);
+                source.StopStream(handle);
+                source.Shutdown();
+                Assert.StartsWith("Lock: false", source.GetSignalInfo());
+                Assert.Empty(collector.Pids);
+            }
+        }
     }
 }
