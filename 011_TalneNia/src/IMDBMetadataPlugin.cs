@@ -92,7 +92,7 @@ namespace TalneNia
         {
           Logger.Debug("DownloadMetaData@want to download to " + artworkFilename);
           WebClient client = new WebClient();
-          String url = TheTVDBMetadataPlugin.LegacyURL()+"api/GetSeries.php?seriesname=" + Uri.EscapeDataString(scheduledRecording.Name);
+          String url = TheTVDBMetadataPlugin.LegacyURL() + "api/GetSeries.php?seriesname=" + Uri.EscapeDataString(scheduledRecording.Name);
           String result = client.DownloadString(url);
           Logger.Debug("DownloadMetaData@3");
           XmlDocument doc = new XmlDocument();
@@ -111,7 +111,7 @@ namespace TalneNia
               if (node.SelectSingleNode("SeriesName").InnerText.ToLower() == scheduledRecording.Name.ToLower())
               {
                 String showID = node.SelectSingleNode("seriesid").InnerText;
-                String newShowUrl = TheTVDBMetadataPlugin.LegacyURL()+"api/YOUR_THETVDB_API_KEY/series/" + showID + "/en.xml";
+                String newShowUrl = TheTVDBMetadataPlugin.LegacyURL() + "api/YOUR_THETVDB_API_KEY/series/" + showID + "/en.xml";
                 Logger.Debug(newShowUrl);
                 result = client.DownloadString(newShowUrl);
 
@@ -133,7 +133,7 @@ namespace TalneNia
                   String posterUrl = poDoc.SelectSingleNode("/Data/Series/poster").InnerText;
                   if (posterUrl.Length > 0)
                   {
-                    string url2 = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + posterUrl;
+                    string url2 = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + posterUrl;
                     client.DownloadFile(url2, artworkFilename);
                     Logger.Debug("Downloaded artwork for: '" + scheduledRecording.Name + "' from: " + url2);
                   }
@@ -145,7 +145,7 @@ namespace TalneNia
                 String backgroundUrl = poDoc.SelectSingleNode("/Data/Series/banner").InnerText;
                 if (backgroundUrl.Length > 0)
                 {
-                  string artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + backgroundUrl;
+                  string artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + backgroundUrl;
                   string artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + scheduledRecording.Name + ".banner.jpg";
                   client.DownloadFile(artUrl, artFilename);
                   Logger.Debug("Downloaded artwork for: '" + scheduledRecording.Name + "' from: " + artUrl);
@@ -154,7 +154,7 @@ namespace TalneNia
                 String fanartUrl = poDoc.SelectSingleNode("/Data/Series/fanart").InnerText;
                 if (fanartUrl.Length > 0)
                 {
-                  string artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + fanartUrl;
+                  string artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + fanartUrl;
                   string artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + scheduledRecording.Name + ".fanart.jpg";
                   client.DownloadFile(artUrl, artFilename);
                   Logger.Debug("Downloaded artwork for: '" + scheduledRecording.Name + "' from: " + artUrl);
@@ -245,7 +245,7 @@ namespace TalneNia
         if (!File.Exists(artworkFilename) || !File.Exists(metadataFilename))
         {
           WebClient client = new WebClient();
-          String url = TheTVDBMetadataPlugin.LegacyURL()+"api/GetSeries.php?seriesname=" + Uri.EscapeDataString(name);
+          String url = TheTVDBMetadataPlugin.LegacyURL() + "api/GetSeries.php?seriesname=" + Uri.EscapeDataString(name);
           String result = client.DownloadString(url);
           Logger.Debug("GetMetadataForFile@3");
           XmlDocument doc = new XmlDocument();
@@ -261,7 +261,7 @@ namespace TalneNia
               if (node.SelectSingleNode("SeriesName").InnerText.ToLower() == name.ToLower())
               {
                 String showID = node.SelectSingleNode("seriesid").InnerText;
-                String newShowUrl = TheTVDBMetadataPlugin.LegacyURL()+"api/YOUR_THETVDB_API_KEY/series/" + showID + "/en.xml";
+                String newShowUrl = TheTVDBMetadataPlugin.LegacyURL() + "api/YOUR_THETVDB_API_KEY/series/" + showID + "/en.xml";
                 Logger.Debug(newShowUrl);
                 result = client.DownloadString(newShowUrl);
 
@@ -281,7 +281,7 @@ namespace TalneNia
                   String posterUrl = poDoc.SelectSingleNode("/Data/Series/poster").InnerText;
                   if (posterUrl.Length > 0)
                   {
-                    string url2 = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + posterUrl;
+                    string url2 = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + posterUrl;
                     client.DownloadFile(url2, artworkFilename);
                     Logger.Debug("Downloaded artwork for: '" + name + "' from: " + url2);
                   }
@@ -291,7 +291,7 @@ namespace TalneNia
                 if (backgroundUrl.Length > 0)
                 {
                   Logger.Debug("Has banner at: " + backgroundUrl);
-                  string artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + backgroundUrl;
+                  string artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + backgroundUrl;
                   string artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".banner.jpg";
                   if (!File.Exists(artFilename))
                   {
@@ -307,7 +307,7 @@ namespace TalneNia
                 if (fanartUrl.Length > 0)
                 {
                   Logger.Debug("Has fanart at: " + fanartUrl);
-                  string artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + fanartUrl;
+                  string artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + fanartUrl;
                   string artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".fanart.jpg";
                   if (!File.Exists(artFilename))
                   {
@@ -363,7 +363,7 @@ namespace TalneNia
       try
       {
         WebClient client = new WebClient();
-        String url = OMDbURL()+"?r=XML&s=" + Uri.EscapeDataString(name);
+        String url = OMDbURL() + "?r=XML&s=" + Uri.EscapeDataString(name);
         String result = client.DownloadString(url);
         Logger.Debug("DownloadMetaData@3");
         XmlDocument doc = new XmlDocument();
@@ -423,7 +423,7 @@ namespace TalneNia
         {
           WebClient client = new WebClient();
           String showID = optionSeriesIDs[index];
-          String url = OMDbURL()+"?plot=full&r=XML&i=" + showID;
+          String url = OMDbURL() + "?plot=full&r=XML&i=" + showID;
           Logger.Debug(url);
           String result = client.DownloadString(url);
           String logoFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".jpg";
@@ -439,7 +439,7 @@ namespace TalneNia
           String posterUrl = doc.SelectSingleNode("/Data/Series/poster").InnerText;
           if (posterUrl.Length > 0)
           {
-            string url2 = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + posterUrl;
+            string url2 = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + posterUrl;
             string filename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".jpg";
             try
             {
@@ -457,7 +457,7 @@ namespace TalneNia
           if (backgroundUrl.Length > 0)
           {
 
-            string artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + backgroundUrl;
+            string artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + backgroundUrl;
             string artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".banner.jpg";
             Task.Factory.StartNew(() =>
               {
@@ -479,7 +479,7 @@ namespace TalneNia
           if (fanartUrl.Length > 0)
           {
             Logger.Debug("Has fanart at: " + fanartUrl);
-            string artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + fanartUrl;
+            string artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + fanartUrl;
             string artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".fanart.jpg";
             Logger.Debug("About to async request: " + artUrl);
             Task.Factory.StartNew(() =>

@@ -138,7 +138,7 @@ namespace TalneNia
 			{
 				if (tokenAllocationTime.AddHours(23) < DateTime.Now)
 				{
-					string refreshTokenURL = LoginURL()+"refresh_token";
+					string refreshTokenURL = LoginURL() + "refresh_token";
 					string data = DoGETRequest(refreshTokenURL, token);
 					if (data != null && data != "" && !data.Contains("Error"))
 					{
@@ -154,7 +154,7 @@ namespace TalneNia
 			}
 			if (token == null)
 			{
-				string loginURL = LoginURL()+"login";
+				string loginURL = LoginURL() + "login";
 				string auth = "{\"apikey\": \"THETVDB_API_KEY\"}";
 				string result = DoPOSTRequest(loginURL, null, auth);
 				if (result != null && result != "")
@@ -176,7 +176,7 @@ namespace TalneNia
 						//show image url pattern
 						//http://static.tvmaze.com/uploads/images/original_untouched/18/46477.jpg
 
-						string imagesURL = ApiURL()+"shows/" + showID.ToString() + "/images";
+						string imagesURL = ApiURL() + "shows/" + showID.ToString() + "/images";
 						string data = DoGETRequest(imagesURL, token);
 						var images = Newtonsoft.Json.Linq.JArray.Parse(data);
 						foreach (Newtonsoft.Json.Linq.JObject obj in images)
@@ -232,7 +232,7 @@ namespace TalneNia
 						//episode image pattern
 						//http://static.tvmaze.com/uploads/images/original_untouched/52/131779.jpg
 
-						string each = ApiURL()+"shows/" + showID.ToString() + "/seasons";
+						string each = ApiURL() + "shows/" + showID.ToString() + "/seasons";
 						string data21 = DoGETRequest(each, token);
 						var seasons = Newtonsoft.Json.Linq.JArray.Parse(data21);
 						foreach (Newtonsoft.Json.Linq.JObject season in seasons)
@@ -367,7 +367,7 @@ namespace TalneNia
 				foreach (var searchString in searchStrings)
 				{
 					var task = System.Threading.Tasks.Task.Factory.StartNew(() => {
-						string searchURL = ApiURL()+"search/shows?q=" + Uri.EscapeDataString(searchString);
+						string searchURL = ApiURL() + "search/shows?q=" + Uri.EscapeDataString(searchString);
 						Logger.Verbose(searchURL);
 						string data = DoGETRequest(searchURL, null);
 						var shows = Newtonsoft.Json.Linq.JArray.Parse(data);
@@ -602,7 +602,7 @@ namespace TalneNia
 						showName = showName.Substring(0, showName.LastIndexOf("(")).TrimEnd(new char[] {});
 					}
 
-					string globalSeriesURL = TheTVDBMetadataPlugin.LegacyURL()+"api/GetSeries.php?language=all&seriesname=" +  Uri.EscapeDataString(showName);
+					string globalSeriesURL = TheTVDBMetadataPlugin.LegacyURL() + "api/GetSeries.php?language=all&seriesname=" +  Uri.EscapeDataString(showName);
 					WebClient webClient = new WebClient();
 					string data = webClient.DownloadString(globalSeriesURL);			
 					Logger.Debug("GetMetadataForFile@3");
@@ -622,7 +622,7 @@ namespace TalneNia
 								//now lets see if we could find a poster
 								String showId = seriesNode.SelectSingleNode("seriesid").InnerText;
 								const string TheTVDBAPIKey = "THETVDB_API_KEY";
-								String url = TheTVDBMetadataPlugin.LegacyURL()+"api/" + TheTVDBAPIKey + "/series/" + showId  + "/en.xml";
+								String url = TheTVDBMetadataPlugin.LegacyURL() + "api/" + TheTVDBAPIKey + "/series/" + showId  + "/en.xml";
 								Logger.Debug(url);
 								data = webClient.DownloadString(url);
 
@@ -646,7 +646,7 @@ namespace TalneNia
 										if (poster.Length > 0)
 										{
 											var task = System.Threading.Tasks.Task.Factory.StartNew(() => {
-												string posterURL = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + poster;
+												string posterURL = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + poster;
 												webClient.DownloadFile(posterURL, posterFilename);
                                                 tempEntity.posterURL = posterFilename;
                                                 Logger.Debug("Downloaded artwork for: '" + showName + "' from: " + posterURL);
@@ -659,7 +659,7 @@ namespace TalneNia
 								if (banner.Length > 0)
 								{
 									Logger.Debug("Has banner at: " + banner);
-									string artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + banner;
+									string artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + banner;
 									String artFilename =  SettingsHelper.GetInstance().GetDataDirectory() + "media" + Path.DirectorySeparatorChar + "shows" + Path.DirectorySeparatorChar + showName + ".banner.jpg";
 									if (!System.IO.File.Exists(artFilename))
 									{
@@ -676,7 +676,7 @@ namespace TalneNia
 								if (fanart.Length > 0)
 								{
 									Logger.Debug("Has fanart at: " + fanart);
-									string artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + fanart;
+									string artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + fanart;
 									String artFilename =  SettingsHelper.GetInstance().GetDataDirectory() + "media" + Path.DirectorySeparatorChar + "shows" + Path.DirectorySeparatorChar + showName + ".fanart.jpg";
 									if (!System.IO.File.Exists(artFilename))
 									{
@@ -910,7 +910,7 @@ namespace TalneNia
 				//show image url pattern
 				//http://static.tvmaze.com/uploads/images/original_untouched/18/46477.jpg
 
-				string searchURL = ApiURL()+"search/shows?q=" + Uri.EscapeDataString(showName);
+				string searchURL = ApiURL() + "search/shows?q=" + Uri.EscapeDataString(showName);
 				Logger.Verbose(searchURL);
 				string data = DoGETRequest(searchURL, token);
 				var shows = Newtonsoft.Json.Linq.JArray.Parse(data);
@@ -932,7 +932,7 @@ namespace TalneNia
 							//now get the images we might have missed:
 							try
 							{
-								string imagesURL = ApiURL()+"shows/" + id.ToString() + "/images";
+								string imagesURL = ApiURL() + "shows/" + id.ToString() + "/images";
 								string data2 = DoGETRequest(imagesURL, token);
 								var images = Newtonsoft.Json.Linq.JArray.Parse(data2);
 								foreach (Newtonsoft.Json.Linq.JObject obj in images)

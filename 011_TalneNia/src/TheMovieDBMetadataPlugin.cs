@@ -116,7 +116,7 @@ namespace TalneNia
         LogInfo(name, "name: " + name);
 
         WebClient client = new WebClient();
-        string url = ApiURL()+"search/movie?api_key=" + apiKey +
+        string url = ApiURL() + "search/movie?api_key=" + apiKey +
           "&query=" + Uri.EscapeDataString(name) +
           "&language=en";
         bool isTV = false;
@@ -129,7 +129,7 @@ namespace TalneNia
             if (entity.epgEvent.Genres.Contains("Movie") == false)
             {
               isTV = true;
-              url = ApiURL()+"search/tv?api_key=" + apiKey +
+              url = ApiURL() + "search/tv?api_key=" + apiKey +
                 "&query=" + Uri.EscapeDataString(name) +
                 "&language=en";
             }
@@ -138,7 +138,7 @@ namespace TalneNia
         string results = client.DownloadString(url);
         if (isTV && results.Contains(@"""results"":[]"))
         {
-          url = ApiURL()+"search/movie?api_key=" + apiKey +
+          url = ApiURL() + "search/movie?api_key=" + apiKey +
             "&query=" + Uri.EscapeDataString(name) +
             "&language=en";
           isTV = false;
@@ -222,10 +222,10 @@ namespace TalneNia
           string title = (string?)obj["original_title"];
           string description = (string?)obj["overview"];
           entity.description = description;
-          url = ApiURL()+$"movie/{id}/images?api_key={apiKey}";
+          url = ApiURL() + $"movie/{id}/images?api_key={apiKey}";
           if (isTV)
           {
-            url = ApiURL()+$"tv/{id}/images?api_key={apiKey}";
+            url = ApiURL() + $"tv/{id}/images?api_key={apiKey}";
           }
 
           //We use English artwork by default - if its not available undefined is used
@@ -320,7 +320,7 @@ namespace TalneNia
           try
           {
             WebClient client = new WebClient();
-            string url = ApiURL()+"configuration?api_key=" + apiKey;
+            string url = ApiURL() + "configuration?api_key=" + apiKey;
             JObject json = JObject.Parse(client.DownloadString(url));
             JObject images = (JObject)json["images"];
             baseURL = (string?)images["base_url"];
@@ -381,7 +381,7 @@ namespace TalneNia
       {
         string fileName = (string)result.args["name"];
         WebClient client = new WebClient();
-        string url = ApiURL()+"movie/" + result.args["id"]?.ToString() + "?api_key=" + apiKey;
+        string url = ApiURL() + "movie/" + result.args["id"]?.ToString() + "?api_key=" + apiKey;
         JObject obj = JObject.Parse(client.DownloadString(url));
         string title = (string)obj["title"];
         string description = (string)obj["overview"];
@@ -495,7 +495,7 @@ namespace TalneNia
 
         WebClient client = new WebClient();
         //try and work out which API to call
-        string url = ApiURL()+"search/movie?api_key=" + apiKey +
+        string url = ApiURL() + "search/movie?api_key=" + apiKey +
           "&query=" + Uri.EscapeDataString(name) +
           "&language=en";
         if (epgEvent != null)
@@ -506,7 +506,7 @@ namespace TalneNia
           {
             if (epgEvent.Genres.Contains("Movie") == false)
             {
-              url = ApiURL()+"search/tv?api_key=" + apiKey +
+              url = ApiURL() + "search/tv?api_key=" + apiKey +
                 "&query=" + Uri.EscapeDataString(name) +
                 "&language=en";
             }

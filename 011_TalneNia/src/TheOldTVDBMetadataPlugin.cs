@@ -39,7 +39,7 @@ namespace TalneNia
             String seriesID = seriesNode.SelectSingleNode("seriesid").InnerText;
 
             // get series info
-            string url = TheTVDBMetadataPlugin.LegacyURL()+"api/YOUR_TVDB_API_KEY/series/" + seriesID + "/all/en.xml";
+            string url = TheTVDBMetadataPlugin.LegacyURL() + "api/YOUR_TVDB_API_KEY/series/" + seriesID + "/all/en.xml";
             string xml = client.DownloadString(url);
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xml);
@@ -65,7 +65,7 @@ namespace TalneNia
                     {
                         // The feed holds only a relative path, so the banners root is put in front
                         // of it. The same rule holds for every artwork URL in this class.
-                        entity.episodeArtURL = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + episodeArtURL;
+                        entity.episodeArtURL = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + episodeArtURL;
                     }
                 }
             }
@@ -76,7 +76,7 @@ namespace TalneNia
                 string posterUrl = doc.SelectSingleNode("/Data/Series/poster").InnerText;
                 if (posterUrl.Length > 0)
                 {
-                    entity.posterURL = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + posterUrl;
+                    entity.posterURL = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + posterUrl;
                 }
             }
 
@@ -87,14 +87,14 @@ namespace TalneNia
             // returns false.
             if (bannerUrl.Length > 0)
             {
-                entity.bannerURL = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + bannerUrl;
+                entity.bannerURL = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + bannerUrl;
             }
 
             // fanart:
             string fanartUrl = doc.SelectSingleNode("/Data/Series/fanart").InnerText;
             if (fanartUrl.Length > 0)
             {
-                entity.fanartURL = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + fanartUrl;
+                entity.fanartURL = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + fanartUrl;
             }
         }
 
@@ -163,7 +163,7 @@ namespace TalneNia
                 WebClient client = new WebClient();
                 // The cleaned name is escaped here, so spaces and '&' cannot break the query
                 // string.
-                string url = TheTVDBMetadataPlugin.LegacyURL()+"api/GetSeries.php?seriesname=" + Uri.EscapeDataString(name);
+                string url = TheTVDBMetadataPlugin.LegacyURL() + "api/GetSeries.php?seriesname=" + Uri.EscapeDataString(name);
                 
 				// GO GO GO
 				string xml = client.DownloadString(url);
@@ -357,7 +357,7 @@ namespace TalneNia
                     WebClient client = new WebClient();
                     // This search and the exact match below both use the raw scheduled name, not
                     // the cleaned name. Only the banner and fanart file names use the cleaned one.
-                    string url = TheTVDBMetadataPlugin.LegacyURL()+"api/GetSeries.php?seriesname=" + Uri.EscapeDataString(scheduledRecording.Name);
+                    string url = TheTVDBMetadataPlugin.LegacyURL() + "api/GetSeries.php?seriesname=" + Uri.EscapeDataString(scheduledRecording.Name);
                     string xml = client.DownloadString(url);
                     
                     Logger.Debug("DownloadMetaData@3");
@@ -376,7 +376,7 @@ namespace TalneNia
                                 String seriesID = seriesNode.SelectSingleNode("seriesid").InnerText;
 
                                 // get series info (banner and poster)
-                                url = TheTVDBMetadataPlugin.LegacyURL()+"api/YOUR_TVDB_API_KEY/series/" + seriesID + "/en.xml";
+                                url = TheTVDBMetadataPlugin.LegacyURL() + "api/YOUR_TVDB_API_KEY/series/" + seriesID + "/en.xml";
                                 Logger.Debug("Requesting series info for: " + seriesID);
                                 // The base record ("/en.xml") is what gets saved. The full record
                                 // with episodes is fetched only if artwork is still needed.
@@ -397,7 +397,7 @@ namespace TalneNia
                                 }
 
                                 // get series info
-                                url = TheTVDBMetadataPlugin.LegacyURL()+"api/YOUR_TVDB_API_KEY/series/" + seriesID + "/all/en.xml";
+                                url = TheTVDBMetadataPlugin.LegacyURL() + "api/YOUR_TVDB_API_KEY/series/" + seriesID + "/all/en.xml";
                                 xml = client.DownloadString(url);
                                 XmlDocument doc2 = new XmlDocument();
                                 doc2.LoadXml(xml);
@@ -411,7 +411,7 @@ namespace TalneNia
                                         posterUrl = doc2.SelectSingleNode("/Data/Series/poster").InnerText;
                                         if (posterUrl.Length > 0)
                                         {
-                                            url = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + posterUrl;
+                                            url = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + posterUrl;
                                             client.DownloadFile(url, posterFilename);
                                             Logger.Debug("Downloaded artwork for: '" + scheduledRecording.Name + "' from: " + url);
                                         }
@@ -421,7 +421,7 @@ namespace TalneNia
                                     bannerUrl = doc2.SelectSingleNode("/Data/Series/banner").InnerText;
                                     if (bannerUrl.Length > 0)
                                     {
-                                        url = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + bannerUrl;
+                                        url = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + bannerUrl;
                                         String artFilenameFull = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".banner.jpg";
                                         client.DownloadFile(url, artFilenameFull);
                                         Logger.Debug("Downloaded artwork for: '" + name + "' from: " + url);
@@ -431,7 +431,7 @@ namespace TalneNia
                                     String fanartUrl = doc2.SelectSingleNode("/Data/Series/fanart").InnerText;
                                     if (fanartUrl.Length > 0)
                                     {
-                                        String sourceUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + fanartUrl;
+                                        String sourceUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + fanartUrl;
                                         String filename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".fanart.jpg";
                                         client.DownloadFile(sourceUrl, filename);
                                         Logger.Debug("Downloaded artwork for: '" + name + "' from: " + sourceUrl);
@@ -450,7 +450,7 @@ namespace TalneNia
 										// An empty filename still produces a request to the bare
 										// banners root, and its response is saved as the
 										// thumbnail.
-										String g = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + episodeArt;
+										String g = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + episodeArt;
 										client.DownloadFile(g, episodeFilename);
 										Logger.Debug("Downloaded episode artwork for: '" + name + "' from: " + g);
 									}
@@ -557,7 +557,7 @@ namespace TalneNia
                     WebClient client = new WebClient();
                     // Asks for matches in all languages, while the record fetched later is
                     // English.
-                    string url = TheTVDBMetadataPlugin.LegacyURL()+"api/GetSeries.php?language=all&seriesname=" + Uri.EscapeDataString(name);
+                    string url = TheTVDBMetadataPlugin.LegacyURL() + "api/GetSeries.php?language=all&seriesname=" + Uri.EscapeDataString(name);
                     string xml = client.DownloadString(url);
 
                     Logger.Debug("GetMetadataForFile@3");
@@ -576,7 +576,7 @@ namespace TalneNia
                                 String seriesID = seriesNode.SelectSingleNode("seriesid").InnerText;
 
                                 // get series info (banner and poster)
-                                url = TheTVDBMetadataPlugin.LegacyURL()+"api/YOUR_TVDB_API_KEY/series/" + seriesID + "/en.xml";
+                                url = TheTVDBMetadataPlugin.LegacyURL() + "api/YOUR_TVDB_API_KEY/series/" + seriesID + "/en.xml";
                                 Logger.Debug("Requesting series info for: " + seriesID);
                                 xml = client.DownloadString(url);
 
@@ -614,7 +614,7 @@ namespace TalneNia
                                             // a failure here is not caught by this method.
                                             tasks.Add(Task.Factory.StartNew(() =>
                                             {
-                                                string url2 = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + posterUrl;
+                                                string url2 = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + posterUrl;
                                                 client.DownloadFile(url2, posterFilename);
                                                 tempEntity.posterURL = posterFilename;
                                                 Logger.Debug("Downloaded artwork for: '" + name + "' from: " + url2);
@@ -628,7 +628,7 @@ namespace TalneNia
                                 if (bannerUrl.Length > 0)
                                 {
                                     Logger.Debug("Has banner at: " + bannerUrl);
-                                    String artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + bannerUrl;
+                                    String artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + bannerUrl;
                                     String artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".banner.jpg";
                                     if (File.Exists(artFilename) == false)
                                     {
@@ -646,7 +646,7 @@ namespace TalneNia
                                 if (fanartUrl.Length > 0)
                                 {
                                     Logger.Debug("Has fanart at: " + fanartUrl);
-                                    String artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + fanartUrl;
+                                    String artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + fanartUrl;
                                     String artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".fanart.jpg";
                                     if (File.Exists(artFilename) == false)
                                     {
@@ -732,7 +732,7 @@ namespace TalneNia
             try
             {
                 WebClient client = new WebClient();
-                string url = TheTVDBMetadataPlugin.LegacyURL()+"api/GetSeries.php?language=all&seriesname=" + Uri.EscapeDataString(name);
+                string url = TheTVDBMetadataPlugin.LegacyURL() + "api/GetSeries.php?language=all&seriesname=" + Uri.EscapeDataString(name);
                 string xml = client.DownloadString(url);
 
                 Logger.Debug("DownloadMetaData@3");
@@ -779,7 +779,7 @@ namespace TalneNia
                 String seriesID = (String)result.args["id"];
                 CheckShowName(name);
 
-                String url = TheTVDBMetadataPlugin.LegacyURL()+"api/YOUR_TVDB_API_KEY/series/" + seriesID + "/en.xml";
+                String url = TheTVDBMetadataPlugin.LegacyURL() + "api/YOUR_TVDB_API_KEY/series/" + seriesID + "/en.xml";
                 Logger.Debug("Requesting series info for: " + seriesID);
 
                 WebClient client = new WebClient();
@@ -800,7 +800,7 @@ namespace TalneNia
                 String posterUrl = doc.SelectSingleNode("/Data/Series/poster").InnerText;
                 if (posterUrl.Length > 0)
                 {
-                    String artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + posterUrl;
+                    String artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + posterUrl;
                     String artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".jpg";
                     // This poster task uses the shared WebClient, but banner and fanart each get
                     // their own client through Download.
@@ -825,7 +825,7 @@ namespace TalneNia
                 String bannerUrl = doc.SelectSingleNode("/Data/Series/banner").InnerText;
                 if (bannerUrl.Length > 0)
                 {
-                    String artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + bannerUrl;
+                    String artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + bannerUrl;
                     String artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".banner.jpg";
                     tasks.Add(Task.Factory.StartNew(() =>
                     {
@@ -847,7 +847,7 @@ namespace TalneNia
                 if (fanartUrl.Length > 0)
                 {
                     Logger.Debug("Has fanart at: " + fanartUrl);
-                    String artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + fanartUrl;
+                    String artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + fanartUrl;
                     String artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".fanart.jpg";
                     Logger.Debug("About to async request: " + artUrl);
                     tasks.Add(Task.Factory.StartNew(() =>
@@ -909,7 +909,7 @@ namespace TalneNia
             try
             {
                 WebClient client = new WebClient();
-                string url = TheTVDBMetadataPlugin.LegacyURL()+"api/GetSeries.php?seriesname=" + Uri.EscapeDataString(name);
+                string url = TheTVDBMetadataPlugin.LegacyURL() + "api/GetSeries.php?seriesname=" + Uri.EscapeDataString(name);
                 string xml = client.DownloadString(url);
 
                 Logger.Debug("DownloadMetaData@3");
@@ -974,7 +974,7 @@ namespace TalneNia
                     String seriesID = (String)this.optionSeriesIDs[index];
                     CheckShowName(name);
 
-                    string url = TheTVDBMetadataPlugin.LegacyURL()+"api/YOUR_TVDB_API_KEY/series/" + seriesID + "/en.xml";
+                    string url = TheTVDBMetadataPlugin.LegacyURL() + "api/YOUR_TVDB_API_KEY/series/" + seriesID + "/en.xml";
                     Logger.Debug("Requesting series info for: " + seriesID);
 
                     WebClient client = new WebClient();
@@ -992,7 +992,7 @@ namespace TalneNia
                     String posterUrl = doc.SelectSingleNode("/Data/Series/poster").InnerText;
                     if (posterUrl.Length > 0)
                     {
-                        String artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + posterUrl;
+                        String artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + posterUrl;
                         String artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".jpg";
                         try
                         {
@@ -1012,7 +1012,7 @@ namespace TalneNia
                     String bannerUrl = doc.SelectSingleNode("/Data/Series/banner").InnerText;
                     if (bannerUrl.Length > 0)
                     {
-                        String artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + bannerUrl;
+                        String artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + bannerUrl;
                         String artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".banner.jpg";
                         Task.Factory.StartNew(() =>
                         {
@@ -1033,7 +1033,7 @@ namespace TalneNia
                     if (fanartUrl.Length > 0)
                     {
                         Logger.Debug("Has fanart at: " + fanartUrl);
-                        String artUrl = TheTVDBMetadataPlugin.LegacyURL()+"banners/" + fanartUrl;
+                        String artUrl = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + fanartUrl;
                         String artFilename = SettingsHelper.GetInstance().GetDataDirectory() + "media\\shows\\" + name + ".fanart.jpg";
                         Logger.Debug("About to async request: " + artUrl);
                         Task.Factory.StartNew(() =>

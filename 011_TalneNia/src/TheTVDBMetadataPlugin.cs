@@ -157,7 +157,7 @@ namespace TalneNia
     {
       if(token==null || tokenAllocationTime.AddHours(23) < DateTime.Now)
       {
-        string apiURL=ApiURL()+"login";
+        string apiURL=ApiURL() + "login";
         string body="{\"apikey\": \"YOUR_THETVDB_API_KEY\"}";
         
         string response=DoPOSTRequest(apiURL, null, body);
@@ -229,7 +229,7 @@ namespace TalneNia
       tasks.Add(Task.Factory.StartNew(() => {
         try
         {
-          string url=ApiURL()+"series/"+seriesID.ToString();
+          string url=ApiURL() + "series/"+seriesID.ToString();
           var json = JObject.Parse(DoGETRequest(url, token));
           if((string)json["status"]=="success")
           {
@@ -259,7 +259,7 @@ namespace TalneNia
       tasks.Add(Task.Factory.StartNew(() => {
         try
         {
-          string url=ApiURL()+"series/"+seriesID.ToString()+"/episodes/default";
+          string url=ApiURL() + "series/"+seriesID.ToString()+"/episodes/default";
           var json = JObject.Parse(DoGETRequest(url, token));
           if((string)json["status"]=="success")
           {
@@ -309,7 +309,7 @@ namespace TalneNia
         tasks.Add(Task.Factory.StartNew(() => {
           try
           {
-            string url=ApiURL()+"series/"+seriesID.ToString()+"/artworks?type="+artworkType;
+            string url=ApiURL() + "series/"+seriesID.ToString()+"/artworks?type="+artworkType;
             string jsonStr=DoGETRequest(url, token);
 
             int bestScore=-1, bestBannerScore=-1, bestLandscapeScore=-1;
@@ -508,7 +508,7 @@ namespace TalneNia
         foreach(string name in matchList)
         {
           Task task=Task.Factory.StartNew(() => {
-            string url=ApiURL()+"search?query="+Uri.EscapeDataString(name)+"&type=series";
+            string url=ApiURL() + "search?query="+Uri.EscapeDataString(name)+"&type=series";
             Logger.Verbose(url);
 
             var json = JObject.Parse(DoGETRequest(url, token));
@@ -749,7 +749,7 @@ namespace TalneNia
           WebClient client = new WebClient ();
 
           //Search for program
-          string searchURL = LegacyURL()+"api/GetSeries.php?language=all&seriesname="+Uri.EscapeDataString(name);
+          string searchURL = LegacyURL() + "api/GetSeries.php?language=all&seriesname="+Uri.EscapeDataString(name);
           string result=client.DownloadString(searchURL);
           Logger.Debug("GetMetadataForFile@3");
           XmlDocument doc = new XmlDocument();
@@ -767,7 +767,7 @@ namespace TalneNia
               {
                 //File too?
                 string seriesID = series.SelectSingleNode("seriesid").InnerText;
-                string metaDataURL = LegacyURL()+"api/YOUR_THETVDB_LEGACY_API_KEY/series/" + seriesID + "/en.xml";
+                string metaDataURL = LegacyURL() + "api/YOUR_THETVDB_LEGACY_API_KEY/series/" + seriesID + "/en.xml";
                 Logger.Debug(metaDataURL);
                 result=client.DownloadString(metaDataURL);
 
@@ -791,7 +791,7 @@ namespace TalneNia
                   if (poster.Length>0)
                   {
                     tasks.Add(Task.Factory.StartNew(() => {
-                      string posterUrl = LegacyURL()+"banners/" + poster;
+                      string posterUrl = LegacyURL() + "banners/" + poster;
                       client.DownloadFile(posterUrl, posterFilename);
                       tempEntity.posterURL=posterFilename;
                       Logger.Debug("Downloaded artwork for: '" + name + "' from: " + posterUrl);                  
@@ -805,7 +805,7 @@ namespace TalneNia
                 if (banner.Length>0)
                 {
                   Logger.Debug("Has banner at: " + banner);
-                  String artUrl=LegacyURL()+"banners/"+banner;
+                  String artUrl=LegacyURL() + "banners/"+banner;
 
                   String artFilename=ShowsFile(SettingsHelper.GetInstance().GetDataDirectory(), name+ ".banner.jpg");
                   if (!File.Exists (artFilename))
@@ -826,7 +826,7 @@ namespace TalneNia
                 {
                    Logger.Debug("Has fanart at: " + fanart);
 
-                  string artUrl=LegacyURL()+"banners/"+fanart;
+                  string artUrl=LegacyURL() + "banners/"+fanart;
 
                   String artFilename=ShowsFile(SettingsHelper.GetInstance().GetDataDirectory(), name+ ".fanart.jpg");
                   if (!File.Exists (artFilename))
@@ -911,7 +911,7 @@ namespace TalneNia
         
       try
       {
-        string url=ApiURL()+"search?query="+Uri.EscapeDataString(name);
+        string url=ApiURL() + "search?query="+Uri.EscapeDataString(name);
         var json = JObject.Parse(DoGETRequest(url, token));
         if((string)json["status"]=="success")
         {
@@ -929,7 +929,7 @@ namespace TalneNia
             if(type=="series")
             {              
               //Contextual images - we want all banners
-              url=ApiURL()+"series/"+id.ToString()+"/artworks?lang=eng&type=0";
+              url=ApiURL() + "series/"+id.ToString()+"/artworks?lang=eng&type=0";
               var imageJSON = JObject.Parse(DoGETRequest(url, token));
 
               if((string)imageJSON["status"]=="success")

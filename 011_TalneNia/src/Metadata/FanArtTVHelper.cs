@@ -21,7 +21,7 @@ namespace TalneNia.Metadata
             {
                 WebClient webClient = new WebClient();
 
-                JObject jsonResult = JObject.Parse(webClient.DownloadString(SettingsHelper.GetInstance().GetSetting("/Settings/General/FanArtTVURL", "http://webservice.fanart.tv/v3/")+"tv/" + seriesID + "?api_key=YOUR_FANARTTV_API_KEY"));
+                JObject jsonResult = JObject.Parse(webClient.DownloadString(SettingsHelper.GetInstance().GetSetting("/Settings/General/FanArtTVURL", "http://webservice.fanart.tv/v3/") + "tv/" + seriesID + "?api_key=YOUR_FANARTTV_API_KEY"));
 
                 // Each artwork type is optional in the response; for any type that is missing or
                 // empty, the entity field keeps its earlier value. Only the first entry of each
