@@ -53,7 +53,7 @@ namespace TalneNia
                 {
                     using( Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
                     {
-                        socket.Connect( "8.8.8.8", 65530);
+                        socket.Connect( SettingsHelper.GetInstance().GetSetting("/Settings/WebServer/LocatorProbeAddress", "8.8.8.8"), 65530);
                         address = (socket.LocalEndPoint as IPEndPoint).Address.ToString();
                         Logger.Debug("address: " + address);
                     }
