@@ -391,14 +391,16 @@ namespace TalneNia
 
 				GenericCapture capture = activeRecorders[streamHandle];
 				activeRecorders.Remove(streamHandle);
-				capture.StopStream(streamHandle);
-				if (!activeRecorders.ContainsValue(capture))
+				bool last = !activeRecorders.ContainsValue(capture);
+				// ffmpeg goes first, so the reader of its output is not left waiting on the pipe.
+				if (last && activeStreamChild.ContainsKey(capture))
 				{
-					if (activeStreamChild.ContainsKey(capture))
-					{
-						StopChild(activeStreamChild[capture]);
-						activeStreamChild.Remove(capture);
-					}
+					StopChild(activeStreamChild[capture]);
+					activeStreamChild.Remove(capture);
+				}
+				capture.StopStream(streamHandle);
+				if (last)
+				{
 					capture.Stop();
 					capture.DestroyGraph();
 				}

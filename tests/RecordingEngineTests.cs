@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using NorveRix;
+using TalneNia;
+using TalneNia.Visible;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The engine as the server runs it: an IPTV capture source reading an M3U whose channels
+    /// are ffmpeg test streams sent to UDP ports on this machine, listings from an XMLTV file.
+    /// </summary>
+    public class RecordingEngineTests : IDisposable
+    {
+        readonly string dir;
+        readonly List<Process> senders = new List<Process>();
+        readonly int[] ports = { FreeUdpPort(), FreeUdpPort() };
+        RecordingService engine;
+
+        public RecordingEngineTests()
+        {
+            dir = Path.Combine(TestEnvironment.UserData, "engine-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(dir);
+            SettingsHelper settings = SettingsHelper.GetInstance();
+            settings.SetSetting("/Settings/Recording/RecordingDirectory", dir + "rec" + Path.DirectorySeparatorChar);
+            settings.SetSetting("/Settings/Recording/LiveTVBufferDirectory", dir + "live" + Path.DirectorySeparatorChar);
+            settings.SetSetting("/Settings/Recording/LiveStreamTimeout", "3");
+        }
+
+        public void Dispose()
+        {
+            if (engine != null)
+                engine.Shutdown();
+            foreach (Process p in senders)
+            {
+                try { p.Kill(); p.WaitForExit(2000); } catch (Exception) { }
+                p.Dispose();
+            }
+        }
+
+        static int FreeUdpPort()
+        {
+            using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                return ((IPEndPoint)client.Client.LocalEndPoint).Port;
+        }
+
+        static bool WaitFor(Func<bool> condition, int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// A live test stream (MPEG-2 video, MP2 audio in a transport stream) sent to the port.
+        /// </summary>
+        void Send(int port)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -re -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine " +
+                "-c:v mpeg2video -c:a mp2 -f mpegts udp://127.0.0.1:" + port + "?pkt_size=1316") { UseShellExecute = false, RedirectStandardInput = true };
+            senders.Add(Process.Start(psi));
+        }
+
+        static string XmltvTime(DateTime utc)
+        {
+            return utc.ToString("yyyyMMddHHmmss") + " +0000";
+        }
+
+        /// <summary>
+        /// Two channels (tvg-ids a.test and b.test) on the two ports and one film, and an XMLTV
+        /// file with the programmes given as (channel id, title, start offset minutes, length).
+        /// </summary>
+        string[] WritePlaylist(string tag, params (string id, string title, int start, int length)[] programmes)
+        {
+            string m3u = dir + "playlist.m3u";
+            File.WriteAllText(m3u, "#EXTM3U\n" +
+                "#EXTINF:-1 tvg-id=\"a.test\" tvg-logo=\"http://127.0.0.1:9/a.png\" group-title=\"News\"," + tag + " One\n" +
+                "udp://127.0.0.1:" + ports[0] + "\n" +
+                "#EXTINF:-1 tvg-id=\"b.test\" group-title=\"Sport\"," + tag + " Two\n" +
+                "udp://127.0.0.1:" + ports[1] + "\n" +
+                "#EXTINF:-1 group-title=\"Films\",A Film\n" +
+                "http://127.0.0.1:9/movie/film.mp4\n");
+            DateTime now = DateTime.UtcNow;
+            DateTime baseTime = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0, DateTimeKind.Utc);
+            string xml = "<?xml version=\"1.0\"?>\n<tv>\n" +
+                "<channel id=\"a.test\"><display-name>Alpha</display-name></channel>\n" +
+                "<channel id=\"b.test\"><display-name>Beta</display-name></channel>\n";
+            foreach (var p in programmes)
+            {
+                xml += "<programme start=\"" + XmltvTime(baseTime.AddMinutes(p.start)) + "\" stop=\"" + XmltvTime(baseTime.AddMinutes(p.start + p.length)) +
+                    "\" channel=\"" + p.id + "\"><title>" + p.title + "</title><episode-num system=\"xmltv_ns\">0.4.</episode-num><new /></programme>\n";
+            }
+            string xmltv = dir + "guide.xml";
+            File.WriteAllText(xmltv, xml + "</tv>\n");
+            return new string[] { m3u, xmltv };
+        }
+
+        /// <summary>
+        /// Adds an IPTV capture source for the playlist, scans it and saves its channels, as the
+        /// settings pages do; returns them in playlist order.
+        /// </summary>
+        static List<Channel> AddSource(string m3u, string xmltv, int connections, out CaptureSource source, out IPTVScanner scanner)
+        {
+            IPTVRecorder recorder = new IPTVRecorder() { M3U = m3u, XMLTV = xmltv, MaxConnections = connections };
+            source = new CaptureSource("IPTV (test)", recorder);
+            source.Save();
+            scanner = (IPTVScanner)recorder.GetDeviceScanner();
+            string reason;
+            Assert.True(scanner.StartScan(new Dictionary<string, string>(), out reason), reason);
+            List<Channel> channels = scanner.GetScanStatus(out reason);
+            recorder.StoreNewChannels(channels);
+            Channel.SaveAll(channels);
+            return channels;
+        }
+
+        void StartEngine()
+        {
+            engine = new RecordingService();
+            engine.Startup();
+            ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetServiceInstance());
+        }
+
+        static void LoadGuide()
+        {
+            EPGManager.GetInstance().SaveChannelListings(new XmltvEPGSource().UpdateEPG(null));
+        }
+
+        [Fact]
+        public void ScanningAnM3UCreatesItsChannelsAndTheXmltvGuideFillsTheirListings()
+        {
+            string[] files = WritePlaylist("Scan", ("a.test", "Morning News", 10, 30), ("a.test", "Weather", 40, 5), ("b.test", "Football", 10, 90));
+            CaptureSource source;
+            IPTVScanner scanner;
+            List<Channel> channels = AddSource(files[0], files[1], 2, out source, out scanner);
+
+            Assert.Equal(new[] { "Scan One", "Scan Two" }, channels.Select(c => c.Name));
+            Assert.Single(scanner.GetVODStreams());
+            Assert.Equal("Films", scanner.GetVODStreams()[0].GroupName);
+            Channel one = Channel.LoadForCaptureSource(source.OID).Single(c => c.Name == "Scan One");
+            Assert.Equal("udp://127.0.0.1:" + ports[0], IPTVRecorder.GetURL(one.GetChannelMapping(source.OID)));
+            Assert.Equal("XMLTV", one.EPGSource);
+            Assert.Contains("<mapping_id>a.test</mapping_id>", one.EPGMapping);
+            Assert.Contains("News", channels[0].Groups);
+
+            LoadGuide();
+            List<EPGEvent> listings = EPGEvent.GetListingsForTimePeriodForChannel(one, DateTime.UtcNow, DateTime.UtcNow.AddHours(2));
+            Assert.Equal(new[] { "Morning News", "Weather" }, listings.Select(e => e.Title));
+            Assert.Equal(1, listings[0].Season);
+            Assert.Equal(5, listings[0].Episode);
+            Assert.True(listings[0].FirstRun);
+        }
+
+        [Fact]
+        public void AOneOffRecordingStartingNowWritesAPlayableFileAndEndsRecorded()
+        {
+            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/UseSeasonEpisodeNamingIfPossible", "true");
+            string[] files = WritePlaylist("OneOff");
+            CaptureSource source;
+            IPTVScanner scanner;
+            Channel channel = AddSource(files[0], "", 1, out source, out scanner)[0];
+            Send(ports[0]);
+            StartEngine();
+
+            DateTime start = DateTime.UtcNow;
+            ScheduledRecording recording = ScheduleHelperFactory.GetScheduleHelper().ScheduleRecording("Test Card", channel.OID, start, start.AddSeconds(8), 0, 0, RecordingQuality.Default);
+            Assert.NotNull(recording);
+            Assert.True(WaitFor(() => ScheduledRecording.LoadByOID(recording.OID).Status == RecordingStatus.Recording, 5000));
+            Assert.Contains("<Recording handle=", RecordingServiceProxy.GetServiceInstance().GetServerStatus());
+            Assert.True(WaitFor(() => ScheduledRecording.LoadByOID(recording.OID).Status != RecordingStatus.Recording, 20000));
+
+            ScheduledRecording done = ScheduledRecording.LoadByOID(recording.OID);
+            Assert.Equal(RecordingStatus.Completed, done.Status);
+            Assert.StartsWith(dir + "rec" + Path.DirectorySeparatorChar + "Test Card" + Path.DirectorySeparatorChar + "Test Card_", done.Filename);
+            Assert.EndsWith(".ts", done.Filename);
+            Assert.Equal(new FileInfo(done.Filename).Length, done.Size);
+            Assert.InRange(MediaHelper.GetDuration(done.Filename), 4.0, 12.0);
+            Assert.True(RecordingServiceProxy.GetServiceInstance().GetLastRecordingListChangeTime() > start);
+        }
+
+        [Fact]
+        public void ARecurringRuleOnATitleSchedulesEveryShowingOnItsChannel()
+        {
+            string[] files = WritePlaylist("Rule", ("a.test", "Quiz Night", 60, 30), ("a.test", "Other", 90, 30), ("a.test", "Quiz Night", 1500, 30),
+                ("a.test", "Quiz Night", 2940, 30), ("b.test", "Quiz Night", 60, 30));
+            CaptureSource source;
+            IPTVScanner scanner;
+            List<Channel> channels = AddSource(files[0], files[1], 2, out source, out scanner);
+            LoadGuide();
+            StartEngine();
+
+            EPGEvent first = EPGEvent.GetListingsForTimePeriodForChannel(channels[0], DateTime.UtcNow, DateTime.UtcNow.AddHours(2)).First(e => e.Title == "Quiz Night");
+            ScheduledRecording recording = ScheduleHelperFactory.GetScheduleHelper().ScheduleRecording(first, false, 0, 0, DayMask.Everyday, 0, RecordingQuality.High, false, null);
+
+            Assert.NotNull(recording);
+            List<ScheduledRecording> scheduled = ScheduledRecording.LoadAllForRecurrenceOID(recording.RecurrenceOID);
+            Assert.Equal(3, scheduled.Count);
+            Assert.All(scheduled, r => Assert.Equal(channels[0].OID, r.ChannelOID));
+            Assert.All(scheduled, r => Assert.Equal(RecordingStatus.Pending, r.Status));
+            Assert.Equal(new[] { 0, 1440, 2880 }, scheduled.Select(r => (int)Math.Round((r.StartTime - scheduled[0].StartTime).TotalMinutes)));
+
+            // Updating again adds nothing; cancelling the rule removes what it scheduled.
+            RecordingServiceProxy.GetServiceInstance().UpdateAllRecurringRecordings();
+            Assert.Equal(3, ScheduledRecording.LoadAllForRecurrenceOID(recording.RecurrenceOID).Count);
+            ScheduleHelperFactory.GetScheduleHelper().CancelRecurring(RecurringRecording.LoadByOID(recording.RecurrenceOID));
+            Assert.Empty(ScheduledRecording.LoadAllForRecurrenceOID(recording.RecurrenceOID));
+        }
+
+        [Fact]
+        public void WithOneConnectionTwoOverlappingRecordingsGiveOneConflict()
+        {
+            string[] files = WritePlaylist("Clash");
+            CaptureSource source;
+            IPTVScanner scanner;
+            List<Channel> channels = AddSource(files[0], "", 1, out source, out scanner);
+            StartEngine();
+            IScheduleHelper helper = ScheduleHelperFactory.GetScheduleHelper();
+            DateTime start = DateTime.UtcNow.AddHours(1);
+
+            ScheduledRecording first = helper.ScheduleRecording("First", channels[0].OID, start, start.AddHours(1), 0, 0, RecordingQuality.Default);
+            Assert.Equal(RecordingStatus.Pending, first.Status);
+            Assert.Null(helper.ScheduleRecording("Second", channels[1].OID, start.AddMinutes(30), start.AddMinutes(90), 0, 0, RecordingQuality.Default));
+            Dictionary<string, List<ScheduledRecording>> conflicts = helper.GetConflicts(channels[1].OID, start.AddMinutes(30), start.AddMinutes(90));
+            Assert.Equal("First", conflicts[source.Name].Single().Name);
+            // Later on the same channel shares the connection, and after the first there is room.
+            Assert.Empty(helper.GetConflicts(channels[0].OID, start.AddMinutes(30), start.AddMinutes(90)));
+            Assert.Empty(helper.GetConflicts(channels[1].OID, start.AddHours(1), start.AddHours(2)));
+
+            // One stored without asking (as a recurring rule does) is marked, and freed when the first goes.
+            ScheduledRecording second = new ScheduledRecording() { Name = "Second", ChannelOID = channels[1].OID, StartTime = start.AddMinutes(30), EndTime = start.AddMinutes(90) };
+            second.Save();
+            helper.ReloadSchedule();
+            Assert.Equal(RecordingStatus.Conflict, ScheduledRecording.LoadByOID(second.OID).Status);
+            helper.CancelRecording(first);
+            Assert.Null(ScheduledRecording.LoadByOID(first.OID));
+            Assert.Equal(RecordingStatus.Pending, ScheduledRecording.LoadByOID(second.OID).Status);
+            helper.CancelRecording(ScheduledRecording.LoadByOID(second.OID));
+        }
+
+        [Fact]
+        public void ALiveStreamGrowsItsTimeshiftFileWhileRenewedAndStops()
+        {
+            string[] files = WritePlaylist("Live");
+            CaptureSource source;
+            IPTVScanner scanner;
+            Channel channel = AddSource(files[0], "", 1, out source, out scanner)[0];
+            Send(ports[0]);
+            StartEngine();
+            RecordingServiceProxy proxy = RecordingServiceProxy.GetServiceInstance();
+
+            ChannelMapping mapping;
+            string reason;
+            int handle = proxy.StartStream(channel.OID, "LIVE&live-test.ts", 0, out mapping, out reason);
+            Assert.True(handle != 0, reason);
+            Assert.Equal(source.OID, handle >> 16);
+            Assert.Equal(source.OID, mapping.captureSourceOID);
+            string buffer = dir + "live" + Path.DirectorySeparatorChar + "live-test.ts";
+            Assert.Contains("<LiveTV handle=\"" + handle.ToString("X") + "\">", proxy.GetServerStatus());
+
+            // Renewed every second, it outlives the 3 second lease, and once ffmpeg has read the
+            // stream's start the file keeps growing.
+            List<long> sizes = new List<long>();
+            for (int i = 0; i < 12; i++)
+            {
+                Thread.Sleep(1000);
+                Assert.True(proxy.RenewStream(handle));
+                sizes.Add(File.Exists(buffer) ? new FileInfo(buffer).Length : 0);
+            }
+            Assert.True(sizes[11] > sizes[8] && sizes[8] > 0, "timeshift file sizes: " + String.Join(", ", sizes));
+
+            // Not renewed, it is stopped.
+            Assert.True(WaitFor(() => !proxy.GetServerStatus().Contains("<LiveTV"), 8000));
+            Assert.False(proxy.RenewStream(handle));
+
+            int second = proxy.StartStream(channel.OID, "LIVE&live-test2.ts", 0, out mapping, out reason);
+            Assert.True(second != 0, reason);
+            proxy.StopStream(second);
+            Assert.False(proxy.RenewStream(second));
+        }
+    }
+}
