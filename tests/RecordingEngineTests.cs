@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Microsoft.Data.Sqlite;
 using NorveRix;
 using TalneNia;
 using TalneNia.Visible;
@@ -287,6 +288,62 @@ namespace Tests
             Assert.True(second != 0, reason);
             proxy.StopStream(second);
             Assert.False(proxy.RenewStream(second));
+        }
+        static string SqlOnUserDatabase(string sql)
+        {
+            DatabaseHelper.GetInstance();
+            using (SqliteConnection conn = new SqliteConnection("Data Source=" + TestEnvironment.UserData + "ixdelia.db3"))
+            {
+                conn.Open();
+                SqliteCommand cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                object result = cmd.ExecuteScalar();
+                return result == null ? null : result.ToString();
+            }
+        }
+
+        [Fact]
+        public void AnOlderInstallGetsTheTablesColumnsAndSettingsOfThisVersion()
+        {
+            SqlOnUserDatabase("drop table EPG_GENRE; drop index SCHEDULED_RECORDING_FILENAME; drop table EXTRA_RECORDER; create table EXTRA_RECORDER (capture_source_oid INTEGER PRIMARY KEY)");
+            SettingsHelper settings = SettingsHelper.GetInstance();
+            System.Xml.XmlNode recording = settings.GetBackingDocument().SelectSingleNode("/Settings/Recording");
+            recording.RemoveChild(recording.SelectSingleNode("LiveStreamTimeout"));
+            settings.SetSetting("/Settings/Version/CurrentVersion", "0.0.0-old");
+
+            Assert.True(UpdateManager.CheckForRequiredUpgrade());
+            UpdateManager.DoDatabaseUpdates();
+
+            Assert.Equal("1", SqlOnUserDatabase("select count(*) from sqlite_master where name in ('EPG_GENRE')"));
+            Assert.Equal("1", SqlOnUserDatabase("select count(*) from sqlite_master where name='SCHEDULED_RECORDING_FILENAME'"));
+            SqlOnUserDatabase("insert into EXTRA_RECORDER (capture_source_oid) values (-5)");
+            Assert.Equal("1", SqlOnUserDatabase("select max_connections from EXTRA_RECORDER where capture_source_oid=-5 and device_identifier=''"));
+            SqlOnUserDatabase("delete from EXTRA_RECORDER where capture_source_oid=-5");
+            Assert.Equal("60", settings.GetBackingDocument().SelectSingleNode("/Settings/Recording/LiveStreamTimeout").InnerText);
+            Assert.False(UpdateManager.CheckForRequiredUpgrade());
+        }
+
+        [Fact]
+        public void ArchivingMovesARecordingToTheNamedDirectory()
+        {
+            string archive = dir + "archive";
+            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ExtraRecordingDirectories", "Archive~" + archive + "~");
+            string file = dir + "rec" + Path.DirectorySeparatorChar + "Show" + Path.DirectorySeparatorChar + "Show_2024-01-01_20000000.ts";
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, new byte[188 * 10]);
+            File.WriteAllBytes(file + ".thumbnails", new byte[10]);
+            ScheduledRecording recording = new ScheduledRecording() { Name = "Show", Filename = file, Status = RecordingStatus.Completed, StartTime = DateTime.UtcNow, EndTime = DateTime.UtcNow };
+            recording.Save();
+            StartEngine();
+
+            RecordingServiceProxy.GetServiceInstance().ArchiveRecording(recording, "Archive");
+            Assert.True(WaitFor(() => !ArchivingService.GetInstance().CurrentlyArchiving(), 5000));
+
+            string moved = Path.Combine(archive, "Show", Path.GetFileName(file));
+            Assert.Equal(moved, ScheduledRecording.LoadByOID(recording.OID).Filename);
+            Assert.True(File.Exists(moved) && File.Exists(moved + ".thumbnails"));
+            Assert.False(File.Exists(file));
+            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ExtraRecordingDirectories", "none");
         }
     }
 }
