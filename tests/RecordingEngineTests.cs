@@ -345,5 +345,45 @@ namespace Tests
             Assert.False(File.Exists(file));
             SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ExtraRecordingDirectories", "none");
         }
+        [Fact]
+        public void ARecurringRecordingKeepingOneDeletesTheOlderWhenTheNextIsRecorded()
+        {
+            string[] files = WritePlaylist("Keep");
+            CaptureSource source;
+            IPTVScanner scanner;
+            Channel channel = AddSource(files[0], "", 1, out source, out scanner)[0];
+            Send(ports[0]);
+            StartEngine();
+
+            RecurringRecording recurring = new RecurringRecording() { Name = "Daily Card", Keep = 1 };
+            recurring.Channel = channel;
+            recurring.Save();
+            string oldFile = dir + "old.ts";
+            File.WriteAllBytes(oldFile, new byte[188]);
+            ScheduledRecording old = new ScheduledRecording() { Name = "Daily Card", ChannelOID = channel.OID, RecurrenceOID = recurring.OID, Filename = oldFile,
+                Status = RecordingStatus.Completed, StartTime = DateTime.UtcNow.AddDays(-1), EndTime = DateTime.UtcNow.AddDays(-1).AddMinutes(30) };
+            old.Save();
+
+            EPGEvent now = new EPGEvent() { ChannelOID = channel.OID, Title = "Daily Card", StartTime = DateTime.UtcNow, EndTime = DateTime.UtcNow.AddSeconds(8) };
+            ScheduledRecording next = RecordingServiceProxy.GetServiceInstance().ScheduleRecording(now, recurring);
+            Assert.True(WaitFor(() => ScheduledRecording.LoadByOID(next.OID).Status == RecordingStatus.Completed, 20000));
+            Assert.Null(ScheduledRecording.LoadByOID(old.OID));
+            Assert.False(File.Exists(oldFile));
+        }
+
+        [Fact]
+        public void ARecordingOfAChannelSendingNothingFailsWithAReason()
+        {
+            string[] files = WritePlaylist("Silent");
+            CaptureSource source;
+            IPTVScanner scanner;
+            Channel channel = AddSource(files[0], "", 1, out source, out scanner)[1];
+            StartEngine();
+
+            DateTime start = DateTime.UtcNow;
+            ScheduledRecording recording = ScheduleHelperFactory.GetScheduleHelper().ScheduleRecording("Nothing", channel.OID, start, start.AddSeconds(3), 0, 0, RecordingQuality.Default);
+            Assert.True(WaitFor(() => ScheduledRecording.LoadByOID(recording.OID).Status == RecordingStatus.Failed, 15000));
+            Assert.Equal("No data received", ScheduledRecording.LoadByOID(recording.OID).FailureReason);
+        }
     }
 }
