@@ -50,24 +50,61 @@ namespace TalneNia
 			get { return SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectURL", "https://json.schedulesdirect.org/20141201"); }
 		}
 
-		private string token = null;
+		// The account's token, shared by the source and the artwork and metadata plug-ins.
+		private static string token = null;
+		private static object tokenLock = new object();
 
 		public SchedulesDirectJSONEPGSource()
 		{
 		}
 
-		/// <summary>
-		/// A token for the stored account (the password is sent as its SHA-1, as the service
-		/// asks), or null when there is no account or the service refuses it.
-		/// </summary>
 		private string GetAccountToken()
 		{
-			if (token != null)
-				return token;
+			string message;
+			return GetToken(out message);
+		}
+
+		/// <summary>
+		/// The token for the stored account, asked for once and then kept; null (with the reason
+		/// in message) when there is no account or the service refuses it.
+		/// </summary>
+		public static string GetToken(out string message)
+		{
+			lock (tokenLock)
+			{
+				message = "";
+				if (token != null)
+					return token;
+				return RequestToken(out message);
+			}
+		}
+
+		/// <summary>
+		/// Drops the kept token (the service revoked it) and asks for a new one.
+		/// </summary>
+		public static string GetNewToken()
+		{
+			lock (tokenLock)
+			{
+				token = null;
+				string message;
+				return RequestToken(out message);
+			}
+		}
+
+		/// <summary>
+		/// Logs in with the stored account; the password is sent as its SHA-1, as the service asks.
+		/// </summary>
+		private static string RequestToken(out string message)
+		{
+			message = "";
 			string username = SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectUsername", "").Trim();
 			string password = SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectPassword", "none");
 			if (username == "" || password == "none")
+			{
+				message = "No Schedules Direct account";
 				return null;
+			}
 			if (password.Length != 40)
 			{
 				using (SHA1 sha = SHA1.Create())
@@ -85,13 +122,19 @@ namespace TalneNia
 					wc.Headers["Content-Type"] = "application/json";
 					JObject response = JObject.Parse(wc.UploadString(BASE_URL + "/token", request.ToString()));
 					if ((int?)response["code"] == 0)
+					{
 						token = (string)response["token"];
+					}
 					else
-						Logger.Error("Schedules Direct refused the account: " + (string)response["message"]);
+					{
+						message = (string)response["message"];
+						Logger.Error("Schedules Direct refused the account: " + message);
+					}
 				}
 			}
 			catch (Exception ex)
 			{
+				message = ex.Message;
 				Logger.Error("Unable to reach Schedules Direct: " + ex.Message);
 			}
 			return token;

@@ -26,6 +26,15 @@ namespace TalneNia.Extend
         {
             // Each handler's constructor also sets its own GetInstance().
             handlers["session"] = new SessionRequestHandler();
+            handlers["recording"] = new RecordingRequestHandler();
+            handlers["system"] = SystemRequestHandler.GetInstance();
+            handlers["channel"] = ChannelRequestHandler.GetInstance();
+            handlers["vod"] = VODRequestHandler.GetInstance();
+
+            streamMethods["recording.export"] = RecordingRequestHandler.GetInstance().ExportRecordings;
+            streamMethods["recording.thumbnail"] = RecordingRequestHandler.GetInstance().StreamThumbnail;
+            streamMethods["recording.artwork"] = RecordingRequestHandler.GetInstance().StreamArtwork;
+            streamMethods["channel.transcode.initiate"] = ChannelRequestHandler.GetInstance().StreamLive;
         }
 
         public static PluginFactory GetInstance()

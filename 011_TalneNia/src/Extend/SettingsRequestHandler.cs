@@ -4083,15 +4083,15 @@ namespace TalneNia.Extend
                         keyCode = (int)Enum.Parse(typeof(KeysLookup), requestedKeyCode);
                         if (ctrl)
                         {
-                            keyCode |= (int)Keys.Control;
+                            keyCode |= (int)KeysLookup.Control;
                         }
                         if (alt)
                         {
-                            keyCode |= (int)Keys.Alt;
+                            keyCode |= (int)KeysLookup.Alt;
                         }
                         if (shift)
                         {
-                            keyCode |= (int)Keys.Shift;
+                            keyCode |= (int)KeysLookup.Shift;
                         }
                     }
                 }

@@ -68,6 +68,11 @@ namespace TalneNia.Streaming
             return mapping;
         }
 
+        public int GetHandle()
+        {
+            return handle;
+        }
+
         public string GetClientDevice(Dictionary<string, string> parameters)
         {
             string sid = parameters["sid"];
