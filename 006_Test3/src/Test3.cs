@@ -2,7 +2,8 @@ using System.Collections.Generic;
 
 using NorveRix;
 using NorveRix.Base;
-using NorveRix.Controls.UiList;
+using NorveRix.Controls;
+using static NorveRix.Controls.UiList;
 
 namespace Test3 {
 	public class Test3:

@@ -3,7 +3,6 @@ using NorveRix;
 using System.IO;
 using System.Net;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using System.Xml;
 using System.Threading.Tasks;
 
@@ -393,7 +392,7 @@ namespace TalneNia
         displayNames.Add(s);
 
 
-      IScreenPlugin popup = new TheTVDBShowSelectorPopup(displayNames);
+      IScreenPlugin popup = new TheTVDBShowSelectorPopup2(displayNames);
       popup.SetPluginCallback(this);
 
       return popup;
@@ -411,7 +410,7 @@ namespace TalneNia
     {
       if (command == "SelectListItem")
       {
-        TheTVDBShowSelectorPopup p = (TheTVDBShowSelectorPopup)source;
+        TheTVDBShowSelectorPopup2 p = (TheTVDBShowSelectorPopup2)source;
         int index = (int)p.GetSelectedObject()["@index"];
         try
         {

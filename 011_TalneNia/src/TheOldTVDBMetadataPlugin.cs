@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Xml;
-using System.Windows.Forms;
 using NorveRix;
 using TalneNia.Metadata;
 using System.IO;
@@ -949,7 +948,7 @@ namespace TalneNia
                 {
                     list.Add(name);
                 }
-                TheTVDBShowSelectorPopup popup = new TheTVDBShowSelectorPopup(list);
+                TheTVDBShowSelectorPopup2 popup = new TheTVDBShowSelectorPopup2(list);
                 popup.SetPluginCallback(this);
                 return popup;
             }
@@ -964,7 +963,7 @@ namespace TalneNia
         {
             if (command == "SelectListItem")
             {
-                var selectedData = ((TheTVDBShowSelectorPopup)source).GetSelectedObject();
+                var selectedData = ((TheTVDBShowSelectorPopup2)source).GetSelectedObject();
                 // "@index" is the row position in the list given to the popup, which is also the
                 // index into optionSeriesIDs.
                 int index = (int)selectedData["@index"];

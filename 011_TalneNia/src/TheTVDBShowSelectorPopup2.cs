@@ -1,12 +1,10 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Windows.Forms;
 using NorveRix;
 using NorveRix.Base;
 using NorveRix.Controls;
-using NorveRix.Controls.UiList;
-using NorveRix.Util;
+using static NorveRix.Controls.UiList;
 
 #pragma warning disable 108 // new keyword hiding
 #pragma warning disable 114 // new keyword hiding

@@ -26,6 +26,10 @@ namespace NorveRix
         /// Null closes the active popup; popups call this to close themselves.
         /// </summary>
         void ActivatePopup(IScreenPlugin popup);
+        /// <summary>
+        /// Closes the active popup.
+        /// </summary>
+        void ActivatePopup();
         IScreenPlugin GetActivePopup();
 
 

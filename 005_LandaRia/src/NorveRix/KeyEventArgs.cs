@@ -105,11 +105,13 @@ namespace NorveRix
         /// The PAGE UP key.
         /// </summary>
         Prior = 33,
+        PageUp = 33,
 
         /// <summary>
         /// The PAGE DOWN key.
         /// </summary>
         Next = 34,
+        PageDown = 34,
 
         /// <summary>
         /// The END key.

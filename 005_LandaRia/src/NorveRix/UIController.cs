@@ -1870,6 +1870,68 @@ namespace NorveRix
 			return this.player;
 		}
 
+		public void ActivatePopup()
+		{
+			this.ActivatePopup(null);
+		}
+
+		public bool PlayDVD()
+		{
+			return this.PlayDVD(null);
+		}
+
+		public bool PlayDVD(string path)
+		{
+			// The only DVD player drives DirectShow's DVD navigator, which this client lacks.
+			Logger.Error("PlayDVD(" + path + "): DVD playback is not available on this client");
+			this.ShowMessage("DVD playback is not available on this client");
+			return false;
+		}
+
+		public void SetAudioDescription(string description)
+		{
+			MusicPlaybackManager.GetInstance().SetAudioDescription(description);
+		}
+
+		public void SetPlayerMetaData(Hashtable metadata)
+		{
+			if (this.player != null)
+			{
+				this.player.SetDefaultMetaData(metadata);
+			}
+		}
+
+		public void QueueMusicFile(string file)
+		{
+			MusicPlaybackManager.GetInstance().QueueMusicFile(file);
+		}
+
+		public string[] GetPlayListFiles(out int currentIndex)
+		{
+			return MusicPlaybackManager.GetInstance().GetPlayList(out currentIndex).ToArray();
+		}
+
+		public void SetPlayListIndex(int index)
+		{
+			MusicPlaybackManager.GetInstance().SetPlaylistIndex(index);
+		}
+
+		public void RemovePlayListIndex(int index)
+		{
+			MusicPlaybackManager.GetInstance().RemovePlaylistIndex(index);
+		}
+
+		public bool ScreenSaverIsActive()
+		{
+			return this.screenSaverShowing;
+		}
+
+		public string[] GetAudioRendererList()
+		{
+			// Audio goes to the playback proxy's own output; this client offers no renderer choice.
+			return new string[0];
+		}
+
 		public void StopMusic()
 		{
 			if (this.player != null)

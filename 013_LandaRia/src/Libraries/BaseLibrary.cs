@@ -2,13 +2,13 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Windows.Forms;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 
 using NorveRix;
 using NorveRix.Controls;
+using SkiaSharp;
 
 namespace LandaRia.Libraries
 {
@@ -40,6 +40,9 @@ namespace LandaRia.Libraries
         protected Queue<UiList.ListObject> previewPreloadQueue = new Queue<UiList.ListObject>();
         protected bool previewFixedAspectRatio = false;
         protected Thread previewPreloadThread;
+        protected UiElement fanArtElement;
+        protected bool fanArtForcedRefresh = false;
+        protected Thread fanArtPreloadThread;
 
 
 	    /// <summary>
@@ -53,16 +56,13 @@ namespace LandaRia.Libraries
             uiList.Selected = true;
             hideExtensions = SettingsHelper.GetInstance().GetSetting("/Settings/LibraryDirectories/HideFileExtensions", true);
 
-            // The saved view per library is 0 for detailed and 1 for grid. Any other value, or no
-            // key at all, keeps the list's current mode.
-            Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\ixdelia", Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
-                 if (key != null)
+            // The saved view per library is 0 for the list and 1 for covers. Any other value, or no
+            // setting at all, keeps the list's current mode.
                  {
-                     if (Convert.ToInt32(key.GetValue(GetName() + "_View", 0)) == 0)
-                         uiList.SetViewMode(UiList.ViewMode.DETAILED);
-                     else if (Convert.ToInt32(key.GetValue(GetName() + "_View", 0)) == 1)
-                         uiList.SetViewMode(UiList.ViewMode.GRID);
-                     key.Close();
+                     if (SettingsHelper.GetInstance().GetSetting(ViewSetting(), -1) == 0)
+                         uiList.SetViewMode(UiList.ViewMode.LIST);
+                     else if (SettingsHelper.GetInstance().GetSetting(ViewSetting(), -1) == 1)
+                         uiList.SetViewMode(UiList.ViewMode.COVERS);
                  }
 
 		    // A background thread, so it never keeps the process alive. It runs for the lifetime
@@ -117,8 +117,8 @@ namespace LandaRia.Libraries
                     if ((string)properties["@type"] == "container")
                     {
                         string dir = (string)properties["@directory"];
-                        if (!dir.EndsWith("\\"))
-                            dir += "\\";
+                        if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                            dir += Path.DirectorySeparatorChar;
 
                         string path = dir + "folder.jpg";
                         if (ImageCache.GetInstance().PreloadImage(path, previewImageSize.Width, previewImageSize.Height, previewFixedAspectRatio, RequiresPreviewAutoRotation()))
@@ -147,8 +147,8 @@ namespace LandaRia.Libraries
                             {
                                 string dir = (string)properties["@directory"];
 
-                                if (!dir.EndsWith("\\"))
-                                    dir += "\\";
+                                if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                                    dir += Path.DirectorySeparatorChar;
 
                                 path = dir + "folder.jpg";
                             }
@@ -230,14 +230,14 @@ namespace LandaRia.Libraries
                             // Takes the folder name plus ".dvd". For example "D:\Films\Alien"
                             // gives "Alien.dvd", with @file set to "D:\Films\Alien\Alien.dvd", a
                             // path built only to identify the item.
-                            string dvdName = currentDirectory.Substring(currentDirectory.LastIndexOf("\\") + 1);
+                            string dvdName = currentDirectory.Substring(currentDirectory.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                             dvdName = dvdName + ".dvd";
                             
                             UiList.ListItem listItem = new UiList.ListItem();
                             listItem["@name"] = dvdName;
                             listItem["@name2"] = dvdName;
-                            listItem["@file"] = currentDirectory + "\\" + dvdName;
-                            listItem["@directory"] = currentDirectory + "\\video_ts";
+                            listItem["@file"] = Path.Combine(currentDirectory, dvdName);
+                            listItem["@directory"] = Path.Combine(currentDirectory, "video_ts");
                             listItem["@previewImage"] = this;
                             listItem["@type"] = "item";
                             listItem["@callbackOnRender"] = this;
@@ -255,8 +255,8 @@ namespace LandaRia.Libraries
                                     continue;
 
                                 UiList.ListContainer listContainer = new UiList.ListContainer();
-                                listContainer["@name"] = "[" + dir.Substring(dir.LastIndexOf('\\') + 1) + "]";
-                                listContainer["@name2"] = dir.Substring(dir.LastIndexOf('\\') + 1);
+                                listContainer["@name"] = "[" + dir.Substring(dir.LastIndexOf(Path.DirectorySeparatorChar) + 1) + "]";
+                                listContainer["@name2"] = dir.Substring(dir.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                                 listContainer["@directory"] = dir;
                                 listContainer["@previewImage"] = this;
                                 listContainer["@type"] = "container";
@@ -399,8 +399,8 @@ namespace LandaRia.Libraries
             {
                 foreach (UiElement element in renderlist)
                 {
-                    element.overrides = new LandaRia.Utility.Direct3DHelper.ElementOverrides();
-                    ((LandaRia.Utility.Direct3DHelper.ElementOverrides)element.overrides).alpha = (int)(element.alpha / 2);
+                    element.overrides = new LandaRia.Utility.ElementOverrides();
+                    ((LandaRia.Utility.ElementOverrides)element.overrides).alpha = (int)(element.alpha / 2);
                 }
                 
             }
@@ -497,7 +497,7 @@ namespace LandaRia.Libraries
 		public virtual void OnMouseWheel(MouseEventArgs e)
 		{
 			// In detailed view the wheel moves left and right; otherwise it moves up and down.
-			if (uiList.Selected && uiList.GetViewMode() == UiList.ViewMode.DETAILED)
+			if (uiList.Selected && uiList.GetViewMode() == UiList.ViewMode.LIST)
 			{
 				if (e.Delta > 0)
 				{
@@ -571,15 +571,15 @@ namespace LandaRia.Libraries
 		/// the worker thread then uses for preloading. After a preload, the FORCE_RELOAD flag
 		/// triggers another call that hits the cache.
 		/// </summary>
-		public virtual Image GetImage(Hashtable parameters, string name, int width, int height)
+		public virtual SKBitmap GetImage(Hashtable parameters, string name, int width, int height)
 		{
 			if (parameters.ContainsKey("@type"))
 			{
 				if ((string)parameters["@type"] == "container")
 				{
 					string dir = (string)parameters["@directory"];
-					if (!dir.EndsWith("\\"))
-						dir += "\\";
+					if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+						dir += Path.DirectorySeparatorChar;
 
 					string path = dir + "folder.jpg";
                     bool fixedAspectRatio = RequiresFixedAspectPreview();
@@ -593,7 +593,7 @@ namespace LandaRia.Libraries
                     previewFixedAspectRatio = fixedAspectRatio;
                     if (ImageCache.GetInstance().HasCachedImage(path, width, height, fixedAspectRatio))
                     {
-                        Image img = ImageCache.GetInstance().GetImage(path, width, height, fixedAspectRatio, RequiresPreviewAutoRotation());
+                        SKBitmap img = ImageCache.GetInstance().GetImage(path, width, height, fixedAspectRatio, RequiresPreviewAutoRotation());
                         if (img != null)
                             return img;
                     }
@@ -617,8 +617,8 @@ namespace LandaRia.Libraries
                             if (dir.ToLower().EndsWith("video_ts"))
                                 dir = dir.Substring(0, dir.IndexOf("video_ts"));
 
-							if (!dir.EndsWith("\\"))
-								dir += "\\";
+							if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+								dir += Path.DirectorySeparatorChar;
 
 							path = dir + "folder.jpg";
 						}
@@ -633,7 +633,7 @@ namespace LandaRia.Libraries
                     previewFixedAspectRatio = fixedAspectRatio;
                     if (ImageCache.GetInstance().HasCachedImage(path, width, height, fixedAspectRatio))
                     {
-                        Image img = ImageCache.GetInstance().GetImage(path, width, height, fixedAspectRatio, RequiresPreviewAutoRotation());
+                        SKBitmap img = ImageCache.GetInstance().GetImage(path, width, height, fixedAspectRatio, RequiresPreviewAutoRotation());
                         if (img != null)
                             return img;
                     }
@@ -718,6 +718,35 @@ namespace LandaRia.Libraries
 
         #endregion 
 
+        private string ViewSetting()
+        {
+            return "/Settings/LibraryDirectories/" + GetName() + "View";
+        }
+
+        public UiList.ListObject GetSelectedListObject()
+        {
+            return uiList.GetSelectedObject();
+        }
+
+        /// <summary>
+        /// Puts the video inset back where this screen's skin places it.
+        /// </summary>
+        protected void ResetInset()
+        {
+            if (skinHelper.ElementIsDefined("VideoInset"))
+            {
+                PluginHelperFactory.GetPluginHelper().SetInsetRect(skinHelper.GetRelativeElementRectangle("VideoInset"));
+            }
+        }
+
+        /// <summary>
+        /// A popup this screen opened has answered: the screen is redrawn.
+        /// </summary>
+        public virtual void PluginCallback(object source, string command, object args)
+        {
+            needsRendering = true;
+        }
+
         #region IUpdateOnRenderElement Members
 
         public virtual Hashtable UpdateOnRenderElement(Hashtable parameters)
@@ -743,22 +772,17 @@ namespace LandaRia.Libraries
                     break;
                 
                 case "View":
-                    // CreateSubKey opens the key for writing and creates it if it does not exist.
-                    Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\ixdelia", Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
-                
-                    if (key != null)
                     {
-                        if (uiList.GetViewMode() == UiList.ViewMode.GRID)
+                        if (uiList.GetViewMode() == UiList.ViewMode.COVERS)
                         {
-                            uiList.SetViewMode(UiList.ViewMode.DETAILED);
-                            key.SetValue(GetName() + "_View", 0);
+                            uiList.SetViewMode(UiList.ViewMode.LIST);
+                            SettingsHelper.GetInstance().SetSetting(ViewSetting(), 0);
                         }
                         else
                         {
-                            uiList.SetViewMode(UiList.ViewMode.GRID);
-                            key.SetValue(GetName() + "_View", 1);
+                            uiList.SetViewMode(UiList.ViewMode.COVERS);
+                            SettingsHelper.GetInstance().SetSetting(ViewSetting(), 1);
                         }
-                        key.Close();
                     }
                     // The list is rebuilt so items are laid out for the new view mode.
                     LoadList();

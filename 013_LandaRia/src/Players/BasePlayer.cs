@@ -1,20 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Windows.Forms;
 using System.Xml;
 using System.Collections;
 using System.IO;
 
 using NorveRix;
 using TalneNia;
+using TalneNia.Utility;
 using LandaRia.Subtitles;
 
 using NorveRix.Controls;
+using NorveRix.Players;
+using SkiaSharp;
 
 namespace LandaRia.Players
 {
-    public class BasePlayer : NorveRix.SkinHelper.IGetImageCallback
+    public class BasePlayer : NorveRix.SkinHelper.IGetImageCallback, IPluginCallback
     {
 
         public class CommercialStartEnd
@@ -29,7 +31,7 @@ namespace LandaRia.Players
                 this.Done = false;
             }
         }
-        protected Bitmap osdImage;
+        protected SKBitmap osdImage;
         protected SkinHelper skinHelper;
         protected IScreenPlugin activePlugin;
         protected IPlaybackProxy playbackProxy;
@@ -51,7 +53,7 @@ namespace LandaRia.Players
         protected UiStatic uiMetaDataStatic;
         protected DateTime uiMetaDataVisibleUntil = DateTime.MinValue;
         protected UiStatic uiTimelineStatic;
-        protected Bitmap timelineGraphic;
+        protected SKBitmap timelineGraphic;
         protected DateTime uiTimelineVisibleUntil = DateTime.MinValue;
         protected int timelineVisibleDurationMS = 4000;
         protected int skipForwardSeconds = 60;
@@ -61,6 +63,15 @@ namespace LandaRia.Players
         protected bool paused;
         protected bool oldStyleLivetvTimeline = false;
         protected bool autoSkipCommercials = true;
+        protected IScreenPlugin activePluginPopup;
+        protected string typedValue = "";
+        protected Hashtable defaultMetadata;
+        protected DateTime nextComskipReload = DateTime.MinValue;
+        protected bool runningAsClient;
+        protected bool liveMode;
+        protected bool pipMode;
+        protected bool isVodIPTVMode;
+        protected int fastPlaySeconds;
 
         public BasePlayer()
         {
@@ -82,6 +93,279 @@ namespace LandaRia.Players
 
             autoSkipCommercials = settings.GetSetting(@"/Settings/General/AutoSkip", true);
             oldStyleLivetvTimeline = settings.GetSetting(@"/Settings/General/OldStyleTimeLine", false);
+        }
+
+        protected virtual void GetSkinHelper()
+        {
+            skinHelper = new SkinHelper(@"Players\Video.xml");
+        }
+
+        protected virtual List<string> GetInfo(Hashtable args)
+        {
+            return new List<string>();
+        }
+
+        protected virtual string GetFilename()
+        {
+            return null;
+        }
+
+        protected virtual EPGEvent GetShowDetails()
+        {
+            return GetCurrentEvent();
+        }
+
+        protected virtual ScheduledRecording GetRecording()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// Seconds the player can hold; a live buffer may hold less than the whole duration.
+        /// </summary>
+        public virtual int GetMaxDuration()
+        {
+            return (int)playbackProxy.GetDuration();
+        }
+
+        /// <summary>
+        /// The first second a skip back may reach.
+        /// </summary>
+        public virtual int GetEarliestSecond()
+        {
+            return 0;
+        }
+
+        protected virtual bool SupportsThumbnailSkip()
+        {
+            return false;
+        }
+
+        protected virtual void ShowThumbnailSkip(int position)
+        {
+        }
+
+        /// <summary>
+        /// The on-screen display with the metadata and the timeline; players show their own
+        /// PlayerOSD instead.
+        /// </summary>
+        public virtual void ShowModernOSD()
+        {
+            ShowMetaData(GetMetaData());
+            ShowTimeLine();
+        }
+
+        /// <summary>
+        /// A skip forward reached the end: stay just before it (live TV jumps to live instead).
+        /// </summary>
+        public virtual void CloseToEnd()
+        {
+            playbackProxy.SetPosition(playbackProxy.GetDuration() - 2);
+        }
+
+        public virtual void PluginCallback(object source, string command, object args)
+        {
+            switch (command)
+            {
+                case "SeekTo":
+                    playbackProxy.SetPosition(Convert.ToDouble(args));
+                    HandleCommand("Play");
+                    ClosePlugin(source);
+                    break;
+                case "ClearPopup":
+                case "Close":
+                    ClosePlugin(source);
+                    break;
+            }
+        }
+
+        private void ClosePlugin(object source)
+        {
+            if (source != null && source == activePluginPopup)
+            {
+                activePluginPopup = null;
+                return;
+            }
+            if (source != null && source == activePlugin)
+            {
+                activePlugin.Dispose();
+                activePlugin = null;
+                ClearOSD();
+            }
+        }
+
+        public IScreenPlugin GetPlugin()
+        {
+            return activePlugin;
+        }
+
+        public IScreenPlugin GetActivePlugin()
+        {
+            return activePlugin;
+        }
+
+        /// <summary>
+        /// Shows the player's OSD plugin, or closes the current one when given null.
+        /// </summary>
+        public void ActivateOSDPlugin(NorveRix.Players.PlayerOSD osd)
+        {
+            if (activePlugin != null && activePlugin != osd)
+            {
+                activePlugin.Dispose();
+            }
+            activePlugin = osd;
+            activePluginPopup = null;
+            if (osd == null)
+            {
+                ClearOSD();
+                return;
+            }
+            osd.SetPluginCallback(this);
+            osd.Activate();
+        }
+
+        /// <summary>
+        /// A popup opened while the OSD is up is shown over it and gets the keys first.
+        /// </summary>
+        public void ActivatePluginPopup(IScreenPlugin popup)
+        {
+            activePluginPopup = popup;
+            if (popup != null)
+            {
+                popup.SetPluginCallback(this);
+                popup.Activate();
+            }
+        }
+
+        public virtual void OnKeyPress(KeyPressEventArgs e)
+        {
+            IScreenPlugin target = activePluginPopup ?? activePlugin;
+            if (target is IKeyPress)
+            {
+                ((IKeyPress)target).OnKeyPress(e);
+            }
+        }
+
+        public bool IsPaused()
+        {
+            return paused;
+        }
+
+        public List<CommercialStartEnd> GetCommercials()
+        {
+            return commercialSkipPoints;
+        }
+
+        public void SetDefaultMetaData(Hashtable metadata)
+        {
+            defaultMetadata = metadata;
+        }
+
+        public void SetAudioTracks(string tracks)
+        {
+            playbackProxy.SetAudioTracks(tracks);
+        }
+
+        public void SetSubtitleTracks(string tracks)
+        {
+            playbackProxy.SetSubtitleTracks(tracks);
+        }
+
+        /// <summary>
+        /// Digits typed on the OSD: a channel number for live TV, minutes for the skip commands.
+        /// </summary>
+        public void SetKeyedValue(string value)
+        {
+            typedValue = value;
+            int.TryParse(value.Split('.')[0], out keyedValue);
+            lastNumberKeyTime = DateTime.Now;
+            if (showKeyedValues)
+            {
+                ShowSmallStatusMessage(value);
+            }
+        }
+
+        /// <summary>
+        /// "999" turns skipping of detected commercials off and on.
+        /// </summary>
+        public void Handle999()
+        {
+            if (commercialSkipPoints != null && commercialSkipPoints.Count != 0)
+            {
+                autoSkipCommercials = !autoSkipCommercials;
+                ShowSmallStatusMessage(autoSkipCommercials ? @"Skip" : @"No Skip");
+            }
+            keyedValue = 0;
+            typedValue = "";
+        }
+
+        /// <summary>
+        /// Called on each tick of the host's timer: while fast forward or rewind is on, moves the
+        /// position by the fast-play step.
+        /// </summary>
+        public void FastPlay()
+        {
+            if (fastPlaySeconds == 0 || playbackProxy == null)
+            {
+                return;
+            }
+            double pos = playbackProxy.GetPosition() + fastPlaySeconds;
+            if (pos < GetEarliestSecond())
+            {
+                pos = GetEarliestSecond();
+                fastPlaySeconds = 0;
+            }
+            if (pos > playbackProxy.GetDuration())
+            {
+                fastPlaySeconds = 0;
+                CloseToEnd();
+            }
+            else
+            {
+                playbackProxy.SetPosition(pos);
+            }
+            ShowTimeLine();
+        }
+
+        public void ShowMessage(string message, int ms)
+        {
+            ShowMessage(message);
+            if (message != "")
+            {
+                uiMessageVisibleUntil = DateTime.Now.AddMilliseconds(ms);
+            }
+        }
+
+        /// <summary>
+        /// Releases the OSD elements; players call it at the end of Stop.
+        /// </summary>
+        public void Dispose()
+        {
+            if (uiMetaDataStatic != null)
+            {
+                uiMetaDataStatic.Dispose();
+                uiMetaDataStatic = null;
+            }
+            if (uiTimelineStatic != null)
+            {
+                uiTimelineStatic.Dispose();
+                uiTimelineStatic = null;
+            }
+            if (uiMessageStatic != null)
+            {
+                uiMessageStatic.Dispose();
+                uiMessageStatic = null;
+            }
+            if (timelineGraphic != null)
+            {
+                timelineGraphic.Dispose();
+                timelineGraphic = null;
+            }
+        }
+
+        protected void ShowStatusMessage()
+        {
+            ShowStatusMessage(@"");
         }
 
         protected void ShowStatusMessage(string statusMessage)
@@ -268,9 +552,10 @@ namespace LandaRia.Players
             }
         }
 
-        public virtual void PlaybackEnded()
+        public virtual bool PlaybackEnded()
         {
-            Stop();            
+            Stop();
+            return true;
         }
 
         public virtual bool OnKeyDown(KeyEventArgs e)
@@ -345,12 +630,12 @@ namespace LandaRia.Players
             return result;
         }
 
-        public bool OnClick(System.Drawing.PointF location)
+        public virtual bool OnClick(System.Drawing.PointF location)
         {
             return false;
         }
 
-        public bool OnDblClick(System.Drawing.PointF location)
+        public virtual bool OnDblClick(System.Drawing.PointF location)
         {
             return false;
         }
@@ -581,7 +866,7 @@ namespace LandaRia.Players
         {
             playbackProxy.SetAspectRatioMode(mode);
         }
-        public List<string> GetSubtitleStreams()
+        public string[] GetSubtitleStreams()
         {
             List<string> avaliableStreams = playbackProxy.GetSubtitleStreamList();
             if (avaliableStreams.Count==1)
@@ -599,7 +884,7 @@ namespace LandaRia.Players
                     avaliableStreams.Add(streamXML);
                 }
             }
-            return avaliableStreams;
+            return avaliableStreams.ToArray();
         }
         public void SetSubtitleStream(string streamXML)
         {
@@ -628,7 +913,7 @@ namespace LandaRia.Players
                     {
                         int pid = int.Parse(xml.SelectSingleNode(@"/SubtitleStream/PID").InnerText);
                         int page = int.Parse(xml.SelectSingleNode(@"/SubtitleStream/Page").InnerText);
-                        subtitleRenderer = new TeletextSubtitleRenderer((IDVBTeletextData)playbackProxy, playbackProxy.GetTransparentColor(), pid, page);
+                        subtitleRenderer = new TeletextSubtitleRenderer((IDVBTeletextData)playbackProxy, playbackProxy.GetTransparentColor(), pid, page, true);
                     }
                 }
                 else if (streamType == @"ClosedCaptions")
@@ -637,18 +922,6 @@ namespace LandaRia.Players
                     {
                         subtitleRenderer = new CCSubtitleRenderer((ICCSubtitleData)playbackProxy, playbackProxy.GetTransparentColor());
                     }
-                }
-                else if (streamType == @"DVDSubtiles")
-                {
-                    if (playbackProxy is PlaybackProxyFactory)
-                    {
-                        int index = int.Parse(xml.SelectSingleNode(@"/SubtitleStream/Index").InnerText);
-                        ((PlaybackProxyFactory)playbackProxy).DVDShowSubtitleStream(index);
-                    }
-                }
-                else if (streamType == @"None" && this is DVDPlayer)
-                {
-                    ((PlaybackProxyFactory)playbackProxy).DVDShowSubtitleStream(-1);                    
                 }
             }
             catch (Exception ex)
@@ -719,7 +992,7 @@ namespace LandaRia.Players
             playbackProxy.SetOSD(list);            
         }
 
-        public Image GetCovertArtImage(Hashtable parameters,string name, int width, int height)
+        public SKBitmap GetCovertArtImage(Hashtable parameters,string name, int width, int height)
         {
             string covertArt = (string)parameters["@covertArtFileName"];
             if (File.Exists(covertArt))
@@ -727,7 +1000,7 @@ namespace LandaRia.Players
                 bool keepMaintainAspectRatio = true;
                 if (ImageCache.GetInstance().HasCachedImage(covertArt, width, height, keepMaintainAspectRatio))
                 {
-                    Image img = ImageCache.GetInstance().GetImage(covertArt, width, height, keepMaintainAspectRatio, false);
+                    SKBitmap img = ImageCache.GetInstance().GetImage(covertArt, width, height, keepMaintainAspectRatio, false);
                     if (img != null)
                     {
                         return img;
@@ -737,7 +1010,7 @@ namespace LandaRia.Players
             return null;
         }
 
-        public System.Drawing.Image GetImage(Hashtable parameters,string name,int width, int height)
+        public SKBitmap GetImage(Hashtable parameters,string name,int width, int height)
         {
 
             if (name=="@coverArt")
@@ -748,7 +1021,7 @@ namespace LandaRia.Players
 
             if(timelineGraphic == null)
             {
-                timelineGraphic = new Bitmap(width,height);
+                timelineGraphic = new SKBitmap(width,height);
             }
             double duration = playbackProxy.GetDuration();
             double pos = playbackProxy.GetPosition();
@@ -779,21 +1052,21 @@ namespace LandaRia.Players
             {
                 posX = 0;
             }
-            Graphics g = Graphics.FromImage(timelineGraphic);
-            g.Clear(Color.DarkGreen);
+            SKCanvas g = new SKCanvas(timelineGraphic);
+            g.Clear(SKColors.DarkGreen);
             if (beforeLivePointSeconds > 0)
             {
                 int posBeforeLive = (int)(((double)this.timelineGraphic.Width) / duration * beforeLivePointSeconds);
-                g.FillRectangle(Brushes.DarkRed, new Rectangle(0, 0, posBeforeLive, timelineGraphic.Height));
+                g.DrawRect(new SKRect(0, 0, posBeforeLive, timelineGraphic.Height), new SKPaint { Color = SKColors.DarkRed });
             }
             if (this is LiveTvPlayer && oldStyleLivetvTimeline && afterLivePointSeconds > 0)
             {
                 int posAfterLive = (int)(((double)this.timelineGraphic.Width) / duration * afterLivePointSeconds);
-                g.FillRectangle(Brushes.Gray, new Rectangle(posAfterLive, 0, timelineGraphic.Width-posAfterLive,timelineGraphic.Height));
+                g.DrawRect(SKRect.Create(posAfterLive, 0, timelineGraphic.Width-posAfterLive,timelineGraphic.Height), new SKPaint { Color = SKColors.Gray });
             }
             else
             {
-                g.FillRectangle(Brushes.Gray, new Rectangle(posX, 0, timelineGraphic.Width - posX, timelineGraphic.Height));
+                g.DrawRect(SKRect.Create(posX, 0, timelineGraphic.Width - posX, timelineGraphic.Height), new SKPaint { Color = SKColors.Gray });
             }
             if (commercialSkipPoints.Count > 0)
             {
@@ -801,27 +1074,27 @@ namespace LandaRia.Players
                 {
                     int commercialStart = (int)(((double)this.timelineGraphic.Width) / duration * commercial.StartSeconds);
                     int commercialEnd = (int)(((double)this.timelineGraphic.Width) / duration * commercial.EndSeconds);
-                    g.FillRectangle(Brushes.Black, new Rectangle(commercialStart, 0, commercialEnd-commercialStart, timelineGraphic.Height));
+                    g.DrawRect(SKRect.Create(commercialStart, 0, commercialEnd-commercialStart, timelineGraphic.Height), new SKPaint { Color = SKColors.Black });
                 }
             }
-            g.FillRectangle(Brushes.White, new Rectangle(posX-1, 0, 2, timelineGraphic.Height));
+            g.DrawRect(SKRect.Create(posX-1, 0, 2, timelineGraphic.Height), new SKPaint { Color = SKColors.White });
 
             int arrowSize = (int)((double)NorveRix.SkinHelper.GetScreenSize().Width/(double)274);
             {
-                System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
-                path.AddLine(posX - arrowSize, 0, posX + arrowSize, 0);
-                path.AddLine(posX + arrowSize, 0, posX, arrowSize);
-                path.AddLine(posX, arrowSize, posX - arrowSize, 0);
-                path.CloseFigure();
-                g.FillPath(Brushes.White, path);
+                SKPath path = new SKPath();
+                path.MoveTo(posX - arrowSize, 0);
+                path.LineTo(posX + arrowSize, 0);
+                path.LineTo(posX, arrowSize);
+                path.Close();
+                g.DrawPath(path, new SKPaint { Color = SKColors.White });
             }
             {
-                System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
-                path.AddLine(posX - arrowSize, timelineGraphic.Height, posX + arrowSize, timelineGraphic.Height);
-                path.AddLine(posX + arrowSize, timelineGraphic.Height, posX, timelineGraphic.Height - arrowSize);
-                path.AddLine(posX, timelineGraphic.Height - arrowSize, posX - arrowSize, timelineGraphic.Height);
-                path.CloseFigure();
-                g.FillPath(Brushes.White, path);
+                SKPath path = new SKPath();
+                path.MoveTo(posX - arrowSize, timelineGraphic.Height);
+                path.LineTo(posX + arrowSize, timelineGraphic.Height);
+                path.LineTo(posX, timelineGraphic.Height - arrowSize);
+                path.Close();
+                g.DrawPath(path, new SKPaint { Color = SKColors.White });
             }
 
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Drawing;
 using NorveRix;
-using System.Drawing.Imaging;
+using SkiaSharp;
 using LandaRia;
 
 namespace LandaRia.Subtitles
@@ -18,13 +18,14 @@ namespace LandaRia.Subtitles
         private Hashtable objects = new Hashtable();
         private IDVBSubtitleData dataSource;
 
-        private Color transparentColor;
+        private SKColor transparentColor;
 
-        public DVBSubtitleRenderer(IDVBSubtitleData dataSource, Color transparentColor, int pid)
+        public DVBSubtitleRenderer(IDVBSubtitleData dataSource, SKColor transparentColor, int pid)
         {
             this.dataSource = dataSource;
             this.transparentColor = transparentColor;
-            this.uiElement = new UiElement("DVBSubtitles", new RectangleF(0, 0, 100, 100), new Bitmap(720, 576, PixelFormat.Format32bppArgb));
+            this.uiElement = new UiElement("DVBSubtitles", new RectangleF(0, 0, 100, 100), new SKBitmap(720, 576, SKColorType.Bgra8888, SKAlphaType.Unpremul));
+            ReloadSettings();
 
             dataSource.EnableDVBSubtitles(pid);
         }
@@ -49,8 +50,7 @@ namespace LandaRia.Subtitles
 
         public override void Clear()
         {
-            Graphics g = Graphics.FromImage(uiElement.image);
-            g.Clear(transparentColor);
+            uiElement.image.Erase(transparentColor);
             uiElement.forceRefresh = true;
             updated = DateTime.Now;
         }
@@ -61,8 +61,7 @@ namespace LandaRia.Subtitles
 
         public unsafe void render()
         {
-            Graphics g = Graphics.FromImage(uiElement.image);
-            g.Clear(transparentColor);
+            uiElement.image.Erase(transparentColor);
             uiElement.forceRefresh = true;
 
             if (currentPageCompositionSegment != null)
@@ -107,9 +106,8 @@ namespace LandaRia.Subtitles
                 }
 
 
-                BitmapData imageLockBits = uiElement.image.LockBits(new Rectangle(0, 0, 720, 576), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 {
-                    IntPtr ptr = imageLockBits.Scan0;
+                    IntPtr ptr = uiElement.image.GetPixels();
                     byte* address = (byte*)ptr.ToPointer();
 
                     try
@@ -155,7 +153,7 @@ namespace LandaRia.Subtitles
                                     // make transparent pixel colour really transparent since alpha blending will mean fully transparent pixel colour still adds a little bit of colour.
                                     if (argb == 0)
                                     {
-                                        argb = (uint)transparentColor.ToArgb();
+                                        argb = (uint)transparentColor;
                                     }
 
                                     address[fineposition] = (byte)(argb & 0xff); ; // blue 
@@ -175,7 +173,7 @@ namespace LandaRia.Subtitles
                         Logger.Error("Unexpected error while bit renderering DVB Subtitle: " + ex.ToString());
                     }
 
-                    uiElement.image.UnlockBits(imageLockBits);
+                    uiElement.image.NotifyPixelsChanged();
                 }
             }
         }
@@ -958,6 +956,14 @@ namespace LandaRia.Subtitles
             public RegionSegment()
             {
             }
+        }
+
+        /// <summary>
+        /// Takes up a changed subtitle delay (SubtitleDelayPopup).
+        /// </summary>
+        public void ReloadSettings()
+        {
+            pesDelay = SettingsHelper.GetInstance().GetSetting("/Settings/Subtitles/DVBSubtitlesPESDelay", 1000);
         }
 
         public override string SetStreamPosition(double position)

@@ -1,5 +1,3 @@
-using System.Drawing.Imaging;
-using System.Drawing.Text;
 using System.Collections.Generic;
 
 using NorveRix;

@@ -4,7 +4,7 @@ using System.Collections;
 using LandaRia.Players;
 using NorveRix;
 using NorveRix.Base;
-using NorveRix.Controls.UiList;
+using static NorveRix.Controls.UiList;
 using NorveRix.Utility;
 using TalneNia;
 

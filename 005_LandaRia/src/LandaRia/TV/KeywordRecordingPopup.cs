@@ -16,7 +16,7 @@ using TalneNia;
 
 namespace LandaRia.TV
 {
-	public class KeywordRecordingPopup : IScreenPlugin, IUiDomainListCallback, IKeyPress, IPluginCallback
+	public class KeywordRecordingPopup : IScreenPlugin, UiDomainList.IUiDomainListCallback, IKeyPress, IPluginCallback
 	{
 		private bool initialised;
 

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using NorveRix;
 using NorveRix.Base;
 using NorveRix.Controls;
-using NorveRix.Controls.UiList;
+using static NorveRix.Controls.UiList;
 using TalneNia;
 using SkiaSharp;
 using Keys = NorveRix.Keys;
@@ -91,7 +91,7 @@ namespace LandaRia.TV
         {
             // Registration is what routes PLAYBACK_STOPPED into Notify, where the temporary
             // recording is removed.
-            EventBus.GetInstance().AddListener(Utility.SessionHelper.GetSID(), this);
+            EventBus.GetInstance().AddListener(NorveRix.Utility.SessionHelper.GetSID(), this);
 
             var vodList = VOD.LoadAll();
             foreach (var vod in vodList)

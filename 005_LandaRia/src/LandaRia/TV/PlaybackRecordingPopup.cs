@@ -5,7 +5,7 @@ using NorveRix;
 using NorveRix.Base;
 using NorveRix.Controls;
 using TalneNia;
-using NorveRix.Controls.UiList;
+using static NorveRix.Controls.UiList;
 
 namespace LandaRia.TV
 {

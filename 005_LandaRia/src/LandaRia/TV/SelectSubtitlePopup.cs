@@ -5,7 +5,8 @@ using System.Drawing;
 using System.Xml;
 using NorveRix;
 using NorveRix.Base;
-using NorveRix.Controls.UiList;
+using static NorveRix.Controls.UiList;
+using NorveRix.Controls;
 
 namespace LandaRia.TV
 {

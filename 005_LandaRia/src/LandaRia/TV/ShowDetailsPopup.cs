@@ -712,10 +712,10 @@ namespace LandaRia.TV
                     {
                         // Clears the UniqueID in the cached event details and saves them; Manage
                         // only offers this when a UniqueID is present.
-                        var eventDetails = EPGEvent.Parse(existingScheduledRecording.CachedEventDetails);
-                        Logger.Debug("Forgetting '" + eventDetails.UniqueID + "'");
-                        eventDetails.UniqueID = "";
-                        existingScheduledRecording.CachedEventDetails = eventDetails.ToString();
+                        var forgottenDetails = EPGEvent.Parse(existingScheduledRecording.CachedEventDetails);
+                        Logger.Debug("Forgetting '" + forgottenDetails.UniqueID + "'");
+                        forgottenDetails.UniqueID = "";
+                        existingScheduledRecording.CachedEventDetails = forgottenDetails.ToString();
                         existingScheduledRecording.Save();
                         break;
                     }

@@ -30,6 +30,13 @@ namespace NorveRix.Base
 
 
 
+        /// <summary>
+        /// For popups that set their skin and background themselves.
+        /// </summary>
+        protected SimplePopup()
+        {
+        }
+
         public SimplePopup(SkinHelper skinHelper, string backgroundElementName, Hashtable args, IPluginCallback callback)
         {
             this.skinHelper = skinHelper;

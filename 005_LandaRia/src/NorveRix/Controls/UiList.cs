@@ -17,12 +17,22 @@ namespace NorveRix.Controls
             LIST,
             COVERS,
             HORIZONTAL_ICON,
-            VERTICAL_ICON
+            VERTICAL_ICON,
+            List = LIST,
+            Icons = VERTICAL_ICON
         }
 
-        public class ListObject
+        public class ListObject : IEnumerable
         {
             public Hashtable properties = new Hashtable();
+            public void Add(string key, object value)
+            {
+                this.properties[key] = value;
+            }
+            public IEnumerator GetEnumerator()
+            {
+                return this.properties.GetEnumerator();
+            }
             public object this[string key]
             {
                 get
@@ -155,6 +165,11 @@ namespace NorveRix.Controls
         /// Each item gets 1-based position text, e.g. the third of 12 gets "3/12" and "(3/12)",
         /// plus flags mirroring whether the control has focus.
         /// </summary>
+        public void SetListObjects(List<ListObject> listObjects)
+        {
+            SetListObjects(listObjects, 0);
+        }
+
         public void SetListObjects(List<ListObject> listObjects, int selectedItemIndex)
         {
             this.listObjects = listObjects;

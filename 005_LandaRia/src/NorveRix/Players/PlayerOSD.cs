@@ -3,12 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using LandaRia.Devices;
 using LandaRia.Players;
 using LandaRia.Utility;
 using TalneNia;
 using NorveRix.Controls;
-using NorveRix.Dialogs;
 using SkiaSharp;
 
 namespace NorveRix.Players
