@@ -193,22 +193,24 @@ namespace Tests
         }
 
         [Fact]
-        public void LoadAllSplitsPendingFromRecordedByStatus()
+        public void LoadAllKeepsActiveOrRecordedByStatus()
         {
             int channel = 9202;
             Dictionary<RecordingStatus, int> oids = new Dictionary<RecordingStatus, int>();
-            foreach (RecordingStatus status in new[] { RecordingStatus.Scheduled, RecordingStatus.Conflict, RecordingStatus.InProgress, RecordingStatus.Recorded, RecordingStatus.Failed })
+            foreach (RecordingStatus status in new[] { RecordingStatus.Scheduled, RecordingStatus.Conflict, RecordingStatus.InProgress, RecordingStatus.Recorded, RecordingStatus.Failed, RecordingStatus.Cancelled })
             {
                 ScheduledRecording r = new ScheduledRecording { Name = status.ToString(), ChannelOID = channel, Status = status, StartTime = Hour((int)status), EndTime = Hour((int)status + 1) };
                 r.Save();
                 oids[status] = r.OID;
             }
 
-            Assert.Equal(new[] { oids[RecordingStatus.Pending], oids[RecordingStatus.Recording], oids[RecordingStatus.Conflict] },
+            // Active: what is still to record, recording or ready to watch (the playback popup
+            // picks its Ready recordings from this list).
+            Assert.Equal(new[] { oids[RecordingStatus.Pending], oids[RecordingStatus.Recording], oids[RecordingStatus.Ready], oids[RecordingStatus.Conflict] },
                 ScheduledRecording.LoadAll(true, channel, false).Select(r => r.OID));
             Assert.Equal(new[] { oids[RecordingStatus.Recording], oids[RecordingStatus.Completed], oids[RecordingStatus.Failed] },
                 ScheduledRecording.LoadAll(false, channel, true).Select(r => r.OID));
-            Assert.Equal(5, ScheduledRecording.LoadAll(false, channel, false).Count);
+            Assert.Equal(6, ScheduledRecording.LoadAll(false, channel, false).Count);
             // The names the client and the engine give one state are the same value.
             Assert.Equal(RecordingStatus.Ready, ScheduledRecording.LoadByOID(oids[RecordingStatus.Recorded]).Status);
         }

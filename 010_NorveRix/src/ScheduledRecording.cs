@@ -96,9 +96,9 @@ namespace NorveRix
             }
         }
 
-        private static bool IsPending(RecordingStatus status)
+        private static bool IsActive(RecordingStatus status)
         {
-            return status != RecordingStatus.Completed && status != RecordingStatus.Failed;
+            return status != RecordingStatus.Failed && status != RecordingStatus.Cancelled;
         }
 
         private static bool IsRecorded(RecordingStatus status)
@@ -114,27 +114,28 @@ namespace NorveRix
             return LoadAll(false, 0, false);
         }
 
-        public static List<ScheduledRecording> LoadAll(bool pendingOnly)
+        public static List<ScheduledRecording> LoadAll(bool activeOnly)
         {
-            return LoadAll(pendingOnly, 0, false);
+            return LoadAll(activeOnly, 0, false);
         }
 
-        public static List<ScheduledRecording> LoadAll(bool pendingOnly, bool recordedOnly)
+        public static List<ScheduledRecording> LoadAll(bool activeOnly, bool recordedOnly)
         {
-            return LoadAll(pendingOnly, 0, recordedOnly);
+            return LoadAll(activeOnly, 0, recordedOnly);
         }
 
-        public static List<ScheduledRecording> LoadAll(bool pendingOnly, int channelOID)
+        public static List<ScheduledRecording> LoadAll(bool activeOnly, int channelOID)
         {
-            return LoadAll(pendingOnly, channelOID, false);
+            return LoadAll(activeOnly, channelOID, false);
         }
 
         /// <summary>
-        /// The recordings in start time order. pendingOnly keeps those not yet done (neither
-        /// Completed nor Failed); recordedOnly keeps those with a file (Recording, Completed or
-        /// Failed); a channelOID other than 0 keeps that channel's.
+        /// The recordings in start time order. activeOnly keeps those still in play: pending,
+        /// recording or ready to watch (neither Failed nor Cancelled), as the screens that list
+        /// scheduled events and recordings to watch read it; recordedOnly keeps those with a file
+        /// (Recording, Completed or Failed); a channelOID other than 0 keeps that channel's.
         /// </summary>
-        public static List<ScheduledRecording> LoadAll(bool pendingOnly, int channelOID, bool recordedOnly)
+        public static List<ScheduledRecording> LoadAll(bool activeOnly, int channelOID, bool recordedOnly)
         {
             List<ScheduledRecording> all = channelOID != 0
                 ? Load("select * from SCHEDULED_RECORDING where channel_oid=@p0 order by start_time, oid", channelOID)
@@ -142,7 +143,7 @@ namespace NorveRix
             List<ScheduledRecording> result = new List<ScheduledRecording>();
             foreach (ScheduledRecording recording in all)
             {
-                if (pendingOnly && !IsPending(recording.Status))
+                if (activeOnly && !IsActive(recording.Status))
                     continue;
                 if (recordedOnly && !IsRecorded(recording.Status))
                     continue;
@@ -176,7 +177,8 @@ namespace NorveRix
 
         public static List<ScheduledRecording> LoadPendingForChannel(int channelOID)
         {
-            return LoadAll(true, channelOID, false);
+            // still to be done: active, and not yet recorded
+            return LoadAll(true, channelOID, false).FindAll(r => r.Status != RecordingStatus.Completed);
         }
 
         public static List<ScheduledRecording> LoadAllForRecurrenceOID(int recurrenceOID)

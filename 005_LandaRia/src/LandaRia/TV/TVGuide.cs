@@ -283,7 +283,7 @@ namespace LandaRia.TV
 		{
             // The LiveGuide skin is used only when the guide is hosted by a callback, such as an
             // overlay, and that skin file exists. Otherwise the standard Guide.xml skin is used.
-            if (callback != null && File.Exists(SettingsHelper.GetInstance().GetSkinDirectory() + "TV Guide\\LiveGuide.xml"))
+            if (callback != null && File.Exists(SettingsHelper.GetInstance().GetSkinDirectory() + "TV Guide" + Path.DirectorySeparatorChar + "LiveGuide.xml"))
                 skinHelper = new SkinHelper("TV Guide\\LiveGuide.xml");
             if (skinHelper == null)
                 skinHelper = new SkinHelper("TV Guide\\Guide.xml");
