@@ -173,7 +173,6 @@ namespace LandaRia.Players
                     ClosePlugin(source);
                     break;
                 case "ClearPopup":
-                case "Close":
                     ClosePlugin(source);
                     break;
             }
@@ -361,11 +360,6 @@ namespace LandaRia.Players
                 timelineGraphic.Dispose();
                 timelineGraphic = null;
             }
-        }
-
-        protected void ShowStatusMessage()
-        {
-            ShowStatusMessage(@"");
         }
 
         protected void ShowStatusMessage(string statusMessage)
