@@ -240,7 +240,7 @@ namespace LandaRia.Players
             string filename = GetFilename();
             if (filename != null && File.Exists(filename))
             {
-                Dictionary<string, string> mediaInfo = RecordingServiceProxy.GetInstance().GetMediaInfo(filename);
+                List<KeyValuePair<string, string>> mediaInfo = RecordingServiceProxy.GetInstance().GetMediaInfo(filename);
                 foreach (KeyValuePair<string, string> kvp in mediaInfo)
                 {
                     keys.Add(kvp.Key);
