@@ -660,6 +660,7 @@ namespace LandaRia.Players
             switch (command)
             {
                 case @"Pause":
+                    fastPlaySeconds = 0;
                     if (paused)
                     {
                         return HandleCommand(@"Play");
@@ -677,6 +678,7 @@ namespace LandaRia.Players
                     paused = true;
                     break;
                 case @"Play":
+                    fastPlaySeconds = 0;
                     if (!paused)
                     {
                         if (commercialSkipPoints.Count > 0)
@@ -784,6 +786,17 @@ namespace LandaRia.Players
                         pos5 = duration5 - SKIP_TO_END_SEPERATION;
                     }
                     playbackProxy.SetPosition(pos5);
+                    ShowTimeLine();
+                    break;
+
+                case @"FastForward":
+                case @"Rewind":
+                    // Each press doubles the speed; FastPlay moves the position on the host's
+                    // ticks until Play or Pause.
+                    PreNavigate();
+                    int step = command == @"FastForward" ? skipFFSeconds : -skipRWSeconds;
+                    fastPlaySeconds = Math.Sign(fastPlaySeconds) == Math.Sign(step) ? fastPlaySeconds * 2 : step;
+                    ShowSmallStatusMessage((fastPlaySeconds > 0 ? @">> x" : @"<< x") + (fastPlaySeconds / step));
                     ShowTimeLine();
                     break;
 
