@@ -22,6 +22,7 @@ namespace NorveRix
     List<IMetadataPlugin> orderedMetadataPlugins = new List<IMetadataPlugin>();
 
     bool loadedRecordingPlugins = false;
+    bool loadedPlugins = false;
 
     private PluginRegistry()
     {
@@ -348,8 +349,16 @@ namespace NorveRix
       return screenPlugins;
     }
 
+    /// <summary>
+    /// Loads the plug-in folders once per process; every client shares the plug-ins.
+    /// </summary>
     public void LoadPlugins()
     {
+      if (loadedPlugins)
+      {
+        return;
+      }
+      loadedPlugins = true;
       try
       {
         LoadPluginsFromRoot(SettingsHelper.GetInstance().GetDataDirectory() + "Plugins" + Path.DirectorySeparatorChar);

@@ -122,6 +122,8 @@ namespace NorveRix
 			{
 				PluginRegistry.GetInstance().RegisterPlugin("Recordings", new Recordings2());
 			}
+			// Screen plug-ins from the Plugins folders.
+			PluginRegistry.GetInstance().LoadPlugins();
 
 			string selectedMenu = "SlideOut";
 
