@@ -149,3 +149,50 @@ CREATE TABLE EXTRA_RECORDER (
     device_identifier TEXT NOT NULL DEFAULT '',
     max_connections INTEGER NOT NULL DEFAULT 1
 );
+
+-- Tuners of network devices (TalneNia.HDHomeRunRecorder, TalneNia.SATIPRecorder: server address and frontend).
+CREATE TABLE HDHOMERUN_RECORDER (
+    capture_source_oid INTEGER PRIMARY KEY,
+    device_identifier TEXT NOT NULL DEFAULT '',
+    tuner INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE SATIP_RECORDER (
+    capture_source_oid INTEGER PRIMARY KEY,
+    device_identifier TEXT NOT NULL DEFAULT '',
+    tuner INTEGER NOT NULL DEFAULT 1,
+    device_standard TEXT NOT NULL DEFAULT 'SAT>IP'
+);
+
+-- Tuners in this machine, driven through the device host (TalneNia.DigitalRecorder, AnalogRecorder).
+CREATE TABLE DIGITAL_RECORDER (
+    capture_source_oid INTEGER PRIMARY KEY,
+    device_filter TEXT NOT NULL DEFAULT '',
+    device_instance INTEGER NOT NULL DEFAULT 0,
+    device_standard TEXT NOT NULL DEFAULT '',
+    ini_file TEXT NOT NULL DEFAULT '',
+    common_interface_method INTEGER NOT NULL DEFAULT 0,
+    common_interface_instances INTEGER NOT NULL DEFAULT 0,
+    lnb_low_osc INTEGER NOT NULL DEFAULT 0,
+    lnb_high_osc INTEGER NOT NULL DEFAULT 0,
+    lnb_switch INTEGER NOT NULL DEFAULT 0,
+    diseqc INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE DIGITAL_RECORDER_LNB (
+    capture_source_oid INTEGER NOT NULL,
+    lnb_index INTEGER NOT NULL,
+    ini_file TEXT NOT NULL DEFAULT '',
+    lnb_low_osc INTEGER NOT NULL DEFAULT 0,
+    lnb_high_osc INTEGER NOT NULL DEFAULT 0,
+    lnb_switch INTEGER NOT NULL DEFAULT 0,
+    PRIMARY KEY (capture_source_oid, lnb_index)
+);
+
+CREATE TABLE ANALOG_RECORDER (
+    capture_source_oid INTEGER PRIMARY KEY,
+    device_instance INTEGER NOT NULL DEFAULT 0,
+    changer_exe TEXT NOT NULL DEFAULT '',
+    changer_args TEXT NOT NULL DEFAULT '',
+    device_filter TEXT NOT NULL DEFAULT ''
+);

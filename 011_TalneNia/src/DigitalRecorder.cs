@@ -36,7 +36,6 @@ namespace TalneNia
 			public int lnbSwitch;
 		}
 		bool keepDevice;
-		string iniFile;
 		/// <summary>
 		/// Four LNB slots, filled only for DVB-S devices; for other standards every entry stays
 		/// null.

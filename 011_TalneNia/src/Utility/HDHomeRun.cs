@@ -19,6 +19,8 @@ namespace TalneNia.Utility
         public string ipAddress;
         public string lineupURL;
         public bool legacy;
+        public string baseURL;
+        public int tunerCount = 1;
 
         /// <summary>
         /// The devices found, or only the one whose id (or address) is deviceID when that is given.
@@ -60,6 +62,8 @@ namespace TalneNia.Utility
                         JObject discover = JObject.Parse(new WebClient2(5000).DownloadString("http://" + web + "/discover.json"));
                         device.lineupURL = (string)discover["LineupURL"];
                         device.legacy = (int?)discover["Legacy"] == 1;
+                        device.baseURL = (string)discover["BaseURL"];
+                        device.tunerCount = (int?)discover["TunerCount"] ?? 1;
                     }
                     catch (Exception e)
                     {

@@ -41,6 +41,10 @@ namespace TalneNia.Visible
 				return "IPTV";
 			if (recorder is ExtrasRecorder)
 				return "EXTRA";
+			if (recorder is LocalRecorder)
+				return (recorder as LocalRecorder).GetDeviceStandard();
+			if (recorder is SATIPRecorder)
+				return (recorder as SATIPRecorder).GetDeviceStandard();
 			return recorder.GetType().Name.Replace("Recorder", "").ToUpper();
 		}
 
@@ -94,7 +98,7 @@ namespace TalneNia.Visible
 			DbConnection conn = db.GetConnection();
 			try
 			{
-				foreach (string table in new string[] { "IPTV_RECORDER", "EXTRA_RECORDER" })
+				foreach (string table in new string[] { "IPTV_RECORDER", "EXTRA_RECORDER", "HDHOMERUN_RECORDER", "SATIP_RECORDER", "DIGITAL_RECORDER", "DIGITAL_RECORDER_LNB", "ANALOG_RECORDER" })
 				{
 					DbCommand del = db.CreateCommand(conn, "delete from " + table + " where capture_source_oid=@oid");
 					AddParameter(db, del, "@oid", DbType.Int32, OID);
@@ -186,7 +190,8 @@ namespace TalneNia.Visible
 
 		/// <summary>
 		/// Adds a capture source for each device found that has none, and marks sources present or
-		/// missing. IPTV sources need no device and are always present.
+		/// missing. IPTV and SAT>IP sources (a server the user names) need no discovery and are
+		/// always present.
 		/// </summary>
 		public static void UpdateDevices()
 		{
@@ -201,6 +206,15 @@ namespace TalneNia.Visible
 				Logger.Error("Unable to look for extras: " + e.ToString());
 			}
 			found.AddRange(IPTVRecorder.GetPresentDevices());
+			found.AddRange(HDHomeRunRecorder.GetPresentDevices());
+			try
+			{
+				found.AddRange(LocalRecorder.GetPresentDevices());
+			}
+			catch (Exception e)
+			{
+				Logger.Error("Unable to look for local tuners: " + e.Message);
+			}
 
 			List<string> foundIdentifiers = new List<string>();
 			foreach (IRecorder recorder in found)
@@ -215,7 +229,7 @@ namespace TalneNia.Visible
 				}
 				if (!known)
 				{
-					string name = recorder is ExtrasRecorder ? (recorder as ExtrasRecorder).GetDescription() : "IPTV";
+					string name = recorder is ExtrasRecorder ? (recorder as ExtrasRecorder).GetDescription() : recorder is HDHomeRunRecorder ? (recorder as HDHomeRunRecorder).GetDescription() : recorder is LocalRecorder ? (recorder as LocalRecorder).GetDescription() : "IPTV";
 					Logger.Info("New capture source: " + name);
 					new CaptureSource(name, recorder).Save();
 				}
@@ -223,7 +237,7 @@ namespace TalneNia.Visible
 
 			foreach (CaptureSource source in existing)
 			{
-				bool present = source.Recorder is IPTVRecorder || (source.Recorder != null && foundIdentifiers.Contains(source.Recorder.GetResourceIdentifier()));
+				bool present = source.Recorder is IPTVRecorder || source.Recorder is SATIPRecorder || (source.Recorder != null && foundIdentifiers.Contains(source.Recorder.GetResourceIdentifier()));
 				if (present != source.Present)
 				{
 					source.Present = present;

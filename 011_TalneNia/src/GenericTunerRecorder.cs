@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Security;
+using NorveRix;
+using TalneNia.Shim;
+using TalneNia.TS;
+using TalneNia.Writer;
+
+namespace TalneNia
+{
+	/// <summary>
+	/// One tuner of a network device (HDHomeRun, SAT>IP). It is tuned to one stream at a time,
+	/// read by GenericCapture from the URL the subclass gives for a channel mapping; further
+	/// targets of the same stream share it. While it runs, the stream's DVB EIT is collected for
+	/// the DVB EPG source.
+	/// </summary>
+	public abstract class GenericTunerRecorder : IRecorder, IRecorderRollOver
+	{
+		protected int oid;
+		GenericCapture capture;
+		string captureUrl;
+		int eitHandle;
+		TSSectionParserEIT eitParser;
+		Dictionary<int, string> activeStreamTargets = new Dictionary<int, string>();
+
+		/// <summary>
+		/// Feeds whole packets of the stream to the EIT parser.
+		/// </summary>
+		class EITCollector : ITSWriter
+		{
+			TSSectionParserEIT parser;
+
+			public EITCollector(TSSectionParserEIT parser)
+			{
+				this.parser = parser;
+			}
+
+			public void Write(byte[] data, int offset, int length)
+			{
+				lock (parser)
+				{
+					for (int i = offset; i + 188 <= offset + length; i += 188)
+						parser.AddData(data, i, 188);
+				}
+			}
+
+			public void RollTo(string filename)
+			{
+			}
+
+			public void Close()
+			{
+			}
+		}
+
+		public int CaptureSourceOID
+		{
+			get { return oid; }
+		}
+
+		/// <summary>
+		/// The URL the channel is streamed from, or null with the reason.
+		/// </summary>
+		protected abstract string GetStreamURL(ChannelMapping mapping, out string reason);
+
+		public abstract IChannelScanner GetDeviceScanner();
+
+		public abstract string GetResourceIdentifier();
+
+		public abstract void LoadConfiguration(int captureSourceOID);
+
+		public abstract void SaveConfiguration(DbConnection connection, int captureSourceOID);
+
+		public int StartStream(ChannelMapping channelMapping, string target, out string reason)
+		{
+			string url = GetStreamURL(channelMapping, out reason);
+			if (url == null)
+				return 0;
+			lock (this)
+			{
+				if (capture != null && captureUrl != url)
+				{
+					reason = "Tuner in use";
+					return 0;
+				}
+				bool started = capture == null;
+				if (started)
+				{
+					capture = new GenericCapture();
+					capture.SetStreamingURL(url);
+					captureUrl = url;
+				}
+				int handle = capture.StartStream(target, out reason);
+				if (handle == 0)
+				{
+					if (reason == "")
+						reason = capture.GetErrorMessage() ?? "No stream from the tuner";
+					if (started)
+					{
+						capture.Stop();
+						capture = null;
+					}
+					return 0;
+				}
+				if (started)
+				{
+					eitParser = new TSSectionParserEIT(0x12, Channel.LoadForCaptureSource(oid));
+					eitHandle = capture.StartStream(new EITCollector(eitParser), out string ignored);
+				}
+				activeStreamTargets[handle] = target;
+				return handle;
+			}
+		}
+
+		public bool StopStream(int streamHandle)
+		{
+			lock (this)
+			{
+				if (!activeStreamTargets.Remove(streamHandle))
+					return false;
+				capture.StopStream(streamHandle);
+				if (activeStreamTargets.Count == 0)
+				{
+					capture.StopStream(eitHandle);
+					capture.Stop();
+					capture = null;
+				}
+				return true;
+			}
+		}
+
+		public void StopAllStreams()
+		{
+			foreach (int handle in new List<int>(activeStreamTargets.Keys))
+				StopStream(handle);
+		}
+
+		/// <summary>
+		/// Sends more PIDs of the tuned stream (a SAT>IP server sends only those asked for).
+		/// </summary>
+		public void AddPids(int handle, int[] pids)
+		{
+			lock (this)
+			{
+				if (capture != null && activeStreamTargets.ContainsKey(handle))
+					capture.AddPids(pids);
+			}
+		}
+
+		/// <summary>
+		/// True once no new event has come from the stream's EIT for a few seconds.
+		/// </summary>
+		public bool EPGComplete()
+		{
+			return eitParser == null || eitParser.EPGComplete();
+		}
+
+		public List<EPGEvent> GetBroadcastListings()
+		{
+			if (eitParser == null)
+				return new List<EPGEvent>();
+			lock (eitParser)
+			{
+				return eitParser.GetListings();
+			}
+		}
+
+		/// <summary>
+		/// Not supported: a channel change is a new stream.
+		/// </summary>
+		public int SwitchStream(Channel channel, ChannelMapping channelMapping, int ignoreHandle, string target)
+		{
+			return 0;
+		}
+
+		public bool RollTo(int handle, string filename)
+		{
+			lock (this)
+			{
+				if (!activeStreamTargets.ContainsKey(handle))
+					return false;
+				capture.RollTo(handle, filename);
+				return true;
+			}
+		}
+
+		public bool StreamsAreActive()
+		{
+			return activeStreamTargets.Count > 0;
+		}
+
+		public bool IsActiveHandle(int handle)
+		{
+			return activeStreamTargets.ContainsKey(handle);
+		}
+
+		/// <summary>
+		/// Free, or already streaming what the channel needs (the handle being replaced aside).
+		/// </summary>
+		public bool IsLiveTVPossibleNow(Channel channel, int ignoreHandle)
+		{
+			ChannelMapping mapping = channel.GetChannelMapping(oid);
+			if (mapping == null)
+				return false;
+			lock (this)
+			{
+				if (capture == null || (activeStreamTargets.Count == 1 && activeStreamTargets.ContainsKey(ignoreHandle & 0xFFFF)))
+					return true;
+				string reason;
+				return GetStreamURL(mapping, out reason) == captureUrl;
+			}
+		}
+
+		public string GetMultiAvailable()
+		{
+			string xml = "<Available>";
+			foreach (Channel channel in Channel.LoadForCaptureSource(oid))
+			{
+				if (IsLiveTVPossibleNow(channel, 0))
+					xml += "<ChannelOID>" + channel.OID + "</ChannelOID>";
+			}
+			return xml + "</Available>";
+		}
+
+		public string GetStatus(string deviceFriendlyName)
+		{
+			string statusXML = "  <Device oid=\"" + oid.ToString() + "\" identifier=\"" + SecurityElement.Escape(deviceFriendlyName) + "\">\r\n";
+			lock (this)
+			{
+				foreach (int i in activeStreamTargets.Keys)
+				{
+					string safe = SecurityElement.Escape(activeStreamTargets[i]);
+					int logHandle = (((oid & 0x7FFF) << 16) | (i & 0xFFFF));
+					if (safe.StartsWith("LIVE"))
+						statusXML += "    <LiveTV handle=\"" + logHandle.ToString("X") + "\">" + safe + "</LiveTV>\r\n";
+					else
+						statusXML += "    <Recording handle=\"" + logHandle.ToString("X") + "\">" + safe + "</Recording>\r\n";
+				}
+			}
+			statusXML += "  </Device>\r\n";
+			return statusXML;
+		}
+	}
+}
