@@ -120,6 +120,9 @@ namespace DeviceHostWindows
         case "HDPVR":
           device = new HDPVRDevices(deviceType, deviceFilter, deviceInstance);
           break;
+        case "ANALOG":
+          device = new AnalogDevice(deviceType, deviceFilter, deviceInstance);
+          break;
 
       }
 

@@ -196,3 +196,13 @@ CREATE TABLE ANALOG_RECORDER (
     changer_args TEXT NOT NULL DEFAULT '',
     device_filter TEXT NOT NULL DEFAULT ''
 );
+
+CREATE TABLE HDPVR_RECORDER (
+    capture_source_oid INTEGER PRIMARY KEY,
+    device_filter TEXT NOT NULL DEFAULT '',
+    device_instance INTEGER NOT NULL DEFAULT 0,
+    input_source TEXT NOT NULL DEFAULT '',
+    audio_input_source TEXT NOT NULL DEFAULT '',
+    changer_exe TEXT NOT NULL DEFAULT '',
+    changer_args TEXT NOT NULL DEFAULT ''
+);

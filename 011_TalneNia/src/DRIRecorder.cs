@@ -1044,6 +1044,14 @@ namespace TalneNia
 			return "";
 		}
 
+		/// <summary>
+		/// Channels are read from the tuner's channel map by the scanning form.
+		/// </summary>
+		public IChannelScanner GetDeviceScanner()
+		{
+			return null;
+		}
+
 		public Form GetSettingsForm()
 		{
 			return new DRISettingsForm(this);
@@ -1054,11 +1062,11 @@ namespace TalneNia
 			return new DRIScanningForm(this);
 		}
 
-		public string GetStatus()
+		public string GetStatus(string deviceFriendlyName = null)
 		{
 			if(remote != null && remoteProcess != null && !remoteProcess.HasExited)
 			{
-				return remote.GetStatus();
+				return remote.GetStatus(deviceFriendlyName);
 			}
 
 			string additionalAttributes = "";

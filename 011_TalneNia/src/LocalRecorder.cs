@@ -64,7 +64,7 @@ namespace TalneNia
 				string type = device.SelectSingleNode("type").InnerText;
 				string filter = device.SelectSingleNode("filter").InnerText;
 				int instance = int.Parse(device.SelectSingleNode("instance").InnerText);
-				LocalRecorder recorder = type == "ANALOG" ? (LocalRecorder)new AnalogRecorder(filter, instance, type) : new DigitalRecorder(filter, instance, type);
+				LocalRecorder recorder = type == "ANALOG" ? new AnalogRecorder(filter, instance, type) : type == "HDPVR" ? new HDPVRRecorder(filter, instance) : (LocalRecorder)new DigitalRecorder(filter, instance, type);
 				recorder.description = device.SelectSingleNode("name").InnerText;
 				found.Add(recorder);
 			}

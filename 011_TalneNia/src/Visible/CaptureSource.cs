@@ -98,7 +98,7 @@ namespace TalneNia.Visible
 			DbConnection conn = db.GetConnection();
 			try
 			{
-				foreach (string table in new string[] { "IPTV_RECORDER", "EXTRA_RECORDER", "HDHOMERUN_RECORDER", "SATIP_RECORDER", "DIGITAL_RECORDER", "DIGITAL_RECORDER_LNB", "ANALOG_RECORDER" })
+				foreach (string table in new string[] { "IPTV_RECORDER", "EXTRA_RECORDER", "HDHOMERUN_RECORDER", "SATIP_RECORDER", "DIGITAL_RECORDER", "DIGITAL_RECORDER_LNB", "ANALOG_RECORDER", "HDPVR_RECORDER" })
 				{
 					DbCommand del = db.CreateCommand(conn, "delete from " + table + " where capture_source_oid=@oid");
 					AddParameter(db, del, "@oid", DbType.Int32, OID);
