@@ -149,3 +149,12 @@ CREATE TABLE EXTRA_RECORDER (
     device_identifier TEXT NOT NULL DEFAULT '',
     max_connections INTEGER NOT NULL DEFAULT 1
 );
+
+-- Artwork the listings service offers per show or film (TalneNia.Metadata.SchedulesDirectArtwork):
+-- one row per type (1 fanart, 2 poster, 3 landscape).
+CREATE TABLE SD_ARTWORK (
+    show_id TEXT NOT NULL,
+    type INTEGER NOT NULL,
+    url TEXT NOT NULL
+);
+CREATE INDEX SD_ARTWORK_SHOW ON SD_ARTWORK (show_id);

@@ -34,6 +34,8 @@ namespace NorveRix
         public string StarRating { get; set; } = "";
         public string Significance { get; set; } = "";
         public bool FirstRun { get; set; }
+        /// <summary>Artwork URL a guide source gave with the event, fetched only when needed.</summary>
+        public string DeferredArtwork { get; set; }
 
         private List<string> genres = new List<string>();
         private List<string> cast = new List<string>();
@@ -88,6 +90,8 @@ namespace NorveRix
                 w.WriteElementString("StarRating", StarRating ?? "");
                 w.WriteElementString("Significance", Significance ?? "");
                 w.WriteElementString("FirstRun", FirstRun ? "true" : "false");
+                if (DeferredArtwork != null)
+                    w.WriteElementString("DeferredArtwork", DeferredArtwork);
                 foreach (string genre in genres)
                     w.WriteElementString("Genre", genre);
                 foreach (string member in cast)
@@ -141,6 +145,7 @@ namespace NorveRix
                         case "StarRating": ev.StarRating = value; break;
                         case "Significance": ev.Significance = value; break;
                         case "FirstRun": ev.FirstRun = value == "true"; break;
+                        case "DeferredArtwork": ev.DeferredArtwork = value; break;
                         case "Genre": ev.genres.Add(value); break;
                         case "Cast": ev.cast.Add(value); break;
                         case "Crew": ev.crew.Add(value); break;

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using NorveRix;
+using TalneNia.Metadata;
 
 namespace TalneNia
 {
@@ -50,63 +53,134 @@ namespace TalneNia
 			get { return SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectURL", "https://json.schedulesdirect.org/20141201"); }
 		}
 
-		private string token = null;
+		private static string token = null;
+		private static DateTime tokenTime = DateTime.MinValue;
+		private static object tokenLock = new object();
 
 		public SchedulesDirectJSONEPGSource()
 		{
 		}
 
 		/// <summary>
-		/// A token for the stored account (the password is sent as its SHA-1, as the service
-		/// asks), or null when there is no account or the service refuses it.
+		/// The account name kept in /Settings/General/SchedulesDirectUsername, stored encrypted as
+		/// the XTVD source stores it; "" when none.
 		/// </summary>
-		private string GetAccountToken()
+		public static string GetStoredUsername()
 		{
-			if (token != null)
-				return token;
-			string username = SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectUsername", "").Trim();
-			string password = SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectPassword", "none");
-			if (username == "" || password == "none")
-				return null;
-			if (password.Length != 40)
+			return SchedulesDirectEPGSource.DecryptString(SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectUsername", ""), "PASSPHRASE_PLACEHOLDER");
+		}
+
+		private static string GetStoredPassword()
+		{
+			return SchedulesDirectEPGSource.DecryptString(SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectPassword", "none"), "PASSPHRASE_PLACEHOLDER");
+		}
+
+		/// <summary>
+		/// The token of the stored account, fetched again once it is 20 hours old (the service
+		/// keeps one for 24). Null when there is no account or the service refuses it; message
+		/// then holds why, in the service's words.
+		/// </summary>
+		public static string GetToken(out string message)
+		{
+			message = null;
+			lock (tokenLock)
 			{
-				using (SHA1 sha = SHA1.Create())
+				if (token != null && tokenTime.AddHours(20) > DateTime.Now)
+					return token;
+				token = null;
+				string username = GetStoredUsername().Trim();
+				string password = GetStoredPassword();
+				if (username == "" || password == "")
 				{
-					password = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(password))).Replace("-", "").ToLowerInvariant();
+					message = "No Schedules Direct account is set";
+					return null;
 				}
-			}
-			try
-			{
-				JObject request = new JObject();
-				request["username"] = username;
-				request["password"] = password;
-				using (WebClient2 wc = new WebClient2(30000))
+				if (password.Length != 40)
 				{
-					wc.Headers["Content-Type"] = "application/json";
-					JObject response = JObject.Parse(wc.UploadString(BASE_URL + "/token", request.ToString()));
+					using (SHA1 sha = SHA1.Create())
+					{
+						password = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(password))).Replace("-", "").ToLowerInvariant();
+					}
+				}
+				try
+				{
+					JObject request = new JObject();
+					request["username"] = username;
+					request["password"] = password;
+					JObject response = Send("POST", "/token", null, request.ToString());
 					if ((int?)response["code"] == 0)
+					{
 						token = (string)response["token"];
+						tokenTime = DateTime.Now;
+					}
 					else
-						Logger.Error("Schedules Direct refused the account: " + (string)response["message"]);
+					{
+						message = (string)response["message"];
+						Logger.Error("Schedules Direct refused the account: " + message);
+					}
+				}
+				catch (Exception ex)
+				{
+					message = ex.Message;
+					Logger.Error("Unable to reach Schedules Direct: " + ex.Message);
+				}
+				return token;
+			}
+		}
+
+		/// <summary>
+		/// Drops the token held and asks for another (after the service turned the old one down).
+		/// </summary>
+		public static string GetNewToken()
+		{
+			lock (tokenLock)
+			{
+				token = null;
+			}
+			string message;
+			return GetToken(out message);
+		}
+
+		/// <summary>
+		/// A request to the service; its JSON reply, also when it answers with an error status
+		/// (the reply then carries code and message).
+		/// </summary>
+		private static JObject Send(string method, string path, string token, string body)
+		{
+			using (WebClient2 wc = new WebClient2(60000))
+			{
+				wc.Encoding = Encoding.UTF8;
+				if (token != null)
+					wc.Headers["token"] = token;
+				try
+				{
+					if (body == null && method == "GET")
+						return JObject.Parse(wc.DownloadString(BASE_URL + path));
+					wc.Headers["Content-Type"] = "application/json";
+					return JObject.Parse(wc.UploadString(BASE_URL + path, method, body ?? ""));
+				}
+				catch (WebException ex)
+				{
+					if (ex.Response == null)
+						throw;
+					using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream()))
+					{
+						string text = reader.ReadToEnd();
+						if (!text.TrimStart().StartsWith("{"))
+							throw;
+						return JObject.Parse(text);
+					}
 				}
 			}
-			catch (Exception ex)
-			{
-				Logger.Error("Unable to reach Schedules Direct: " + ex.Message);
-			}
-			return token;
 		}
 
 		private JObject Get(string path)
 		{
-			string t = GetAccountToken();
+			string message;
+			string t = GetToken(out message);
 			if (t == null)
 				return null;
-			using (WebClient2 wc = new WebClient2(60000))
-			{
-				wc.Headers["token"] = t;
-				return JObject.Parse(wc.DownloadString(BASE_URL + path));
-			}
+			return Send("GET", path, t, null);
 		}
 
 		/// <summary>
@@ -179,6 +253,41 @@ namespace TalneNia
 				Logger.Error("Unable to load Schedules Direct lineup " + lineup.name + ": " + ex.Message);
 			}
 			return mappings;
+		}
+
+		/// <summary>
+		/// Fetches the service's artwork list for the event's show (or film) when none is kept
+		/// yet; true when some artwork is known for it.
+		/// </summary>
+		public bool GetArtwork(EPGEvent epgEvent)
+		{
+			if (epgEvent == null || epgEvent.UniqueID == null || epgEvent.UniqueID.Length < 10)
+				return false;
+			string id = epgEvent.UniqueID.StartsWith("MV") ? epgEvent.UniqueID : "SH" + epgEvent.UniqueID.Substring(2, 8) + "0000";
+			SchedulesDirectArtwork.Refresh(new List<string>() { id }).Wait();
+			return SchedulesDirectArtwork.GetArtwork(new MetadataEntity(null, null, epgEvent));
+		}
+
+		/// <summary>
+		/// Saves an image of the service (its URL carries the token) as filename.
+		/// </summary>
+		public bool DownloadArtwork(string sourceURL, string filename)
+		{
+			try
+			{
+				using (WebClient2 wc = new WebClient2(60000))
+				{
+					wc.DownloadFile(sourceURL, filename);
+				}
+				return true;
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Unable to download Schedules Direct artwork " + sourceURL + ": " + ex.Message);
+				if (File.Exists(filename))
+					File.Delete(filename);
+				return false;
+			}
 		}
 
 		public Channel CreateChannelFromMapping(SchedulesDirectMapping mapping)
