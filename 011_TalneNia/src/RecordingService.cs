@@ -574,7 +574,7 @@ namespace TalneNia
 		private static bool HasFutureListings()
 		{
 			return EPGManager.GetInstance().LoadListingByAdvancedRules(null, "1=1").Count > 0 ||
-				Channel.LoadAll().TrueForAll(c => c.EPGSource != "XMLTV");
+				Channel.LoadAll().TrueForAll(c => c.EPGSource != "XMLTV" && c.EPGSource != "Schedules Direct");
 		}
 
 		public bool SetEPGUpdateStatus(string status)
@@ -583,14 +583,46 @@ namespace TalneNia
 			return !shuttingDown;
 		}
 
+		/// <summary>
+		/// Starts a guide update now (unless one runs); false when one was already running.
+		/// </summary>
+		public bool UpdateEPGNow()
+		{
+			lock (this)
+			{
+				if (epgUpdating)
+					return false;
+				epgUpdating = true;
+			}
+			Task.Run(() => UpdateEPG());
+			return true;
+		}
+
+		/// <summary>
+		/// Each configured guide source in turn, its listings stored as it delivers them: XMLTV,
+		/// the Schedules Direct JSON service once it has an account, and the older XTVD download
+		/// once its lineups were fetched (schedulesdirect.xml).
+		/// </summary>
 		private void UpdateEPG()
 		{
 			try
 			{
 				Logger.Info("Updating the guide");
-				Dictionary<Channel, List<EPGEvent>> listings = new XmltvEPGSource().UpdateEPG(this);
-				EPGManager.GetInstance().SaveChannelListings(listings);
-				Logger.Info("Guide updated: " + listings.Values.Sum(l => l.Count) + " listings for " + listings.Count + " channels");
+				var sources = new List<(string name, Func<Dictionary<Channel, List<EPGEvent>>> update)>();
+				sources.Add(("XMLTV", () => new XmltvEPGSource().UpdateEPG(this)));
+				if (SchedulesDirectJSONEPGSource.GetStoredUsername() != "")
+					sources.Add(("Schedules Direct", () => new SchedulesDirectJSONEPGSource().UpdateEPG(this)));
+				if (File.Exists(SettingsHelper.GetInstance().GetDataDirectory() + "schedulesdirect.xml"))
+					sources.Add(("Schedules Direct XTVD", () => new SchedulesDirectEPGSource().UpdateEPG(this)));
+				foreach (var source in sources)
+				{
+					if (!SetEPGUpdateStatus("Updating from " + source.name))
+						break;
+					Dictionary<Channel, List<EPGEvent>> listings = source.update();
+					EPGManager.GetInstance().SaveChannelListings(listings);
+					Logger.Info("Guide updated from " + source.name + ": " + listings.Values.Sum(l => l.Count) + " listings for " + listings.Count + " channels");
+				}
+				SetEPGUpdateStatus("");
 				RecordingServiceProxy proxy = RecordingServiceProxy.GetServiceInstance();
 				proxy.UpdateOneOffRecordings();
 				proxy.UpdateAllRecurringRecordings();

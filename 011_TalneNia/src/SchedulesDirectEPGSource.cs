@@ -32,7 +32,7 @@ namespace TalneNia
 
         protected virtual string getURL()
         {
-            return "http://webservices.schedulesdirect.tmsdatadirect.com/schedulesdirect/tvlistings/xtvdService";
+            return SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectXTVDURL", "http://webservices.schedulesdirect.tmsdatadirect.com/schedulesdirect/tvlistings/xtvdService");
         }
 
         public void UpdateCache(string username, string password)
@@ -777,7 +777,7 @@ namespace TalneNia
             return LoadChannelsUsingSAX(callback, start, end);
         }
 
-        private static string EncryptString(string Message, string Passphrase)
+        internal static string EncryptString(string Message, string Passphrase)
         {
             byte[] Results;
             System.Text.UTF8Encoding UTF8 = new System.Text.UTF8Encoding();
