@@ -436,7 +436,7 @@ namespace TalneNia
                                     cachedEvent.Genres.Add("Movie");
                                 }
                                 string time = (string)scheduleProperties["time"]; // Zulu time
-                                DateTime startTime = DateTime.ParseExact(time.Substring(0, time.Length - 1), "yyyy-MM-ddTHH:mm:ss", null);
+                                DateTime startTime = DateTime.SpecifyKind(DateTime.ParseExact(time.Substring(0, time.Length - 1), "yyyy-MM-ddTHH:mm:ss", null), DateTimeKind.Utc);
                                 cachedEvent.StartTime = startTime;
 
                                 string duration = (string)scheduleProperties["duration"];

@@ -8,6 +8,7 @@ using System.Net;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NorveRix;
 using TalneNia.Metadata;
@@ -146,6 +147,18 @@ namespace TalneNia
 		}
 
 		/// <summary>
+		/// JSON as the service wrote it: times stay text (UTC, with their "Z").
+		/// </summary>
+		private static JToken Parse(string json)
+		{
+			using (JsonTextReader reader = new JsonTextReader(new StringReader(json)))
+			{
+				reader.DateParseHandling = DateParseHandling.None;
+				return JToken.ReadFrom(reader);
+			}
+		}
+
+		/// <summary>
 		/// A request to the service; its JSON reply, also when it answers with an error status
 		/// (the reply then carries code and message).
 		/// </summary>
@@ -159,9 +172,9 @@ namespace TalneNia
 				try
 				{
 					if (body == null && method == "GET")
-						return JToken.Parse(wc.DownloadString(BASE_URL + path));
+						return Parse(wc.DownloadString(BASE_URL + path));
 					wc.Headers["Content-Type"] = "application/json";
-					return JToken.Parse(wc.UploadString(BASE_URL + path, method, body ?? ""));
+					return Parse(wc.UploadString(BASE_URL + path, method, body ?? ""));
 				}
 				catch (WebException ex)
 				{
@@ -172,7 +185,7 @@ namespace TalneNia
 						string text = reader.ReadToEnd();
 						if (!text.TrimStart().StartsWith("{"))
 							throw;
-						return JToken.Parse(text);
+						return Parse(text);
 					}
 				}
 			}
@@ -526,7 +539,7 @@ namespace TalneNia
 			foreach (KeyValuePair<string, string> program in md5s)
 			{
 				string file = CacheDirectory() + program.Key + ".json";
-				JToken cached = File.Exists(file) ? JToken.Parse(File.ReadAllText(file)) : null;
+				JToken cached = File.Exists(file) ? Parse(File.ReadAllText(file)) : null;
 				if (cached != null && (string)cached["md5"] == program.Value)
 					programs[program.Key] = cached;
 				else
