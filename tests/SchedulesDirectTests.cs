@@ -30,7 +30,10 @@ namespace Tests
     ""lineups"": [ { ""lineup"": ""USA-IL60030-X"", ""name"": ""Lakeside Cable"", ""map"": [ { ""stationID"": ""20001"", ""channel"": ""5"" }, { ""stationID"": ""20002"", ""channel"": ""7"" }, { ""stationID"": ""20003"", ""channel"": ""9"" } ] } ] } ],
   ""stations"": [ { ""stationID"": ""20001"", ""name"": ""Harbour One"", ""callsign"": ""HBRONE"" }, { ""stationID"": ""20002"", ""name"": ""Ferry Two"", ""callsign"": ""FRYTWO"" },
                   { ""stationID"": ""20003"", ""name"": ""Field Nine"", ""callsign"": ""FLDNIN"" } ],
-  ""programs"": [ { ""programID"": ""EP000000010001"", ""title"": ""Harbour Lights"", ""episodeTitle"": ""Arrival"", ""description"": ""A new keeper comes."", ""season"": 1, ""episode"": 1, ""genres"": [ ""Drama"" ] },
+  ""programs"": [ { ""programID"": ""EP000000010001"", ""title"": ""Lantern Quay"", ""episodeTitle"": ""Arrival"", ""description"": ""A new keeper comes."", ""season"": 1, ""episode"": 1, ""genres"": [ ""Drama"" ],
+                    ""images"": [ { ""uri"": ""quay-poster.png"", ""width"": ""240"", ""height"": ""360"", ""aspect"": ""2x3"", ""category"": ""Banner-L1"", ""text"": ""yes"", ""tier"": ""Series"" },
+                                  { ""uri"": ""quay-wide.png"", ""width"": ""960"", ""height"": ""540"", ""aspect"": ""16x9"", ""category"": ""Iconic"", ""text"": ""no"", ""tier"": ""Series"" },
+                                  { ""uri"": ""quay-banner.png"", ""width"": ""480"", ""height"": ""270"", ""aspect"": ""16x9"", ""category"": ""Banner-L1"", ""text"": ""yes"", ""tier"": ""Series"" } ] },
                   { ""programID"": ""EP000000020002"", ""title"": ""Night Ferry"", ""episodeTitle"": ""Fog"", ""description"": ""Crossings after dark."", ""season"": 2, ""episode"": 3, ""genres"": [ ""Documentary"" ] },
                   { ""programID"": ""MV000000030000"", ""title"": ""The Quiet Field"", ""description"": ""A farmer listens for the rain."", ""year"": 2011 } ],
   ""airings"": [ { ""stationID"": ""20001"", ""programID"": ""EP000000010001"", ""airDateTime"": """ + at(60) + @""", ""duration"": 1800, ""new"": true },
@@ -49,6 +52,9 @@ namespace Tests
             File.Delete(data);
             Channel.DeleteAll(channels);
             SchedulesDirectJSONEPGSource.SetAccountCredentials("", "");
+            SettingsHelper.GetInstance().SetSetting("/Settings/General/ArtworkFromSchedulesDirect", false);
+            MetadataManager.GetInstance().SetMetadataPlugins(null);
+            TalneNia.Metadata.SchedulesDirectArtwork.ClearAll();
             File.Delete(SettingsHelper.GetInstance().GetDataDirectory() + "schedulesdirect.xml");
         }
 
@@ -132,7 +138,7 @@ namespace Tests
 
             Dictionary<string, List<EPGEvent>> guide = UpdateGuide("HARBOUR ONE", "Ferry Two");
             EPGEvent harbour = guide["HARBOUR ONE"].Single();
-            Assert.Equal(("Harbour Lights", "Arrival", 1, 1, true), (harbour.Title, harbour.Subtitle, harbour.Season, harbour.Episode, harbour.FirstRun));
+            Assert.Equal(("Lantern Quay", "Arrival", 1, 1, true), (harbour.Title, harbour.Subtitle, harbour.Season, harbour.Episode, harbour.FirstRun));
             Assert.Equal(hour.AddMinutes(60), harbour.StartTime.ToUniversalTime());
             Assert.Equal(hour.AddMinutes(90), harbour.EndTime.ToUniversalTime());
             Assert.Equal("Night Ferry", guide["Ferry Two"].Single().Title);
@@ -165,7 +171,27 @@ namespace Tests
             Assert.Contains("Movie", film.Genres);
             Assert.Equal(hour.AddMinutes(60), film.StartTime.ToUniversalTime());
             Assert.Equal(hour.AddMinutes(150), film.EndTime.ToUniversalTime());
-            Assert.Equal("Harbour Lights", guide["Harbour One"].Single().Title);
+            Assert.Equal("Lantern Quay", guide["Harbour One"].Single().Title);
+        }
+
+        [Fact]
+        public void RecordingOfAListedShowGetsItsArtworkFromTheService()
+        {
+            Start("[]");
+            SchedulesDirectJSONEPGSource.SetAccountCredentials("viewer@example.org", "lighthouse");
+            SettingsHelper.GetInstance().SetSetting("/Settings/General/ArtworkFromSchedulesDirect", true);
+            MetadataManager.GetInstance().SetMetadataPlugins(new Dictionary<string, IMetadataPlugin> { { "SD", new TalneNia.Metadata.SchedulesDirectMetadataPlugin() } });
+            EPGEvent evt = new EPGEvent() { Title = "Lantern Quay", UniqueID = "EP000000010001", StartTime = hour, EndTime = hour.AddMinutes(30) };
+            ScheduledRecording recording = new ScheduledRecording() { Name = evt.Title, StartTime = evt.StartTime, EndTime = evt.EndTime, CachedEventDetails = evt.ToString() };
+
+            MetadataEntity entity = MetadataManager.GetInstance().GetMetadataEntity(recording);
+            string shows = TestEnvironment.UserData + "media" + Path.DirectorySeparatorChar + "shows" + Path.DirectorySeparatorChar;
+            Assert.Equal(shows + "Lantern Quay.png", entity.posterURL);
+            Assert.Equal(shows + "Lantern Quay.landscape.png", entity.landscapeURL);
+            byte[] poster = File.ReadAllBytes(entity.posterURL);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, poster.Take(4));
+            Assert.Equal(360, (poster[20] << 24) | (poster[21] << 16) | (poster[22] << 8) | poster[23]);
+            Assert.True(File.Exists(entity.fanartURL));
         }
     }
 }

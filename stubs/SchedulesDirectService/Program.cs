@@ -140,7 +140,7 @@ static class Program
 		{
 			string file = path.Substring(7);
 			JsonNode image = Array("programs").SelectMany(p => p["images"] as JsonArray ?? new JsonArray()).FirstOrDefault(i => (string)i["uri"] == file);
-			return image == null ? Reply(5000, "IMAGE_NOT_FOUND", "Image not found: " + file) : Render(file, (int)image["width"], (int)image["height"]);
+			return image == null ? Reply(5000, "IMAGE_NOT_FOUND", "Image not found: " + file) : Render(file, int.Parse(image["width"].ToString()), int.Parse(image["height"].ToString()));
 		}
 		if (path == "/status")
 		{
