@@ -100,12 +100,10 @@ namespace TalneNia
 					message = "No Schedules Direct account is set";
 					return null;
 				}
-				if (password.Length != 40)
+				// The service takes the password as its SHA-1.
+				using (SHA1 sha = SHA1.Create())
 				{
-					using (SHA1 sha = SHA1.Create())
-					{
-						password = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(password))).Replace("-", "").ToLowerInvariant();
-					}
+					password = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(password))).Replace("-", "").ToLowerInvariant();
 				}
 				try
 				{
