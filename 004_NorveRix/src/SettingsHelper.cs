@@ -485,6 +485,8 @@ namespace NorveRix
 					// the master file again.
 					System.IO.File.Move(config_filename, config_filename + ".old");
 					System.IO.File.Move(config_filename + ".new", config_filename);
+					// Its own write is no change from outside: CheckForConfigUpdate must not reload it.
+					lastFileWriteTime = new FileInfo(config_filename).LastWriteTimeUtc;
 				}
 				catch (System.Exception)
 				{

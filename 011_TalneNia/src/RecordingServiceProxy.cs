@@ -31,7 +31,11 @@ namespace TalneNia
 		public static RecordingServiceProxy GetServiceInstance()
 		{
 			if (serviceInstance == null)
+			{
 				serviceInstance = new RecordingServiceProxy(new RecordingRemote());
+				// In the server process the request handlers and web sessions schedule through it.
+				ScheduleHelperFactory.SetScheduleHelper(serviceInstance);
+			}
 			return serviceInstance;
 		}
 

@@ -533,8 +533,8 @@ namespace IXDELIA
                     // Limits the recording service to existing devices while recurring recordings
                     // are recalculated.
                     SettingsHelper.GetInstance().SetSetting("/onlyexistingdevices", true);
-                    TalneNia.RecordingService recordingService = new TalneNia.RecordingService();
-                    recordingService.Startup();
+                    TalneNia.RecordingService recurringService = new TalneNia.RecordingService();
+                    recurringService.Startup();
                     TalneNia.RecordingServiceProxy.GetServiceInstance().UpdateAllRecurringRecordings();
                     return;
                 }

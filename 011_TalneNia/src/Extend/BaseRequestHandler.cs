@@ -177,7 +177,9 @@ namespace TalneNia.Extend
                 if (i > 0)
                     result.Append(",\r\n");
                 result.Append("  {\"id\": ").Append(channels[i].OID).Append(", \"name\": \"").Append(EscapeForJSON(channels[i].Name));
-                result.Append("\", \"numberFormatted\": \"").Append(EscapeForJSON(channels[i].FormattedNumber)).Append("\"}");
+                result.Append("\", \"numberFormatted\": \"").Append(EscapeForJSON(channels[i].FormattedNumber));
+                // The tuning summary setting.scan.save matches a scanned channel by.
+                result.Append("\", \"details\": \"").Append(EscapeForJSON(channels[i].Mappings.Count > 0 ? channels[i].Mappings[0].ReadableSummary(false) : "")).Append("\"}");
             }
             return result.Append("\r\n]\r\n").ToString();
         }

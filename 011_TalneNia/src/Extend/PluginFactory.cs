@@ -27,6 +27,7 @@ namespace TalneNia.Extend
             // Each handler's constructor also sets its own GetInstance().
             handlers["session"] = new SessionRequestHandler();
             handlers["recording"] = new RecordingRequestHandler();
+            handlers["setting"] = new SettingsRequestHandler();
             handlers["system"] = SystemRequestHandler.GetInstance();
             handlers["channel"] = ChannelRequestHandler.GetInstance();
             handlers["vod"] = VODRequestHandler.GetInstance();
