@@ -2,7 +2,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Text;
 using NorveRix;
@@ -14,10 +18,11 @@ using SkiaSharp;
 namespace LandaRia.Playback
 {
   /// <summary>
-  /// Drives an external mpv process embedded in a host window, talking JSON over a named pipe; most
-  /// controls are no-ops, fixed values or throw NotSupportedException.
+  /// Drives an external mpv process embedded in a host window, talking JSON over a named pipe (a
+  /// Unix socket off Windows); controls it does not pass on are no-ops or throw
+  /// NotSupportedException.
   /// </summary>
-  public class MPVPlaybackHelper : IExtendedPlaybackProxy
+  public class MPVPlaybackHelper : IPlaybackProxy
   {
     Process child;
     IntPtr hwnd;
@@ -26,9 +31,12 @@ namespace LandaRia.Playback
     // The name of the control pipe
     string pipeName;
 
-    NamedPipeClientStream pipeClient;
+    Stream pipeClient;
 
     private double playbackPosition;
+    private double duration = 1;
+    private bool paused;
+    private static bool windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
     // JSON IPC
     byte[] eventBuffer = new byte[1024];
@@ -38,7 +46,7 @@ namespace LandaRia.Playback
     {
       // Full pipe path for mpv's --input-ipc-server; the client connects by the bare GUID, since
       // NamedPipeClientStream adds the \\.\pipe\ prefix itself.
-      pipeName = @"\\.\pipe\" + guid.ToString();
+      pipeName = windows ? @"\\.\pipe\" + guid.ToString() : Path.Combine(Path.GetTempPath(), "mpv-" + guid.ToString());
     }
 
     string lastOSDHash = "";
@@ -63,15 +71,22 @@ namespace LandaRia.Playback
         if (ar.IsCompleted)
         {
           int read = pipeClient.EndRead(ar);
+          if (read == 0)
+          {
+            // mpv closed its end: the file or stream has ended.
+            Stop();
+            return;
+          }
           // Assumes one read holds exactly one JSON message; a message longer than the 1024-byte
           // buffer or two messages in one read fail to parse and are dropped by the inner catch.
           string result = System.Text.Encoding.ASCII.GetString(eventBuffer, 0, read);
           Logger.Debug("IPC: " + result);
 
+          foreach (string line in result.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
           try
           {
 
-            JObject ev = JObject.Parse(result);
+            JObject ev = JObject.Parse(line);
             JToken value = ev.GetValue("event");
             if ((string)value == "property-change")
             {
@@ -83,6 +98,10 @@ namespace LandaRia.Playback
                 // Only property-change events for playback-time update the cached position;
                 // command replies are just logged.
                 playbackPosition = (Double)value;
+              }
+              else if ((string)value == "duration" && ev.GetValue("data").Type != JTokenType.Null)
+              {
+                duration = (Double)ev.GetValue("data");
               }
             }
             else
@@ -100,6 +119,11 @@ namespace LandaRia.Playback
       }
       catch (Exception e)
       {
+        if (child == null)
+        {
+          // the pipe was closed by Stop
+          return;
+        }
         Logger.Error(e.ToString());
         // Rethrowing here propagates on the I/O completion thread, not the caller's.
         throw;
@@ -127,22 +151,20 @@ namespace LandaRia.Playback
     {
       reason = "";
       string cmdArgs = "";
-      cmdArgs = cmdArgs + "--wid=" + hwnd.ToInt64() + " ";
+      cmdArgs = cmdArgs + "--wid=" + hwnd.ToInt64() + " --input-vo-keyboard=no --no-input-cursor ";
       cmdArgs = cmdArgs + "--input-ipc-server=" + pipeName + " ";
       cmdArgs = cmdArgs + "\"" + filename + "\"";
 
-      ProcessStartInfo processInfo = new ProcessStartInfo(@"C:\Dev\MPV\mpv.exe", cmdArgs);
+      this.hwnd = hwnd;
+      ProcessStartInfo processInfo = new ProcessStartInfo(GetMPVPath(), cmdArgs);
+      processInfo.UseShellExecute = false;
       child = Process.Start(processInfo);
       // Waits for mpv to reach its message loop so the IPC pipe is likely created before Connect.
-      child.WaitForInputIdle();
-
-      pipeClient = new NamedPipeClientStream(".", guid.ToString(), PipeDirection.InOut, PipeOptions.None, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-
-      // Throws TimeoutException if the pipe does not appear within 2000 ms.
-      pipeClient.Connect(2000);
+      ConnectPipe();
       pipeClient.BeginRead(eventBuffer, 0, eventBuffer.Length, ReadCallback, this);
 
-      SendCommand("{ \"command\": [\"get_property\", \"duration\"] }");
+      SendCommand("{ \"command\": [\"observe_property\", 1, \"duration\"] }");
+      SendCommand("{ \"command\": [\"observe_property\", 2, \"playback-time\"] }");
 
       return true;
     }
@@ -151,20 +173,97 @@ namespace LandaRia.Playback
     {
       reason = "";
       string cmdArgs = "";
-      cmdArgs = cmdArgs + "--wid=" + hwnd.ToInt64() + " ";
+      cmdArgs = cmdArgs + "--wid=" + hwnd.ToInt64() + " --input-vo-keyboard=no --no-input-cursor ";
       cmdArgs = cmdArgs + "--input-ipc-server=" + pipeName + " ";
       // Strips the LIVE& marker so mpv receives a plain path or URL.
       cmdArgs = cmdArgs + "\"" + filename.Replace("LIVE&", "") + "\"";
 
-      ProcessStartInfo processInfo = new ProcessStartInfo(@"C:\Dev\MPV\mpv.exe", cmdArgs);
+      this.hwnd = hwnd;
+      ProcessStartInfo processInfo = new ProcessStartInfo(GetMPVPath(), cmdArgs);
+      processInfo.UseShellExecute = false;
       child = Process.Start(processInfo);
-      child.WaitForInputIdle();
-
-      pipeClient = new NamedPipeClientStream(".", guid.ToString(), PipeDirection.InOut, PipeOptions.None, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-
-      pipeClient.Connect(2000);
+      ConnectPipe();
       pipeClient.BeginRead(eventBuffer, 0, eventBuffer.Length, ReadCallback, this);
       return true;
+    }
+
+    /// <summary>
+    /// mpv from the PATH off Windows; the setting points elsewhere.
+    /// </summary>
+    private static string GetMPVPath()
+    {
+      return SettingsHelper.GetInstance().GetSetting("/Settings/Playback/MPVPath", windows ? @"C:\Dev\MPV\mpv.exe" : "mpv");
+    }
+
+    /// <summary>
+    /// Throws TimeoutException if the pipe (or socket) does not appear within 2000 ms.
+    /// </summary>
+    private void ConnectPipe()
+    {
+      if (windows)
+      {
+        // Waits for mpv to reach its message loop so the IPC pipe is likely created before Connect.
+        child.WaitForInputIdle();
+        NamedPipeClientStream pipe = new NamedPipeClientStream(".", guid.ToString(), PipeDirection.InOut, PipeOptions.None, System.Security.Principal.TokenImpersonationLevel.Impersonation);
+        pipe.Connect(2000);
+        pipeClient = pipe;
+        return;
+      }
+      DateTime until = DateTime.Now.AddMilliseconds(2000);
+      while (true)
+      {
+        Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        try
+        {
+          socket.Connect(new UnixSocketEndPoint(pipeName));
+          pipeClient = new NetworkStream(socket, true);
+          return;
+        }
+        catch (SocketException)
+        {
+          socket.Close();
+          if (DateTime.Now > until || child.HasExited)
+          {
+            throw new TimeoutException("mpv IPC socket " + pipeName + " did not appear");
+          }
+          System.Threading.Thread.Sleep(50);
+        }
+      }
+    }
+
+    /// <summary>
+    /// An AF_UNIX address (sockaddr_un: family, then the path NUL-terminated) for Socket.Connect.
+    /// </summary>
+    private class UnixSocketEndPoint : EndPoint
+    {
+      private string path;
+
+      public UnixSocketEndPoint(string path)
+      {
+        this.path = path;
+      }
+
+      public override AddressFamily AddressFamily
+      {
+        get { return AddressFamily.Unix; }
+      }
+
+      public override SocketAddress Serialize()
+      {
+        byte[] bytes = Encoding.UTF8.GetBytes(path);
+        SocketAddress address = new SocketAddress(AddressFamily.Unix, 2 + bytes.Length + 1);
+        for (int i = 0; i < bytes.Length; i++)
+        {
+          address[2 + i] = bytes[i];
+        }
+        address[2 + bytes.Length] = 0;
+        return address;
+      }
+
+      public override EndPoint Create(SocketAddress socketAddress)
+      {
+        return new UnixSocketEndPoint(path);
+      }
     }
 
     public void DecreaseVolume()
@@ -201,12 +300,12 @@ namespace LandaRia.Playback
 
     public double GetDuration()
     {
-      return 1;
+      return duration;
     }
 
     public double GetPosition()
     {
-      return 0;
+      return playbackPosition;
     }
 
     public ProxyType GetProxyType()
@@ -216,7 +315,7 @@ namespace LandaRia.Playback
 
     public double GetStart()
     {
-      throw new NotSupportedException();
+      return 0;
     }
 
     public List<string> GetSubtitleStreamList()
@@ -250,7 +349,7 @@ namespace LandaRia.Playback
 
     public bool IsPaused()
     {
-      return false;
+      return paused;
     }
 
     public void Mute()
@@ -259,10 +358,14 @@ namespace LandaRia.Playback
 
     public void Pause()
     {
+      paused = true;
+      SendCommand("{ \"command\": [\"set_property\", \"pause\", true] }");
     }
 
     public void Play()
     {
+      paused = false;
+      SendCommand("{ \"command\": [\"set_property\", \"pause\", false] }");
     }
 
     public void SetAspectRatioMode(string mode)
@@ -281,6 +384,7 @@ namespace LandaRia.Playback
 
     public void SetPosition(double position)
     {
+      SendCommand("{ \"command\": [\"set_property\", \"playback-time\", " + position.ToString(System.Globalization.CultureInfo.InvariantCulture) + "] }");
     }
 
     public void SetSubtitleStream(string streamXML)
@@ -294,11 +398,14 @@ namespace LandaRia.Playback
 
     public void Stop()
     {
-      // If the player already exited, child and pipeClient are left set and only the controller is
-      // notified.
-      if ((child != null) && (!child.HasExited))
+      // Once mpv has gone (killed here or ended on its own) child and pipeClient are cleared, and
+      // the controller is notified.
+      if (child != null)
       {
-        child.Kill();
+        if (!child.HasExited)
+        {
+          child.Kill();
+        }
         // Clearing child before closing the pipe makes a pending ReadCallback return without
         // re-arming.
         child = null;
@@ -306,8 +413,6 @@ namespace LandaRia.Playback
         pipeClient = null;
 
       }
-      // Uses the hwnd field, which PlayFile and PlayLiveStream never assign, so it stays
-      // IntPtr.Zero.
       ControllerForm.GetInstance().PlayerStopped(hwnd);
     }
 
