@@ -152,6 +152,11 @@ namespace LandaRia.Playback
       reason = "";
       string cmdArgs = "";
       cmdArgs = cmdArgs + "--wid=" + hwnd.ToInt64() + " --input-vo-keyboard=no --no-input-cursor ";
+      if (!windows)
+      {
+        // Outputs that draw into the given X window, best first.
+        cmdArgs = cmdArgs + "--vo=gpu,xv,x11 ";
+      }
       cmdArgs = cmdArgs + "--input-ipc-server=" + pipeName + " ";
       cmdArgs = cmdArgs + "\"" + filename + "\"";
 
@@ -174,9 +179,26 @@ namespace LandaRia.Playback
       reason = "";
       string cmdArgs = "";
       cmdArgs = cmdArgs + "--wid=" + hwnd.ToInt64() + " --input-vo-keyboard=no --no-input-cursor ";
+      if (!windows)
+      {
+        // Outputs that draw into the given X window, best first.
+        cmdArgs = cmdArgs + "--vo=gpu,xv,x11 ";
+      }
       cmdArgs = cmdArgs + "--input-ipc-server=" + pipeName + " ";
       // Strips the LIVE& marker so mpv receives a plain path or URL.
-      cmdArgs = cmdArgs + "\"" + filename.Replace("LIVE&", "") + "\"";
+      string target = filename.Replace("LIVE&", "");
+      if (File.Exists(target) || !target.Contains("://"))
+      {
+        // A live buffer file the server is still writing: mpv reads it as it grows once it
+        // holds enough to recognise the format (up to 10 s).
+        DateTime until = DateTime.Now.AddSeconds(10);
+        while (DateTime.Now < until && (!File.Exists(target) || new FileInfo(target).Length < 256 * 1024))
+        {
+          System.Threading.Thread.Sleep(200);
+        }
+        target = "appending://" + target;
+      }
+      cmdArgs = cmdArgs + "\"" + target + "\"";
 
       this.hwnd = hwnd;
       ProcessStartInfo processInfo = new ProcessStartInfo(GetMPVPath(), cmdArgs);
