@@ -33,6 +33,12 @@ namespace LandaRia
 			PluginRegistry.GetInstance();
 			PlaybackProxyFactory.SetFactory(new MPVPlaybackProxyFactory());
 
+			// A screen's fault in one key or click is logged; the window stays up.
+			Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+			Application.ThreadException += delegate (object sender, System.Threading.ThreadExceptionEventArgs e)
+			{
+				Logger.Error(e.Exception.ToString());
+			};
 			Application.EnableVisualStyles();
 			Application.Run(new ControllerForm());
 		}
