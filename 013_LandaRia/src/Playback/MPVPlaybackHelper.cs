@@ -154,8 +154,9 @@ namespace LandaRia.Playback
       cmdArgs = cmdArgs + "--wid=" + hwnd.ToInt64() + " --input-vo-keyboard=no --no-input-cursor ";
       if (!windows)
       {
-        // Outputs that draw into the given X window, best first.
-        cmdArgs = cmdArgs + "--vo=gpu,xv,x11 ";
+        // Outputs that draw into the given X window, best first; with no sound device the
+        // audio goes nowhere rather than stopping playback.
+        cmdArgs = cmdArgs + "--vo=gpu,xv,x11 --ao=pulse,alsa,null ";
       }
       cmdArgs = cmdArgs + "--input-ipc-server=" + pipeName + " ";
       cmdArgs = cmdArgs + "\"" + filename + "\"";
@@ -181,8 +182,9 @@ namespace LandaRia.Playback
       cmdArgs = cmdArgs + "--wid=" + hwnd.ToInt64() + " --input-vo-keyboard=no --no-input-cursor ";
       if (!windows)
       {
-        // Outputs that draw into the given X window, best first.
-        cmdArgs = cmdArgs + "--vo=gpu,xv,x11 ";
+        // Outputs that draw into the given X window, best first; with no sound device the
+        // audio goes nowhere rather than stopping playback.
+        cmdArgs = cmdArgs + "--vo=gpu,xv,x11 --ao=pulse,alsa,null ";
       }
       cmdArgs = cmdArgs + "--input-ipc-server=" + pipeName + " ";
       // Strips the LIVE& marker so mpv receives a plain path or URL.
