@@ -149,3 +149,12 @@ CREATE TABLE EXTRA_RECORDER (
     device_identifier TEXT NOT NULL DEFAULT '',
     max_connections INTEGER NOT NULL DEFAULT 1
 );
+
+-- Resume points (TalneNia.PlaybackPositionHelper), keyed by the file's bare name.
+CREATE TABLE PLAYBACK_POSITION (
+    oid INTEGER PRIMARY KEY AUTOINCREMENT,
+    filename TEXT NOT NULL,
+    position INTEGER NOT NULL DEFAULT 0,
+    duration INTEGER NOT NULL DEFAULT 0,
+    last_watched DATETIME NOT NULL
+);

@@ -51,8 +51,10 @@ namespace TalneNia
       {
         try
         {
+          // Interrupted in its wait for the child, the thread leaves through its catch and runs
+          // no later step.
           if (workerThread != null && workerThread.IsAlive)
-            workerThread.Abort();
+            workerThread.Interrupt();
           workerThread = null;
         }
         catch { }

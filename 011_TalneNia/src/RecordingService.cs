@@ -443,6 +443,7 @@ namespace TalneNia
 				recording.Save();
 				activeRecordings[recording.OID] = new ActiveRecording() { recording = recording, source = source, handle = handle };
 				lastRecordingListChangeTime = DateTime.UtcNow;
+				StartParallelExtraction(filename);
 				return;
 			}
 
@@ -475,6 +476,8 @@ namespace TalneNia
 			recording.FailureReason = size > 0 ? "" : (reason ?? "No data received");
 			recording.Save();
 			Logger.Info("Recording " + recording.Name + " ended: " + recording.Status + " (" + size + " bytes)");
+			if (recording.Status == RecordingStatus.Completed)
+				PostProcessing.Start(recording);
 
 			if (recording.Status == RecordingStatus.Completed && recording.RecurrenceOID != 0)
 			{
@@ -795,10 +798,12 @@ namespace TalneNia
 
 		/// <summary>
 		/// Stops the recording if it is in progress, and removes its file (and the files beside it
-		/// that share its name) and its row.
+		/// that share its name) and its row. A file that cannot go yet (being played) is deleted
+		/// later by LazyDelete.
 		/// </summary>
 		public void DeleteRecording(ScheduledRecording scheduledRecording)
 		{
+			PostProcessing.TerminateProcessing(scheduledRecording.Filename ?? "");
 			lock (this)
 			{
 				if (activeRecordings.ContainsKey(scheduledRecording.OID))
@@ -814,8 +819,17 @@ namespace TalneNia
 						string directory = Path.GetDirectoryName(scheduledRecording.Filename);
 						if (Directory.Exists(directory))
 						{
-							foreach (string file in Directory.GetFiles(directory, Path.GetFileName(scheduledRecording.Filename) + "*"))
-								File.Delete(file);
+							foreach (string file in Directory.GetFiles(directory, Path.GetFileNameWithoutExtension(scheduledRecording.Filename) + ".*"))
+							{
+								try
+								{
+									File.Delete(file);
+								}
+								catch (Exception)
+								{
+									LazyDelete.GetInstance().Delete(file);
+								}
+							}
 							if (Directory.GetFileSystemEntries(directory).Length == 0 && directory.TrimEnd(Path.DirectorySeparatorChar) != GetRecordingDirectory(null).TrimEnd(Path.DirectorySeparatorChar))
 								Directory.Delete(directory);
 						}
@@ -891,7 +905,28 @@ namespace TalneNia
 			ScheduledRecording recording = ScheduledRecording.LoadByOID(recordingOID);
 			if (recording == null || !File.Exists(recording.Filename))
 				return;
-			TalneNia.Utility.ProcessHelper.Start("ffmpeg", "-y -loglevel error -i \"" + recording.Filename + "\" -vf fps=1/10,scale=320:-1 -f image2pipe -c:v mjpeg \"" + recording.Filename + ".thumbnails\"");
+			ThumbnailExtractor.StartThumbnailExtraction(recording.Filename);
+		}
+
+		/// <summary>
+		/// With ExtractThumbnails "parallel" the thumbnails, and with GenerateTiming the timing
+		/// index, are made while the recording is written (PostProcessing makes them for "post"),
+		/// from when its first data has arrived.
+		/// </summary>
+		private static void StartParallelExtraction(string filename)
+		{
+			if (SettingsHelper.GetInstance().GetSetting("/Settings/Recording/ExtractThumbnails", "parallel") != "parallel")
+				return;
+			Task.Run(() =>
+			{
+				for (int i = 0; i < 60 && !(File.Exists(filename) && new FileInfo(filename).Length > 0); i++)
+					Thread.Sleep(1000);
+				if (!File.Exists(filename))
+					return;
+				if (SettingsHelper.GetInstance().GetSetting("/Settings/Recording/GenerateTiming", true))
+					TimingExtractor.StartTimingExtraction(filename, false);
+				ThumbnailExtractor.StartThumbnailExtraction(filename);
+			});
 		}
 
 		/// <summary>

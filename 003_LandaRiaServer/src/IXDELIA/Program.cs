@@ -683,6 +683,8 @@ namespace IXDELIA
 
             //Force the locator service to create itself and begin scanning for services
             TalneNia.LocatorService.GetInstance();
+            // The client stream listener (on /Settings/Recording/ServerPort when not 0).
+            TalneNia.ClientStreaming.GetInstance();
 
             // Windows only. At most one background scan starts: on the first DVB-T or SAT>IP
             // digital recorder, after which the loop breaks. The scan runs under a temporary

@@ -35,6 +35,7 @@ namespace TalneNia.Streaming
         Socket conn;
         bool shutdown = false;
         int referenceCount = 0;
+        string failure;
 
         public TranscodedStream()
         {
@@ -62,9 +63,9 @@ namespace TalneNia.Streaming
         private void WorkerThread()
         {
             string tmp = SettingsHelper.GetInstance().GetSetting("/Settings/Recording/RecordingDirectory", @"C:\temp\");
-            if (!tmp.EndsWith(@"\"))
+            if (!tmp.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                tmp += @"\";
+                tmp += Path.DirectorySeparatorChar;
             }
 
             string client = "default";
@@ -215,7 +216,8 @@ namespace TalneNia.Streaming
                 }
 
                 transcoder = new Native.Transcoder();
-                transcoder.Transcode(IntPtr.Zero, path, transcodedTargetFile, mapping.serviceType, widthInt, heightInt, bitrate, ref sid);
+                if (!transcoder.Transcode(IntPtr.Zero, path, transcodedTargetFile, mapping.serviceType, widthInt, heightInt, bitrate, ref sid))
+                    throw new Exception("Transcoder failed: " + sid);
 
                 File.Open(transcodedTargetFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite);
                 Logger.Debug("Transcoder started");
@@ -246,6 +248,7 @@ namespace TalneNia.Streaming
             catch (Exception ex)
             {
                 Logger.Debug("Unexpected error transcoding stream: " + ex.ToString());
+                failure = ex.Message;
                 waitHandle.Set();
             }
             transcoder.Stop();
@@ -254,7 +257,7 @@ namespace TalneNia.Streaming
 
         /// <summary>
         /// Only the first call starts the worker and blocks until it signals. Later calls just
-        /// overwrite the fields. Always returns true with an empty reason.
+        /// overwrite the fields. Returns false with the reason when the transcoder could not start.
         /// </summary>
         public bool StartTranscodedTV(Socket conn, Channel channel, string transcodedTargetFile,
             Dictionary<string, string> parameters, out string reason)
@@ -274,6 +277,11 @@ namespace TalneNia.Streaming
                 waitHandle.WaitOne();
             }
 
+            if (failure != null)
+            {
+                reason = failure;
+                return false;
+            }
             return true;
         }
 
