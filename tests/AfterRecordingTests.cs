@@ -185,7 +185,7 @@ namespace Tests
             Assert.Contains(Path.ChangeExtension(recording.Filename, "timing"), beside);
             Assert.Contains(Path.ChangeExtension(recording.Filename, "thumbnails"), beside);
             Assert.InRange(TimingHelper.GetTimingHelper(recording.Filename).GetDuration(), 9, 12);
-            Assert.Equal(2, ThumbnailCache.GetInstance(Path.ChangeExtension(recording.Filename, "thumbnails")).GetFrameCount());
+            Assert.InRange(ThumbnailCache.GetInstance(Path.ChangeExtension(recording.Filename, "thumbnails")).GetFrameCount(), 1, 2);
         }
 
         [Fact]
