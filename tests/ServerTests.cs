@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using NorveRix;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The server program (003) started on a free port with the tests' user data, so it shares
+    /// their database, as the desktop client does.
+    /// </summary>
+    public sealed class ServerProcess : IDisposable
+    {
+        public readonly int Port = StandIn.FreePort();
+        private readonly Process process;
+
+        public ServerProcess()
+        {
+            SettingsHelper settings = SettingsHelper.GetInstance();
+            settings.SetSetting("/Settings/WebServer/Port", Port.ToString());
+            settings.SetSetting("/Settings/WebServer/Password", ServerTests.MD5("secret"));
+            settings.SetSetting("/Settings/WebServer/LocatorProbeAddress", "127.0.0.1");
+            settings.SetSetting("/Settings/Recording/RecordingDirectory", TestEnvironment.UserData);
+            settings.SetSetting("/Settings/Recording/LiveTVBufferDirectory", TestEnvironment.UserData);
+            settings.Save();
+
+            // The server's own output folder (its wwwroot and data), beside this build's configuration.
+            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+            string server = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "003_LandaRiaServer", "bin", configuration, "net10.0", "LandaRiaServer"));
+            ProcessStartInfo psi = new ProcessStartInfo(server);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.RedirectStandardError = true;
+            psi.Environment.Remove("LANDARIA_DATADIR");
+            // The address the locator reports.
+            psi.Environment["HOST_IP"] = "127.0.0.1";
+            process = Process.Start(psi);
+            StringBuilder output = new StringBuilder();
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            DateTime giveUp = DateTime.Now.AddSeconds(60);
+            using (HttpClient client = new HttpClient())
+            {
+                while (true)
+                {
+                    try
+                    {
+                        if (client.GetAsync(Url + "api/GetServerStatus").Result.IsSuccessStatusCode)
+                            return;
+                    }
+                    catch (AggregateException) { }
+                    if (process.HasExited || DateTime.Now > giveUp)
+                        throw new InvalidOperationException("the server did not start: " + output);
+                    Thread.Sleep(250);
+                }
+            }
+        }
+
+        public string Url
+        {
+            get { return "http://127.0.0.1:" + Port + "/"; }
+        }
+
+        public void Dispose()
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+    }
+
+    public class ServerTests : IClassFixture<ServerProcess>
+    {
+        private readonly ServerProcess server;
+        private readonly CookieContainer cookies = new CookieContainer();
+        private readonly HttpClient client;
+
+        public ServerTests(ServerProcess server)
+        {
+            this.server = server;
+            client = new HttpClient(new HttpClientHandler { CookieContainer = cookies, AllowAutoRedirect = false });
+            client.BaseAddress = new Uri(server.Url);
+        }
+
+        public static string MD5(string text)
+        {
+            return Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(text))).ToLower();
+        }
+
+        private string Get(string path, out HttpStatusCode status, out string location)
+        {
+            HttpResponseMessage response = client.GetAsync(path).Result;
+            status = response.StatusCode;
+            location = response.Headers.Location == null ? null : response.Headers.Location.ToString();
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>
+        /// The login page's exchange: the salt from the redirect, then md5(salt:user:md5(password)).
+        /// Returns where the server sends the browser.
+        /// </summary>
+        private string LogIn(string password)
+        {
+            HttpStatusCode status;
+            string location;
+            Get("login.html", out status, out location);
+            string salt = location.Substring(location.IndexOf("salt=") + 5);
+            Get("login.html?hash=" + MD5(salt + ":admin:" + MD5(password)) + "&remember=false", out status, out location);
+            Assert.Equal(HttpStatusCode.Redirect, status);
+            return location;
+        }
+
+        [Fact]
+        public void PagesSitBehindTheLoginAndAWrongPasswordIsRefused()
+        {
+            HttpStatusCode status;
+            string location;
+            Get("index.html", out status, out location);
+            Assert.Equal(HttpStatusCode.Redirect, status);
+            Assert.StartsWith("login.html?salt=", location);
+
+            Assert.Contains("message=Login%20Failed", LogIn("wrong"));
+            Get("settings.html", out status, out location);
+            Assert.Equal(HttpStatusCode.Redirect, status);
+
+            Assert.DoesNotContain("login", LogIn("secret"));
+            string page = Get("settings.html", out status, out location);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains("setting.devices", page);
+            Assert.Equal(HttpStatusCode.OK, client.GetAsync("js/md5.min.js").Result.StatusCode);
+        }
+
+        [Fact]
+        public void TheServiceAnswersForTheLoggedInSessionOnly()
+        {
+            HttpStatusCode status;
+            string location;
+            Assert.Contains("\"stat\":\"failed\"", Get("service?method=channel.list&format=json", out status, out location));
+
+            LogIn("secret");
+            string channels = Get("service?method=channel.list&format=json", out status, out location);
+            Assert.Contains("\"stat\":\"ok\"", channels);
+            Assert.Contains("\"devices\"", Get("service/services?method=system.status&format=json", out status, out location));
+        }
+
+        [Fact]
+        public void TheLocalApiReportsTheEngine()
+        {
+            HttpStatusCode status;
+            string location;
+            string reply = Get("api/GetServerStatus", out status, out location);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains("Status", reply);
+        }
+
+        [Fact]
+        public void AChannelIconIsServedWhenItsFileExists()
+        {
+            Channel channel = new Channel { Name = "Icon Channel" };
+            channel.SetChannelMapping(1, new ChannelMapping(1, 7, "<tuning><type>IPTV</type></tuning>", 1, ""));
+            Channel.SaveAll(new List<Channel> { channel });
+            HttpStatusCode status;
+            string location;
+            Get("icon/" + channel.OID, out status, out location);
+            Assert.Equal(HttpStatusCode.NotFound, status);
+
+            string icons = TestEnvironment.UserData + "media" + Path.DirectorySeparatorChar + "channels" + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(icons);
+            File.WriteAllBytes(icons + "Icon Channel.png", new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' });
+            HttpResponseMessage response = client.GetAsync("icon/" + channel.OID).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(4, response.Content.ReadAsByteArrayAsync().Result.Length);
+        }
+
+        [Fact]
+        public void ABackupIsImportedOnlyForALoggedInSession()
+        {
+            Func<string> import = () =>
+            {
+                MultipartFormDataContent form = new MultipartFormDataContent();
+                ByteArrayContent file = new ByteArrayContent(Encoding.UTF8.GetBytes("<recordings></recordings>"));
+                file.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("text/xml");
+                form.Add(file, "file", "recording-backup.xml");
+                return client.PostAsync("import", form).Result.Content.ReadAsStringAsync().Result;
+            };
+            Assert.Contains("Not logged in", import());
+            LogIn("secret");
+            Assert.Contains("No recordings imported", import());
+        }
+
+        [Fact]
+        public void TheLocatorAnswersALanQuery()
+        {
+            using (UdpClient udp = new UdpClient())
+            {
+                udp.Client.ReceiveTimeout = 5000;
+                byte[] query = Encoding.ASCII.GetBytes("LandaRia, you listening?");
+                udp.Send(query, query.Length, "127.0.0.1", 16891);
+                IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                string answer = Encoding.ASCII.GetString(udp.Receive(ref from));
+                Assert.Contains(":" + server.Port + ":", answer);
+            }
+        }
+    }
+}
