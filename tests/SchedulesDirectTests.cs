@@ -51,11 +51,14 @@ namespace Tests
                 service.Dispose();
             File.Delete(data);
             Channel.DeleteAll(channels);
-            SchedulesDirectJSONEPGSource.SetAccountCredentials("", "");
             SettingsHelper.GetInstance().SetSetting("/Settings/General/ArtworkFromSchedulesDirect", false);
             MetadataManager.GetInstance().SetMetadataPlugins(null);
             TalneNia.Metadata.SchedulesDirectArtwork.ClearAll();
             File.Delete(SettingsHelper.GetInstance().GetDataDirectory() + "schedulesdirect.xml");
+            // Storing the account saves config.xml; dated back, the save brings no reload of the
+            // settings (from the file) into a later test.
+            SchedulesDirectJSONEPGSource.SetAccountCredentials("", "");
+            File.SetLastWriteTimeUtc(SettingsHelper.GetInstance().GetUserDataDirectory() + "config.xml", DateTime.UtcNow.AddDays(-1));
         }
 
         /// <summary>
@@ -178,8 +181,8 @@ namespace Tests
         public void RecordingOfAListedShowGetsItsArtworkFromTheService()
         {
             Start("[]");
-            SchedulesDirectJSONEPGSource.SetAccountCredentials("viewer@example.org", "lighthouse");
             SettingsHelper.GetInstance().SetSetting("/Settings/General/ArtworkFromSchedulesDirect", true);
+            SchedulesDirectJSONEPGSource.SetAccountCredentials("viewer@example.org", "lighthouse");
             MetadataManager.GetInstance().SetMetadataPlugins(new Dictionary<string, IMetadataPlugin> { { "SD", new TalneNia.Metadata.SchedulesDirectMetadataPlugin() } });
             EPGEvent evt = new EPGEvent() { Title = "Lantern Quay", UniqueID = "EP000000010001", StartTime = hour, EndTime = hour.AddMinutes(30) };
             ScheduledRecording recording = new ScheduledRecording() { Name = evt.Title, StartTime = evt.StartTime, EndTime = evt.EndTime, CachedEventDetails = evt.ToString() };
