@@ -55,10 +55,7 @@ namespace Tests
             MetadataManager.GetInstance().SetMetadataPlugins(null);
             TalneNia.Metadata.SchedulesDirectArtwork.ClearAll();
             File.Delete(SettingsHelper.GetInstance().GetDataDirectory() + "schedulesdirect.xml");
-            // Storing the account saves config.xml; dated back, the save brings no reload of the
-            // settings (from the file) into a later test.
             SchedulesDirectJSONEPGSource.SetAccountCredentials("", "");
-            File.SetLastWriteTimeUtc(SettingsHelper.GetInstance().GetUserDataDirectory() + "config.xml", DateTime.UtcNow.AddDays(-1));
         }
 
         /// <summary>
