@@ -894,6 +894,26 @@ namespace TalneNia
 			TalneNia.Utility.ProcessHelper.Start("ffmpeg", "-y -loglevel error -i \"" + recording.Filename + "\" -vf fps=1/10,scale=320:-1 -f image2pipe -c:v mjpeg \"" + recording.Filename + ".thumbnails\"");
 		}
 
+		private static byte[] RunTool(string exe, string arguments)
+		{
+			try
+			{
+				System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo(exe, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+				using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(start))
+				using (MemoryStream output = new MemoryStream())
+				{
+					process.StandardOutput.BaseStream.CopyTo(output);
+					process.WaitForExit();
+					return output.ToArray();
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Unable to run " + exe + ": " + ex.Message);
+				return new byte[0];
+			}
+		}
+
 		/// <summary>
 		/// Answers the named questions of the clients (see the keys below); null for a key it
 		/// does not know.
@@ -938,6 +958,36 @@ namespace TalneNia
 							}
 						});
 						return "ok";
+					}
+				case "SlipDuration":
+					return SettingsHelper.GetInstance().GetSetting("/Settings/General/SlipSeconds", 1200).ToString();
+				case "tag.info":
+					{
+						// The file's tags as JSON: title (also as track), artist, album, genre, and
+						// position, the track number; empty when it has none.
+						System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+						byte[] xml = RunTool("ffprobe", "-v quiet -show_format -of xml \"" + extra + "\"");
+						if (xml.Length == 0)
+							return "";
+						doc.LoadXml(Encoding.UTF8.GetString(xml));
+						Newtonsoft.Json.Linq.JObject tags = new Newtonsoft.Json.Linq.JObject();
+						foreach (System.Xml.XmlElement tag in doc.SelectNodes("/ffprobe/format/tag"))
+						{
+							string name = tag.GetAttribute("key").ToLowerInvariant();
+							string value = tag.GetAttribute("value");
+							if (name == "title")
+								tags["title"] = tags["track"] = value;
+							else if (name == "track")
+								tags["position"] = value.Split('/')[0];
+							else if (name == "artist" || name == "album" || name == "genre")
+								tags[name] = value;
+						}
+						return tags.Count > 0 ? tags.ToString() : "";
+					}
+				case "cover.art":
+					{
+						byte[] image = RunTool("ffmpeg", "-v quiet -i \"" + extra + "\" -an -c:v copy -frames:v 1 -f image2pipe -");
+						return image.Length > 0 ? Convert.ToBase64String(image) : "";
 					}
 				case "comskip.info":
 					{
