@@ -571,10 +571,39 @@ namespace TalneNia
 			Logger.Debug("Next guide update: " + nextEPGUpdate);
 		}
 
+		/// <summary>
+		/// The distinct titles of the coming listings that are like the pattern, in order.
+		/// </summary>
+		private static List<string> LoadComingTitles(string pattern)
+		{
+			List<string> titles = new List<string>();
+			DatabaseHelper db = DatabaseHelper.GetInstance();
+			System.Data.Common.DbConnection conn = db.GetConnection();
+			try
+			{
+				System.Data.Common.DbCommand cmd = db.CreateCommand(conn, "select distinct title from EPG_EVENT where title like @pattern and end_time>@now order by title");
+				CaptureSource.AddParameter(db, cmd, "@pattern", System.Data.DbType.String, pattern);
+				CaptureSource.AddParameter(db, cmd, "@now", System.Data.DbType.DateTime, DateTime.UtcNow);
+				using (System.Data.Common.DbDataReader reader = cmd.ExecuteReader())
+				{
+					while (reader.Read())
+					{
+						if (!reader.IsDBNull(0))
+							titles.Add(reader.GetString(0));
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Unexpected error loading titles: " + ex.Message);
+			}
+			db.FreeConnection(conn);
+			return titles;
+		}
+
 		private static bool HasFutureListings()
 		{
-			return EPGManager.GetInstance().LoadListingByAdvancedRules(null, "1=1").Count > 0 ||
-				Channel.LoadAll().TrueForAll(c => c.EPGSource != "XMLTV");
+			return LoadComingTitles("%").Count > 0 || Channel.LoadAll().TrueForAll(c => c.EPGSource != "XMLTV");
 		}
 
 		public bool SetEPGUpdateStatus(string status)
@@ -931,13 +960,7 @@ namespace TalneNia
 					return SettingsHelper.GetInstance().GetSetting(key, extra);
 				case "FirstLetterSearch":
 					{
-						SortedSet<string> titles = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
-						foreach (EPGEvent evt in EPGManager.GetInstance().LoadListingByAdvancedRules(null, "1=1"))
-						{
-							if (evt.Title.StartsWith(extra, StringComparison.OrdinalIgnoreCase))
-								titles.Add(evt.Title);
-						}
-						return String.Join("~", titles);
+						return String.Join("~", LoadComingTitles(extra.Replace("%", "").Replace("_", "") + "%"));
 					}
 				case "DownloadAsync":
 					{
