@@ -280,14 +280,23 @@ namespace Tests
             }
             Assert.True(sizes[11] > sizes[8] && sizes[8] > 0, "timeshift file sizes: " + String.Join(", ", sizes));
 
-            // Not renewed, it is stopped.
+            // Kept as a recording, then not renewed: it is stopped and the recording ends.
+            int kept = proxy.KeepCurrentStreamFile(handle);
             Assert.True(WaitFor(() => !proxy.GetServerStatus().Contains("<LiveTV"), 8000));
             Assert.False(proxy.RenewStream(handle));
+            ScheduledRecording keptRecording = ScheduledRecording.LoadByOID(kept);
+            Assert.Equal(RecordingStatus.Completed, keptRecording.Status);
+            Assert.Equal(buffer, keptRecording.Filename);
+            Assert.True(File.Exists(buffer) && keptRecording.Size > 0);
 
+            // Stopped by its client, its buffer is removed when asked.
             int second = proxy.StartStream(channel.OID, "LIVE&live-test2.ts", 0, out mapping, out reason);
             Assert.True(second != 0, reason);
+            Assert.True(File.Exists(dir + "live" + Path.DirectorySeparatorChar + "live-test2.ts"));
             proxy.StopStream(second);
             Assert.False(proxy.RenewStream(second));
+            proxy.CleanTempFilesForHandle(second);
+            Assert.False(File.Exists(dir + "live" + Path.DirectorySeparatorChar + "live-test2.ts"));
         }
         static string SqlOnUserDatabase(string sql)
         {

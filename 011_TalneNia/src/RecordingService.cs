@@ -46,6 +46,7 @@ namespace TalneNia
 		private List<ScheduledRecording> schedule = new List<ScheduledRecording>();
 		private Dictionary<int, ActiveRecording> activeRecordings = new Dictionary<int, ActiveRecording>();
 		private Dictionary<int, LiveStream> liveStreams = new Dictionary<int, LiveStream>();
+		private Dictionary<int, LiveStream> stoppedStreams = new Dictionary<int, LiveStream>();
 
 		private Timer timer;
 		private int ticking = 0;
@@ -529,6 +530,7 @@ namespace TalneNia
 							{
 								Logger.Info("Live stream " + live.handle.ToString("X") + " was not renewed: stopping it");
 								StopStream(live.handle);
+								CleanTempFilesForHandle(live.handle);
 							}
 						}
 					}
@@ -710,6 +712,7 @@ namespace TalneNia
 					return;
 				LiveStream live = liveStreams[handle];
 				liveStreams.Remove(handle);
+				stoppedStreams[handle] = live;
 				live.source.Recorder.StopStream(handle & 0xFFFF);
 				Logger.Info("Live stream " + handle.ToString("X") + " stopped");
 				if (live.keptRecordingOID != 0)
@@ -768,19 +771,16 @@ namespace TalneNia
 		/// </summary>
 		public void CleanTempFilesForHandle(int handle)
 		{
-			string target = null;
+			LiveStream live;
 			lock (this)
 			{
-				if (liveStreams.ContainsKey(handle))
-				{
-					if (liveStreams[handle].keptRecordingOID != 0)
-						return;
-					target = liveStreams[handle].target;
-				}
+				if (!stoppedStreams.TryGetValue(handle, out live))
+					return;
+				stoppedStreams.Remove(handle);
 			}
-			if (target == null)
+			if (live.keptRecordingOID != 0)
 				return;
-			string file = target.Replace("LIVE&", "");
+			string file = live.target.Replace("LIVE&", "");
 			try
 			{
 				string directory = Path.GetDirectoryName(file);
