@@ -29,10 +29,19 @@ namespace Tests
         {
             dir = Path.Combine(TestEnvironment.UserData, "engine-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(dir);
-            SettingsHelper settings = SettingsHelper.GetInstance();
-            settings.SetSetting("/Settings/Recording/RecordingDirectory", dir + "rec" + Path.DirectorySeparatorChar);
-            settings.SetSetting("/Settings/Recording/LiveTVBufferDirectory", dir + "live" + Path.DirectorySeparatorChar);
-            settings.SetSetting("/Settings/Recording/LiveStreamTimeout", "3");
+            Set("/Settings/Recording/RecordingDirectory", dir + "rec" + Path.DirectorySeparatorChar);
+            Set("/Settings/Recording/LiveTVBufferDirectory", dir + "live" + Path.DirectorySeparatorChar);
+            Set("/Settings/Recording/LiveStreamTimeout", "3");
+        }
+
+        /// <summary>
+        /// Saved too: SettingsHelper reads config.xml again when it changes on disk, and an unsaved
+        /// value would be lost then.
+        /// </summary>
+        static void Set(string xpath, string value)
+        {
+            SettingsHelper.GetInstance().SetSetting(xpath, value);
+            SettingsHelper.GetInstance().Save();
         }
 
         public void Dispose()
@@ -166,7 +175,7 @@ namespace Tests
         [Fact]
         public void AOneOffRecordingStartingNowWritesAPlayableFileAndEndsRecorded()
         {
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/UseSeasonEpisodeNamingIfPossible", "true");
+            Set("/Settings/Recording/UseSeasonEpisodeNamingIfPossible", "true");
             string[] files = WritePlaylist("OneOff");
             CaptureSource source;
             IPTVScanner scanner;
@@ -295,8 +304,11 @@ namespace Tests
             Assert.True(File.Exists(dir + "live" + Path.DirectorySeparatorChar + "live-test2.ts"));
             proxy.StopStream(second);
             Assert.False(proxy.RenewStream(second));
+            string other = dir + "live" + Path.DirectorySeparatorChar + "live-test20.ts";
+            File.WriteAllBytes(other, new byte[188]);
             proxy.CleanTempFilesForHandle(second);
             Assert.False(File.Exists(dir + "live" + Path.DirectorySeparatorChar + "live-test2.ts"));
+            Assert.True(File.Exists(other));
         }
         static string SqlOnUserDatabase(string sql)
         {
@@ -319,6 +331,7 @@ namespace Tests
             System.Xml.XmlNode recording = settings.GetBackingDocument().SelectSingleNode("/Settings/Recording");
             recording.RemoveChild(recording.SelectSingleNode("LiveStreamTimeout"));
             settings.SetSetting("/Settings/Version/CurrentVersion", "0.0.0-old");
+            settings.Save();
 
             Assert.True(UpdateManager.CheckForRequiredUpgrade());
             UpdateManager.DoDatabaseUpdates();
@@ -336,7 +349,7 @@ namespace Tests
         public void ArchivingMovesARecordingToTheNamedDirectory()
         {
             string archive = dir + "archive";
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ExtraRecordingDirectories", "Archive~" + archive + "~");
+            Set("/Settings/Recording/ExtraRecordingDirectories", "Archive~" + archive + "~");
             string file = dir + "rec" + Path.DirectorySeparatorChar + "Show" + Path.DirectorySeparatorChar + "Show_2024-01-01_20000000.ts";
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, new byte[188 * 10]);
@@ -352,7 +365,7 @@ namespace Tests
             Assert.Equal(moved, ScheduledRecording.LoadByOID(recording.OID).Filename);
             Assert.True(File.Exists(moved) && File.Exists(moved + ".thumbnails"));
             Assert.False(File.Exists(file));
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ExtraRecordingDirectories", "none");
+            Set("/Settings/Recording/ExtraRecordingDirectories", "none");
         }
         [Fact]
         public void ARecurringRecordingKeepingOneDeletesTheOlderWhenTheNextIsRecorded()

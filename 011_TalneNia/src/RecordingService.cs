@@ -783,10 +783,15 @@ namespace TalneNia
 			string file = live.target.Replace("LIVE&", "");
 			try
 			{
+				// The segments are <name>-<n>.ts.
 				string directory = Path.GetDirectoryName(file);
 				string stem = Path.GetFileNameWithoutExtension(file);
 				foreach (string candidate in Directory.GetFiles(directory, stem + "*"))
-					File.Delete(candidate);
+				{
+					string rest = Path.GetFileName(candidate).Substring(stem.Length);
+					if (rest == ".ts" || rest == ".ts.map" || (rest.StartsWith("-") && rest.EndsWith(".ts") && rest.Substring(1, rest.Length - 4).All(char.IsDigit)))
+						File.Delete(candidate);
+				}
 			}
 			catch (Exception ex)
 			{
