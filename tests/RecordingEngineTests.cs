@@ -353,7 +353,7 @@ namespace Tests
             string file = dir + "rec" + Path.DirectorySeparatorChar + "Show" + Path.DirectorySeparatorChar + "Show_2024-01-01_20000000.ts";
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, new byte[188 * 10]);
-            File.WriteAllBytes(file + ".thumbnails", new byte[10]);
+            File.WriteAllBytes(Path.ChangeExtension(file, ".thumbnails"), new byte[10]);
             ScheduledRecording recording = new ScheduledRecording() { Name = "Show", Filename = file, Status = RecordingStatus.Completed, StartTime = DateTime.UtcNow, EndTime = DateTime.UtcNow };
             recording.Save();
             StartEngine();
@@ -363,7 +363,7 @@ namespace Tests
 
             string moved = Path.Combine(archive, "Show", Path.GetFileName(file));
             Assert.Equal(moved, ScheduledRecording.LoadByOID(recording.OID).Filename);
-            Assert.True(File.Exists(moved) && File.Exists(moved + ".thumbnails"));
+            Assert.True(File.Exists(moved) && File.Exists(Path.ChangeExtension(moved, ".thumbnails")));
             Assert.False(File.Exists(file));
             Set("/Settings/Recording/ExtraRecordingDirectories", "none");
         }
@@ -389,8 +389,9 @@ namespace Tests
             EPGEvent now = new EPGEvent() { ChannelOID = channel.OID, Title = "Daily Card", StartTime = DateTime.UtcNow, EndTime = DateTime.UtcNow.AddSeconds(8) };
             ScheduledRecording next = RecordingServiceProxy.GetServiceInstance().ScheduleRecording(now, recurring);
             Assert.True(WaitFor(() => ScheduledRecording.LoadByOID(next.OID).Status == RecordingStatus.Completed, 20000));
-            Assert.Null(ScheduledRecording.LoadByOID(old.OID));
-            Assert.False(File.Exists(oldFile));
+            // The older goes as the newer ends.
+            Assert.True(WaitFor(() => ScheduledRecording.LoadByOID(old.OID) == null && !File.Exists(oldFile), 2000));
+            Assert.True(File.Exists(ScheduledRecording.LoadByOID(next.OID).Filename));
         }
 
         [Fact]

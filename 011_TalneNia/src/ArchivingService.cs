@@ -57,7 +57,7 @@ namespace TalneNia
 					return;
 				Directory.CreateDirectory(folder);
 				Logger.Info("Archiving " + source + " to " + folder);
-				foreach (string file in Directory.GetFiles(Path.GetDirectoryName(source), Path.GetFileName(source) + "*"))
+				foreach (string file in Directory.GetFiles(Path.GetDirectoryName(source), Path.GetFileNameWithoutExtension(source) + ".*"))
 					File.Move(file, Path.Combine(folder, Path.GetFileName(file)));
 				recording.Filename = target;
 				recording.Save();

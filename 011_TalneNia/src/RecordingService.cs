@@ -173,11 +173,6 @@ namespace TalneNia
 			}
 		}
 
-		private CaptureSource GetSource(int captureSourceOID)
-		{
-			return captureSources.Find(s => s.OID == captureSourceOID);
-		}
-
 		#region Schedule
 
 		private static DateTime PaddedStart(ScheduledRecording recording)
@@ -848,7 +843,7 @@ namespace TalneNia
 						string directory = Path.GetDirectoryName(scheduledRecording.Filename);
 						if (Directory.Exists(directory))
 						{
-							foreach (string file in Directory.GetFiles(directory, Path.GetFileName(scheduledRecording.Filename) + "*"))
+							foreach (string file in Directory.GetFiles(directory, Path.GetFileNameWithoutExtension(scheduledRecording.Filename) + ".*"))
 								File.Delete(file);
 							if (Directory.GetFileSystemEntries(directory).Length == 0 && directory.TrimEnd(Path.DirectorySeparatorChar) != GetRecordingDirectory(null).TrimEnd(Path.DirectorySeparatorChar))
 								Directory.Delete(directory);
@@ -917,15 +912,15 @@ namespace TalneNia
 		}
 
 		/// <summary>
-		/// Writes &lt;file&gt;.thumbnails (a JPEG every 10 seconds, as ThumbnailCache reads) in the
-		/// background.
+		/// Writes the recording's .thumbnails file (a JPEG every 10 seconds, as ThumbnailCache
+		/// reads) in the background.
 		/// </summary>
 		public void GenerateThumbnails(int recordingOID)
 		{
 			ScheduledRecording recording = ScheduledRecording.LoadByOID(recordingOID);
 			if (recording == null || !File.Exists(recording.Filename))
 				return;
-			TalneNia.Utility.ProcessHelper.Start("ffmpeg", "-y -loglevel error -i \"" + recording.Filename + "\" -vf fps=1/10,scale=320:-1 -f image2pipe -c:v mjpeg \"" + recording.Filename + ".thumbnails\"");
+			TalneNia.Utility.ProcessHelper.Start("ffmpeg", "-y -loglevel error -i \"" + recording.Filename + "\" -vf fps=1/10,scale=320:-1 -f image2pipe -c:v mjpeg \"" + Path.ChangeExtension(recording.Filename, ".thumbnails") + "\"");
 		}
 
 		private static byte[] RunTool(string exe, string arguments)
