@@ -46,6 +46,7 @@ namespace TalneNia
 		private List<ScheduledRecording> schedule = new List<ScheduledRecording>();
 		private Dictionary<int, ActiveRecording> activeRecordings = new Dictionary<int, ActiveRecording>();
 		private Dictionary<int, LiveStream> liveStreams = new Dictionary<int, LiveStream>();
+		private Dictionary<int, LiveStream> stoppedStreams = new Dictionary<int, LiveStream>();
 
 		private Timer timer;
 		private int ticking = 0;
@@ -170,11 +171,6 @@ namespace TalneNia
 				CaptureSource source = captureSources.Find(s => s.OID == captureSourceOID);
 				return source == null ? null : source.Recorder;
 			}
-		}
-
-		private CaptureSource GetSource(int captureSourceOID)
-		{
-			return captureSources.Find(s => s.OID == captureSourceOID);
 		}
 
 		#region Schedule
@@ -529,6 +525,7 @@ namespace TalneNia
 							{
 								Logger.Info("Live stream " + live.handle.ToString("X") + " was not renewed: stopping it");
 								StopStream(live.handle);
+								CleanTempFilesForHandle(live.handle);
 							}
 						}
 					}
@@ -571,9 +568,39 @@ namespace TalneNia
 			Logger.Debug("Next guide update: " + nextEPGUpdate);
 		}
 
+		/// <summary>
+		/// The distinct titles of the coming listings that are like the pattern, in order.
+		/// </summary>
+		private static List<string> LoadComingTitles(string pattern)
+		{
+			List<string> titles = new List<string>();
+			DatabaseHelper db = DatabaseHelper.GetInstance();
+			System.Data.Common.DbConnection conn = db.GetConnection();
+			try
+			{
+				System.Data.Common.DbCommand cmd = db.CreateCommand(conn, "select distinct title from EPG_EVENT where title like @pattern and end_time>@now order by title");
+				CaptureSource.AddParameter(db, cmd, "@pattern", System.Data.DbType.String, pattern);
+				CaptureSource.AddParameter(db, cmd, "@now", System.Data.DbType.DateTime, DateTime.UtcNow);
+				using (System.Data.Common.DbDataReader reader = cmd.ExecuteReader())
+				{
+					while (reader.Read())
+					{
+						if (!reader.IsDBNull(0))
+							titles.Add(reader.GetString(0));
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Unexpected error loading titles: " + ex.Message);
+			}
+			db.FreeConnection(conn);
+			return titles;
+		}
+
 		private static bool HasFutureListings()
 		{
-			return EPGManager.GetInstance().LoadListingByAdvancedRules(null, "1=1").Count > 0 ||
+			return LoadComingTitles("%").Count > 0 ||
 				Channel.LoadAll().TrueForAll(c => c.EPGSource != "XMLTV" && c.EPGSource != "Schedules Direct");
 		}
 
@@ -713,6 +740,7 @@ namespace TalneNia
 					return;
 				LiveStream live = liveStreams[handle];
 				liveStreams.Remove(handle);
+				stoppedStreams[handle] = live;
 				live.source.Recorder.StopStream(handle & 0xFFFF);
 				Logger.Info("Live stream " + handle.ToString("X") + " stopped");
 				if (live.keptRecordingOID != 0)
@@ -771,25 +799,27 @@ namespace TalneNia
 		/// </summary>
 		public void CleanTempFilesForHandle(int handle)
 		{
-			string target = null;
+			LiveStream live;
 			lock (this)
 			{
-				if (liveStreams.ContainsKey(handle))
-				{
-					if (liveStreams[handle].keptRecordingOID != 0)
-						return;
-					target = liveStreams[handle].target;
-				}
+				if (!stoppedStreams.TryGetValue(handle, out live))
+					return;
+				stoppedStreams.Remove(handle);
 			}
-			if (target == null)
+			if (live.keptRecordingOID != 0)
 				return;
-			string file = target.Replace("LIVE&", "");
+			string file = live.target.Replace("LIVE&", "");
 			try
 			{
+				// The segments are <name>-<n>.ts.
 				string directory = Path.GetDirectoryName(file);
 				string stem = Path.GetFileNameWithoutExtension(file);
 				foreach (string candidate in Directory.GetFiles(directory, stem + "*"))
-					File.Delete(candidate);
+				{
+					string rest = Path.GetFileName(candidate).Substring(stem.Length);
+					if (rest == ".ts" || rest == ".ts.map" || (rest.StartsWith("-") && rest.EndsWith(".ts") && rest.Substring(1, rest.Length - 4).All(char.IsDigit)))
+						File.Delete(candidate);
+				}
 			}
 			catch (Exception ex)
 			{
@@ -846,7 +876,7 @@ namespace TalneNia
 						string directory = Path.GetDirectoryName(scheduledRecording.Filename);
 						if (Directory.Exists(directory))
 						{
-							foreach (string file in Directory.GetFiles(directory, Path.GetFileName(scheduledRecording.Filename) + "*"))
+							foreach (string file in Directory.GetFiles(directory, Path.GetFileNameWithoutExtension(scheduledRecording.Filename) + ".*"))
 								File.Delete(file);
 							if (Directory.GetFileSystemEntries(directory).Length == 0 && directory.TrimEnd(Path.DirectorySeparatorChar) != GetRecordingDirectory(null).TrimEnd(Path.DirectorySeparatorChar))
 								Directory.Delete(directory);
@@ -915,15 +945,35 @@ namespace TalneNia
 		}
 
 		/// <summary>
-		/// Writes &lt;file&gt;.thumbnails (a JPEG every 10 seconds, as ThumbnailCache reads) in the
-		/// background.
+		/// Writes the recording's .thumbnails file (a JPEG every 10 seconds, as ThumbnailCache
+		/// reads) in the background.
 		/// </summary>
 		public void GenerateThumbnails(int recordingOID)
 		{
 			ScheduledRecording recording = ScheduledRecording.LoadByOID(recordingOID);
 			if (recording == null || !File.Exists(recording.Filename))
 				return;
-			TalneNia.Utility.ProcessHelper.Start("ffmpeg", "-y -loglevel error -i \"" + recording.Filename + "\" -vf fps=1/10,scale=320:-1 -f image2pipe -c:v mjpeg \"" + recording.Filename + ".thumbnails\"");
+			TalneNia.Utility.ProcessHelper.Start("ffmpeg", "-y -loglevel error -i \"" + recording.Filename + "\" -vf fps=1/10,scale=320:-1 -f image2pipe -c:v mjpeg \"" + Path.ChangeExtension(recording.Filename, ".thumbnails") + "\"");
+		}
+
+		private static byte[] RunTool(string exe, string arguments)
+		{
+			try
+			{
+				System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo(exe, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+				using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(start))
+				using (MemoryStream output = new MemoryStream())
+				{
+					process.StandardOutput.BaseStream.CopyTo(output);
+					process.WaitForExit();
+					return output.ToArray();
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Unable to run " + exe + ": " + ex.Message);
+				return new byte[0];
+			}
 		}
 
 		/// <summary>
@@ -943,13 +993,7 @@ namespace TalneNia
 					return SettingsHelper.GetInstance().GetSetting(key, extra);
 				case "FirstLetterSearch":
 					{
-						SortedSet<string> titles = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
-						foreach (EPGEvent evt in EPGManager.GetInstance().LoadListingByAdvancedRules(null, "1=1"))
-						{
-							if (evt.Title.StartsWith(extra, StringComparison.OrdinalIgnoreCase))
-								titles.Add(evt.Title);
-						}
-						return String.Join("~", titles);
+						return String.Join("~", LoadComingTitles(extra.Replace("%", "").Replace("_", "") + "%"));
 					}
 				case "DownloadAsync":
 					{
@@ -970,6 +1014,36 @@ namespace TalneNia
 							}
 						});
 						return "ok";
+					}
+				case "SlipDuration":
+					return SettingsHelper.GetInstance().GetSetting("/Settings/General/SlipSeconds", 1200).ToString();
+				case "tag.info":
+					{
+						// The file's tags as JSON: title (also as track), artist, album, genre, and
+						// position, the track number; empty when it has none.
+						System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+						byte[] xml = RunTool("ffprobe", "-v quiet -show_format -of xml \"" + extra + "\"");
+						if (xml.Length == 0)
+							return "";
+						doc.LoadXml(Encoding.UTF8.GetString(xml));
+						Newtonsoft.Json.Linq.JObject tags = new Newtonsoft.Json.Linq.JObject();
+						foreach (System.Xml.XmlElement tag in doc.SelectNodes("/ffprobe/format/tag"))
+						{
+							string name = tag.GetAttribute("key").ToLowerInvariant();
+							string value = tag.GetAttribute("value");
+							if (name == "title")
+								tags["title"] = tags["track"] = value;
+							else if (name == "track")
+								tags["position"] = value.Split('/')[0];
+							else if (name == "artist" || name == "album" || name == "genre")
+								tags[name] = value;
+						}
+						return tags.Count > 0 ? tags.ToString() : "";
+					}
+				case "cover.art":
+					{
+						byte[] image = RunTool("ffmpeg", "-v quiet -i \"" + extra + "\" -an -c:v copy -frames:v 1 -f image2pipe -");
+						return image.Length > 0 ? Convert.ToBase64String(image) : "";
 					}
 				case "comskip.info":
 					{
