@@ -57,7 +57,10 @@ namespace Tests
             return ScheduledRecording.LoadByOID(recording.OID);
         }
 
-        private static string ServiceName(string file, int serviceId)
+        /// <summary>
+        /// The service information of a recorded transport stream.
+        /// </summary>
+        private static XmlDocument ServiceInformation(string file)
         {
             byte[] ts = File.ReadAllBytes(file);
             TSProcessor processor = new TSProcessor();
@@ -65,7 +68,7 @@ namespace Tests
                 processor.AddData(ts, i, 188);
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(processor.GetXML());
-            return doc.SelectSingleNode("service_information/services/service[@id='" + serviceId + "']/service_name").InnerText;
+            return doc;
         }
 
         [Fact]
@@ -92,27 +95,40 @@ namespace Tests
                 ScheduledRecording recording = Record(testOne, 4);
                 Assert.Equal(RecordingStatus.Completed, recording.Status);
                 Assert.StartsWith(recordings, recording.Filename);
-                Assert.Equal("Test One", ServiceName(recording.Filename, 1));
+                Assert.Equal("Test One", ServiceInformation(recording.Filename).SelectSingleNode("service_information/services/service[@id='1']/service_name").InnerText);
             }
         }
 
         [Fact]
-        public void SatIpSourceRecordsTheTunedService()
+        public void SatIpScanFindsTheServerServicesAndRecordsOne()
         {
-            using (StandIn server = new StandIn("SatIpServer", "11954:h:4164:Test One", "12051:v:4165:Test Two"))
+            // The single transponder of the Astra-19.2E table: S2 11362000 H 22000000.
+            using (StandIn server = new StandIn("SatIpServer", "11362:h:4164:Test One"))
             {
                 CaptureSource source = new CaptureSource("SAT>IP server", new SATIPRecorder("127.0.0.1:" + server.Port, 1, "SAT>IP"));
                 source.Save();
                 Assert.Equal("SAT>IP", CaptureSource.LoadByOID(source.OID).SourceType);
-                string url = "rtsp://127.0.0.1:" + server.Port + "/?src=1&amp;fe=1&amp;freq=12051&amp;pol=v&amp;msys=dvbs&amp;sr=27500&amp;pids=0,17,4096,256,257";
-                Channel channel = new Channel { Name = "Test Two", Number = 102 };
-                channel.SetChannelMapping(source.OID, new ChannelMapping(source.OID, 102, "<tuning><type>SAT>IP</type><url>" + url + "</url><service_id>4165</service_id></tuning>", 1));
-                channel.Save();
+
+                IChannelScanner scanner = CaptureSource.LoadByOID(source.OID).Recorder.GetDeviceScanner();
+                Assert.Contains("Astra-19.2E", (List<string>)Assert.Single(scanner.GetScanParameters()).args);
+                string status;
+                Assert.True(scanner.StartScan(new Dictionary<string, string> { { "scanType", "one-sat" }, { "satA", "Astra-19.2E" } }, out status), status);
+                DateTime giveUp = DateTime.Now.AddSeconds(30);
+                while (!scanner.ScanComplete() && DateTime.Now < giveUp)
+                    Thread.Sleep(250);
+                Channel channel = Assert.Single(scanner.GetScanStatus(out status));
+                Assert.Equal("Completed: (1 channels found)", status);
+                Assert.Equal("Test One", channel.Name);
+                Assert.Equal(4164, channel.GetChannelMapping(source.OID).SID);
+                Channel.SaveAll(new List<Channel> { channel });
                 service.Startup();
 
                 ScheduledRecording recording = Record(channel, 4);
                 Assert.Equal(RecordingStatus.Completed, recording.Status);
-                Assert.Equal("Test Two", ServiceName(recording.Filename, 4165));
+                // The channel's URL asks for its PAT, PMT and streams only.
+                XmlDocument recorded = ServiceInformation(recording.Filename);
+                Assert.Null(recorded.SelectSingleNode("service_information/services"));
+                Assert.Equal(2, recorded.SelectNodes("service_information/pmt[@service_id='4164']/stream").Count);
             }
         }
 

@@ -590,6 +590,8 @@ namespace TalneNia
 				Logger.Info("Updating the guide");
 				Dictionary<Channel, List<EPGEvent>> listings = new XmltvEPGSource().UpdateEPG(this);
 				EPGManager.GetInstance().SaveChannelListings(listings);
+				// The broadcast guide (DVB/ATSC EIT, Freesat) of the channels that use it; saved multiplex by multiplex.
+				new DVBEPGSource().UpdateEPG(this);
 				Logger.Info("Guide updated: " + listings.Values.Sum(l => l.Count) + " listings for " + listings.Count + " channels");
 				RecordingServiceProxy proxy = RecordingServiceProxy.GetServiceInstance();
 				proxy.UpdateOneOffRecordings();

@@ -9,8 +9,9 @@ namespace TalneNia
 	/// <summary>
 	/// One frontend of a SAT>IP server. A channel's tuning holds the whole RTSP request
 	/// (/tuning/url: rtsp://server/?src=..&amp;fe=..&amp;freq=..&amp;pol=..&amp;pids=..); the
-	/// transport stream comes back over RTP (InputSourceRTSP). SAT>IP sources are added by the
-	/// user with the server's address, so they count as present without discovery.
+	/// transport stream comes back over RTP (InputSourceRTSP); SATIPScanner finds the channels.
+	/// SAT>IP sources are added by the user with the server's address, so they count as present
+	/// without discovery.
 	/// </summary>
 	public class SATIPRecorder : GenericTunerRecorder
 	{
@@ -27,6 +28,14 @@ namespace TalneNia
 			this.deviceIdentifier = deviceIdentifier;
 			this.tuner = tuner;
 			this.deviceStandard = deviceStandard;
+		}
+
+		/// <summary>
+		/// The server's address (host[:port]).
+		/// </summary>
+		public string DeviceIdentifier
+		{
+			get { return deviceIdentifier; }
 		}
 
 		public int Tuner
@@ -49,11 +58,11 @@ namespace TalneNia
 		}
 
 		/// <summary>
-		/// No scanner: the server's channels come with their tuning URLs.
+		/// A new scan of the server's transponders each time.
 		/// </summary>
 		public override IChannelScanner GetDeviceScanner()
 		{
-			return null;
+			return new Recorders.SATIPScanner(this);
 		}
 
 		protected override string GetStreamURL(ChannelMapping mapping, out string reason)
