@@ -206,3 +206,12 @@ CREATE TABLE HDPVR_RECORDER (
     changer_exe TEXT NOT NULL DEFAULT '',
     changer_args TEXT NOT NULL DEFAULT ''
 );
+
+-- Artwork the listings service offers per show or film (TalneNia.Metadata.SchedulesDirectArtwork):
+-- one row per type (1 fanart, 2 poster, 3 landscape).
+CREATE TABLE SD_ARTWORK (
+    show_id TEXT NOT NULL,
+    type INTEGER NOT NULL,
+    url TEXT NOT NULL
+);
+CREATE INDEX SD_ARTWORK_SHOW ON SD_ARTWORK (show_id);
