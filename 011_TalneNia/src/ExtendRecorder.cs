@@ -61,6 +61,14 @@ namespace TalneNia
             return null;
         }
 
+        /// <summary>
+        /// The other server's channels are imported (ImportExtendChannelsForm), not scanned.
+        /// </summary>
+        public IChannelScanner GetDeviceScanner()
+        {
+            return null;
+        }
+
         public bool IsActiveHandle(int handle)
         {
             return handle == streamHandle;
@@ -274,7 +282,7 @@ namespace TalneNia
             return "";
         }
 
-        public string GetStatus()
+        public string GetStatus(string deviceFriendlyName = null)
         {
             string xml = "";
 
