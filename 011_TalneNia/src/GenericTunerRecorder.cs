@@ -12,10 +12,10 @@ namespace TalneNia
 	/// <summary>
 	/// One tuner of a network device (HDHomeRun, SAT>IP). It is tuned to one stream at a time,
 	/// read by GenericCapture from the URL the subclass gives for a channel mapping; further
-	/// targets of the same stream share it. While it runs, the stream's DVB EIT is collected for
-	/// the DVB EPG source.
+	/// targets of the same stream share it; a caller may also take the packets itself
+	/// (IRecorderTS). While it runs, the stream's DVB EIT is collected for the DVB EPG source.
 	/// </summary>
-	public abstract class GenericTunerRecorder : IRecorder, IRecorderRollOver
+	public abstract class GenericTunerRecorder : IRecorder, IRecorderRollOver, IRecorderTS
 	{
 		protected int oid;
 		GenericCapture capture;
@@ -23,6 +23,7 @@ namespace TalneNia
 		int eitHandle;
 		TSSectionParserEIT eitParser;
 		Dictionary<int, string> activeStreamTargets = new Dictionary<int, string>();
+		Dictionary<int, int> callbackHandles = new Dictionary<int, int>();
 
 		/// <summary>
 		/// Feeds whole packets of the stream to the EIT parser.
@@ -113,6 +114,37 @@ namespace TalneNia
 			}
 		}
 
+		/// <summary>
+		/// As StartStream, and the packets go to callback too; the PIDs are asked for where the
+		/// device sends only those (SAT>IP).
+		/// </summary>
+		public int StartStreamWithCallback(ChannelMapping channelMapping, string target, out string reason, ITSWriter callback, int[] pids)
+		{
+			int handle = StartStream(channelMapping, target, out reason);
+			if (handle == 0 || callback == null)
+				return handle;
+			lock (this)
+			{
+				callbackHandles[handle] = capture.StartStream(callback, out reason);
+				if (pids != null)
+					capture.AddPids(pids);
+			}
+			return handle;
+		}
+
+		public void AddPid(int handle, int pid)
+		{
+			AddPids(handle, new int[] { pid });
+		}
+
+		/// <summary>
+		/// The caller is done with the handle.
+		/// </summary>
+		public void RemoveActiveHandle(int handle)
+		{
+			StopStream(handle);
+		}
+
 		public bool StopStream(int streamHandle)
 		{
 			lock (this)
@@ -120,6 +152,9 @@ namespace TalneNia
 				if (!activeStreamTargets.Remove(streamHandle))
 					return false;
 				capture.StopStream(streamHandle);
+				if (callbackHandles.ContainsKey(streamHandle))
+					capture.StopStream(callbackHandles[streamHandle]);
+				callbackHandles.Remove(streamHandle);
 				if (activeStreamTargets.Count == 0)
 				{
 					capture.StopStream(eitHandle);
