@@ -33,6 +33,9 @@ namespace TalneNia
 		protected List<int> activeHandles = new List<int>();
 		protected ChannelMapping currentMapping;
 		Process deviceHost;
+		// One host a device, shared by the recorders of that device (the engine's, a scan's).
+		static Dictionary<string, Process> deviceHosts = new Dictionary<string, Process>();
+		static Dictionary<string, int> deviceHostPorts = new Dictionary<string, int>();
 
 		string description;
 
@@ -123,10 +126,15 @@ namespace TalneNia
 		public bool CheckDeviceHostRunning(out string reason)
 		{
 			reason = "";
-			lock (this)
+			lock (deviceHosts)
 			{
-				if (deviceHost != null && !deviceHost.HasExited)
+				string key = GetResourceIdentifier();
+				if (deviceHosts.ContainsKey(key) && !deviceHosts[key].HasExited)
+				{
+					deviceHost = deviceHosts[key];
+					port = deviceHostPorts[key];
 					return true;
+				}
 				TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 				listener.Start();
 				port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -158,7 +166,11 @@ namespace TalneNia
 				while (!deviceHost.HasExited && DateTime.Now < giveUp)
 				{
 					if (Request("/status", null) != null)
+					{
+						deviceHosts[key] = deviceHost;
+						deviceHostPorts[key] = port;
 						return true;
+					}
 					Thread.Sleep(200);
 				}
 				reason = deviceHost.HasExited ? "The device host ended without serving " + deviceStandard + " device '" + deviceFilter + "'" : "The device host did not answer";
