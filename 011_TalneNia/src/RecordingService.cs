@@ -644,6 +644,8 @@ namespace TalneNia
 					sources.Add(("Schedules Direct", () => new SchedulesDirectJSONEPGSource().UpdateEPG(this)));
 				if (File.Exists(SettingsHelper.GetInstance().GetDataDirectory() + "schedulesdirect.xml"))
 					sources.Add(("Schedules Direct XTVD", () => new SchedulesDirectEPGSource().UpdateEPG(this)));
+				// The broadcast guide (DVB/ATSC EIT, Freesat) of the channels that use it; it saves multiplex by multiplex.
+				sources.Add(("DVB/ATSC EPG", () => new DVBEPGSource().UpdateEPG(this)));
 				foreach (var source in sources)
 				{
 					if (!SetEPGUpdateStatus("Updating from " + source.name))
