@@ -31,6 +31,10 @@ namespace LandaRiaServer.Controllers
             }
 
             WebClientHelper helper = WebClientHelper.GetInstance(parameters);
+            if (parameters.ContainsKey("frame"))
+            {
+                return File(helper.GetFrame(1280, 720), "image/png");
+            }
             return Content(helper.GetActivity(parameters));
         }
 

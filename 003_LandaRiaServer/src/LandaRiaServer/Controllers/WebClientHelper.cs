@@ -10,8 +10,9 @@ namespace LandaRiaServer.Controllers
 {
     /// <summary>
     /// Web sessions of the client UI (/activity): one UIController per session id. A request may
-    /// carry one input (click, dblclick or touchmove as "x,y", media as the player's event text);
-    /// the reply is the controller's next activity.
+    /// carry one input (click, dblclick or touchmove as "x,y" in percent of the screen, key as a
+    /// key code, keypress as a character, media as the player's event text); the reply is the
+    /// controller's next activity, or with "frame" the screen as a PNG.
     /// </summary>
     public class WebClientHelper : FrontEndServices
     {
@@ -65,7 +66,21 @@ namespace LandaRiaServer.Controllers
                     uiController.ClientTouchMove(ToPoint(parameters["touchmove"]));
                 else if (parameters.ContainsKey("media"))
                     uiController.ClientMediaEvent("media=" + parameters["media"]);
+                else if (parameters.ContainsKey("key"))
+                    uiController.OnKeyDown(new KeyEventArgs((Keys)int.Parse(parameters["key"])));
+                else if (parameters.ContainsKey("keypress") && parameters["keypress"].Length > 0)
+                    uiController.OnKeyPress(new KeyPressEventArgs(parameters["keypress"][0]));
                 return uiController.GetActivity(parameters);
+            }
+        }
+
+        public byte[] GetFrame(int width, int height)
+        {
+            lock (this)
+            {
+                SessionHelper.SetSession(sid);
+                uiController.AssociateHelpers();
+                return UiRenderer.RenderPng(uiController.GetRenderList(), width, height);
             }
         }
 
