@@ -211,5 +211,20 @@ namespace Tests
                 Assert.Contains(":" + server.Port + ":", answer);
             }
         }
+
+        [Fact]
+        public void AWebSessionGetsTheMenuAndMovesOnAKeyAndAClick()
+        {
+            LogIn("secret");
+
+            Func<string, string> activity = query => client.GetAsync("activity?format=json&" + query).Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("\"screen\": \"SlideOut\"", activity(""));
+            byte[] frame = client.GetAsync("activity?frame=1").Result.Content.ReadAsByteArrayAsync().Result;
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, frame.Take(4));
+
+            // Down moves the selection to the TV Guide; a click on it (in percent of the screen) opens it.
+            activity("key=" + (int)Keys.Down);
+            Assert.Contains("\"screen\": \"TV Guide\"", activity("click=10,30"));
+        }
     }
 }
