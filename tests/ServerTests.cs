@@ -23,15 +23,23 @@ namespace Tests
         public readonly int Port = StandIn.FreePort();
         private readonly Process process;
 
+        // The settings the server runs with, and their values before, given back when it stops.
+        private readonly Dictionary<string, string> before = new Dictionary<string, string>();
+
+        private void Set(string xpath, string value)
+        {
+            before[xpath] = SettingsHelper.GetInstance().GetSetting(xpath, "");
+            SettingsHelper.GetInstance().SetSetting(xpath, value);
+        }
+
         public ServerProcess()
         {
-            SettingsHelper settings = SettingsHelper.GetInstance();
-            settings.SetSetting("/Settings/WebServer/Port", Port.ToString());
-            settings.SetSetting("/Settings/WebServer/Password", ServerTests.MD5("secret"));
-            settings.SetSetting("/Settings/WebServer/LocatorProbeAddress", "127.0.0.1");
-            settings.SetSetting("/Settings/Recording/RecordingDirectory", TestEnvironment.UserData);
-            settings.SetSetting("/Settings/Recording/LiveTVBufferDirectory", TestEnvironment.UserData);
-            settings.Save();
+            Set("/Settings/WebServer/Port", Port.ToString());
+            Set("/Settings/WebServer/Password", ServerTests.MD5("secret"));
+            Set("/Settings/WebServer/LocatorProbeAddress", "127.0.0.1");
+            Set("/Settings/Recording/RecordingDirectory", TestEnvironment.UserData);
+            Set("/Settings/Recording/LiveTVBufferDirectory", TestEnvironment.UserData);
+            SettingsHelper.GetInstance().Save();
 
             // The server's own output folder (its wwwroot and data), beside this build's configuration.
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
@@ -76,6 +84,9 @@ namespace Tests
         {
             process.Kill(true);
             process.WaitForExit();
+            foreach (var setting in before)
+                SettingsHelper.GetInstance().SetSetting(setting.Key, setting.Value);
+            SettingsHelper.GetInstance().Save();
         }
     }
 
