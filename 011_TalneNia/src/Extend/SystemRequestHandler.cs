@@ -66,7 +66,11 @@ namespace TalneNia.Extend
             long freeSpace = -1;
             try
             {
-                freeSpace = new DriveInfo(Path.GetFullPath(RecordingService.GetRecordingDirectory(null))).AvailableFreeSpace;
+                // The directory is made by the first recording; until then its nearest parent counts.
+                string directory = Path.GetFullPath(RecordingService.GetRecordingDirectory(null));
+                while (!Directory.Exists(directory))
+                    directory = Path.GetDirectoryName(directory.TrimEnd(Path.DirectorySeparatorChar));
+                freeSpace = new DriveInfo(directory).AvailableFreeSpace;
             }
             catch (Exception ex)
             {

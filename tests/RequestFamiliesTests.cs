@@ -1,0 +1,250 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using NorveRix;
+using TalneNia;
+using TalneNia.Extend;
+using TalneNia.Visible;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The engine on an IPTV source whose two channels are ffmpeg test streams sent to UDP ports
+    /// on this machine (and one film, a VOD stream), listings from an XMLTV file, and a session
+    /// logged in with the default PIN.
+    /// </summary>
+    public class IPTVServer : IDisposable
+    {
+        public string Dir = Path.Combine(TestEnvironment.UserData, "api-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+        public List<Channel> Channels;
+        public CaptureSource Source;
+        public string Sid;
+        private List<Process> senders = new List<Process>();
+        private RecordingService engine;
+
+        public IPTVServer()
+        {
+            Directory.CreateDirectory(Dir);
+            SettingsHelper settings = SettingsHelper.GetInstance();
+            settings.SetSetting("/Settings/Recording/RecordingDirectory", Dir + "rec" + Path.DirectorySeparatorChar);
+            settings.SetSetting("/Settings/Recording/LiveTVBufferDirectory", Dir + "live" + Path.DirectorySeparatorChar);
+
+            int[] ports = { FreeUdpPort(), FreeUdpPort() };
+            string m3u = Dir + "playlist.m3u";
+            File.WriteAllText(m3u, "#EXTM3U\n" +
+                "#EXTINF:-1 tvg-id=\"a.test\" group-title=\"News\",Api One\nudp://127.0.0.1:" + ports[0] + "\n" +
+                "#EXTINF:-1 tvg-id=\"b.test\" group-title=\"Sport\",Api Two\nudp://127.0.0.1:" + ports[1] + "\n" +
+                "#EXTINF:-1 tvg-logo=\"http://127.0.0.1:9/film.png\" group-title=\"Films\",A Film\nhttp://127.0.0.1:9/movie/film.mp4\n");
+            DateTime now = DateTime.UtcNow;
+            DateTime hour = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc);
+            string xmltv = Dir + "guide.xml";
+            File.WriteAllText(xmltv, "<?xml version=\"1.0\"?>\n<tv>\n<channel id=\"a.test\"><display-name>Alpha</display-name></channel>\n" +
+                "<programme start=\"" + hour.AddHours(2).ToString("yyyyMMddHHmmss") + " +0000\" stop=\"" + hour.AddHours(3).ToString("yyyyMMddHHmmss") +
+                " +0000\" channel=\"a.test\"><title>Evening Quiz</title></programme>\n</tv>\n");
+
+            IPTVRecorder recorder = new IPTVRecorder() { M3U = m3u, XMLTV = xmltv, MaxConnections = 2 };
+            Source = new CaptureSource("IPTV (api)", recorder);
+            Source.Save();
+            IPTVScanner scanner = (IPTVScanner)recorder.GetDeviceScanner();
+            string reason;
+            Assert.True(scanner.StartScan(new Dictionary<string, string>(), out reason), reason);
+            Channels = scanner.GetScanStatus(out reason);
+            recorder.StoreNewChannels(Channels);
+            Channel.SaveAll(Channels);
+            EPGManager.GetInstance().SaveChannelListings(new XmltvEPGSource().UpdateEPG(null));
+
+            foreach (int port in ports)
+            {
+                senders.Add(Process.Start(new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -re -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine " +
+                    "-c:v mpeg2video -c:a mp2 -f mpegts udp://127.0.0.1:" + port + "?pkt_size=1316") { UseShellExecute = false, RedirectStandardInput = true }));
+            }
+            engine = new RecordingService();
+            engine.Startup();
+            ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetServiceInstance());
+
+            XmlDocument initiate = Xml("method=session.initiate&ver=1.0&device=web");
+            Sid = initiate.SelectSingleNode("/rsp/sid").InnerText;
+            string pinMD5 = "4a7d1ed414474e4033ac29ccb8653d9b";
+            string digest = MD5Hex(":" + pinMD5 + ":" + initiate.SelectSingleNode("/rsp/salt").InnerText);
+            Assert.Equal("ok", Xml("method=session.login&sid=" + Sid + "&md5=" + digest).SelectSingleNode("/rsp/@stat").Value);
+        }
+
+        public void Dispose()
+        {
+            engine.Shutdown();
+            foreach (Process sender in senders)
+            {
+                try { sender.Kill(); sender.WaitForExit(2000); } catch (Exception) { }
+                sender.Dispose();
+            }
+        }
+
+        private static int FreeUdpPort()
+        {
+            using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                return ((IPEndPoint)client.Client.LocalEndPoint).Port;
+        }
+
+        private static string MD5Hex(string text)
+        {
+            return BitConverter.ToString(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(text))).Replace("-", "").ToLower();
+        }
+
+        /// <summary>
+        /// The request as the web host passes it from 127.0.0.1, written into output.
+        /// </summary>
+        public ServiceResponseStream Request(string query, Stream output)
+        {
+            ServiceResponseStream response = new ServiceResponseStream(output);
+            Dictionary<string, string> parameters = PluginFactory.GetInstance().BuildParameters(query, null, "127.0.0.1", "*/*", "localhost:8866", "test", null, null);
+            Assert.True(PluginFactory.GetInstance().HandleRequest(parameters, response));
+            return response;
+        }
+
+        public string Text(string query)
+        {
+            MemoryStream body = new MemoryStream();
+            Request(query, body);
+            return Encoding.UTF8.GetString(body.ToArray());
+        }
+
+        public XmlDocument Xml(string query)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(Text(query));
+            return doc;
+        }
+    }
+
+    public class RequestFamiliesTests : IClassFixture<IPTVServer>
+    {
+        private IPTVServer server;
+
+        public RequestFamiliesTests(IPTVServer server)
+        {
+            this.server = server;
+        }
+
+        private static bool WaitFor(Func<bool> condition, int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                    return false;
+                Thread.Sleep(200);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// A client that goes away after enough bytes.
+        /// </summary>
+        private class ClosingStream : MemoryStream
+        {
+            private int limit;
+
+            public ClosingStream(int limit)
+            {
+                this.limit = limit;
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                if (Length >= limit)
+                    throw new IOException("client closed");
+                base.Write(buffer, offset, count);
+            }
+        }
+
+        [Fact]
+        public void ChannelListShowsTheScannedChannelsAndALiveStreamIsSent()
+        {
+            XmlDocument list = server.Xml("method=channel.list&sid=" + server.Sid);
+            Assert.Equal(new[] { "Api One", "Api Two" }, list.SelectNodes("/rsp/channel/name").Cast<XmlNode>().Select(n => n.InnerText).Where(n => n.StartsWith("Api")));
+            Assert.Contains("\"name\": \"Api Two\"", server.Text("method=channel.list&format=json&sid=" + server.Sid));
+
+            ClosingStream client = new ClosingStream(200000);
+            ServiceResponseStream response = server.Request("method=channel.transcode.initiate&device=iPhone&channel_id=" + server.Channels[0].OID + "&sid=" + server.Sid, client);
+            byte[] data = client.ToArray();
+            Assert.True("video/MP2T" == response.MimeType, Encoding.UTF8.GetString(data));
+            Assert.True(data.Length >= 200000);
+            Assert.Equal(0x47, data[0]);
+            Assert.Equal(0x47, data[188]);
+            // The stream stopped with the client: the source streams nothing.
+            Assert.DoesNotContain("<LiveTV", RecordingServiceProxy.GetServiceInstance().GetServerStatus());
+        }
+
+        [Fact]
+        public void RecordingIsScheduledListedAndDeleted()
+        {
+            EPGEvent quiz = EPGEvent.GetListingsForTimePeriodForChannel(server.Channels[0], DateTime.UtcNow, DateTime.UtcNow.AddHours(4)).Single(e => e.Title == "Evening Quiz");
+            Assert.Equal("ok", server.Xml("method=recording.save&event_id=" + quiz.OID + "&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
+            ScheduledRecording scheduled = ScheduledRecording.LoadAll().Single(r => r.EventOID == quiz.OID);
+            Assert.Equal(RecordingStatus.Pending, scheduled.Status);
+
+            string listed = server.Text("method=recording.list&format=json&sid=" + server.Sid);
+            Assert.Contains("Evening Quiz", listed);
+
+            Assert.Equal("ok", server.Xml("method=recording.delete&recording_id=" + scheduled.OID + "&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
+            Assert.Null(ScheduledRecording.LoadByOID(scheduled.OID));
+            Assert.DoesNotContain("Evening Quiz", server.Text("method=recording.list&format=json&sid=" + server.Sid));
+        }
+
+        [Fact]
+        public void RecordedShowKeepsItsPositionAndTranscodesToHls()
+        {
+            string clip = server.Dir + "Clip.ts";
+            using (Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y -f lavfi -i testsrc=duration=12:size=320x240:rate=25 -f lavfi -i sine=duration=12 -c:v mpeg2video -c:a mp2 -f mpegts \"" + clip + "\"") { UseShellExecute = false }))
+            {
+                ffmpeg.WaitForExit();
+            }
+            ScheduledRecording recording = new ScheduledRecording { Name = "Clip", ChannelOID = server.Channels[0].OID, ChannelName = server.Channels[0].Name, StartTime = DateTime.UtcNow.AddMinutes(-30),
+                EndTime = DateTime.UtcNow.AddMinutes(-29), Filename = clip, Status = RecordingStatus.Completed, CachedEventDetails = "" };
+            recording.Save();
+
+            Assert.Equal("ok", server.Xml("method=recording.watched.set&recording_id=" + recording.OID + "&position=7&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
+            Assert.Equal("7", server.Xml("method=recording.watched.get&recording_id=" + recording.OID + "&sid=" + server.Sid).SelectSingleNode("/rsp/position").InnerText);
+
+            Assert.Equal("ok", server.Xml("method=recording.transcode.initiate&recording_id=" + recording.OID + "&profile=240p - 500kbps&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
+            Assert.True(WaitFor(() => server.Text("method=recording.transcode.status&format=json&sid=" + server.Sid).Contains("complete"), 60000));
+            ServiceResponseStream response;
+            MemoryStream body = new MemoryStream();
+            response = server.Request("method=recording.transcode.m3u8&sid=" + server.Sid, body);
+            Assert.Equal("application/x-mpegURL", response.MimeType);
+            string[] segments = Encoding.UTF8.GetString(body.ToArray()).Split('\n').Where(line => line.StartsWith("/temp/")).ToArray();
+            Assert.True(segments.Length >= 2);
+            Assert.All(segments, segment => Assert.True(new FileInfo(Path.Combine(TestEnvironment.UserData, "web", "temp", segment.Substring(6))).Length > 0));
+            Assert.Equal("ok", server.Xml("method=recording.transcode.stop&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
+        }
+
+        [Fact]
+        public void SystemStatusListsTheCaptureSources()
+        {
+            XmlDocument status = server.Xml("method=system.status&sid=" + server.Sid);
+            XmlNode device = status.SelectNodes("/rsp/device").Cast<XmlNode>().Single(d => d.SelectSingleNode("name").InnerText == "IPTV (api)");
+            Assert.Equal("0", device.SelectSingleNode("recordings").InnerText);
+            Assert.True(long.Parse(status.SelectSingleNode("/rsp/free_space").InnerText) > 0);
+            Assert.Contains("{\"name\":\"IPTV (api)\",\"recordings\":0,\"live\":0}", server.Text("method=system.status&format=json&sid=" + server.Sid));
+        }
+
+        [Fact]
+        public void VODListShowsTheStreamsThePlaylistOffers()
+        {
+            VODRequestHandler.GetInstance().UpdateExtras();
+            Assert.True(WaitFor(() => server.Text("method=vod.list&sid=" + server.Sid).Contains("<name>A Film</name>"), 10000));
+            XmlNode film = server.Xml("method=vod.list&sid=" + server.Sid).SelectSingleNode("/rsp/vod[name='A Film']");
+            Assert.Equal("Films", film.SelectSingleNode("group").InnerText);
+            Assert.Equal("http://127.0.0.1:9/film.png", film.SelectSingleNode("artwork").InnerText);
+        }
+    }
+}
