@@ -43,7 +43,7 @@ namespace Tests
             File.WriteAllText(m3u, "#EXTM3U\n" +
                 "#EXTINF:-1 tvg-id=\"a.test\" group-title=\"News\",Api One\nudp://127.0.0.1:" + ports[0] + "\n" +
                 "#EXTINF:-1 tvg-id=\"b.test\" group-title=\"Sport\",Api Two\nudp://127.0.0.1:" + ports[1] + "\n" +
-                "#EXTINF:-1 tvg-logo=\"http://127.0.0.1:9/film.png\" group-title=\"Films\",A Film\nhttp://127.0.0.1:9/movie/film.mp4\n");
+                "#EXTINF:-1 tvg-logo=\"http://127.0.0.1:9/film.png\" group-title=\"Films\",Api Film\nhttp://127.0.0.1:9/movie/film.mp4\n");
             DateTime now = DateTime.UtcNow;
             DateTime hour = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc);
             string xmltv = Dir + "guide.xml";
@@ -241,8 +241,8 @@ namespace Tests
         public void VODListShowsTheStreamsThePlaylistOffers()
         {
             VODRequestHandler.GetInstance().UpdateExtras();
-            Assert.True(WaitFor(() => server.Text("method=vod.list&sid=" + server.Sid).Contains("<name>A Film</name>"), 10000));
-            XmlNode film = server.Xml("method=vod.list&sid=" + server.Sid).SelectSingleNode("/rsp/vod[name='A Film']");
+            Assert.True(WaitFor(() => server.Text("method=vod.list&sid=" + server.Sid).Contains("<name>Api Film</name>"), 10000));
+            XmlNode film = server.Xml("method=vod.list&sid=" + server.Sid).SelectSingleNode("/rsp/vod[name='Api Film']");
             Assert.Equal("Films", film.SelectSingleNode("group").InnerText);
             Assert.Equal("http://127.0.0.1:9/film.png", film.SelectSingleNode("artwork").InnerText);
         }
