@@ -32,7 +32,7 @@ namespace TalneNia
 
         protected virtual string getURL()
         {
-            return "http://webservices.schedulesdirect.tmsdatadirect.com/schedulesdirect/tvlistings/xtvdService";
+            return SettingsHelper.GetInstance().GetSetting("/Settings/General/SchedulesDirectXTVDURL", "http://webservices.schedulesdirect.tmsdatadirect.com/schedulesdirect/tvlistings/xtvdService");
         }
 
         public void UpdateCache(string username, string password)
@@ -436,7 +436,7 @@ namespace TalneNia
                                     cachedEvent.Genres.Add("Movie");
                                 }
                                 string time = (string)scheduleProperties["time"]; // Zulu time
-                                DateTime startTime = DateTime.ParseExact(time.Substring(0, time.Length - 1), "yyyy-MM-ddTHH:mm:ss", null);
+                                DateTime startTime = DateTime.SpecifyKind(DateTime.ParseExact(time.Substring(0, time.Length - 1), "yyyy-MM-ddTHH:mm:ss", null), DateTimeKind.Utc);
                                 cachedEvent.StartTime = startTime;
 
                                 string duration = (string)scheduleProperties["duration"];
@@ -777,7 +777,7 @@ namespace TalneNia
             return LoadChannelsUsingSAX(callback, start, end);
         }
 
-        private static string EncryptString(string Message, string Passphrase)
+        internal static string EncryptString(string Message, string Passphrase)
         {
             byte[] Results;
             System.Text.UTF8Encoding UTF8 = new System.Text.UTF8Encoding();
