@@ -37,6 +37,8 @@ namespace Tests
             SettingsHelper settings = SettingsHelper.GetInstance();
             settings.SetSetting("/Settings/Recording/RecordingDirectory", Dir + "rec" + Path.DirectorySeparatorChar);
             settings.SetSetting("/Settings/Recording/LiveTVBufferDirectory", Dir + "live" + Path.DirectorySeparatorChar);
+            // Saved: a config.xml another test wrote is read back over unsaved settings.
+            settings.Save();
 
             int[] ports = { FreeUdpPort(), FreeUdpPort() };
             string m3u = Dir + "playlist.m3u";
@@ -71,11 +73,20 @@ namespace Tests
             engine.Startup();
             ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetServiceInstance());
 
+            Sid = Login();
+        }
+
+        /// <summary>
+        /// session.initiate, then session.login with the default PIN as the web page hashes it.
+        /// </summary>
+        public string Login()
+        {
             XmlDocument initiate = Xml("method=session.initiate&ver=1.0&device=web");
-            Sid = initiate.SelectSingleNode("/rsp/sid").InnerText;
+            string sid = initiate.SelectSingleNode("/rsp/sid").InnerText;
             string pinMD5 = "4a7d1ed414474e4033ac29ccb8653d9b";
             string digest = MD5Hex(":" + pinMD5 + ":" + initiate.SelectSingleNode("/rsp/salt").InnerText);
-            Assert.Equal("ok", Xml("method=session.login&sid=" + Sid + "&md5=" + digest).SelectSingleNode("/rsp/@stat").Value);
+            Assert.Equal("ok", Xml("method=session.login&sid=" + sid + "&md5=" + digest).SelectSingleNode("/rsp/@stat").Value);
+            return sid;
         }
 
         public void Dispose()
@@ -235,6 +246,37 @@ namespace Tests
             Assert.Equal("0", device.SelectSingleNode("recordings").InnerText);
             Assert.True(long.Parse(status.SelectSingleNode("/rsp/free_space").InnerText) > 0);
             Assert.Contains("{\"name\":\"IPTV (api)\",\"recordings\":0,\"live\":0}", server.Text("method=system.status&format=json&sid=" + server.Sid));
+        }
+
+        [Fact]
+        public void SettingsAreListedAndSavedWithTheSettingsPermissionOnly()
+        {
+            Assert.Equal(((int)ServiceResponseCode.NotAllowed).ToString(), server.Xml("method=setting.set&key=/Settings/Recording/PostPadding&value=5&sid=" + server.Sid).SelectSingleNode("/rsp/err/@code").Value);
+
+            SettingsHelper.GetInstance().SetSetting("/Settings/WebServer/PinLoginAllowSettings", "true");
+            string sid = server.Login();
+            SettingsHelper.GetInstance().SetSetting("/Settings/WebServer/PinLoginAllowSettings", "false");
+
+            Assert.Contains("\"LandaRiaVersion\":\"000000\"", server.Text("method=setting.list&format=json&sid=" + sid));
+            Assert.Equal("ok", server.Xml("method=setting.set&key=/Settings/Recording/PostPadding&value=5&sid=" + sid).SelectSingleNode("/rsp/@stat").Value);
+            Assert.Equal(5, SettingsHelper.GetInstance().GetSetting("/Settings/Recording/PostPadding", 0));
+            Assert.Contains("5", server.Text("method=setting.get&key=/Settings/Recording/PostPadding&sid=" + sid));
+        }
+
+        [Fact]
+        public void VersionComesFromTheUpdateServerAndADonationIsRefused()
+        {
+            using (StandIn updates = new StandIn("UpdateServer", "9.9.9"))
+            {
+                SettingsHelper.GetInstance().SetSetting("/Settings/Version/UpdateServer", "http://127.0.0.1:" + updates.Port + "/");
+                SettingsHelper.GetInstance().Save();
+                string version = server.Text("method=setting.version&format=json&sid=" + server.Sid);
+                Assert.True(version.Contains("\"available\": \"9.9.9\""), version);
+
+                string license = SettingsHelper.GetInstance().GetSetting("/Settings/Version/License", "none");
+                Assert.Equal("failed", server.Xml("method=setting.donation.register&transaction=T-1&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
+                Assert.Equal(license, SettingsHelper.GetInstance().GetSetting("/Settings/Version/License", "none"));
+            }
         }
 
         [Fact]

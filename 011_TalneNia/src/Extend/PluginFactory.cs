@@ -27,6 +27,7 @@ namespace TalneNia.Extend
             // Each handler's constructor also sets its own GetInstance().
             handlers["session"] = new SessionRequestHandler();
             handlers["recording"] = new RecordingRequestHandler();
+            handlers["setting"] = new SettingsRequestHandler();
             handlers["system"] = SystemRequestHandler.GetInstance();
             handlers["channel"] = ChannelRequestHandler.GetInstance();
             handlers["vod"] = VODRequestHandler.GetInstance();
@@ -34,6 +35,7 @@ namespace TalneNia.Extend
             streamMethods["recording.export"] = RecordingRequestHandler.GetInstance().ExportRecordings;
             streamMethods["recording.thumbnail"] = RecordingRequestHandler.GetInstance().StreamThumbnail;
             streamMethods["recording.artwork"] = RecordingRequestHandler.GetInstance().StreamArtwork;
+            streamMethods["setting.device.export"] = SettingsRequestHandler.GetInstance().ExportDeviceTuning;
             streamMethods["channel.transcode.initiate"] = ChannelRequestHandler.GetInstance().StreamLive;
         }
 
