@@ -51,7 +51,9 @@ namespace Tests
             string xmltv = Dir + "guide.xml";
             File.WriteAllText(xmltv, "<?xml version=\"1.0\"?>\n<tv>\n<channel id=\"a.test\"><display-name>Alpha</display-name></channel>\n" +
                 "<programme start=\"" + hour.AddHours(2).ToString("yyyyMMddHHmmss") + " +0000\" stop=\"" + hour.AddHours(3).ToString("yyyyMMddHHmmss") +
-                " +0000\" channel=\"a.test\"><title>Evening Quiz</title></programme>\n</tv>\n");
+                " +0000\" channel=\"a.test\"><title>Evening Quiz</title></programme>\n" +
+                "<programme start=\"" + hour.ToString("yyyyMMddHHmmss") + " +0000\" stop=\"" + hour.AddHours(1).ToString("yyyyMMddHHmmss") +
+                " +0000\" channel=\"a.test\"><title>On Air</title></programme>\n</tv>\n");
 
             IPTVRecorder recorder = new IPTVRecorder() { M3U = m3u, XMLTV = xmltv, MaxConnections = 2 };
             Source = new CaptureSource("IPTV (api)", recorder);
@@ -158,11 +160,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// A client that goes away after enough bytes.
+        /// A client that goes away after enough bytes, or when told to.
         /// </summary>
         private class ClosingStream : MemoryStream
         {
             private int limit;
+            public bool Closed;
 
             public ClosingStream(int limit)
             {
@@ -171,7 +174,7 @@ namespace Tests
 
             public override void Write(byte[] buffer, int offset, int count)
             {
-                if (Length >= limit)
+                if (Closed || Length >= limit)
                     throw new IOException("client closed");
                 base.Write(buffer, offset, count);
             }
@@ -193,6 +196,35 @@ namespace Tests
             Assert.Equal(0x47, data[188]);
             // The stream stopped with the client: the source streams nothing.
             Assert.DoesNotContain("<LiveTV", RecordingServiceProxy.GetServiceInstance().GetServerStatus());
+        }
+
+        [Fact]
+        public void RecordingTheShowWatchedLiveKeepsTheLiveBuffer()
+        {
+            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/TimeshiftMode", "EPG Based");
+            SettingsHelper.GetInstance().Save();
+            string sid = server.Login();
+            ClosingStream client = new ClosingStream(int.MaxValue);
+            Thread watching = new Thread(() => server.Request("method=channel.transcode.initiate&channel_id=" + server.Channels[0].OID + "&sid=" + sid, client));
+            watching.Start();
+            try
+            {
+                string buffer = null;
+                Assert.True(WaitFor(() => (buffer = ChannelRequestHandler.GetInstance().GetLiveTVFilename(sid)) != null && client.Length > 0, 15000));
+
+                EPGEvent onAir = EPGEvent.GetListingsForTimePeriodForChannel(server.Channels[0], DateTime.UtcNow, DateTime.UtcNow.AddSeconds(1)).Single();
+                Assert.Equal("ok", server.Xml("method=recording.save&event_id=" + onAir.OID + "&sid=" + sid).SelectSingleNode("/rsp/@stat").Value);
+                ScheduledRecording kept = ScheduledRecording.LoadAll().Single(r => r.EventOID == onAir.OID);
+                Assert.Equal(buffer, kept.Filename);
+                Assert.Equal(RecordingStatus.Recording, kept.Status);
+            }
+            finally
+            {
+                client.Closed = true;
+                watching.Join();
+                SettingsHelper.GetInstance().SetSetting("/Settings/Recording/TimeshiftMode", "Time Based");
+                SettingsHelper.GetInstance().Save();
+            }
         }
 
         [Fact]
