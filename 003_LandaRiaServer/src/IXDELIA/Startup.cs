@@ -527,6 +527,9 @@ namespace IXDELIA
 			Logger.Debug("Using webroot: " + serverDir);
 
 			app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(serverDir), ContentTypeProvider = provider });
+			// HLS transcodes write their playlists and segments to <userdata>web/temp/, which their playlists name /temp/.
+			string webTemp = SettingsHelper.GetInstance().GetUserDataDirectory() + "web" + Path.DirectorySeparatorChar + "temp";
+			app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(webTemp), RequestPath = "/temp", ContentTypeProvider = provider });
 
 			app.UseMvc();
 		}

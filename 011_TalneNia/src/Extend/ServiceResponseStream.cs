@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using NorveRix;
 
 namespace TalneNia.Extend
@@ -13,6 +14,8 @@ namespace TalneNia.Extend
     public class ServiceResponseStream
     {
         private Stream output;
+        // Set when the client has gone away; the host's writes may not fail by themselves.
+        private CancellationToken clientGone;
 
         public int StatusCode = 200;
         public string MimeType;
@@ -23,9 +26,14 @@ namespace TalneNia.Extend
 
         public event Action<ServiceResponseStream> Starting;
 
-        public ServiceResponseStream(Stream output)
+        public ServiceResponseStream(Stream output) : this(output, CancellationToken.None)
+        {
+        }
+
+        public ServiceResponseStream(Stream output, CancellationToken clientGone)
         {
             this.output = output;
+            this.clientGone = clientGone;
         }
 
         /// <summary>
@@ -54,6 +62,8 @@ namespace TalneNia.Extend
         /// </summary>
         public bool Write(byte[] buffer, int offset, int count)
         {
+            if (clientGone.IsCancellationRequested)
+                return false;
             try
             {
                 if (!Started)

@@ -581,6 +581,8 @@ namespace TalneNia.Extend
                         } catch(Exception ex) {
                             Logger.Error(ex.ToString());
                         }
+                        // the playlist's VOD streams are listed with the new channels
+                        VODRequestHandler.GetInstance().UpdateExtras();
                     }
                     
 

@@ -27,7 +27,7 @@ namespace LandaRiaServer.Controllers
 
             var parameters = PluginFactory.GetInstance().BuildParameters(Request.QueryString.Value, sid == null ? null : Encoding.UTF8.GetString(sid), ip,
                 Request.Headers["Accept"], Request.Host.Value, Request.Headers["User-Agent"], body, Request.ContentType);
-            var response = new ServiceResponseStream(Response.Body);
+            var response = new ServiceResponseStream(Response.Body, HttpContext.RequestAborted);
             response.Starting += r =>
             {
                 Response.StatusCode = r.StatusCode;
