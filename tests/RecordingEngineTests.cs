@@ -29,10 +29,19 @@ namespace Tests
         {
             dir = Path.Combine(TestEnvironment.UserData, "engine-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(dir);
-            SettingsHelper settings = SettingsHelper.GetInstance();
-            settings.SetSetting("/Settings/Recording/RecordingDirectory", dir + "rec" + Path.DirectorySeparatorChar);
-            settings.SetSetting("/Settings/Recording/LiveTVBufferDirectory", dir + "live" + Path.DirectorySeparatorChar);
-            settings.SetSetting("/Settings/Recording/LiveStreamTimeout", "3");
+            Set("/Settings/Recording/RecordingDirectory", dir + "rec" + Path.DirectorySeparatorChar);
+            Set("/Settings/Recording/LiveTVBufferDirectory", dir + "live" + Path.DirectorySeparatorChar);
+            Set("/Settings/Recording/LiveStreamTimeout", "3");
+        }
+
+        /// <summary>
+        /// Saved too: SettingsHelper reads config.xml again when it changes on disk, and an unsaved
+        /// value would be lost then.
+        /// </summary>
+        static void Set(string xpath, string value)
+        {
+            SettingsHelper.GetInstance().SetSetting(xpath, value);
+            SettingsHelper.GetInstance().Save();
         }
 
         public void Dispose()
@@ -166,7 +175,7 @@ namespace Tests
         [Fact]
         public void AOneOffRecordingStartingNowWritesAPlayableFileAndEndsRecorded()
         {
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/UseSeasonEpisodeNamingIfPossible", "true");
+            Set("/Settings/Recording/UseSeasonEpisodeNamingIfPossible", "true");
             string[] files = WritePlaylist("OneOff");
             CaptureSource source;
             IPTVScanner scanner;
@@ -280,14 +289,26 @@ namespace Tests
             }
             Assert.True(sizes[11] > sizes[8] && sizes[8] > 0, "timeshift file sizes: " + String.Join(", ", sizes));
 
-            // Not renewed, it is stopped.
+            // Kept as a recording, then not renewed: it is stopped and the recording ends.
+            int kept = proxy.KeepCurrentStreamFile(handle);
             Assert.True(WaitFor(() => !proxy.GetServerStatus().Contains("<LiveTV"), 8000));
             Assert.False(proxy.RenewStream(handle));
+            ScheduledRecording keptRecording = ScheduledRecording.LoadByOID(kept);
+            Assert.Equal(RecordingStatus.Completed, keptRecording.Status);
+            Assert.Equal(buffer, keptRecording.Filename);
+            Assert.True(File.Exists(buffer) && keptRecording.Size > 0);
 
+            // Stopped by its client, its buffer is removed when asked.
             int second = proxy.StartStream(channel.OID, "LIVE&live-test2.ts", 0, out mapping, out reason);
             Assert.True(second != 0, reason);
+            Assert.True(File.Exists(dir + "live" + Path.DirectorySeparatorChar + "live-test2.ts"));
             proxy.StopStream(second);
             Assert.False(proxy.RenewStream(second));
+            string other = dir + "live" + Path.DirectorySeparatorChar + "live-test20.ts";
+            File.WriteAllBytes(other, new byte[188]);
+            proxy.CleanTempFilesForHandle(second);
+            Assert.False(File.Exists(dir + "live" + Path.DirectorySeparatorChar + "live-test2.ts"));
+            Assert.True(File.Exists(other));
         }
         static string SqlOnUserDatabase(string sql)
         {
@@ -310,6 +331,7 @@ namespace Tests
             System.Xml.XmlNode recording = settings.GetBackingDocument().SelectSingleNode("/Settings/Recording");
             recording.RemoveChild(recording.SelectSingleNode("LiveStreamTimeout"));
             settings.SetSetting("/Settings/Version/CurrentVersion", "0.0.0-old");
+            settings.Save();
 
             Assert.True(UpdateManager.CheckForRequiredUpgrade());
             UpdateManager.DoDatabaseUpdates();
@@ -327,11 +349,11 @@ namespace Tests
         public void ArchivingMovesARecordingToTheNamedDirectory()
         {
             string archive = dir + "archive";
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ExtraRecordingDirectories", "Archive~" + archive + "~");
+            Set("/Settings/Recording/ExtraRecordingDirectories", "Archive~" + archive + "~");
             string file = dir + "rec" + Path.DirectorySeparatorChar + "Show" + Path.DirectorySeparatorChar + "Show_2024-01-01_20000000.ts";
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, new byte[188 * 10]);
-            File.WriteAllBytes(file + ".thumbnails", new byte[10]);
+            File.WriteAllBytes(Path.ChangeExtension(file, ".thumbnails"), new byte[10]);
             ScheduledRecording recording = new ScheduledRecording() { Name = "Show", Filename = file, Status = RecordingStatus.Completed, StartTime = DateTime.UtcNow, EndTime = DateTime.UtcNow };
             recording.Save();
             StartEngine();
@@ -341,9 +363,9 @@ namespace Tests
 
             string moved = Path.Combine(archive, "Show", Path.GetFileName(file));
             Assert.Equal(moved, ScheduledRecording.LoadByOID(recording.OID).Filename);
-            Assert.True(File.Exists(moved) && File.Exists(moved + ".thumbnails"));
+            Assert.True(File.Exists(moved) && File.Exists(Path.ChangeExtension(moved, ".thumbnails")));
             Assert.False(File.Exists(file));
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ExtraRecordingDirectories", "none");
+            Set("/Settings/Recording/ExtraRecordingDirectories", "none");
         }
         [Fact]
         public void ARecurringRecordingKeepingOneDeletesTheOlderWhenTheNextIsRecorded()
@@ -367,8 +389,9 @@ namespace Tests
             EPGEvent now = new EPGEvent() { ChannelOID = channel.OID, Title = "Daily Card", StartTime = DateTime.UtcNow, EndTime = DateTime.UtcNow.AddSeconds(8) };
             ScheduledRecording next = RecordingServiceProxy.GetServiceInstance().ScheduleRecording(now, recurring);
             Assert.True(WaitFor(() => ScheduledRecording.LoadByOID(next.OID).Status == RecordingStatus.Completed, 20000));
-            Assert.Null(ScheduledRecording.LoadByOID(old.OID));
-            Assert.False(File.Exists(oldFile));
+            // The older goes as the newer ends.
+            Assert.True(WaitFor(() => ScheduledRecording.LoadByOID(old.OID) == null && !File.Exists(oldFile), 2000));
+            Assert.True(File.Exists(ScheduledRecording.LoadByOID(next.OID).Filename));
         }
 
         [Fact]

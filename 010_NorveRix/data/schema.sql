@@ -224,3 +224,12 @@ CREATE TABLE SD_ARTWORK (
     url TEXT NOT NULL
 );
 CREATE INDEX SD_ARTWORK_SHOW ON SD_ARTWORK (show_id);
+
+-- Resume points (TalneNia.PlaybackPositionHelper), keyed by the file's bare name.
+CREATE TABLE PLAYBACK_POSITION (
+    oid INTEGER PRIMARY KEY AUTOINCREMENT,
+    filename TEXT NOT NULL,
+    position INTEGER NOT NULL DEFAULT 0,
+    duration INTEGER NOT NULL DEFAULT 0,
+    last_watched DATETIME NOT NULL
+);
