@@ -127,15 +127,6 @@ CREATE TABLE VOD (
     artwork_url TEXT NOT NULL DEFAULT ''
 );
 
--- Resume points of played files by bare file name (TalneNia.PlaybackPositionHelper).
-CREATE TABLE PLAYBACK_POSITION (
-    oid INTEGER PRIMARY KEY AUTOINCREMENT,
-    filename TEXT NOT NULL,
-    position INTEGER NOT NULL DEFAULT 0,
-    duration INTEGER NOT NULL DEFAULT 0,
-    last_watched DATETIME
-);
-
 -- Logged-in /service sessions (SecurityHelper), so a session survives a restart for its address.
 CREATE TABLE SESSION (
     sid TEXT PRIMARY KEY,
