@@ -35,6 +35,7 @@ namespace TalneNia.Extend
             streamMethods["recording.export"] = RecordingRequestHandler.GetInstance().ExportRecordings;
             streamMethods["recording.thumbnail"] = RecordingRequestHandler.GetInstance().StreamThumbnail;
             streamMethods["recording.artwork"] = RecordingRequestHandler.GetInstance().StreamArtwork;
+            streamMethods["setting.device.export"] = SettingsRequestHandler.GetInstance().ExportDeviceTuning;
             streamMethods["channel.transcode.initiate"] = ChannelRequestHandler.GetInstance().StreamLive;
         }
 
