@@ -38,6 +38,9 @@ namespace Tests
 
         private static UIController StartClient()
         {
+            // As the desktop client's start: schedules go to the engine of this process when one
+            // runs, else to the server's.
+            ScheduleHelperFactory.SetScheduleHelper(TalneNia.RecordingServiceProxy.GetInstance());
             UIController ui = new UIController(new Host());
             ui.SetClientIdentifier("PC");
             Assert.Equal("SlideOut", ui.GetActiveScreen());
@@ -75,9 +78,13 @@ namespace Tests
         [Fact]
         public void AQuickRecordFromTheGuideDetailsIsPending()
         {
-            Channel channel = new Channel { Name = "Guide Channel" };
+            // Numbered below the other tests' channels, so the guide starts on it.
+            Channel channel = new Channel { Name = "Guide Channel", Number = -1 };
             channel.SetChannelMapping(1, new ChannelMapping(1, 1, "<tuning><type>IPTV</type></tuning>", 1, ""));
             Channel.SaveAll(new List<Channel> { channel });
+            // The guide opens on its last group, "All Channels" at first, in channel number order.
+            Channel.AddGroupMembership("All Channels", channel);
+            Remembered.SetValue("LastChannelGroup", "All Channels");
             DateTime now = DateTime.UtcNow;
             foreach (int start in new[] { -10, 20 })
             {
