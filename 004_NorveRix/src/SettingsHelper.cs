@@ -33,7 +33,13 @@ namespace NorveRix
 		{
 			// This uses the host process's main module, so it points to the running executable's
 			// folder, not to this library's folder.
-			installDirectory = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+			string mainModule = Process.GetCurrentProcess().MainModule.FileName;
+			// Under Mono the main module is the runtime itself; the executable is the entry assembly.
+			if (Type.GetType("Mono.Runtime") != null && System.Reflection.Assembly.GetEntryAssembly() != null)
+			{
+				mainModule = System.Reflection.Assembly.GetEntryAssembly().Location;
+			}
+			installDirectory = Path.GetDirectoryName(mainModule);
 			if (!installDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
 				installDirectory += Path.DirectorySeparatorChar;

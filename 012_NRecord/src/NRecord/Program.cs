@@ -137,8 +137,9 @@ namespace NRecord
 						{
 						}
 					}
-				} catch (Exception)
+				} catch (Exception ex)
 				{
+					Logger.Error("Unable to reset the web cache: " + ex.Message);
 				}
 				
 				return;
@@ -216,7 +217,7 @@ namespace NRecord
                                 try
                                 {
                                     // A failed install is rolled back and rethrown; the outer
-                                    // catch swallows it, so the command returns without output.
+                                    // catch logs it, so the command returns without output.
                                     transactedInstaller.Install(savedState);
                                 }
                                 catch (Exception)
@@ -318,8 +319,9 @@ namespace NRecord
 							}
 						}
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Logger.Error("Unable to " + args[0].ToLower() + " the service: " + ex.Message);
                     }
                     return;
                 }

@@ -342,7 +342,7 @@ namespace NRecord
 				// Copy all dependencies to the bin folder
 				try
 				{
-					string dataDir = SettingsHelper.GetInstance().GetDataDirectory() + "web\\bin\\";
+					string dataDir = SettingsHelper.GetInstance().GetDataDirectory() + "web" + Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar;
 					string installDir = SettingsHelper.GetInstance().GetInstallDirectory();
 					string[] dependencies = new string[] { "NRecord.exe", "TalneNia.dll", "NorveRix.dll", "Unmanaged.dll", 
 															"System.Data.SQLite.dll", "SQLite.Interop.dll", "ManagedUPnP.dll" };
