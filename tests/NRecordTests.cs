@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -14,7 +14,7 @@ namespace Tests
     public class NRecordTests
     {
         [Fact]
-        public void RunStartsTheEngineAndServesTheWebRoot()
+        public async Task RunStartsTheEngineAndServesTheWebRoot()
         {
             string root = Path.Combine(Path.GetTempPath(), "nrecord-" + Guid.NewGuid().ToString("N"));
             string data = Path.Combine(root, "data") + Path.DirectorySeparatorChar;
@@ -56,11 +56,11 @@ namespace Tests
                         {
                             try
                             {
-                                page = client.GetStringAsync("http://127.0.0.1:" + port + "/").Result;
+                                page = await client.GetStringAsync("http://127.0.0.1:" + port + "/");
                             }
-                            catch (AggregateException)
+                            catch (HttpRequestException)
                             {
-                                Thread.Sleep(250);
+                                await Task.Delay(250);
                             }
                         }
                     }
