@@ -350,7 +350,7 @@ namespace TalneNia
          }
       }
 
-      private void OnChannelsMouseMove(object sender, MouseEventArgs e)
+      private void OnChannelsMouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
       {
          // Any mouse move with the left button held and a selection present starts a drag.
          if (e.Button == MouseButtons.Left && listViewChannels.SelectedItems.Count > 0)
@@ -415,7 +415,7 @@ namespace TalneNia
          } 
       }
 
-      private void treeViewSuites_MouseMove(object sender, MouseEventArgs e)
+      private void treeViewSuites_MouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
       {
          // mouseDownInGroups limits this to presses that began in the tree. doingGroupsDrag
          // prevents starting a second drag before mouse up.
@@ -430,12 +430,12 @@ namespace TalneNia
          }
       }
 
-      private void treeViewSuites_MouseDown(object sender, MouseEventArgs e)
+      private void treeViewSuites_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
       {
          mouseDownInGroups = true;
       }
 
-      private void treeViewSuites_MouseUp(object sender, MouseEventArgs e)
+      private void treeViewSuites_MouseUp(object sender, System.Windows.Forms.MouseEventArgs e)
       {
          mouseDownInGroups = false;
          doingGroupsDrag = false; 

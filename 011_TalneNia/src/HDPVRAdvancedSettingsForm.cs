@@ -94,7 +94,7 @@ namespace TalneNia
 			// This stays true when there are no HDPVRRecorder sources at all, so an empty or
 			// non-HD list also disables the aspect and encoder sections.
 			bool isAllIT9951orEMPIA = true;
-			TalneNia.Visible.CaptureSource[] captureSources = TalneNia.Visible.CaptureSource.LoadAll();
+			TalneNia.Visible.CaptureSource[] captureSources = TalneNia.Visible.CaptureSource.LoadAll().ToArray();
 			foreach (TalneNia.Visible.CaptureSource captureSource in captureSources)
 			{
 				// Sources with other recorder types are skipped and do not affect the flag.

@@ -31,7 +31,7 @@ namespace TalneNia
     private void InitializeComponent()
     {
       this.label1 = new System.Windows.Forms.Label();
-      this.comboBoxLineup = new TalneNia.CustomComboBox();
+      this.comboBoxLineup = new LandaRia.CustomComboBox();
       this.buttonManageLineup = new System.Windows.Forms.Button();
       this.SuspendLayout();
       // 

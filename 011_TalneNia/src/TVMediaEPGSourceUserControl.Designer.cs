@@ -31,7 +31,7 @@ namespace TalneNia
         /// </summary>
         private void InitializeComponent()
         {
-            this.comboBoxLineup = new CustomComboBox();
+            this.comboBoxLineup = new LandaRia.CustomComboBox();
             this.label1 = new Label();
             this.SuspendLayout();
             // 
@@ -69,7 +69,7 @@ namespace TalneNia
             this.PerformLayout();
         }
         private Label label1;
-        private CustomComboBox comboBoxLineup;
+        private LandaRia.CustomComboBox comboBoxLineup;
         #endregion
 
     }
