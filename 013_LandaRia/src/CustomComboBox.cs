@@ -73,7 +73,11 @@ namespace LandaRia
             // Clipping 2 pixels inside the arrow area hides the drop-down button's own border; the
             // clip is then reset.
             e.Graphics.SetClip(r);
-            System.Windows.Forms.ComboBoxRenderer.DrawDropDownButton(e.Graphics, dest, System.Windows.Forms.VisualStyles.ComboBoxState.Normal);
+            // Without visual styles (classic theme, Mono) the renderer throws; the plain button is drawn instead.
+            if (System.Windows.Forms.ComboBoxRenderer.IsSupported)
+                System.Windows.Forms.ComboBoxRenderer.DrawDropDownButton(e.Graphics, dest, System.Windows.Forms.VisualStyles.ComboBoxState.Normal);
+            else
+                System.Windows.Forms.ControlPaint.DrawComboButton(e.Graphics, dest, System.Windows.Forms.ButtonState.Normal);
             e.Graphics.SetClip(this.ClientRectangle);
             System.Drawing.Rectangle rectangle = new System.Drawing.Rectangle(0, 0, this.Width - 21, this.Height);
             rectangle.Inflate(-1, -3);

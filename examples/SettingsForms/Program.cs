@@ -1,0 +1,82 @@
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace SettingsForms
+{
+	/// <summary>
+	/// Opens one of TalneNia's settings forms the way its host did:
+	///   SettingsForms DRIRecorder.GetSettingsForm      a recorder's own form (GetSettingsForm, GetScanningForm)
+	///   SettingsForms TVMediaEPGSourceUserControl      a form or user control (shown in a window)
+	///   SettingsForms DigitalDVBTSettings DeviceStandard=DVB-T
+	///                                                  a page made for a recorder, whose properties follow
+	/// The names are looked up in TalneNia.dll, so a form opens once it is in the build.
+	/// </summary>
+	static class Program
+	{
+		static Type Find(string name)
+		{
+			Type type = typeof(TalneNia.RecordingService).Assembly.GetType("TalneNia." + name);
+			if (type == null)
+			{
+				throw new ArgumentException("TalneNia." + name + " is not in this build");
+			}
+			return type;
+		}
+
+		static object Create(Type type, string[] settings)
+		{
+			ConstructorInfo constructor = type.GetConstructor(Type.EmptyTypes);
+			if (constructor != null)
+			{
+				object created = constructor.Invoke(null);
+				foreach (string setting in settings)
+				{
+					string[] pair = setting.Split(new char[] { '=' }, 2);
+					PropertyInfo property = type.GetProperty(pair[0]);
+					property.SetValue(created, Convert.ChangeType(pair[1], property.PropertyType));
+				}
+				return created;
+			}
+			// A page made for a recorder: the recorder is made first.
+			ParameterInfo recorder = type.GetConstructors()[0].GetParameters()[0];
+			return Activator.CreateInstance(type, Create(recorder.ParameterType, settings));
+		}
+
+		[STAThread]
+		static int Main(string[] args)
+		{
+			if (args.Length == 0)
+			{
+				Console.WriteLine("Usage: SettingsForms <Type>[.<Method>] [Property=value ...]");
+				return 1;
+			}
+			string[] name = args[0].Split('.');
+			string[] settings = new string[args.Length - 1];
+			Array.Copy(args, 1, settings, 0, settings.Length);
+
+			Application.EnableVisualStyles();
+			object shown;
+			if (name.Length == 2)
+			{
+				Type type = Find(name[0]);
+				shown = type.GetMethod(name[1], Type.EmptyTypes).Invoke(Create(type, settings), null);
+			}
+			else
+			{
+				shown = Create(Find(name[0]), settings);
+			}
+			Form form = shown as Form;
+			if (form == null)
+			{
+				Control page = (Control)shown;
+				form = new Form();
+				form.Text = name[0];
+				form.ClientSize = page.Size;
+				form.Controls.Add(page);
+			}
+			Application.Run(form);
+			return 0;
+		}
+	}
+}
