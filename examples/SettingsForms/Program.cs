@@ -34,13 +34,32 @@ namespace SettingsForms
 				{
 					string[] pair = setting.Split(new char[] { '=' }, 2);
 					PropertyInfo property = type.GetProperty(pair[0]);
-					property.SetValue(created, Convert.ChangeType(pair[1], property.PropertyType));
+					if (property != null && property.CanWrite)
+					{
+						property.SetValue(created, Convert.ChangeType(pair[1], property.PropertyType));
+						continue;
+					}
+					// A read-only property (set from the capture source's stored configuration) is
+					// set through the field behind it.
+					string fieldName = char.ToLower(pair[0][0]) + pair[0].Substring(1);
+					for (Type t = type; t != null; t = t.BaseType)
+					{
+						FieldInfo field = t.GetField(fieldName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+						if (field != null)
+						{
+							field.SetValue(created, Convert.ChangeType(pair[1], field.FieldType));
+							break;
+						}
+					}
 				}
 				return created;
 			}
-			// A page made for a recorder: the recorder is made first.
-			ParameterInfo recorder = type.GetConstructors()[0].GetParameters()[0];
-			return Activator.CreateInstance(type, Create(recorder.ParameterType, settings));
+			// A page made for a recorder: the recorder is made first; what follows it (the channel
+			// an edit dialog opens with) is left empty, as for a new one.
+			ParameterInfo[] parameters = type.GetConstructors()[0].GetParameters();
+			object[] values = new object[parameters.Length];
+			values[0] = Create(parameters[0].ParameterType, settings);
+			return Activator.CreateInstance(type, values);
 		}
 
 		[STAThread]
