@@ -51,11 +51,11 @@ namespace Tests
                 service.Dispose();
             File.Delete(data);
             Channel.DeleteAll(channels);
-            SchedulesDirectJSONEPGSource.SetAccountCredentials("", "");
             SettingsHelper.GetInstance().SetSetting("/Settings/General/ArtworkFromSchedulesDirect", false);
             MetadataManager.GetInstance().SetMetadataPlugins(null);
             TalneNia.Metadata.SchedulesDirectArtwork.ClearAll();
             File.Delete(SettingsHelper.GetInstance().GetDataDirectory() + "schedulesdirect.xml");
+            SchedulesDirectJSONEPGSource.SetAccountCredentials("", "");
         }
 
         /// <summary>
@@ -178,8 +178,8 @@ namespace Tests
         public void RecordingOfAListedShowGetsItsArtworkFromTheService()
         {
             Start("[]");
-            SchedulesDirectJSONEPGSource.SetAccountCredentials("viewer@example.org", "lighthouse");
             SettingsHelper.GetInstance().SetSetting("/Settings/General/ArtworkFromSchedulesDirect", true);
+            SchedulesDirectJSONEPGSource.SetAccountCredentials("viewer@example.org", "lighthouse");
             MetadataManager.GetInstance().SetMetadataPlugins(new Dictionary<string, IMetadataPlugin> { { "SD", new TalneNia.Metadata.SchedulesDirectMetadataPlugin() } });
             EPGEvent evt = new EPGEvent() { Title = "Lantern Quay", UniqueID = "EP000000010001", StartTime = hour, EndTime = hour.AddMinutes(30) };
             ScheduledRecording recording = new ScheduledRecording() { Name = evt.Title, StartTime = evt.StartTime, EndTime = evt.EndTime, CachedEventDetails = evt.ToString() };
