@@ -13,7 +13,8 @@ namespace Tests
         {
             SettingsHelper settings = SettingsHelper.GetInstance();
             Assert.StartsWith(TestEnvironment.UserData, settings.GetUserDataDirectory());
-            Assert.Equal(8866, settings.GetSetting("/Settings/WebServer/Port", 0));
+            // A default of the settings template (another test runs the server on its own port).
+            Assert.Equal("admin", settings.GetSetting("/Settings/WebServer/Username", ""));
 
             settings.SetSetting("/Settings/General/SlideshowDelay", 7000);
             settings.Save();
