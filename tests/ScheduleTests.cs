@@ -71,6 +71,9 @@ namespace Tests
             Process sender = Process.Start(new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -re -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine " +
                 "-c:v mpeg2video -c:a mp2 -f mpegts udp://127.0.0.1:" + port + "?pkt_size=1316") { UseShellExecute = false, RedirectStandardInput = true });
             RecordingService engine = new RecordingService();
+            // Schedule registers the engine's proxy as the process's schedule helper: the one
+            // before it is put back once the engine is gone.
+            IScheduleHelper helper = ScheduleHelperFactory.GetScheduleHelper();
             try
             {
                 engine.Startup();
@@ -92,6 +95,7 @@ namespace Tests
             finally
             {
                 engine.Shutdown();
+                ScheduleHelperFactory.SetScheduleHelper(helper);
                 sender.Kill();
                 sender.WaitForExit(2000);
             }
