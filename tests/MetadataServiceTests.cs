@@ -40,6 +40,8 @@ namespace Tests
             settings.SetSetting("/Settings/General/TheMovieDBURL", service.Url + "tmdb/3/");
             settings.SetSetting("/Settings/General/TVMazeURL", service.Url + "tvmaze/");
             settings.SetSetting("/Settings/General/FanArtTVURL", service.Url + "fanart/v3/");
+            // Saved: a config.xml another process wrote is read back over unsaved settings.
+            settings.Save();
         }
 
         public void Dispose()
