@@ -260,21 +260,8 @@ namespace TalneNia
 
 		public string GetStatus(string deviceFriendlyName)
 		{
-			string statusXML = "  <Device oid=\"" + oid.ToString() + "\" identifier=\"" + SecurityElement.Escape(deviceFriendlyName) + "\">\r\n";
 			lock (this)
-			{
-				foreach (int i in activeStreamTargets.Keys)
-				{
-					string safe = SecurityElement.Escape(activeStreamTargets[i]);
-					int logHandle = (((oid & 0x7FFF) << 16) | (i & 0xFFFF));
-					if (safe.StartsWith("LIVE"))
-						statusXML += "    <LiveTV handle=\"" + logHandle.ToString("X") + "\">" + safe + "</LiveTV>\r\n";
-					else
-						statusXML += "    <Recording handle=\"" + logHandle.ToString("X") + "\">" + safe + "</Recording>\r\n";
-				}
-			}
-			statusXML += "  </Device>\r\n";
-			return statusXML;
+				return IPTVRecorder.DeviceStatus(oid, deviceFriendlyName, activeStreamTargets);
 		}
 	}
 }

@@ -159,18 +159,25 @@ namespace TalneNia
 
 		public string GetStatus(string deviceFriendlyName)
 		{
-			string statusXML = "  <Device oid=\"" + oid.ToString() + "\" identifier=\"" + SecurityElement.Escape(deviceFriendlyName) + "\">\r\n";
 			lock (this)
+				return DeviceStatus(oid, deviceFriendlyName, activeStreamTargets);
+		}
+
+		/// <summary>
+		/// A device's entry in the server status: each active stream under its log handle, as
+		/// LiveTV when its target starts with "LIVE", else as a Recording.
+		/// </summary>
+		internal static string DeviceStatus(int oid, string deviceFriendlyName, Dictionary<int, string> activeStreamTargets)
+		{
+			string statusXML = "  <Device oid=\"" + oid.ToString() + "\" identifier=\"" + SecurityElement.Escape(deviceFriendlyName) + "\">\r\n";
+			foreach (int i in activeStreamTargets.Keys)
 			{
-				foreach (int i in activeStreamTargets.Keys)
-				{
-					string safe = SecurityElement.Escape(activeStreamTargets[i]);
-					int logHandle = (((oid & 0x7FFF) << 16) | (i & 0xFFFF));
-					if (safe.StartsWith("LIVE"))
-						statusXML += "    <LiveTV handle=\"" + logHandle.ToString("X") + "\">" + safe + "</LiveTV>\r\n";
-					else
-						statusXML += "    <Recording handle=\"" + logHandle.ToString("X") + "\">" + safe + "</Recording>\r\n";
-				}
+				string safe = SecurityElement.Escape(activeStreamTargets[i]);
+				int logHandle = (((oid & 0x7FFF) << 16) | (i & 0xFFFF));
+				if (safe.StartsWith("LIVE"))
+					statusXML += "    <LiveTV handle=\"" + logHandle.ToString("X") + "\">" + safe + "</LiveTV>\r\n";
+				else
+					statusXML += "    <Recording handle=\"" + logHandle.ToString("X") + "\">" + safe + "</Recording>\r\n";
 			}
 			statusXML += "  </Device>\r\n";
 			return statusXML;
