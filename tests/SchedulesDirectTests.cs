@@ -43,6 +43,8 @@ namespace Tests
             SettingsHelper settings = SettingsHelper.GetInstance();
             settings.SetSetting("/Settings/General/SchedulesDirectURL", service.Url + "20141201");
             settings.SetSetting("/Settings/General/SchedulesDirectXTVDURL", service.Url + "xtvd");
+            // Saved: a config.xml another process wrote is read back over unsaved settings.
+            settings.Save();
         }
 
         public void Dispose()
@@ -179,6 +181,7 @@ namespace Tests
         {
             Start("[]");
             SettingsHelper.GetInstance().SetSetting("/Settings/General/ArtworkFromSchedulesDirect", true);
+            SettingsHelper.GetInstance().Save();
             SchedulesDirectJSONEPGSource.SetAccountCredentials("viewer@example.org", "lighthouse");
             MetadataManager.GetInstance().SetMetadataPlugins(new Dictionary<string, IMetadataPlugin> { { "SD", new TalneNia.Metadata.SchedulesDirectMetadataPlugin() } });
             EPGEvent evt = new EPGEvent() { Title = "Lantern Quay", UniqueID = "EP000000010001", StartTime = hour, EndTime = hour.AddMinutes(30) };

@@ -486,11 +486,10 @@ namespace NorveRix
 						System.IO.File.Delete(config_filename + ".old");
 					}
 
-					// The current file is kept as ".old" before ".new" takes its place. If the
-					// second move fails, config.xml will be missing until the next Reload copies
-					// the master file again.
-					System.IO.File.Move(config_filename, config_filename + ".old");
-					System.IO.File.Move(config_filename + ".new", config_filename);
+					// The current file is kept as ".old" as ".new" takes its place in one step, so
+					// another process sharing the folder never finds config.xml missing (it would
+					// copy the master file over it).
+					System.IO.File.Replace(config_filename + ".new", config_filename, config_filename + ".old");
 					// Its own write is no change from outside: CheckForConfigUpdate must not reload it.
 					lastFileWriteTime = new FileInfo(config_filename).LastWriteTimeUtc;
 				}
