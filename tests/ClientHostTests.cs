@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using LandaRia.Libraries;
+using LandaRia.Players;
 using NorveRix;
 using Xunit;
 
@@ -36,6 +37,27 @@ namespace Tests
             }
         }
 
+        private static void AddLibraryFolder(string library, string folder, params string[] ffmpegOutputs)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (string output in ffmpegOutputs)
+                Process.Start(new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -y " + output) { UseShellExecute = false }).WaitForExit();
+            XmlNode node = SettingsHelper.GetInstance().GetSettingsNode("/Settings/LibraryDirectories/" + library);
+            XmlElement directory = node.OwnerDocument.CreateElement("Directory");
+            directory.SetAttribute("name", "Test " + library);
+            directory.InnerText = folder;
+            node.AppendChild(directory);
+            // The client shares the user data of the server, whose start makes the thumbs folder.
+            Directory.CreateDirectory(TestEnvironment.UserData + "thumbs");
+        }
+
+        private static void Open(UIController ui, int menuIndex)
+        {
+            for (int i = 0; i < menuIndex; i++)
+                Press(ui, Keys.Down);
+            Press(ui, Keys.Enter);
+        }
+
         private static UIController StartClient()
         {
             // As the desktop client's start: schedules go to the engine of this process when one
@@ -54,21 +76,11 @@ namespace Tests
         public void TheMenuOpensTheVideoLibraryOnItsFolder()
         {
             string folder = TestEnvironment.UserData + "videos-" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(folder);
-            Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -y -f lavfi -i testsrc=size=160x120:rate=25 -t 1 \"" + folder + "Clip.mp4\"") { UseShellExecute = false });
-            ffmpeg.WaitForExit();
-            XmlNode library = SettingsHelper.GetInstance().GetSettingsNode("/Settings/LibraryDirectories/VideoLibrary");
-            XmlElement directory = library.OwnerDocument.CreateElement("Directory");
-            directory.SetAttribute("name", "Test videos");
-            directory.InnerText = folder;
-            library.AppendChild(directory);
-
-            // The client shares the user data of the server, whose start makes the thumbs folder.
-            Directory.CreateDirectory(TestEnvironment.UserData + "thumbs");
+            AddLibraryFolder("VideoLibrary", folder, "-f lavfi -i testsrc=size=160x120:rate=25 -t 1 \"" + folder + "Clip.mp4\"");
             UIController ui = StartClient();
             // Menu order from the settings template: Live TV, TV Guide, Recordings, Channels,
             // Search, On Demand, Videos.
-            Press(ui, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter);
+            Open(ui, 6);
             Assert.Equal("Videos", ui.GetActiveScreen());
             VideoLibrary videos = (VideoLibrary)PluginRegistry.GetInstance().GetScreenPlugin("Videos");
             Assert.Equal("Clip", videos.GetSelectedListObject().properties["@name"]);
@@ -103,6 +115,111 @@ namespace Tests
             List<ScheduledRecording> after = ScheduledRecording.LoadPendingForChannel(channel.OID);
             Assert.Equal(pending + 1, after.Count);
             Assert.Contains(after, r => r.Name == "Guide Show 20");
+        }
+
+        [Fact]
+        public void TheRecordingsConflictListOpensAConflictWithResolve()
+        {
+            Channel channel = new Channel { Name = "Conflict Channel", Number = 901 };
+            channel.SetChannelMapping(1, new ChannelMapping(1, 1, "<tuning><type>IPTV</type></tuning>", 1, ""));
+            Channel.SaveAll(new List<Channel> { channel });
+            new ScheduledRecording { Name = "Clash Show", ChannelOID = channel.OID, StartTime = DateTime.UtcNow.AddHours(2), EndTime = DateTime.UtcNow.AddHours(3), Status = RecordingStatus.Conflict }.Save();
+            Remembered.SetValue("RecordingDefaultView", "Conflicts");
+
+            UIController ui = StartClient();
+            Open(ui, 2);
+            Assert.Contains(ui.GetRenderList(), e => e != null && e.name == "ListItemSelectedClash Show");
+            Press(ui, Keys.Enter);
+            Assert.Equal("Recordings-ShowDetailsPopup", ui.GetActiveScreen());
+            Assert.Contains(ui.GetRenderList(), e => e != null && e.name == "PopupLeftButtonNormal-Resolve");
+        }
+
+        [Fact]
+        public void SearchByNameReachesTheShowDetails()
+        {
+            Channel channel = new Channel { Name = "Search Channel", Number = 902 };
+            channel.SetChannelMapping(1, new ChannelMapping(1, 1, "<tuning><type>IPTV</type></tuning>", 1, ""));
+            Channel.SaveAll(new List<Channel> { channel });
+            new EPGEvent { ChannelOID = channel.OID, Title = "Zebra Hour", StartTime = DateTime.UtcNow.AddHours(1), EndTime = DateTime.UtcNow.AddHours(2) }.Save();
+
+            UIController ui = StartClient();
+            Open(ui, 4);
+            Assert.Equal("Search", ui.GetActiveScreen());
+            // A letter moves the focus into the text box, Enter searches; then the name, its time.
+            Press(ui, Keys.Z);
+            foreach (char c in "ebra")
+                ui.OnKeyPress(new KeyPressEventArgs(c));
+            Press(ui, Keys.Enter, Keys.Enter, Keys.Enter);
+            Assert.Equal("Search-ShowDetailsPopup", ui.GetActiveScreen());
+        }
+
+        [Fact]
+        public void AFailedLiveTuneLeavesNoPlayer()
+        {
+            Channel channel = new Channel { Name = "Dead Channel", Number = 903 };
+            channel.SetChannelMapping(999, new ChannelMapping(999, 1, "<tuning><type>IPTV</type></tuning>", 1, ""));
+            Channel.SaveAll(new List<Channel> { channel });
+
+            UIController ui = StartClient();
+            Open(ui, 3);
+            Assert.Equal("Channels", ui.GetActiveScreen());
+            // As the screen's Enter on the channel; no source can tune it.
+            Assert.False(ui.PlayLiveTV(channel));
+            Assert.Null(ui.GetPlayer());
+            ui.GetRenderList();
+            Assert.Equal("Channels", ui.GetActiveScreen());
+        }
+
+        [Fact]
+        public void MusicPlaysTheFolderAsAPlaylist()
+        {
+            string folder = TestEnvironment.UserData + "music-" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
+            AddLibraryFolder("MusicLibrary", folder, "-f lavfi -i sine=duration=1 \"" + folder + "One.mp3\"", "-f lavfi -i sine=frequency=660:duration=1 \"" + folder + "Two.mp3\"");
+
+            UIController ui = StartClient();
+            Open(ui, 7);
+            Assert.Equal("Music", ui.GetActiveScreen());
+            Press(ui, Keys.Enter);
+            Assert.Equal(new[] { folder + "One.mp3", folder + "Two.mp3" }, ui.GetPlayListFiles(out int index));
+            Assert.Equal(0, index);
+            MusicPlaybackManager.GetInstance().Stop();
+        }
+
+        [Fact]
+        public void PicturesStartASlideshow()
+        {
+            string folder = TestEnvironment.UserData + "pictures-" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
+            AddLibraryFolder("PictureLibrary", folder, "-f lavfi -i testsrc=size=320x240 -frames:v 1 \"" + folder + "A.jpg\"", "-f lavfi -i testsrc=size=320x240 -frames:v 1 \"" + folder + "B.jpg\"");
+
+            UIController ui = StartClient();
+            Open(ui, 8);
+            Assert.Equal("Pictures", ui.GetActiveScreen());
+            Press(ui, Keys.Enter);
+            List<UiElement> frame = ui.GetRenderList();
+            Assert.Contains(frame, e => e != null && e.name == "picture-preview" && e.image != null);
+            Assert.Contains(frame, e => e != null && e.name == "SlideshowPosition");
+        }
+
+        [Fact]
+        public void TheScreenSaverStartsAfterTheInactivityTimeAndAKeyEndsIt()
+        {
+            SettingsHelper settings = SettingsHelper.GetInstance();
+            settings.SetSetting("/Settings/ScreenSaver/ActiveScreenSaver", "Blank");
+            settings.SetSetting("/Settings/ScreenSaver/InactivityMinutes", "0");
+            try
+            {
+                UIController ui = StartClient();
+                ui.Tick();
+                Assert.True(ui.ScreenSaverIsActive());
+                Assert.Contains(ui.GetRenderList(), e => e != null && e.name == "screensaver-black");
+                Press(ui, Keys.Down);
+                Assert.False(ui.ScreenSaverIsActive());
+            }
+            finally
+            {
+                settings.SetSetting("/Settings/ScreenSaver/ActiveScreenSaver", "None");
+                settings.SetSetting("/Settings/ScreenSaver/InactivityMinutes", "10");
+            }
         }
     }
 }

@@ -1286,7 +1286,9 @@ namespace NorveRix
 			this.player = new LiveTvPlayer("default");
 			if (((LiveTvPlayer)this.player).StartLiveTV(channel, out lastErrorMessage) == false)
 			{
+				this.player = null;
 				Logger.Error("StartLiveTV() failed: " + lastErrorMessage);
+				this.ShowMessage(lastErrorMessage);
 				return false;
 			}
 
@@ -1310,7 +1312,9 @@ namespace NorveRix
 			this.player = new LiveTvPlayer("inset");
 			if (((LiveTvPlayer)this.player).StartLiveTV(channel, out lastErrorMessage) == false)
 			{
+				this.player = null;
 				Logger.Error("StartLiveTV() failed: " + lastErrorMessage);
+				this.ShowMessage(lastErrorMessage);
 				return false;
 			}
 
