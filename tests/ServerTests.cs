@@ -237,5 +237,21 @@ namespace Tests
             activity("key=" + (int)Keys.Down);
             Assert.Contains("\"screen\": \"TV Guide\"", activity("click=10,30"));
         }
+
+        [Fact]
+        public void AWebSessionMenuReachesTheDemo2PlugIn()
+        {
+            LogIn("secret");
+            Func<string, string> activity = query => client.GetAsync("activity?format=json&" + query).Result.Content.ReadAsStringAsync().Result;
+            activity("");
+            // Loaded from Plugins/Demo2 beside the server, after Pictures in the menu layout.
+            // The page shows a new frame after each key, and the menu moves on its next frame.
+            for (int i = 0; i < 9; i++)
+            {
+                activity("key=" + (int)Keys.Down);
+                client.GetAsync("activity?frame=1").Result.Dispose();
+            }
+            Assert.Contains("\"screen\": \"Demo2\"", activity("key=" + (int)Keys.Enter));
+        }
     }
 }
