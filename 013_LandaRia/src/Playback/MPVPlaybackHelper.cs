@@ -47,9 +47,12 @@ namespace LandaRia.Playback
       // Full pipe path for mpv's --input-ipc-server; the client connects by the bare GUID, since
       // NamedPipeClientStream adds the \\.\pipe\ prefix itself.
       pipeName = windows ? @"\\.\pipe\" + guid.ToString() : Path.Combine(Path.GetTempPath(), "mpv-" + guid.ToString());
+      osdFile = Path.Combine(Path.GetTempPath(), "mpv-" + guid.ToString() + ".osd");
     }
 
     string lastOSDHash = "";
+    // The raw picture of the OSD that mpv reads on overlay-add.
+    string osdFile;
     public void FakeOSD()
     {
     }
@@ -402,8 +405,47 @@ namespace LandaRia.Playback
 
     }
 
+    /// <summary>
+    /// Redraws only when the element names change or an element asks for a forced refresh, as the
+    /// DirectShow helper does: the elements are drawn at their place on a window-sized bitmap, which
+    /// mpv shows over the video from a raw BGRA file (overlay-add); an empty list removes it.
+    /// </summary>
     public void SetOSD(List<UiElement> renderList)
     {
+      string currentHash = "";
+      foreach (UiElement element in renderList)
+      {
+        currentHash += element.name + (element.forceRefresh ? "FORCE" : "");
+      }
+      if (child == null || lastOSDHash == currentHash && !renderList.Exists(e => e.forceRefresh))
+      {
+        return;
+      }
+      lastOSDHash = currentHash;
+      if (renderList.Count == 0)
+      {
+        SendCommand("{ \"command\": [\"overlay-remove\", 0] }");
+        return;
+      }
+      Size size = ControllerForm.GetInstance().ClientSize;
+      using (SKBitmap osdImage = new SKBitmap(size.Width, size.Height, SKColorType.Bgra8888, SKAlphaType.Premul))
+      {
+        using (SKCanvas canvas = new SKCanvas(osdImage))
+        {
+          canvas.Clear(SKColors.Transparent);
+          foreach (UiElement element in renderList)
+          {
+            if (element.image != null)
+            {
+              RectangleF r = element.relativeRect;
+              canvas.DrawBitmap(element.image, new SKRect(r.Left * size.Width / 100f, r.Top * size.Height / 100f, r.Right * size.Width / 100f, r.Bottom * size.Height / 100f));
+              element.forceRefresh = false;
+            }
+          }
+        }
+        File.WriteAllBytes(osdFile, osdImage.Bytes);
+        SendCommand("{ \"command\": [\"overlay-add\", 0, 0, 0, " + JsonConvert.ToString(osdFile) + ", 0, \"bgra\", " + size.Width + ", " + size.Height + ", " + osdImage.RowBytes + "] }");
+      }
     }
 
     public void SetPosition(double position)
@@ -435,6 +477,7 @@ namespace LandaRia.Playback
         child = null;
         pipeClient.Close();
         pipeClient = null;
+        File.Delete(osdFile);
 
       }
       ControllerForm.GetInstance().PlayerStopped(hwnd);

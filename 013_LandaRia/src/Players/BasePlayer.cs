@@ -659,6 +659,7 @@ namespace LandaRia.Players
             bool result = true;
             switch (command)
             {
+                case @"PausePlay":
                 case @"Pause":
                     fastPlaySeconds = 0;
                     if (paused)
