@@ -228,6 +228,30 @@ namespace Tests
         }
 
         [Fact]
+        public void AnotherServersChannelIsRecordedUntilTheStreamStops()
+        {
+            using (ServerProcess other = new ServerProcess())
+            {
+                string tuning = "<tuning><locator><url>" + other.Url.TrimEnd('/') + "</url><pin>{0}</pin><channel_id>" + server.Channels[0].OID + "</channel_id></locator></tuning>";
+                ExtendRecorder recorder = new ExtendRecorder();
+                string file = server.Dir + "extend.ts";
+                string reason;
+                Assert.Equal(0, recorder.StartStream(new ChannelMapping(0, 1, string.Format(tuning, "9999"), 1), file, out reason));
+                Assert.Equal("Invalid session", reason);
+
+                Assert.NotEqual(0, recorder.StartStream(new ChannelMapping(0, 1, string.Format(tuning, "0000"), 1), file, out reason));
+                Assert.True(WaitFor(() => new FileInfo(file).Length > 200000, 20000));
+                recorder.StopStream(0);
+                long length = new FileInfo(file).Length;
+                Thread.Sleep(1000);
+                Assert.Equal(length, new FileInfo(file).Length);
+                byte[] data = File.ReadAllBytes(file);
+                Assert.Equal(0x47, data[0]);
+                Assert.Equal(0x47, data[188]);
+            }
+        }
+
+        [Fact]
         public void RecordingIsScheduledListedAndDeleted()
         {
             EPGEvent quiz = EPGEvent.GetListingsForTimePeriodForChannel(server.Channels[0], DateTime.UtcNow, DateTime.UtcNow.AddHours(4)).Single(e => e.Title == "Evening Quiz");

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Text;
 using NorveRix;
 using System.Data.Common;
+#if NETFRAMEWORK
 using System.Windows.Forms;
+#endif
 using System.Net;
 using System.Xml.Schema;
 using System.Xml;
@@ -50,6 +52,7 @@ namespace TalneNia
         {
         }
 
+#if NETFRAMEWORK
         public Form GetSettingsForm()
         {
             return new ExtendSettingsForm(this);
@@ -60,6 +63,7 @@ namespace TalneNia
         {
             return null;
         }
+#endif
 
         /// <summary>
         /// The other server's channels are imported (ImportExtendChannelsForm), not scanned.
@@ -199,10 +203,6 @@ namespace TalneNia
         {
             Logger.Info("ExtendRecorder.StartStream(" + target + ")");
             reason = null;
-            // Counted before any step that can fail, so a failed start still adds to the count.
-            streamCount++;
-            Logger.Info("ExtendRecorder stream count now " + streamCount);
-
             currentMapping = channelMapping;
 
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
@@ -243,6 +243,9 @@ namespace TalneNia
             Logger.Debug("About to switch ExtendRecorder to target: \r\n" + target);
             recorderBase.Record(target);
             activeStream = target;
+            // Counted once the stream runs, so only started streams keep the graph.
+            streamCount++;
+            Logger.Info("ExtendRecorder stream count now " + streamCount);
             // The field starts at 1, so handles begin at 2 and never return 0, which callers read
             // as failure.
             return ++streamHandle;
@@ -250,13 +253,18 @@ namespace TalneNia
 
         public bool StopStream(int streamHandle)
         {
-            // Clamped so extra stops cannot push the count below zero. The stream is cleared only
-            // when the count reaches zero.
+            // Clamped so extra stops cannot push the count below zero. The graph is destroyed (the
+            // other server's stream closed) and the stream cleared only when the count reaches zero.
             streamCount--;
             if(streamCount < 0) streamCount = 0;
             Logger.Info("ExtendRecorder stream count now " + streamCount);
 
-            if(streamCount == 0) activeStream = "";
+            if(streamCount == 0)
+            {
+                activeStream = "";
+                if (recorderBase != null) recorderBase.DestroyGraph();
+                recorderBase = null;
+            }
 
             return true;
         }

@@ -97,6 +97,8 @@ namespace TalneNia.Extend
                 return NoTunerResponse(parameters);
             }
 
+            // The stream is renewed while it is sent, so the engine keeps it past its live stream timeout.
+            Timer renewal = new Timer(state => helper.Renew(), null, 10000, 10000);
             try
             {
                 // The source needs a moment to connect; the stream is sent from its start.
@@ -113,6 +115,7 @@ namespace TalneNia.Extend
             }
             finally
             {
+                renewal.Dispose();
                 helper.Stop();
             }
             return null;

@@ -190,8 +190,8 @@ namespace TalneNia.Visible
 
 		/// <summary>
 		/// Adds a capture source for each device found that has none, and marks sources present or
-		/// missing. IPTV and SAT>IP sources (a server the user names) need no discovery and are
-		/// always present.
+		/// missing. IPTV, SAT>IP and Extend sources (a server the user names) need no discovery
+		/// and are always present.
 		/// </summary>
 		public static void UpdateDevices()
 		{
@@ -237,7 +237,7 @@ namespace TalneNia.Visible
 
 			foreach (CaptureSource source in existing)
 			{
-				bool present = source.Recorder is IPTVRecorder || source.Recorder is SATIPRecorder || (source.Recorder != null && foundIdentifiers.Contains(source.Recorder.GetResourceIdentifier()));
+				bool present = source.Recorder is IPTVRecorder || source.Recorder is SATIPRecorder || source.Recorder is ExtendRecorder || (source.Recorder != null && foundIdentifiers.Contains(source.Recorder.GetResourceIdentifier()));
 				if (present != source.Present)
 				{
 					source.Present = present;
