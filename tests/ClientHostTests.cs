@@ -16,7 +16,7 @@ namespace Tests
     /// </summary>
     public class ClientHostTests
     {
-        private class Host : FrontEndServices
+        internal class Host : FrontEndServices
         {
             public int Renders;
 
@@ -26,7 +26,7 @@ namespace Tests
             }
         }
 
-        private static void Press(UIController ui, params Keys[] keys)
+        internal static void Press(UIController ui, params Keys[] keys)
         {
             foreach (Keys key in keys)
             {
@@ -36,7 +36,7 @@ namespace Tests
             }
         }
 
-        private static UIController StartClient()
+        internal static UIController StartClient()
         {
             // As the desktop client's start: schedules go to the engine of this process when one
             // runs, else to the server's.

@@ -320,5 +320,19 @@ namespace Tests
             Assert.Equal("Films", film.SelectSingleNode("group").InnerText);
             Assert.Equal("http://127.0.0.1:9/film.png", film.SelectSingleNode("artwork").InnerText);
         }
+
+        [Fact]
+        public void OnDemandRecordsTheChosenStreamFromItsURL()
+        {
+            VODRequestHandler.GetInstance().UpdateExtras();
+            Assert.True(WaitFor(() => VOD.LoadAll().Any(v => v.Name == "Api Film"), 10000));
+            UIController ui = ClientHostTests.StartClient();
+            // The menu's On Demand, its one group (Films), then the group's first stream.
+            ClientHostTests.Press(ui, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter, Keys.Enter, Keys.Enter);
+            Assert.Equal("On Demand", ui.GetActiveScreen());
+            ScheduledRecording recording = ScheduledRecording.LoadAll().Single(r => r.Name.EndsWith(" Film"));
+            VOD vod = VOD.LoadAll().First(v => v.Name == recording.Name);
+            Assert.Equal(vod.URL, IPTVRecorder.GetURL(Channel.LoadByOID(recording.ChannelOID).GetChannelMapping(vod.CaptureSourceOID)));
+        }
     }
 }

@@ -124,7 +124,9 @@ CREATE TABLE VOD (
     oid INTEGER PRIMARY KEY AUTOINCREMENT,
     name TEXT NOT NULL DEFAULT '',
     group_name TEXT NOT NULL DEFAULT '',
-    artwork_url TEXT NOT NULL DEFAULT ''
+    artwork_url TEXT NOT NULL DEFAULT '',
+    url TEXT NOT NULL DEFAULT '',
+    capture_source_oid INTEGER NOT NULL DEFAULT 0
 );
 
 -- Logged-in /service sessions (SecurityHelper), so a session survives a restart for its address.

@@ -181,6 +181,8 @@ namespace TalneNia
 						vod.Name = entry.name;
 						vod.GroupName = entry.group;
 						vod.ArtworkURL = entry.logo;
+						vod.URL = entry.url;
+						vod.CaptureSourceOID = recorder.CaptureSourceOID;
 						vodStreams.Add(vod);
 						continue;
 					}

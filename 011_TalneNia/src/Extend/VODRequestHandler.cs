@@ -133,16 +133,20 @@ namespace TalneNia.Extend
                     DbCommand delete = helper.CreateCommand(connection, "delete from VOD");
                     delete.Transaction = transaction;
                     delete.ExecuteNonQuery();
-                    DbCommand insert = helper.CreateCommand(connection, "insert into VOD (name, group_name, artwork_url) values (@name, @group_name, @artwork_url)");
+                    DbCommand insert = helper.CreateCommand(connection, "insert into VOD (name, group_name, artwork_url, url, capture_source_oid) values (@name, @group_name, @artwork_url, @url, @capture_source_oid)");
                     insert.Transaction = transaction;
                     insert.Parameters.Add(helper.GetDatabaseParameter("@name", DbType.String));
                     insert.Parameters.Add(helper.GetDatabaseParameter("@group_name", DbType.String));
                     insert.Parameters.Add(helper.GetDatabaseParameter("@artwork_url", DbType.String));
+                    insert.Parameters.Add(helper.GetDatabaseParameter("@url", DbType.String));
+                    insert.Parameters.Add(helper.GetDatabaseParameter("@capture_source_oid", DbType.Int32));
                     foreach (VOD vod in vods)
                     {
                         insert.Parameters["@name"].Value = vod.Name ?? "";
                         insert.Parameters["@group_name"].Value = vod.GroupName ?? "";
                         insert.Parameters["@artwork_url"].Value = vod.ArtworkURL ?? "";
+                        insert.Parameters["@url"].Value = vod.URL ?? "";
+                        insert.Parameters["@capture_source_oid"].Value = vod.CaptureSourceOID;
                         insert.ExecuteNonQuery();
                     }
                     transaction.Commit();

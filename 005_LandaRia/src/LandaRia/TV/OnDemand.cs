@@ -288,7 +288,7 @@ namespace LandaRia.TV
                     {
                         PluginHelperFactory.GetPluginHelper().ShowMessage(autoplayRecording.FailureReason);
                     }
-                    else if (autoplayRecording.Status == RecordingStatus.Ready && autoplayRecording.Filename != null)
+                    else if (autoplayRecording.Status == RecordingStatus.Recording && autoplayRecording.Filename != null)
                     {
                         if (File.Exists(autoplayRecording.Filename))
                         {
@@ -487,7 +487,7 @@ namespace LandaRia.TV
                 return;
             }
 
-            Channel channel = (Channel)selectedObject["@channel"];
+            Channel channel = ((VOD)selectedObject["@vod"]).GetChannel();
             this.autoplayChannel = channel;
             PluginHelperFactory.GetPluginHelper().ShowMessage("Starting stream. Please wait..." + Environment.NewLine + "[" + channel.Name + "]");
             // Recording window runs from now to 45 minutes ahead, in UTC.
@@ -661,13 +661,14 @@ namespace LandaRia.TV
             if (playing && eventName == "PLAYBACK_STOPPED" && autoplayRecording != null)
             {
                 autoplayRecording = ScheduledRecording.LoadByOID(autoplayRecording.OID);
-                if (autoplayRecording.Status == RecordingStatus.Ready)
+                if (autoplayRecording.Status == RecordingStatus.Recording)
                 {
                     // Cancel first, then pause 1.5 s before deleting. The sleep blocks the thread
                     // that delivered the event.
                     RecordingServiceProxy.GetInstance().CancelRecording(autoplayRecording);
                     Thread.Sleep(1500);
                     RecordingServiceProxy.GetInstance().DeleteRecording(autoplayRecording);
+                    Channel.LoadByOID(autoplayRecording.ChannelOID).Delete();
                 }
                 // Cleared whatever the status, so a later stop event does nothing.
                 autoplayRecording = null;
