@@ -331,8 +331,11 @@ namespace Tests
             ClientHostTests.Press(ui, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter, Keys.Enter, Keys.Enter);
             Assert.Equal("On Demand", ui.GetActiveScreen());
             ScheduledRecording recording = ScheduledRecording.LoadAll().Single(r => r.Name.EndsWith(" Film"));
-            VOD vod = VOD.LoadAll().First(v => v.Name == recording.Name);
-            Assert.Equal(vod.URL, IPTVRecorder.GetURL(Channel.LoadByOID(recording.ChannelOID).GetChannelMapping(vod.CaptureSourceOID)));
+            Assert.Equal(VOD.LoadAll().First(v => v.Name == recording.Name).URL, IPTVRecorder.GetURL(Channel.LoadByOID(recording.ChannelOID).Mappings.Single()));
+            // As the screen ends it when playback stops, so the other tests find the source as it was.
+            RecordingServiceProxy.GetInstance().CancelRecording(recording);
+            RecordingServiceProxy.GetInstance().DeleteRecording(recording);
+            Channel.LoadByOID(recording.ChannelOID).Delete();
         }
     }
 }
