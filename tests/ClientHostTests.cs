@@ -27,7 +27,7 @@ namespace Tests
             }
         }
 
-        private static void Press(UIController ui, params Keys[] keys)
+        internal static void Press(UIController ui, params Keys[] keys)
         {
             foreach (Keys key in keys)
             {
@@ -58,7 +58,7 @@ namespace Tests
             Press(ui, Keys.Enter);
         }
 
-        private static UIController StartClient()
+        internal static UIController StartClient()
         {
             // As the desktop client's start: schedules go to the engine of this process when one
             // runs, else to the server's.

@@ -344,5 +344,22 @@ namespace Tests
             Assert.Equal("Films", film.SelectSingleNode("group").InnerText);
             Assert.Equal("http://127.0.0.1:9/film.png", film.SelectSingleNode("artwork").InnerText);
         }
+
+        [Fact]
+        public void OnDemandRecordsTheChosenStreamFromItsURL()
+        {
+            VODRequestHandler.GetInstance().UpdateExtras();
+            Assert.True(WaitFor(() => VOD.LoadAll().Any(v => v.Name == "Api Film"), 10000));
+            UIController ui = ClientHostTests.StartClient();
+            // The menu's On Demand, its one group (Films), then the group's first stream.
+            ClientHostTests.Press(ui, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter, Keys.Enter, Keys.Enter);
+            Assert.Equal("On Demand", ui.GetActiveScreen());
+            ScheduledRecording recording = ScheduledRecording.LoadAll().Single(r => r.Name.EndsWith(" Film"));
+            Assert.Equal(VOD.LoadAll().First(v => v.Name == recording.Name).URL, IPTVRecorder.GetURL(Channel.LoadByOID(recording.ChannelOID).Mappings.Single()));
+            // As the screen ends it when playback stops, so the other tests find the source as it was.
+            RecordingServiceProxy.GetInstance().CancelRecording(recording);
+            RecordingServiceProxy.GetInstance().DeleteRecording(recording);
+            Channel.LoadByOID(recording.ChannelOID).Delete();
+        }
     }
 }
