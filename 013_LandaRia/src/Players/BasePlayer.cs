@@ -228,6 +228,12 @@ namespace LandaRia.Players
         /// </summary>
         public void ActivatePluginPopup(IScreenPlugin popup)
         {
+            // Closing with no popup open closes the OSD plugin itself (its timeout, Escape).
+            if (popup == null && activePluginPopup == null)
+            {
+                ClosePlugin(activePlugin);
+                return;
+            }
             activePluginPopup = popup;
             if (popup != null)
             {
@@ -962,7 +968,9 @@ namespace LandaRia.Players
             List<UiElement> list = new List<UiElement>();
             if(activePlugin != null)
             {
-                if(activePlugin.NeedsRendering())
+                // NeedsRendering updates the plugin and may close it; while it stays open its list
+                // is passed on each time, since the proxy redraws only what changed.
+                if(activePlugin.NeedsRendering() || activePlugin != null)
                 {
                     list.AddRange(activePlugin.GetRenderList());
                 }
