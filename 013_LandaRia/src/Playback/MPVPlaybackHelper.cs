@@ -211,6 +211,9 @@ namespace LandaRia.Playback
       child = Process.Start(processInfo);
       ConnectPipe();
       pipeClient.BeginRead(eventBuffer, 0, eventBuffer.Length, ReadCallback, this);
+
+      SendCommand("{ \"command\": [\"observe_property\", 1, \"duration\"] }");
+      SendCommand("{ \"command\": [\"observe_property\", 2, \"playback-time\"] }");
       return true;
     }
 
