@@ -970,7 +970,8 @@ namespace LandaRia.Players
             {
                 // NeedsRendering updates the plugin and may close it; while it stays open its list
                 // is passed on each time, since the proxy redraws only what changed.
-                if(activePlugin.NeedsRendering() || activePlugin != null)
+                activePlugin.NeedsRendering();
+                if(activePlugin != null)
                 {
                     list.AddRange(activePlugin.GetRenderList());
                 }
