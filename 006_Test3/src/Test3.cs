@@ -7,8 +7,12 @@ using static NorveRix.Controls.UiList;
 
 namespace Test3 {
 	public class Test3:
+#if NETFRAMEWORK
 		NewStyleButtonListPlugin,
 		IPluginConfiguration {
+#else
+		NewStyleButtonListPlugin {
+#endif
 		public override string GetName() {
 			return "Test 3";
 		}
@@ -68,9 +72,11 @@ namespace Test3 {
 			PluginHelperFactory.GetPluginHelper().ShowMessage((string)selectedObject["@name"]);
 		}
 		
+#if NETFRAMEWORK
 		// -=IPluginConfiguration Interface Implementation=-
 		public SettingsPage GetSettingsPage() {
 			return new SettingsForm();
 		}
+#endif
 	}
 }
