@@ -143,13 +143,7 @@ namespace TalneNia
 
 		public string GetMultiAvailable()
 		{
-			string xml = "<Available>";
-			foreach (Channel channel in Channel.LoadForCaptureSource(oid))
-			{
-				if (IsLiveTVPossibleNow(channel, 0))
-					xml += "<ChannelOID>" + channel.OID + "</ChannelOID>";
-			}
-			return xml + "</Available>";
+			return MultiAvailable(this, oid);
 		}
 
 		public string GetResourceIdentifier()
@@ -161,6 +155,21 @@ namespace TalneNia
 		{
 			lock (this)
 				return DeviceStatus(oid, deviceFriendlyName, activeStreamTargets);
+		}
+
+		/// <summary>
+		/// The channels of the source that the recorder could tune now, as the engine's
+		/// GetMultiAvailable answers.
+		/// </summary>
+		internal static string MultiAvailable(IRecorder recorder, int oid)
+		{
+			string xml = "<Available>";
+			foreach (Channel channel in Channel.LoadForCaptureSource(oid))
+			{
+				if (recorder.IsLiveTVPossibleNow(channel, 0))
+					xml += "<ChannelOID>" + channel.OID + "</ChannelOID>";
+			}
+			return xml + "</Available>";
 		}
 
 		/// <summary>

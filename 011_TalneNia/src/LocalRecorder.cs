@@ -333,13 +333,7 @@ namespace TalneNia
 
 		public string GetMultiAvailable()
 		{
-			string xml = "<Available>";
-			foreach (Channel channel in Channel.LoadForCaptureSource(oid))
-			{
-				if (IsLiveTVPossibleNow(channel, 0))
-					xml += "<ChannelOID>" + channel.OID + "</ChannelOID>";
-			}
-			return xml + "</Available>";
+			return IPTVRecorder.MultiAvailable(this, oid);
 		}
 
 		/// <summary>
