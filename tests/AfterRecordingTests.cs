@@ -12,6 +12,7 @@ using TalneNia;
 using TalneNia.Utility;
 using TalneNia.Visible;
 using Xunit;
+using static Tests.TestEnvironment;
 
 namespace Tests
 {
@@ -52,18 +53,6 @@ namespace Tests
             settings.SetSetting("/Settings/Recording/GenerateTiming", "true");
             settings.SetSetting("/Settings/Recording/AutoTranscode", "none");
             settings.SetSetting("/Settings/Recording/ExtraRecordingDirectories", "none");
-        }
-
-        static bool WaitFor(Func<bool> condition, int milliseconds)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > milliseconds)
-                    return false;
-                Thread.Sleep(100);
-            }
-            return true;
         }
 
         Process Ffmpeg(string args)

@@ -11,6 +11,7 @@ using NorveRix;
 using TalneNia;
 using TalneNia.Visible;
 using Xunit;
+using static Tests.TestEnvironment;
 
 namespace Tests
 {
@@ -59,18 +60,6 @@ namespace Tests
         {
             using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 return ((IPEndPoint)client.Client.LocalEndPoint).Port;
-        }
-
-        static bool WaitFor(Func<bool> condition, int milliseconds)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > milliseconds)
-                    return false;
-                Thread.Sleep(100);
-            }
-            return true;
         }
 
         /// <summary>

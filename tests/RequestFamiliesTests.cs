@@ -14,6 +14,7 @@ using TalneNia;
 using TalneNia.Extend;
 using TalneNia.Visible;
 using Xunit;
+using static Tests.TestEnvironment;
 
 namespace Tests
 {
@@ -145,18 +146,6 @@ namespace Tests
         public RequestFamiliesTests(IPTVServer server)
         {
             this.server = server;
-        }
-
-        private static bool WaitFor(Func<bool> condition, int milliseconds)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > milliseconds)
-                    return false;
-                Thread.Sleep(200);
-            }
-            return true;
         }
 
         /// <summary>

@@ -11,6 +11,7 @@ using NorveRix;
 using TalneNia;
 using TalneNia.Visible;
 using Xunit;
+using static Tests.TestEnvironment;
 
 namespace Tests
 {
@@ -33,18 +34,6 @@ namespace Tests
                 Console.SetOut(console);
                 output = writer.ToString();
             }
-        }
-
-        static bool WaitFor(Func<bool> condition, int milliseconds)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > milliseconds)
-                    return false;
-                Thread.Sleep(100);
-            }
-            return true;
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Xunit;
 
 // The settings, the database and the log are process-wide singletons: the tests take turns.
@@ -22,6 +24,21 @@ namespace Tests
             Directory.CreateDirectory(UserData);
             Environment.SetEnvironmentVariable("LANDARIA_DATADIR_USERDATA", UserData);
             Environment.SetEnvironmentVariable("LANDARIA_DATADIR", Path.Combine(AppContext.BaseDirectory, "data") + Path.DirectorySeparatorChar);
+        }
+
+        /// <summary>
+        /// Polls the condition every 100 ms until it holds (true) or the time is up (false).
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
         }
     }
 }
