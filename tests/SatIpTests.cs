@@ -8,6 +8,7 @@ using TalneNia.Shim;
 using TalneNia.TS;
 using TalneNia.Writer;
 using Xunit;
+using static Tests.TestEnvironment;
 
 namespace Tests
 {
@@ -48,13 +49,6 @@ namespace Tests
             }
         }
 
-        static void WaitFor(Func<bool> condition)
-        {
-            DateTime giveUp = DateTime.Now.AddSeconds(20);
-            while (!condition() && DateTime.Now < giveUp)
-                Thread.Sleep(100);
-        }
-
         [Fact]
         public void RtspSourceReceivesTheTunedServiceAndTheAddedPids()
         {
@@ -65,19 +59,18 @@ namespace Tests
                 int handle = source.StartStream(collector);
                 try
                 {
-                    WaitFor(() => collector.Has(0x11) && collector.Processor.HasSDT());
+                    Assert.True(WaitFor(() => collector.Has(0x11) && collector.Processor.HasSDT(), 20000));
                     Assert.Equal(new[] { 0, 0x11 }, collector.Pids.OrderBy(p => p));
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(collector.Processor.GetXML());
                     Assert.Equal("Test One", doc.SelectSingleNode("service_information/services/service[@id='4164']/service_name").InnerText);
-                    WaitFor(() => source.GetSignalInfo() != null);
+                    Assert.True(WaitFor(() => source.GetSignalInfo() != null, 20000));
                     Assert.StartsWith("Lock: true", source.GetSignalInfo());
 
                     // ffmpeg puts the PMT on 0x1000 and the video on 0x100.
                     source.AddPids(new[] { 0x1000, 0x100 });
-                    WaitFor(() => collector.Has(0x100));
-                    Assert.True(collector.Has(0x1000));
-                    Assert.True(collector.Has(0x100));
+                    // The PMT comes less often than the video: wait for both.
+                    Assert.True(WaitFor(() => collector.Has(0x1000) && collector.Has(0x100), 20000));
                     Assert.False(collector.Has(0x101));
                 }
                 finally
@@ -96,7 +89,7 @@ namespace Tests
                 InputSourceRTSP source = new InputSourceRTSP("rtsp://127.0.0.1:" + server.Port + "/?src=1&freq=10714&pol=h&msys=dvbs&sr=22000&pids=all");
                 Collector collector = new Collector();
                 int handle = source.StartStream(collector);
-                WaitFor(() => source.GetSignalInfo() != null);
+                WaitFor(() => source.GetSignalInfo() != null, 20000);
                 Thread.Sleep(1000);
                 source.StopStream(handle);
                 source.Shutdown();
