@@ -28,6 +28,7 @@ namespace Tests
         readonly string script = TestEnvironment.UserData + "scripts" + Path.DirectorySeparatorChar + "PostProcessing.sh";
         readonly List<Process> children = new List<Process>();
         RecordingService engine;
+        CaptureSource source;
 
         public AfterRecordingTests()
         {
@@ -48,6 +49,8 @@ namespace Tests
                 p.Dispose();
             }
             File.Delete(script);
+            if (source != null)
+                RemoveSource(source);
             SettingsHelper settings = SettingsHelper.GetInstance();
             settings.SetSetting("/Settings/Recording/ExtractThumbnails", "parallel");
             settings.SetSetting("/Settings/Recording/GenerateTiming", "true");
@@ -74,7 +77,7 @@ namespace Tests
             string m3u = dir + "playlist.m3u";
             File.WriteAllText(m3u, "#EXTM3U\n#EXTINF:-1 tvg-id=\"t.test\",After Test\nudp://127.0.0.1:" + port + "\n");
             IPTVRecorder recorder = new IPTVRecorder() { M3U = m3u, MaxConnections = 2 };
-            CaptureSource source = new CaptureSource("IPTV (after)", recorder);
+            source = new CaptureSource("IPTV (after)", recorder);
             source.Save();
             IPTVScanner scanner = (IPTVScanner)recorder.GetDeviceScanner();
             string reason;

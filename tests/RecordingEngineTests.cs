@@ -25,6 +25,7 @@ namespace Tests
         readonly List<Process> senders = new List<Process>();
         readonly int[] ports = { FreeUdpPort(), FreeUdpPort() };
         RecordingService engine;
+        readonly List<CaptureSource> sources = new List<CaptureSource>();
 
         public RecordingEngineTests()
         {
@@ -54,6 +55,7 @@ namespace Tests
                 try { p.Kill(); p.WaitForExit(2000); } catch (Exception) { }
                 p.Dispose();
             }
+            sources.ForEach(RemoveSource);
         }
 
         static int FreeUdpPort()
@@ -110,11 +112,12 @@ namespace Tests
         /// Adds an IPTV capture source for the playlist, scans it and saves its channels, as the
         /// settings pages do; returns them in playlist order.
         /// </summary>
-        static List<Channel> AddSource(string m3u, string xmltv, int connections, out CaptureSource source, out IPTVScanner scanner)
+        List<Channel> AddSource(string m3u, string xmltv, int connections, out CaptureSource source, out IPTVScanner scanner)
         {
             IPTVRecorder recorder = new IPTVRecorder() { M3U = m3u, XMLTV = xmltv, MaxConnections = connections };
             source = new CaptureSource("IPTV (test)", recorder);
             source.Save();
+            sources.Add(source);
             scanner = (IPTVScanner)recorder.GetDeviceScanner();
             string reason;
             Assert.True(scanner.StartScan(new Dictionary<string, string>(), out reason), reason);

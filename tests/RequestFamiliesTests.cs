@@ -100,6 +100,7 @@ namespace Tests
                 try { sender.Kill(); sender.WaitForExit(2000); } catch (Exception) { }
                 sender.Dispose();
             }
+            RemoveSource(Source);
         }
 
         private static int FreeUdpPort()
@@ -344,11 +345,17 @@ namespace Tests
             ClientHostTests.Press(ui, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter, Keys.Enter, Keys.Enter);
             Assert.Equal("On Demand", ui.GetActiveScreen());
             ScheduledRecording recording = ScheduledRecording.LoadAll().Single(r => r.Name.EndsWith(" Film"));
-            Assert.Equal(VOD.LoadAll().First(v => v.Name == recording.Name).URL, IPTVRecorder.GetURL(Channel.LoadByOID(recording.ChannelOID).Mappings.Single()));
-            // As the screen ends it when playback stops, so the other tests find the source as it was.
-            RecordingServiceProxy.GetInstance().CancelRecording(recording);
-            RecordingServiceProxy.GetInstance().DeleteRecording(recording);
-            Channel.LoadByOID(recording.ChannelOID).Delete();
+            try
+            {
+                Assert.Equal(VOD.LoadAll().First(v => v.Name == recording.Name).URL, IPTVRecorder.GetURL(Channel.LoadByOID(recording.ChannelOID).Mappings.Single()));
+            }
+            finally
+            {
+                // As the screen ends it when playback stops, so the other tests find the source as it was.
+                RecordingServiceProxy.GetInstance().CancelRecording(recording);
+                RecordingServiceProxy.GetInstance().DeleteRecording(recording);
+                Channel.LoadByOID(recording.ChannelOID).Delete();
+            }
         }
     }
 }

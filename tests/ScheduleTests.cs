@@ -49,7 +49,8 @@ namespace Tests
                 "#EXTINF:-1 tvg-chno=\"1701\",Schedule One\nudp://127.0.0.1:" + port + "\n" +
                 "#EXTINF:-1 tvg-chno=\"1702\",Schedule Two\nudp://127.0.0.1:9\n");
             IPTVRecorder recorder = new IPTVRecorder() { M3U = dir + "playlist.m3u", MaxConnections = 1 };
-            new CaptureSource("IPTV (schedule)", recorder).Save();
+            CaptureSource source = new CaptureSource("IPTV (schedule)", recorder);
+            source.Save();
             IChannelScanner scanner = recorder.GetDeviceScanner();
             string reason;
             Assert.True(scanner.StartScan(new Dictionary<string, string>(), out reason), reason);
@@ -87,6 +88,7 @@ namespace Tests
                 ScheduleHelperFactory.SetScheduleHelper(helper);
                 sender.Kill();
                 sender.WaitForExit(2000);
+                RemoveSource(source);
             }
         }
 

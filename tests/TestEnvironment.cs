@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Linq;
 using System.Threading;
+using NorveRix;
+using TalneNia.Visible;
 using Xunit;
 
 // The settings, the database and the log are process-wide singletons: the tests take turns.
@@ -24,6 +28,19 @@ namespace Tests
             Directory.CreateDirectory(UserData);
             Environment.SetEnvironmentVariable("LANDARIA_DATADIR_USERDATA", UserData);
             Environment.SetEnvironmentVariable("LANDARIA_DATADIR", Path.Combine(AppContext.BaseDirectory, "data") + Path.DirectorySeparatorChar);
+        }
+
+        /// <summary>
+        /// Deletes a capture source a test added, with its channels and their recordings, so the
+        /// test classes after it find the sources, channels and recordings as they were.
+        /// </summary>
+        public static void RemoveSource(CaptureSource source)
+        {
+            List<Channel> channels = Channel.LoadForCaptureSource(source.OID);
+            foreach (ScheduledRecording recording in ScheduledRecording.LoadAll().Where(r => channels.Exists(c => c.OID == r.ChannelOID)))
+                recording.Delete();
+            Channel.DeleteAll(channels);
+            source.Delete();
         }
 
         /// <summary>

@@ -215,7 +215,7 @@ namespace TalneNia
 			{
 				CaptureSource chosen = null;
 				if (recording.Status == RecordingStatus.Recording && assigned.ContainsKey(recording.CaptureSourceOID))
-					chosen = sources.Find(s => s.OID == recording.CaptureSourceOID);
+					chosen = sources.Find(s => s.OID == recording.CaptureSourceOID && s.CanRecord(recording));
 				foreach (CaptureSource source in sources)
 				{
 					if (chosen != null)
