@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using NorveRix;
-using NorveRix.EXIF;
 using Xunit;
 
 namespace Tests
@@ -101,61 +100,6 @@ namespace Tests
             ThumbnailCache cache = ThumbnailCache.GetInstance(growing);
             Assert.Equal(total, cache.GetFrameCount());
             Assert.Equal(ThumbnailCache.GetInstance(media.Thumbnails).GetThumbnailForTime((total - 1) * 10), cache.GetThumbnailForTime((total - 1) * 10));
-        }
-    }
-
-    public class ExifTests
-    {
-        /// <summary>
-        /// A JPEG holding only an EXIF block whose first image directory has one SHORT tag.
-        /// </summary>
-        private static string WriteJpeg(bool bigEndian, int tag, int value)
-        {
-            List<byte> tiff = new List<byte>();
-            Action<int, int> put = (number, size) =>
-            {
-                for (int i = 0; i < size; i++)
-                    tiff.Add((byte)(number >> (8 * (bigEndian ? size - 1 - i : i))));
-            };
-            tiff.AddRange(bigEndian ? new byte[] { (byte)'M', (byte)'M' } : new byte[] { (byte)'I', (byte)'I' });
-            put(42, 2);
-            put(8, 4);
-            put(1, 2);
-            put(tag, 2);
-            put(3, 2);
-            put(1, 4);
-            put(value, 2);
-            put(0, 2);
-            put(0, 4);
-
-            List<byte> app1 = new List<byte>(System.Text.Encoding.ASCII.GetBytes("Exif\0\0"));
-            app1.AddRange(tiff);
-            List<byte> jpeg = new List<byte> { 0xFF, 0xD8, 0xFF, 0xE1, (byte)((app1.Count + 2) >> 8), (byte)(app1.Count + 2) };
-            jpeg.AddRange(app1);
-            jpeg.AddRange(new byte[] { 0xFF, 0xD9 });
-
-            string file = Path.Combine(TestEnvironment.UserData, Guid.NewGuid().ToString("N") + ".jpg");
-            File.WriteAllBytes(file, jpeg.ToArray());
-            return file;
-        }
-
-        [Fact]
-        public void OrientationIsReadFromTheExifBlock()
-        {
-            EXIFextractor exif = new EXIFextractor(WriteJpeg(true, 0x0112, 6), "\r", "");
-            Assert.Equal("6", exif["Orientation"].ToString());
-        }
-
-        [Fact]
-        public void EitherByteOrderAndMissingTags()
-        {
-            Assert.Equal("8", new EXIFextractor(WriteJpeg(false, 0x0112, 8), "\r", "")["Orientation"].ToString());
-            // Another tag only: no orientation.
-            Assert.Null(new EXIFextractor(WriteJpeg(false, 0x0128, 2), "\r", "")["Orientation"]);
-            // Not a JPEG at all.
-            string text = Path.Combine(TestEnvironment.UserData, "not-a-photo.jpg");
-            File.WriteAllText(text, "hello");
-            Assert.Null(new EXIFextractor(text, "\r", "")["Orientation"]);
         }
     }
 

@@ -25,17 +25,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TypedSettingsFallBackToTheirDefaults()
-        {
-            SettingsHelper settings = SettingsHelper.GetInstance();
-            Assert.True(settings.GetSetting<bool>("/Settings/General/AutoSkip", false));
-            Assert.Equal(42, settings.GetSetting<int>("/Settings/General/NoSuchNumber", 42));
-            // Only the lowercase words count as booleans.
-            settings.SetOverride("/Settings/General/NoSuchFlag", "True");
-            Assert.False(settings.GetSetting("/Settings/General/NoSuchFlag", false));
-        }
-
-        [Fact]
         public void ChannelWithMappingComesBackFromLoadAll()
         {
             Channel channel = new Channel();

@@ -5,8 +5,8 @@ using System.Xml;
 namespace TalneNia.Utility
 {
     /// <summary>
-    /// Loads an &lt;RSAKeyValue&gt; XML key (Modulus, Exponent and, for a private key, P, Q, DP, DQ,
-    /// InverseQ, D; all Base64) into an RSA instance on every runtime.
+    /// Loads the public key of an &lt;RSAKeyValue&gt; XML key (Modulus and Exponent, Base64) into an
+    /// RSA instance on every runtime.
     /// </summary>
     public static class RSAKeyExtensions
     {
@@ -21,12 +21,6 @@ namespace TalneNia.Utility
             RSAParameters parameters = new RSAParameters();
             parameters.Modulus = Value(doc, "Modulus");
             parameters.Exponent = Value(doc, "Exponent");
-            parameters.P = Value(doc, "P");
-            parameters.Q = Value(doc, "Q");
-            parameters.DP = Value(doc, "DP");
-            parameters.DQ = Value(doc, "DQ");
-            parameters.InverseQ = Value(doc, "InverseQ");
-            parameters.D = Value(doc, "D");
             rsa.ImportParameters(parameters);
         }
 
