@@ -128,6 +128,14 @@ namespace TalneNia
 
 		public string GetStatus(string deviceFriendlyName)
 		{
+			return GetStatus(oid, deviceFriendlyName, activeStreamTargets);
+		}
+
+		/// <summary>
+		/// A device's entry in the server status; the IPTV and tuner recorders give theirs here too.
+		/// </summary>
+		internal static string GetStatus(int oid, string deviceFriendlyName, Dictionary<int, string> activeStreamTargets)
+		{
 			string statusXML = "";
 
 			statusXML += "  <Device oid=\"" + oid.ToString() + "\" identifier=\"" + SecurityElement.Escape(deviceFriendlyName) + "\">\r\n";

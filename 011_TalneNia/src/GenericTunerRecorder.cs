@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using System.Security;
 using NorveRix;
 using TalneNia.Shim;
 using TalneNia.TS;
@@ -255,7 +254,7 @@ namespace TalneNia
 		public string GetStatus(string deviceFriendlyName)
 		{
 			lock (this)
-				return IPTVRecorder.DeviceStatus(oid, deviceFriendlyName, activeStreamTargets);
+				return ExtrasRecorder.GetStatus(oid, deviceFriendlyName, activeStreamTargets);
 		}
 	}
 }

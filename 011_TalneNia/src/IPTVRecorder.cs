@@ -10,7 +10,6 @@ using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
-using System.Security;
 using System.Threading.Tasks;
 using System.Xml;
 using TalneNia.Shim;
@@ -154,7 +153,7 @@ namespace TalneNia
 		public string GetStatus(string deviceFriendlyName)
 		{
 			lock (this)
-				return DeviceStatus(oid, deviceFriendlyName, activeStreamTargets);
+				return ExtrasRecorder.GetStatus(oid, deviceFriendlyName, activeStreamTargets);
 		}
 
 		/// <summary>
@@ -170,26 +169,6 @@ namespace TalneNia
 					xml += "<ChannelOID>" + channel.OID + "</ChannelOID>";
 			}
 			return xml + "</Available>";
-		}
-
-		/// <summary>
-		/// A device's entry in the server status: each active stream under its log handle, as
-		/// LiveTV when its target starts with "LIVE", else as a Recording.
-		/// </summary>
-		internal static string DeviceStatus(int oid, string deviceFriendlyName, Dictionary<int, string> activeStreamTargets)
-		{
-			string statusXML = "  <Device oid=\"" + oid.ToString() + "\" identifier=\"" + SecurityElement.Escape(deviceFriendlyName) + "\">\r\n";
-			foreach (int i in activeStreamTargets.Keys)
-			{
-				string safe = SecurityElement.Escape(activeStreamTargets[i]);
-				int logHandle = (((oid & 0x7FFF) << 16) | (i & 0xFFFF));
-				if (safe.StartsWith("LIVE"))
-					statusXML += "    <LiveTV handle=\"" + logHandle.ToString("X") + "\">" + safe + "</LiveTV>\r\n";
-				else
-					statusXML += "    <Recording handle=\"" + logHandle.ToString("X") + "\">" + safe + "</Recording>\r\n";
-			}
-			statusXML += "  </Device>\r\n";
-			return statusXML;
 		}
 
 		public bool IsActiveHandle(int handle)
