@@ -1,3 +1,6 @@
+// Stand-in for the native side of Unmanaged.dll's AnalogHDRecorder (its C++ graph code is not in the
+// tree): the graph is built through the DirectShow stand-in (stubs/DirectShow), which finds no crossbar
+// and registers no encoder, so BuildGraph fails with its reason; ConfigureH264Pin has nothing to set.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -13,8 +16,7 @@ namespace Native
     {
         protected IBaseFilter* pCrossbar;
         protected IBaseFilter* pEncoder;
-        private int nextStreamHandle = 1;
-        private Dictionary<int, string> streamTargets = new Dictionary<int, string>();
+        private StreamHandles streams = new StreamHandles();
 
         /// <summary>
         /// The crossbar devices on this machine, as "name" or "name@device path".
@@ -64,7 +66,7 @@ namespace Native
 
         public void DestroyGraph()
         {
-            streamTargets.Clear();
+            streams.Clear();
             FilterGraph.ReleaseFilter(pEncoder);
             pEncoder = null;
             FilterGraph.ReleaseFilter(pCrossbar);
@@ -76,16 +78,12 @@ namespace Native
         /// <returns>The stream handle, or 0 when the graph is not running.</returns>
         public int StartStream(string target)
         {
-            if (pGB == null || pGB->State != 2)
-                return 0;
-            int handle = nextStreamHandle++;
-            streamTargets[handle] = target;
-            return handle;
+            return streams.StartStream(pGB != null && pGB->State == 2, target);
         }
 
         public void StopStream(int handle)
         {
-            streamTargets.Remove(handle);
+            streams.StopStream(handle);
         }
 
         /// <summary>

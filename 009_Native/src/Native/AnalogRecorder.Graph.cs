@@ -1,3 +1,6 @@
+// Stand-in for the native side of Unmanaged.dll's AnalogRecorder (its C++ graph code is not in the
+// tree): the graph is built through the DirectShow stand-in (stubs/DirectShow), which finds no
+// crossbar, so BuildGraph fails with its reason.
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using NorveRix;
@@ -11,8 +14,7 @@ namespace Native
     public unsafe partial class AnalogRecorder
     {
         protected IBaseFilter* pCrossbar;
-        private int nextStreamHandle = 1;
-        private Dictionary<int, string> streamTargets = new Dictionary<int, string>();
+        private StreamHandles streams = new StreamHandles();
 
         /// <summary>
         /// The crossbar devices on this machine, as "name" or "name@device path".
@@ -55,7 +57,7 @@ namespace Native
 
         public void DestroyGraph()
         {
-            streamTargets.Clear();
+            streams.Clear();
             FilterGraph.ReleaseFilter(pCrossbar);
             pCrossbar = null;
             FilterGraph.Release(pGB);
@@ -65,16 +67,12 @@ namespace Native
         /// <returns>The stream handle, or 0 when the graph is not running.</returns>
         public int StartStream(string target)
         {
-            if (!running)
-                return 0;
-            int handle = nextStreamHandle++;
-            streamTargets[handle] = target;
-            return handle;
+            return streams.StartStream(running, target);
         }
 
         public void StopStream(int handle)
         {
-            streamTargets.Remove(handle);
+            streams.StopStream(handle);
         }
     }
 }

@@ -1,3 +1,6 @@
+// Stand-in for the native side of Unmanaged.dll's digital recorders (their C++ BDA graph code is not
+// in the tree): the graph is built through the DirectShow stand-in (stubs/DirectShow), which finds no
+// tuner, so BuildGraph fails with its reason; no service is demultiplexed or written.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -13,10 +16,6 @@ namespace Native
     {
         protected IBaseFilter* pNetworkProvider;
         protected IBaseFilter* pTuner;
-        protected int commonInterfaceMethod;
-        protected int commonInterfaceInstances;
-        private Dictionary<int, int> streamServices = new Dictionary<int, int>();
-        private Dictionary<int, string> streamTargets = new Dictionary<int, string>();
         private Dictionary<int, List<int>> streamPids = new Dictionary<int, List<int>>();
 
         /// <summary>
@@ -50,8 +49,6 @@ namespace Native
         {
             constructionLocator = reason;
             tunerFilterName = tunerFilter;
-            commonInterfaceMethod = ciMethod;
-            commonInterfaceInstances = ciInstances;
             pGB = FilterGraph.Create();
 
             pTuner = FilterGraph.FindDevice(FilterGraph.BdaNetworkTuners, tunerFilter, deviceInstance, ref reason);
@@ -93,8 +90,6 @@ namespace Native
         public void DestroyGraph()
         {
             DisableEPGCallback();
-            streamServices.Clear();
-            streamTargets.Clear();
             streamPids.Clear();
             FilterGraph.ReleaseFilter(pTuner);
             pTuner = null;
@@ -122,16 +117,12 @@ namespace Native
                 target = target.Substring(0, pidsAt);
             }
             int handle = nextStreamHandle++;
-            streamServices[handle] = serviceId;
-            streamTargets[handle] = target;
             streamPids[handle] = pids;
             return handle;
         }
 
         public void StopStream(int handle)
         {
-            streamServices.Remove(handle);
-            streamTargets.Remove(handle);
             streamPids.Remove(handle);
         }
 

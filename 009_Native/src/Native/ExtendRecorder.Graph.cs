@@ -1,3 +1,6 @@
+// In place of the native graph of Unmanaged.dll's ExtendRecorder (its C++ side is not in the tree):
+// reads the transport stream another server sends over HTTP and writes it to the target. This part
+// works; it needs no DirectShow.
 using System;
 using System.IO;
 using System.Net;

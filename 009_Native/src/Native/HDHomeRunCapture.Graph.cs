@@ -1,3 +1,7 @@
+// Stand-in for the native side of Unmanaged.dll's HDHomeRunCapture (its C++ graph code is not in the
+// tree): the graph is built through the DirectShow stand-in (stubs/DirectShow), which registers no UDP
+// source filter, so BuildGraph fails with its reason; the port, program, target and PAT settings have
+// no graph to go to.
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using NorveRix;
@@ -11,21 +15,13 @@ namespace Native
     public unsafe partial class HDHomeRunCapture
     {
         protected IBaseFilter* pSource;
-        protected string deviceIdentifier;
-        protected string target;
-        protected int incomingPort;
-        protected int programNumber;
-        protected int patProgramNumber = -1;
-        private int nextStreamHandle = 1;
-        private Dictionary<int, string> streamTargets = new Dictionary<int, string>();
+        private StreamHandles streams = new StreamHandles();
         private List<int> epgTimeshiftHandles = new List<int>();
 
         /// <param name="reason">Out: why the graph could not be built.</param>
         [return: MarshalAs(UnmanagedType.U1)]
         public bool BuildGraph(string deviceIdentifier, int tuner, string target, ref string reason)
         {
-            this.deviceIdentifier = deviceIdentifier;
-            this.target = target;
             pGB = FilterGraph.Create();
             pSource = FilterGraph.CreateFilter("MPEG-2 Transport Stream UDP Source", ref reason);
             if (pSource == null)
@@ -56,13 +52,10 @@ namespace Native
         /// </summary>
         public void SetIncomingPort(int port, int programNumber)
         {
-            incomingPort = port;
-            this.programNumber = programNumber;
         }
 
         public void SetTarget(string target)
         {
-            this.target = target;
         }
 
         /// <summary>
@@ -70,22 +63,17 @@ namespace Native
         /// </summary>
         public void RewritePAT(int programNumber, int transportStreamId)
         {
-            patProgramNumber = programNumber;
         }
 
         /// <returns>The stream handle, or 0 when the graph is not running.</returns>
         public int StartStream(string target)
         {
-            if (pGB == null || pGB->State != 2)
-                return 0;
-            int handle = nextStreamHandle++;
-            streamTargets[handle] = target;
-            return handle;
+            return streams.StartStream(pGB != null && pGB->State == 2, target);
         }
 
         public void StopStream(int handle)
         {
-            streamTargets.Remove(handle);
+            streams.StopStream(handle);
             epgTimeshiftHandles.Remove(handle);
         }
 
@@ -94,7 +82,7 @@ namespace Native
         /// </summary>
         public void EnableEPGBasedTimeshift(int handle)
         {
-            if (streamTargets.ContainsKey(handle) && !epgTimeshiftHandles.Contains(handle))
+            if (streams.Contains(handle) && !epgTimeshiftHandles.Contains(handle))
                 epgTimeshiftHandles.Add(handle);
         }
 
@@ -105,7 +93,7 @@ namespace Native
 
         public void DestroyGraph()
         {
-            streamTargets.Clear();
+            streams.Clear();
             epgTimeshiftHandles.Clear();
             FilterGraph.ReleaseFilter(pSource);
             pSource = null;

@@ -1,3 +1,6 @@
+// Stand-in for the native side of Unmanaged.dll's live playback graph (its C++ code is not in the
+// tree): the graph is built through the DirectShow stand-in (stubs/DirectShow), which registers no
+// source filter, so PlayLiveStream5 fails with its reason.
 using System;
 using System.Runtime.InteropServices;
 using NorveRix;
@@ -36,17 +39,11 @@ namespace Native
         }
 
         /// <summary>
-        /// The audio stream type (Audio, AC3, EAC3, AAC) whose decoder the graph uses.
-        /// </summary>
-        private string audioDecoder = "Audio";
-
-        /// <summary>
-        /// Bus events; SWITCH_DECODERS names the audio stream type to decode from now on.
+        /// Bus events; SWITCH_DECODERS names the audio stream type to decode from now on, which the
+        /// stand-in has no decoder for.
         /// </summary>
         public void Notify(string eventName, object param)
         {
-            if (eventName == "SWITCH_DECODERS" && param is string)
-                audioDecoder = (string)param;
         }
     }
 }

@@ -1,3 +1,6 @@
+// Stand-in for the native side of Unmanaged.dll's Transcoder (its C++ graph code is not in the tree):
+// the graph is built through the DirectShow stand-in (stubs/DirectShow), which registers no source
+// filter, so Transcode fails with its reason.
 using System;
 using System.Runtime.InteropServices;
 using NorveRix;
