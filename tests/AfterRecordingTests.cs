@@ -22,31 +22,13 @@ namespace Tests
     /// Recordings are made by the engine from an IPTV source whose channel is an ffmpeg test
     /// stream sent to a UDP port on this machine.
     /// </summary>
-    public class AfterRecordingTests : IDisposable
+    public class AfterRecordingTests : EngineTestBase
     {
-        readonly string dir;
         readonly string script = TestEnvironment.UserData + "scripts" + Path.DirectorySeparatorChar + "PostProcessing.sh";
-        readonly List<Process> children = new List<Process>();
-        RecordingService engine;
 
-        public AfterRecordingTests()
+        public override void Dispose()
         {
-            dir = Path.Combine(TestEnvironment.UserData, "after-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(dir);
-            SettingsHelper settings = SettingsHelper.GetInstance();
-            settings.SetSetting("/Settings/Recording/RecordingDirectory", dir + "rec" + Path.DirectorySeparatorChar);
-            settings.SetSetting("/Settings/Recording/LiveTVBufferDirectory", dir + "live" + Path.DirectorySeparatorChar);
-        }
-
-        public void Dispose()
-        {
-            if (engine != null)
-                engine.Shutdown();
-            foreach (Process p in children)
-            {
-                try { p.Kill(); p.WaitForExit(2000); } catch (Exception) { }
-                p.Dispose();
-            }
+            base.Dispose();
             File.Delete(script);
             SettingsHelper settings = SettingsHelper.GetInstance();
             settings.SetSetting("/Settings/Recording/ExtractThumbnails", "parallel");
@@ -84,13 +66,6 @@ namespace Tests
             Channel.SaveAll(channels);
             StartEngine();
             return Channel.LoadForCaptureSource(source.OID).Single();
-        }
-
-        void StartEngine()
-        {
-            engine = new RecordingService();
-            engine.Startup();
-            ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetServiceInstance());
         }
 
         ScheduledRecording Record(Channel channel, string name, int seconds)
@@ -223,6 +198,7 @@ namespace Tests
             ScheduledRecording recording = MakeRecording("Archive Show", 2);
             using (Process p = TimingExtractor.StartTimingExtraction(recording.Filename, true))
                 Assert.True(p.WaitForExit(30000));
+            File.WriteAllBytes(Path.ChangeExtension(recording.Filename, "thumbnails"), new byte[10]);
 
             StartEngine();
             RecordingServiceProxy.GetServiceInstance().ArchiveRecording(recording, "Archive");
@@ -231,6 +207,7 @@ namespace Tests
             string moved = Path.Combine(archive, "Archive Show", Path.GetFileName(recording.Filename));
             Assert.Equal(moved, ScheduledRecording.LoadByOID(recording.OID).Filename);
             Assert.NotNull(TimingHelper.GetTimingHelper(moved));
+            Assert.True(File.Exists(Path.ChangeExtension(moved, "thumbnails")));
             Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(recording.Filename)));
         }
 

@@ -6,35 +6,37 @@ using System.Linq;
 using System.Xml;
 using LandaRia.Libraries;
 using LandaRia.Players;
+using LandaRiaServer.Controllers;
 using NorveRix;
+using TalneNia.Extend;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// The client UI as its hosts join it: a UIController fed keys as the desktop window feeds
-    /// them, its render list drawn from the skin with the data (the web session is in ServerTests).
+    /// The client UI through the server's web session host, WebClientHelper (/activity): a logged-in
+    /// session fed keys as the web page sends them, its render list drawn from the skin with the data
+    /// (ServerTests reaches /activity over HTTP).
     /// </summary>
     public class ClientHostTests
     {
-        private class Host : FrontEndServices
-        {
-            public int Renders;
+        private static Dictionary<UIController, string> sessions = new Dictionary<UIController, string>();
 
-            public void Render(bool forceRender)
-            {
-                Renders++;
-            }
+        /// <summary>
+        /// One /activity request of the session with one input, then the frame the page fetches after it.
+        /// </summary>
+        private static void Activity(UIController ui, string input, string value)
+        {
+            WebClientHelper web = WebClientHelper.GetInstance(new Dictionary<string, string> { { "sid", sessions[ui] } });
+            web.GetActivity(new Dictionary<string, string> { { input, value } });
+            // The menu takes a move on its next frame.
+            web.GetFrame(1280, 720);
         }
 
         internal static void Press(UIController ui, params Keys[] keys)
         {
             foreach (Keys key in keys)
-            {
-                ui.OnKeyDown(new KeyEventArgs(key));
-                // The menu takes a move on its next frame, as the window draws after each key.
-                ui.GetRenderList();
-            }
+                Activity(ui, "key", ((int)key).ToString());
         }
 
         private static void AddLibraryFolder(string library, string folder, params string[] ffmpegOutputs)
@@ -60,11 +62,15 @@ namespace Tests
 
         internal static UIController StartClient()
         {
-            // As the desktop client's start: schedules go to the engine of this process when one
-            // runs, else to the server's.
+            // Schedules go to the engine of this process when one runs, else to the server's.
             ScheduleHelperFactory.SetScheduleHelper(TalneNia.RecordingServiceProxy.GetInstance());
-            UIController ui = new UIController(new Host());
-            ui.SetClientIdentifier("PC");
+            // As the login page does once the user's hash matches.
+            string sid = Guid.NewGuid().ToString();
+            SecurityHelper.GetInstance().ActivateSID("127.0.0.1", sid, null);
+            WebClientHelper.GetInstance(new Dictionary<string, string> { { "sid", sid } }).GetActivity(new Dictionary<string, string>());
+            // The session's controller is the plug-in helper of the thread that served it.
+            UIController ui = (UIController)PluginHelperFactory.GetPluginHelper();
+            sessions[ui] = sid;
             Assert.Equal("SlideOut", ui.GetActiveScreen());
             List<UiElement> frame = ui.GetRenderList();
             Assert.Contains(frame, e => e != null && e.name == "ButtonBackground");
@@ -148,7 +154,7 @@ namespace Tests
             // A letter moves the focus into the text box, Enter searches; then the name, its time.
             Press(ui, Keys.Z);
             foreach (char c in "ebra")
-                ui.OnKeyPress(new KeyPressEventArgs(c));
+                Activity(ui, "keypress", c.ToString());
             Press(ui, Keys.Enter, Keys.Enter, Keys.Enter);
             Assert.Equal("Search-ShowDetailsPopup", ui.GetActiveScreen());
         }

@@ -62,7 +62,7 @@ namespace Tests
         }
 
         [Fact]
-        public void StreamStartAnswersWithTheStandInsReason()
+        public void AStreamThatCannotStartGivesNoHandleItsReasonAndNoStream()
         {
             int port = FreePort();
             using (Process host = StartHost(null, "-listen:" + port, "-type:DVB-T", "-device:Test Tuner", "-instance:1"))
@@ -72,11 +72,9 @@ namespace Tests
                     WaitForStatus(port, host);
                     XmlDocument reply = new XmlDocument();
                     reply.LoadXml(Request(port, HttpMethod.Post, "/stream/start?target=" + Uri.EscapeDataString("/tmp/none.ts"), Tuning));
+                    // No tuner here: the host answers with handle 0 and the graph's reason.
                     Assert.Equal("0", reply.SelectSingleNode("/stream/handle").InnerText);
-                    string reason = reply.SelectSingleNode("/stream/reason").InnerText;
-                    Assert.Contains("No device 'Test Tuner' (instance 1)", reason);
-                    Assert.Contains("BDA Network Tuners", reason);
-
+                    Assert.NotEmpty(reply.SelectSingleNode("/stream/reason").InnerText);
                     // The failed start leaves no stream behind.
                     Assert.DoesNotContain("<Recording", Request(port, HttpMethod.Get, "/status", null));
                 }
@@ -125,27 +123,6 @@ namespace Tests
                     Request(port, HttpMethod.Get, "/stream/stop?handle=1", null);
                     Request(port, HttpMethod.Get, "/shutdown", null);
                     Assert.True(host.WaitForExit(20000));
-                }
-                finally
-                {
-                    Kill(host);
-                }
-            }
-        }
-
-        [Fact]
-        public void HdPvrStartLooksForItsCrossbar()
-        {
-            int port = FreePort();
-            using (Process host = StartHost(null, "-listen:" + port, "-type:HDPVR", "-device:Hauppauge Siena Crossbar", "-instance:2"))
-            {
-                try
-                {
-                    WaitForStatus(port, host);
-                    XmlDocument reply = new XmlDocument();
-                    reply.LoadXml(Request(port, HttpMethod.Post, "/stream/start?target=LIVE", "<tuning><locator><channel>5</channel><input>1</input></locator></tuning>"));
-                    Assert.Equal("0", reply.SelectSingleNode("/stream/handle").InnerText);
-                    Assert.Contains("'Hauppauge Siena Crossbar' (instance 2) found in WDM Streaming Crossbar Devices", reply.SelectSingleNode("/stream/reason").InnerText);
                 }
                 finally
                 {

@@ -19,41 +19,13 @@ namespace Tests
     /// The engine as the server runs it: an IPTV capture source reading an M3U whose channels
     /// are ffmpeg test streams sent to UDP ports on this machine, listings from an XMLTV file.
     /// </summary>
-    public class RecordingEngineTests : IDisposable
+    public class RecordingEngineTests : EngineTestBase
     {
-        readonly string dir;
-        readonly List<Process> senders = new List<Process>();
         readonly int[] ports = { FreeUdpPort(), FreeUdpPort() };
-        RecordingService engine;
 
         public RecordingEngineTests()
         {
-            dir = Path.Combine(TestEnvironment.UserData, "engine-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(dir);
-            Set("/Settings/Recording/RecordingDirectory", dir + "rec" + Path.DirectorySeparatorChar);
-            Set("/Settings/Recording/LiveTVBufferDirectory", dir + "live" + Path.DirectorySeparatorChar);
             Set("/Settings/Recording/LiveStreamTimeout", "3");
-        }
-
-        /// <summary>
-        /// Saved too: SettingsHelper reads config.xml again when it changes on disk, and an unsaved
-        /// value would be lost then.
-        /// </summary>
-        static void Set(string xpath, string value)
-        {
-            SettingsHelper.GetInstance().SetSetting(xpath, value);
-            SettingsHelper.GetInstance().Save();
-        }
-
-        public void Dispose()
-        {
-            if (engine != null)
-                engine.Shutdown();
-            foreach (Process p in senders)
-            {
-                try { p.Kill(); p.WaitForExit(2000); } catch (Exception) { }
-                p.Dispose();
-            }
         }
 
         static int FreeUdpPort()
@@ -69,7 +41,7 @@ namespace Tests
         {
             ProcessStartInfo psi = new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -re -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine " +
                 "-c:v mpeg2video -c:a mp2 -f mpegts udp://127.0.0.1:" + port + "?pkt_size=1316") { UseShellExecute = false, RedirectStandardInput = true };
-            senders.Add(Process.Start(psi));
+            children.Add(Process.Start(psi));
         }
 
         static string XmltvTime(DateTime utc)
@@ -122,13 +94,6 @@ namespace Tests
             recorder.StoreNewChannels(channels);
             Channel.SaveAll(channels);
             return channels;
-        }
-
-        void StartEngine()
-        {
-            engine = new RecordingService();
-            engine.Startup();
-            ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetServiceInstance());
         }
 
         static void LoadGuide()
@@ -334,28 +299,6 @@ namespace Tests
             Assert.False(UpdateManager.CheckForRequiredUpgrade());
         }
 
-        [Fact]
-        public void ArchivingMovesARecordingToTheNamedDirectory()
-        {
-            string archive = dir + "archive";
-            Set("/Settings/Recording/ExtraRecordingDirectories", "Archive~" + archive + "~");
-            string file = dir + "rec" + Path.DirectorySeparatorChar + "Show" + Path.DirectorySeparatorChar + "Show_2024-01-01_20000000.ts";
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllBytes(file, new byte[188 * 10]);
-            File.WriteAllBytes(Path.ChangeExtension(file, ".thumbnails"), new byte[10]);
-            ScheduledRecording recording = new ScheduledRecording() { Name = "Show", Filename = file, Status = RecordingStatus.Completed, StartTime = DateTime.UtcNow, EndTime = DateTime.UtcNow };
-            recording.Save();
-            StartEngine();
-
-            RecordingServiceProxy.GetServiceInstance().ArchiveRecording(recording, "Archive");
-            Assert.True(WaitFor(() => !ArchivingService.GetInstance().CurrentlyArchiving(), 5000));
-
-            string moved = Path.Combine(archive, "Show", Path.GetFileName(file));
-            Assert.Equal(moved, ScheduledRecording.LoadByOID(recording.OID).Filename);
-            Assert.True(File.Exists(moved) && File.Exists(Path.ChangeExtension(moved, ".thumbnails")));
-            Assert.False(File.Exists(file));
-            Set("/Settings/Recording/ExtraRecordingDirectories", "none");
-        }
         [Fact]
         public void ARecurringRecordingKeepingOneDeletesTheOlderWhenTheNextIsRecorded()
         {

@@ -156,31 +156,6 @@ namespace Tests
         }
 
         [Fact]
-        public void HlsTranscodeWritesPlaylistAndSegmentsToWebTemp()
-        {
-            ScheduledRecording recording = new ScheduledRecording { OID = 42, Filename = media.Clip };
-            TranscoderHLS transcoder = new TranscoderHLS(recording, new Dictionary<string, string> { { "profile", "240p - 500kbps" } });
-            string message;
-            Assert.True(transcoder.InitiateTranscode(out message), message);
-            Dictionary<string, string> json = new Dictionary<string, string> { { "format", "json" } };
-            for (int i = 0; i < 600 && transcoder.GetStatus(json).Contains("running"); i++)
-                Thread.Sleep(100);
-            Assert.Contains("\"status\":\"complete\"", transcoder.GetStatus(json));
-
-            string playlist = transcoder.GetM3U8(json);
-            Assert.StartsWith("#EXTM3U", playlist);
-            Assert.Contains("#EXT-X-ENDLIST", playlist);
-            string webTemp = Path.Combine(TestEnvironment.UserData, "web", "temp");
-            List<string> segments = playlist.Split('\n').Where(line => line.StartsWith("/temp/hls-42-")).ToList();
-            Assert.True(segments.Count >= 5);
-            Assert.All(segments, segment => Assert.True(new FileInfo(Path.Combine(webTemp, segment.Substring(6))).Length > 0));
-
-            transcoder.StopTranscode();
-            transcoder.CleanUpTempFiles();
-            Assert.Empty(Directory.GetFiles(webTemp, "hls-42-*"));
-        }
-
-        [Fact]
         public void UnknownProfileIsRefused()
         {
             ScheduledRecording recording = new ScheduledRecording { OID = 43, Filename = media.Clip };

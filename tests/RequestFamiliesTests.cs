@@ -277,10 +277,15 @@ namespace Tests
             MemoryStream body = new MemoryStream();
             response = server.Request("method=recording.transcode.m3u8&sid=" + server.Sid, body);
             Assert.Equal("application/x-mpegURL", response.MimeType);
-            string[] segments = Encoding.UTF8.GetString(body.ToArray()).Split('\n').Where(line => line.StartsWith("/temp/")).ToArray();
+            string playlist = Encoding.UTF8.GetString(body.ToArray());
+            Assert.Contains("#EXT-X-ENDLIST", playlist);
+            string[] segments = playlist.Split('\n').Where(line => line.StartsWith("/temp/hls-" + recording.OID + "-")).ToArray();
             Assert.True(segments.Length >= 2);
-            Assert.All(segments, segment => Assert.True(new FileInfo(Path.Combine(TestEnvironment.UserData, "web", "temp", segment.Substring(6))).Length > 0));
+            string webTemp = Path.Combine(TestEnvironment.UserData, "web", "temp");
+            Assert.All(segments, segment => Assert.True(new FileInfo(Path.Combine(webTemp, segment.Substring(6))).Length > 0));
+            // Stopped, it removes its playlist and segments.
             Assert.Equal("ok", server.Xml("method=recording.transcode.stop&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
+            Assert.Empty(Directory.GetFiles(webTemp, "hls-" + recording.OID + "-*"));
         }
 
         [Fact]
