@@ -22,35 +22,14 @@ namespace Tests
     /// Recordings are made by the engine from an IPTV source whose channel is an ffmpeg test
     /// stream sent to a UDP port on this machine.
     /// </summary>
-    public class AfterRecordingTests : IDisposable
+    public class AfterRecordingTests : EngineTestBase
     {
-        readonly string dir;
         readonly string script = TestEnvironment.UserData + "scripts" + Path.DirectorySeparatorChar + "PostProcessing.sh";
-        readonly List<Process> children = new List<Process>();
-        RecordingService engine;
-        CaptureSource source;
 
-        public AfterRecordingTests()
+        public override void Dispose()
         {
-            dir = Path.Combine(TestEnvironment.UserData, "after-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(dir);
-            SettingsHelper settings = SettingsHelper.GetInstance();
-            settings.SetSetting("/Settings/Recording/RecordingDirectory", dir + "rec" + Path.DirectorySeparatorChar);
-            settings.SetSetting("/Settings/Recording/LiveTVBufferDirectory", dir + "live" + Path.DirectorySeparatorChar);
-        }
-
-        public void Dispose()
-        {
-            if (engine != null)
-                engine.Shutdown();
-            foreach (Process p in children)
-            {
-                try { p.Kill(); p.WaitForExit(2000); } catch (Exception) { }
-                p.Dispose();
-            }
+            base.Dispose();
             File.Delete(script);
-            if (source != null)
-                RemoveSource(source);
             SettingsHelper settings = SettingsHelper.GetInstance();
             settings.SetSetting("/Settings/Recording/ExtractThumbnails", "parallel");
             settings.SetSetting("/Settings/Recording/GenerateTiming", "true");
@@ -77,8 +56,9 @@ namespace Tests
             string m3u = dir + "playlist.m3u";
             File.WriteAllText(m3u, "#EXTM3U\n#EXTINF:-1 tvg-id=\"t.test\",After Test\nudp://127.0.0.1:" + port + "\n");
             IPTVRecorder recorder = new IPTVRecorder() { M3U = m3u, MaxConnections = 2 };
-            source = new CaptureSource("IPTV (after)", recorder);
+            CaptureSource source = new CaptureSource("IPTV (after)", recorder);
             source.Save();
+            sources.Add(source);
             IPTVScanner scanner = (IPTVScanner)recorder.GetDeviceScanner();
             string reason;
             Assert.True(scanner.StartScan(new Dictionary<string, string>(), out reason), reason);
@@ -87,13 +67,6 @@ namespace Tests
             Channel.SaveAll(channels);
             StartEngine();
             return Channel.LoadForCaptureSource(source.OID).Single();
-        }
-
-        void StartEngine()
-        {
-            engine = new RecordingService();
-            engine.Startup();
-            ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetServiceInstance());
         }
 
         ScheduledRecording Record(Channel channel, string name, int seconds)
@@ -226,6 +199,7 @@ namespace Tests
             ScheduledRecording recording = MakeRecording("Archive Show", 2);
             using (Process p = TimingExtractor.StartTimingExtraction(recording.Filename, true))
                 Assert.True(p.WaitForExit(30000));
+            File.WriteAllBytes(Path.ChangeExtension(recording.Filename, "thumbnails"), new byte[10]);
 
             StartEngine();
             RecordingServiceProxy.GetServiceInstance().ArchiveRecording(recording, "Archive");
@@ -234,6 +208,7 @@ namespace Tests
             string moved = Path.Combine(archive, "Archive Show", Path.GetFileName(recording.Filename));
             Assert.Equal(moved, ScheduledRecording.LoadByOID(recording.OID).Filename);
             Assert.NotNull(TimingHelper.GetTimingHelper(moved));
+            Assert.True(File.Exists(Path.ChangeExtension(moved, "thumbnails")));
             Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(recording.Filename)));
         }
 
