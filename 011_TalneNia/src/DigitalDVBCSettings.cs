@@ -152,7 +152,7 @@ namespace TalneNia
         }
 
         //still nothing 
-        if (comboBoxCountry.SelectedIndex == -1)
+        if (comboBoxCountry.SelectedIndex == -1 && comboBoxCountry.Items.Count > 0)
         {
           comboBoxCountry.SelectedIndex = 0;
         }

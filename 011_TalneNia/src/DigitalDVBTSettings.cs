@@ -131,7 +131,7 @@ namespace TalneNia
           comboBoxCountry.SelectedIndex = comboBoxCountry.FindString(countryName);
         }
 
-        if (comboBoxCountry.SelectedIndex == -1)
+        if (comboBoxCountry.SelectedIndex == -1 && comboBoxCountry.Items.Count > 0)
         {
           comboBoxCountry.SelectedIndex = 0;
         }

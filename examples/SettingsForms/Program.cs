@@ -27,9 +27,22 @@ namespace SettingsForms
 		static object Create(Type type, string[] settings)
 		{
 			ConstructorInfo constructor = type.GetConstructor(Type.EmptyTypes);
+			object[] arguments = null;
+			// A constructor whose parameters are all given by name (DigitalRecorder's DeviceFilter,
+			// DeviceInstance, DeviceStandard) is used as the program uses it: a DVB-S recorder gets its LNBs there.
+			foreach (ConstructorInfo named in type.GetConstructors())
+			{
+				ParameterInfo[] wanted = named.GetParameters();
+				string[] given = Array.ConvertAll(wanted, p => Array.Find(settings, s => s.StartsWith(p.Name + "=", StringComparison.OrdinalIgnoreCase)));
+				if (wanted.Length > 0 && Array.IndexOf(given, null) < 0)
+				{
+					constructor = named;
+					arguments = Array.ConvertAll(wanted, p => Convert.ChangeType(given[p.Position].Split(new char[] { '=' }, 2)[1], p.ParameterType));
+				}
+			}
 			if (constructor != null)
 			{
-				object created = constructor.Invoke(null);
+				object created = constructor.Invoke(arguments);
 				foreach (string setting in settings)
 				{
 					string[] pair = setting.Split(new char[] { '=' }, 2);
