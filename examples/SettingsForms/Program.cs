@@ -98,6 +98,11 @@ namespace SettingsForms
 			{
 				shown = Create(Find(name[0]), settings);
 			}
+			if (shown == null)
+			{
+				Console.WriteLine(args[0] + " gives no form for this recorder");
+				return 1;
+			}
 			Form form = shown as Form;
 			if (form == null)
 			{
