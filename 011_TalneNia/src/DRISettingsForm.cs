@@ -41,6 +41,8 @@ namespace TalneNia
             foreach (Channel channel in Channel.LoadForCaptureSource(driRecorder.CaptureSourceOID))
             {
                 ChannelMapping mapping = channel.GetChannelMapping(driRecorder.CaptureSourceOID);
+                if (mapping == null)
+                    continue;
                 ListViewItem item = listViewChannels.Items.Add(new ListViewItem(new string[] {
                     channel.Number.ToString(),
                     channel.Name,
