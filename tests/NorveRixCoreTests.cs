@@ -56,7 +56,6 @@ namespace Tests
         {
             Logger.SetLogFileName("logs\\test.log");
             Logger.Info("a line for the log file");
-            Logger.Flush();
 
             string log = File.ReadAllText(Path.Combine(TestEnvironment.UserData, "logs", "test.log"));
             Assert.Contains("INFO", log);

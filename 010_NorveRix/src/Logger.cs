@@ -15,7 +15,7 @@ namespace NorveRix
         private static string logFileName = "logs" + Path.DirectorySeparatorChar + "landaria.log";
         private static StreamWriter writer;
         private static bool consoleOutput = false;
-        private static bool autoFlush = false;
+        private static bool autoFlush = true;
         private static bool verboseForced = false;
         private static bool? verboseSetting = null;
         [ThreadStatic] private static bool resolving;
