@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using NorveRix;
 using System;
 using System.Collections.Generic;
+using TalneNia.Extend;
 
 namespace LandaRiaServer.Controllers
 {
@@ -28,6 +29,11 @@ namespace LandaRiaServer.Controllers
                         parameters["sid"] = System.Text.Encoding.UTF8.GetString(sessionId);
                     }
                 }
+            }
+            // Without an active session (a web login) there is no UI session.
+            if (!parameters.ContainsKey("sid") || !SecurityHelper.GetInstance().CheckSIDActive(HttpContext.Connection.RemoteIpAddress.ToString(), parameters["sid"]))
+            {
+                return Unauthorized();
             }
 
             WebClientHelper helper = WebClientHelper.GetInstance(parameters);

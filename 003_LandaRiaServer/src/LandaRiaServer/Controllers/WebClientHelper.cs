@@ -31,12 +31,12 @@ namespace LandaRiaServer.Controllers
         }
 
         /// <summary>
-        /// The session's helper, made on its first request. Players of web sessions report to the
-        /// page, so every proxy is a NullPlaybackProxy.
+        /// The session's helper (parameters["sid"], an active session), made on its first request.
+        /// Players of web sessions report to the page, so every proxy is a NullPlaybackProxy.
         /// </summary>
         public static WebClientHelper GetInstance(Dictionary<string, string> parameters)
         {
-            string sid = parameters.ContainsKey("sid") ? parameters["sid"] : "default";
+            string sid = parameters["sid"];
             lock (sessions)
             {
                 WebClientHelper helper;
