@@ -53,6 +53,8 @@ namespace NorveRix
 		private DateTime lastWebClientActivityTimestamp = DateTime.Now;
 		private bool webclientFakePlayback = true;
 		private Queue<ActivityItem> activityQueue = new Queue<ActivityItem>();
+		// The files handed to the page to play, which the web host's /stream serves this session.
+		private HashSet<string> offeredFiles = new HashSet<string>();
 		private string webclientSessionID = "default";
 		private DateTime lastUserActivity = DateTime.Now;
 		private DateTime lastStayAwake = DateTime.Now;
@@ -259,7 +261,24 @@ namespace NorveRix
 				lock (activityQueue)
 				{
 					activityQueue.Enqueue(i);
+					// Each /stream URL (one a line for a playlist) ends with its file, "&f=<escaped file>".
+					foreach (string line in activity.Split(new string[] { "\r\n" }, StringSplitOptions.None))
+					{
+						if (line.StartsWith("/stream") && line.Contains("&f="))
+							offeredFiles.Add(Uri.UnescapeDataString(line.Substring(line.IndexOf("&f=") + 3)));
+					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// True for a file this web session has handed its page to play.
+		/// </summary>
+		public bool OffersFile(string file)
+		{
+			lock (activityQueue)
+			{
+				return offeredFiles.Contains(file);
 			}
 		}
 

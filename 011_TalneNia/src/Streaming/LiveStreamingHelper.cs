@@ -134,7 +134,7 @@ namespace TalneNia.Streaming
                     genericCapture = new GenericCapture();
                     genericCapture.BuildGraph("LIVE-264-" + uniqueExtra, 0, target, out reason);
 
-                    string sessionID = SecurityHelper.GetInstance().CreateSession("127.0.0.1");  //extra session
+                    string sessionID = SecurityHelper.GetInstance().CreateTempSession();  //extra session, active for this machine
                     SecurityHelper.GetInstance().AllOtherIPs(sessionID);  //extra session to whitelist
 
                     InputSourceHTTP input_source = new InputSourceHTTP("http://" + parameters["host_callback"] + "/live?channel_id=" + parameters["channel_id"] + "&profile=fast264&sid=" + sessionID);

@@ -52,6 +52,18 @@ namespace LandaRiaServer.Controllers
             }
         }
 
+        /// <summary>
+        /// True when the UI of session sid has handed its page this file to play.
+        /// </summary>
+        public static bool Offers(string sid, string file)
+        {
+            lock (sessions)
+            {
+                WebClientHelper helper;
+                return sessions.TryGetValue(sid, out helper) && helper.uiController.OffersFile(file);
+            }
+        }
+
         public string GetActivity(Dictionary<string, string> parameters)
         {
             lock (this)
