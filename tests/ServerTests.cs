@@ -8,7 +8,9 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml;
 using NorveRix;
 using Xunit;
 
@@ -22,6 +24,9 @@ namespace Tests
     {
         public readonly int Port = StandIn.FreePort();
         private readonly Process process;
+        // A video in the first folder of the web sessions' video library.
+        public readonly string Video = TestEnvironment.UserData + "server-videos" + Path.DirectorySeparatorChar + "Clip.mp4";
+        private readonly XmlElement videos;
 
         // The settings the server runs with, and their values before, given back when it stops.
         private readonly Dictionary<string, string> before = new Dictionary<string, string>();
@@ -39,6 +44,13 @@ namespace Tests
             Set("/Settings/WebServer/LocatorProbeAddress", "127.0.0.1");
             Set("/Settings/Recording/RecordingDirectory", TestEnvironment.UserData);
             Set("/Settings/Recording/LiveTVBufferDirectory", TestEnvironment.UserData);
+            Directory.CreateDirectory(Path.GetDirectoryName(Video));
+            Process.Start(new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -y -f lavfi -i testsrc=size=160x120:rate=25 -t 1 \"" + Video + "\"") { UseShellExecute = false }).WaitForExit();
+            XmlNode library = SettingsHelper.GetInstance().GetSettingsNode("/Settings/LibraryDirectories/VideoLibrary");
+            videos = library.OwnerDocument.CreateElement("Directory");
+            videos.SetAttribute("name", "Server Videos");
+            videos.InnerText = Path.GetDirectoryName(Video);
+            library.PrependChild(videos);
             SettingsHelper.GetInstance().Save();
 
             // The server's own output folder (its wwwroot and data), beside this build's configuration.
@@ -84,6 +96,7 @@ namespace Tests
         {
             process.Kill(true);
             process.WaitForExit();
+            videos.ParentNode.RemoveChild(videos);
             foreach (var setting in before)
                 SettingsHelper.GetInstance().SetSetting(setting.Key, setting.Value);
             SettingsHelper.GetInstance().Save();
@@ -236,6 +249,34 @@ namespace Tests
             // Down moves the selection to the TV Guide; a click on it (in percent of the screen) opens it.
             activity("key=" + (int)Keys.Down);
             Assert.Contains("\"screen\": \"TV Guide\"", activity("click=10,30"));
+        }
+
+        [Fact]
+        public void AWebSessionStreamsTheFileItsUiOffersAndTheActivityNeedsALogin()
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("activity?format=json").Result.StatusCode);
+
+            LogIn("secret");
+            Func<string, string> activity = query => client.GetAsync("activity?format=json&" + query).Result.Content.ReadAsStringAsync().Result;
+            activity("");
+            for (int i = 0; i < 6; i++)
+            {
+                activity("key=" + (int)Keys.Down);
+                client.GetAsync("activity?frame=1").Result.Dispose();
+            }
+            // Videos, then its first folder (when the library has more than one) and the clip in it.
+            string reply = "";
+            for (int i = 0; i < 3 && !reply.Contains("/stream"); i++)
+                reply = activity("key=" + (int)Keys.Enter);
+            string url = Regex.Match(reply, "\"url\": \"(/stream[^\"]+)\"").Groups[1].Value;
+
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(100, 199);
+            HttpResponseMessage response = client.SendAsync(request).Result;
+            Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+            Assert.Equal(File.ReadAllBytes(server.Video).Skip(100).Take(100), response.Content.ReadAsByteArrayAsync().Result);
+            // A file the session was not handed is not served.
+            Assert.Equal(HttpStatusCode.NotFound, client.GetAsync(url.Replace("Clip.mp4", "..%2Fconfig.xml")).Result.StatusCode);
         }
 
         [Fact]
