@@ -31,12 +31,12 @@ namespace LandaRiaServer.Controllers
         }
 
         /// <summary>
-        /// The session's helper, made on its first request. Players of web sessions report to the
-        /// page, so every proxy is a NullPlaybackProxy.
+        /// The session's helper (parameters["sid"], an active session), made on its first request.
+        /// Players of web sessions report to the page, so every proxy is a NullPlaybackProxy.
         /// </summary>
         public static WebClientHelper GetInstance(Dictionary<string, string> parameters)
         {
-            string sid = parameters.ContainsKey("sid") ? parameters["sid"] : "default";
+            string sid = parameters["sid"];
             lock (sessions)
             {
                 WebClientHelper helper;
@@ -49,6 +49,18 @@ namespace LandaRiaServer.Controllers
                 }
                 helper.lastAccess = DateTime.Now;
                 return helper;
+            }
+        }
+
+        /// <summary>
+        /// True when the UI of session sid has handed its page this file to play.
+        /// </summary>
+        public static bool Offers(string sid, string file)
+        {
+            lock (sessions)
+            {
+                WebClientHelper helper;
+                return sessions.TryGetValue(sid, out helper) && helper.uiController.OffersFile(file);
             }
         }
 
