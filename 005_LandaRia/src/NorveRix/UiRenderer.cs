@@ -6,7 +6,7 @@ namespace NorveRix
 {
 	/// <summary>
 	/// Draws a render list onto a canvas: each element's picture is stretched over its rectangle,
-	/// which is given in percent of the screen, at the element's alpha. Used by the desktop window
+	/// which is given in percent of the screen, at the element's alpha, or as its overrides say. Used by the desktop window
 	/// and by the web client's frame.
 	/// </summary>
 	public static class UiRenderer
@@ -23,9 +23,23 @@ namespace NorveRix
 					{
 						continue;
 					}
-					SKRect target = new SKRect(element.relativeRect.Left * width / 100f, element.relativeRect.Top * height / 100f,
-						element.relativeRect.Right * width / 100f, element.relativeRect.Bottom * height / 100f);
-					paint.Color = SKColors.White.WithAlpha((byte)System.Math.Min(element.alpha, 255));
+					// A screen's overrides (a shift, a fade) replace the element's own rectangle, when
+					// given, and alpha for this one drawing.
+					System.Drawing.RectangleF rect = element.relativeRect;
+					long alpha = element.alpha;
+					LandaRia.Utility.ElementOverrides overrides = element.overrides as LandaRia.Utility.ElementOverrides;
+					if (overrides != null)
+					{
+						if (overrides.relativeRect.Width != 0 && overrides.relativeRect.Height != 0)
+						{
+							rect = overrides.relativeRect;
+						}
+						alpha = System.Math.Max(overrides.alpha, 0);
+						element.overrides = null;
+					}
+					SKRect target = new SKRect(rect.Left * width / 100f, rect.Top * height / 100f,
+						rect.Right * width / 100f, rect.Bottom * height / 100f);
+					paint.Color = SKColors.White.WithAlpha((byte)System.Math.Min(alpha, 255));
 					canvas.DrawBitmap(element.image, target, paint);
 				}
 			}
