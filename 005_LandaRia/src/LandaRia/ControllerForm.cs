@@ -12,7 +12,7 @@ namespace LandaRia
 	/// The desktop client's window: it draws UIController's render list with SkiaSharp and hands
 	/// keys, clicks, double clicks and mouse moves to it. Players embed mpv in this window.
 	/// </summary>
-	public class ControllerForm : Form, FrontEndServices
+	public class ControllerForm : Form, FrontEndServices, IEventNotification
 	{
 		private static ControllerForm singleton;
 		private UIController uiController;
@@ -35,6 +35,8 @@ namespace LandaRia
 			this.uiController = new UIController(this);
 			this.uiController.SetClientIdentifier("PC");
 			this.uiController.CheckConnection();
+			// The menus' Exit posts EXIT on the EventBus for this client.
+			EventBus.GetInstance().AddListener(NorveRix.Utility.SessionHelper.GetSID(), this);
 
 			this.renderTimer.Interval = 50;
 			this.renderTimer.Tick += RenderTimer_Tick;
@@ -67,6 +69,14 @@ namespace LandaRia
 				this.uiController.Notify("PLAYBACK_STOPPED", null);
 				this.renderRequested = true;
 			});
+		}
+
+		public void Notify(string eventName, object eventArg)
+		{
+			if (eventName == "EXIT")
+			{
+				this.BeginInvoke((MethodInvoker)delegate { this.Close(); });
+			}
 		}
 
 		private void RenderTimer_Tick(object sender, EventArgs e)
