@@ -11,7 +11,7 @@ using SkiaSharp;
 namespace NorveRix
 {
     /// <summary>
-    /// Process-wide cache of bitmaps keyed by source path, with a list ordering those keys from
+    /// Process-wide cache of bitmaps keyed by source path and size, with a list ordering those keys from
     /// least to most recently used; at most 50 bitmaps stay in memory.
     /// </summary>
     public class ImageCache
@@ -187,7 +187,7 @@ namespace NorveRix
         /// </summary>
         public SKBitmap GetImage(string sourceFile, int width, int height, bool fixedAspectRatio, bool requiresAutoRotation, string cacheAsName)
         {
-            string entryId = sourceFile;
+            string entryId = GenerateHash(sourceFile + ":" + width.ToString() + "," + height.ToString() + ":" + fixedAspectRatio.ToString());
             if (thumbnailCache.ContainsKey(entryId))
             {
                 if (mostRecentlyUsed.Contains(entryId))
