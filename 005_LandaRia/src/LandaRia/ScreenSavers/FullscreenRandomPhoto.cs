@@ -138,8 +138,8 @@ public class FullscreenRandomPhoto:IScreenPlugin
           string name = directoryNode.Attributes["name"].InnerText;
           string path = directoryNode.InnerText;
 
-          if (!path.EndsWith(@"\"))
-            path = path + @"\";
+          if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            path = path + Path.DirectorySeparatorChar;
 
           try
           {

@@ -133,8 +133,8 @@ public class RandomPhoto:IScreenPlugin
           string name = directoryNode.Attributes["name"].InnerText;
           string path = directoryNode.InnerText;
 
-          if (!path.EndsWith(@"\"))
-            path = path + @"\";
+          if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            path = path + Path.DirectorySeparatorChar;
 
           try
           {
