@@ -274,12 +274,17 @@ namespace NorveRix
             }
         }
 
+        /// <summary>
+        /// Deletes the recurring recording and its recordings still to come (pending, in conflict or cancelled).
+        /// </summary>
         public void Delete()
         {
             DatabaseHelper helper = DatabaseHelper.GetInstance();
             DbConnection conn = helper.GetConnection();
             try
             {
+                EPGEvent.CreateCommand(helper, conn, "delete from SCHEDULED_RECORDING where recurrence_oid=@p0 and status in (@p1, @p2, @p3)", OID,
+                    (int)RecordingStatus.Pending, (int)RecordingStatus.Conflict, (int)RecordingStatus.Cancelled).ExecuteNonQuery();
                 EPGEvent.CreateCommand(helper, conn, "delete from RECURRING_RECORDING where oid=@p0", OID).ExecuteNonQuery();
             }
             finally

@@ -54,7 +54,6 @@ namespace TalneNia
 		private bool shuttingDown = false;
 		private bool epgUpdating = false;
 		private DateTime nextEPGUpdate = DateTime.MaxValue;
-		private int liveStreamTimeoutSeconds = 60;
 
 		private DateTime lastRecordingListChangeTime = DateTime.UtcNow;
 		private DateTime lastResumeChangeTime = DateTime.UtcNow;
@@ -78,7 +77,6 @@ namespace TalneNia
 			shuttingDown = false;
 			if (!SettingsHelper.GetInstance().GetSetting("/onlyexistingdevices", false))
 				CaptureSource.UpdateDevices();
-			ReloadSettings();
 
 			// Recordings left "in progress" by an earlier run are over: what they wrote is kept.
 			foreach (ScheduledRecording recording in ScheduledRecording.LoadAll(true))
@@ -87,7 +85,7 @@ namespace TalneNia
 					FinishRecording(recording, "Interrupted");
 			}
 
-			ReloadSchedule();
+			ReloadSettings();
 			ReloadEPGUpdateTime();
 			if (!HasFutureListings())
 				nextEPGUpdate = DateTime.Now;
@@ -140,11 +138,10 @@ namespace TalneNia
 
 		/// <summary>
 		/// Reads the capture sources again: new ones are added and the settings of the others
-		/// reloaded into the recorders in use.
+		/// reloaded into the recorders in use; then the schedule is reloaded with them.
 		/// </summary>
 		public void ReloadSettings()
 		{
-			liveStreamTimeoutSeconds = SettingsHelper.GetInstance().GetSetting("/Settings/Recording/LiveStreamTimeout", 60);
 			List<CaptureSource> loaded = CaptureSource.LoadAll();
 			lock (this)
 			{
@@ -162,6 +159,7 @@ namespace TalneNia
 				}
 				captureSources = sources;
 			}
+			ReloadSchedule();
 		}
 
 		public IRecorder GetCachedRecorder(int captureSourceOID)
@@ -524,7 +522,7 @@ namespace TalneNia
 						}
 						foreach (LiveStream live in liveStreams.Values.ToList())
 						{
-							if (live.lastRenewal.AddSeconds(liveStreamTimeoutSeconds) < now)
+							if (live.lastRenewal.AddSeconds(SettingsHelper.GetInstance().GetSetting("/Settings/Recording/LiveStreamTimeout", 60)) < now)
 							{
 								Logger.Info("Live stream " + live.handle.ToString("X") + " was not renewed: stopping it");
 								StopStream(live.handle);
@@ -906,6 +904,7 @@ namespace TalneNia
 				scheduledRecording.Delete();
 				lastRecordingListChangeTime = DateTime.UtcNow;
 			}
+			ReloadSchedule();
 		}
 
 		/// <summary>
@@ -913,11 +912,6 @@ namespace TalneNia
 		/// </summary>
 		public void CancelRecurring(int recurringRecordingOID)
 		{
-			foreach (ScheduledRecording recording in ScheduledRecording.LoadAllForRecurrenceOID(recurringRecordingOID))
-			{
-				if (recording.Status == RecordingStatus.Pending || recording.Status == RecordingStatus.Conflict || recording.Status == RecordingStatus.Cancelled)
-					recording.Delete();
-			}
 			RecurringRecording recurring = RecurringRecording.LoadByOID(recurringRecordingOID);
 			if (recurring != null)
 				recurring.Delete();
