@@ -347,6 +347,12 @@ namespace TalneNia
 			return (mask & day) == day;
 		}
 
+		// A slot that ends before it starts runs past midnight.
+		private static bool InTimeslot(TimeSpan time, TimeSpan slotStart, TimeSpan slotEnd)
+		{
+			return slotStart <= slotEnd ? time >= slotStart && time <= slotEnd : time >= slotStart || time <= slotEnd;
+		}
+
 		/// <summary>
 		/// The showings the recurring recording records from now on.
 		/// </summary>
@@ -384,7 +390,7 @@ namespace TalneNia
 				e.EndTime > now &&
 				(recurring.ChannelOID == 0 || e.ChannelOID == recurring.ChannelOID) &&
 				InDayMask(recurring.DayMask, e.StartTime) &&
-				(!recurring.Timeslot || recurring.IsManualRecording || (e.StartTime.ToLocalTime().TimeOfDay >= slotStart && e.StartTime.ToLocalTime().TimeOfDay <= slotEnd)) &&
+				(!recurring.Timeslot || recurring.IsManualRecording || InTimeslot(e.StartTime.ToLocalTime().TimeOfDay, slotStart, slotEnd)) &&
 				(!recurring.OnlyNewEpisodes || e.FirstRun));
 		}
 
