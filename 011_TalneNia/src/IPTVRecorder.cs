@@ -10,6 +10,7 @@ using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security;
 using System.Threading.Tasks;
 using System.Xml;
@@ -223,19 +224,30 @@ namespace TalneNia
 			}
 		}
 
+		/// <summary>
+		/// Whether, at each moment of the required recording, the recordings running together need no
+		/// more distinct URLs than MaxConnections. Recordings whose channel or mapping is gone are skipped.
+		/// </summary>
 		public bool IsMultiRecordPossible(ScheduledRecording requiredRecording, List<ScheduledRecording> overlappingRecordings)
 		{
-			string required = GetURL(Channel.LoadByOID(requiredRecording.ChannelOID).GetChannelMapping(oid));
-			List<string> urls = new List<string>();
+			Dictionary<ScheduledRecording, string> urls = new Dictionary<ScheduledRecording, string>();
 			foreach (ScheduledRecording rec in overlappingRecordings)
 			{
-				string url = GetURL(Channel.LoadByOID(rec.ChannelOID).GetChannelMapping(oid));
-				if (url == required)
-					return true;
-				if (!urls.Contains(url))
-					urls.Add(url);
+				Channel channel = Channel.LoadByOID(rec.ChannelOID);
+				ChannelMapping mapping = channel == null ? null : channel.GetChannelMapping(oid);
+				if (mapping != null)
+					urls[rec] = GetURL(mapping);
 			}
-			return urls.Count + 1 <= MaxConnections;
+			urls[requiredRecording] = GetURL(Channel.LoadByOID(requiredRecording.ChannelOID).GetChannelMapping(oid));
+			// Most run together at the start of one of them (or of the required one).
+			foreach (ScheduledRecording at in urls.Keys)
+			{
+				DateTime moment = at.StartTime.AddMinutes(-at.PrePadding);
+				if (moment >= requiredRecording.StartTime.AddMinutes(-requiredRecording.PrePadding) &&
+					urls.Keys.Where(r => r.StartTime.AddMinutes(-r.PrePadding) <= moment && moment < r.EndTime.AddMinutes(r.PostPadding)).Select(r => urls[r]).Distinct().Count() > MaxConnections)
+					return false;
+			}
+			return true;
 		}
 
 		public void LoadConfiguration(int captureSourceOID)
