@@ -672,6 +672,9 @@ namespace IXDELIA
             // paths.
             CheckDefaultDirectories();
 
+            // The server is a host too: the registry hands MetadataManager its metadata plug-ins.
+            PluginRegistry.GetInstance();
+
             //Start the base recording service
             TalneNia.RecordingService recordingService = new TalneNia.RecordingService();
             recordingService.Startup();
