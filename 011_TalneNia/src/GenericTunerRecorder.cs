@@ -26,11 +26,13 @@ namespace TalneNia
 		Dictionary<int, int> callbackHandles = new Dictionary<int, int>();
 
 		/// <summary>
-		/// Feeds whole packets of the stream to the EIT parser.
+		/// Feeds the whole packets of PID 0x12 in the stream to the EIT parser. A write need not
+		/// start or end on a packet boundary: the part of a packet it ends with is kept for the next.
 		/// </summary>
 		class EITCollector : ITSWriter
 		{
 			TSSectionParserEIT parser;
+			byte[] rest = new byte[0];
 
 			public EITCollector(TSSectionParserEIT parser)
 			{
@@ -41,8 +43,23 @@ namespace TalneNia
 			{
 				lock (parser)
 				{
-					for (int i = offset; i + 188 <= offset + length; i += 188)
-						parser.AddData(data, i, 188);
+					byte[] buffer = new byte[rest.Length + length];
+					Buffer.BlockCopy(rest, 0, buffer, 0, rest.Length);
+					Buffer.BlockCopy(data, offset, buffer, rest.Length, length);
+					int i = 0;
+					while (i + 188 <= buffer.Length)
+					{
+						if (buffer[i] != 0x47)
+						{
+							i++;
+							continue;
+						}
+						if (((buffer[i + 1] & 0x1F) << 8) + buffer[i + 2] == 0x12)
+							parser.AddData(buffer, i, 188);
+						i += 188;
+					}
+					rest = new byte[buffer.Length - i];
+					Buffer.BlockCopy(buffer, i, rest, 0, rest.Length);
 				}
 			}
 
