@@ -21,7 +21,8 @@ namespace TalneNia
             {
                 args += " -follow 1 -rw_timeout 30000000";
             }
-            args += " -i \"" + filename.Replace("\"", "\\\"") + "\" -map 0:v:0 -vf fps=1/10,scale=-2:180 -c:v mjpeg -q:v 5 -f image2pipe \"" + thumbnails.Replace("\"", "\\\"") + "\"";
+            // "file:" keeps a name with a colon (a drive letter) from being taken as a protocol.
+            args += " -i \"file:" + filename.Replace("\"", "\\\"") + "\" -map 0:v:0 -vf fps=1/10,scale=-2:180 -c:v mjpeg -q:v 5 -f image2pipe \"file:" + thumbnails.Replace("\"", "\\\"") + "\"";
 
             string exe = RuntimePlatform.IsWindows() ? SettingsHelper.GetInstance().GetInstallDirectory() + "Other\\ffmpeg.exe" : "ffmpeg";
             Logger.Debug("Extracting thumbnails: \"" + exe + "\" " + args);

@@ -21,7 +21,8 @@ namespace TalneNia
             {
                 args += " -follow 1 -rw_timeout 30000000";
             }
-            args += " -select_streams v:0 -skip_frame nokey -show_entries frame=pts_time,pkt_pos -of csv \"" + filename.Replace("\"", "\\\"") + "\"";
+            // "file:" keeps a name with a colon (a drive letter) from being taken as a protocol.
+            args += " -select_streams v:0 -skip_frame nokey -show_entries frame=pts_time,pkt_pos -of csv \"file:" + filename.Replace("\"", "\\\"") + "\"";
 
             string exe = RuntimePlatform.IsWindows() ? SettingsHelper.GetInstance().GetInstallDirectory() + "Other\\ffprobe.exe" : "ffprobe";
             Logger.Debug("Generating timing: \"" + exe + "\" " + args);
