@@ -175,6 +175,7 @@ namespace TalneNia.Streaming
             sequence++;
             //delete old temp_target file
             RollingFile toDelete = RollingFile.Open(target, false);
+            int engineHandle = genericCapture == null ? handle : 0;
 
             if (handle != 0)
             {
@@ -211,6 +212,14 @@ namespace TalneNia.Streaming
 
             try
             {
+                // The engine deletes its stream's buffer, unless it was kept as a recording.
+                if (engineHandle != 0)
+                {
+                    toDelete.SetManualDelete();
+                    toDelete.Close();
+                    RecordingServiceProxy.GetInstance().CleanTempFilesForHandle(engineHandle);
+                    return;
+                }
                 toDelete.Close();
                 File.Delete(target);
             }
