@@ -141,14 +141,18 @@ namespace TalneNia
 			}
 		}
 
-		/// <summary>
-		/// Stream file handling runs only inside the server process, so this remote client rejects
-		/// it.
-		/// </summary>
 		public void CleanTempFilesForHandle(int handle)
 		{
-            // Not applicable to remote service
-            throw new NotSupportedException();
+			try
+			{
+				string url = baseURL + "/api/CleanTempFilesForHandle";
+				url += "?handle=" + handle.ToString();
+				GetWebClient().DownloadString(url);
+			}
+			catch (Exception ex)
+			{
+				NorveRix.Logger.Error(ex.ToString());
+			}
 		}
 
 		public bool CurrentlyArchiving()
@@ -302,10 +306,23 @@ namespace TalneNia
             throw new NotSupportedException();
 		}
 
+		/// <summary>
+		/// The OID of the recording the server keeps the stream's file as, or 0 on failure.
+		/// </summary>
 		public int KeepCurrentStreamFile(int handle)
 		{
-            // Not applicable to remote service
-            throw new NotSupportedException();
+			int oid = 0;
+			try
+			{
+				string url = baseURL + "/api/KeepCurrentStreamFile";
+				url += "?handle=" + handle.ToString();
+				oid = int.Parse((string)JObject.Parse(GetWebClient().DownloadString(url))["oid"]);
+			}
+			catch (Exception ex)
+			{
+				NorveRix.Logger.Error(ex.ToString());
+			}
+			return oid;
 		}
 
 		public void ReloadSchedule()

@@ -92,6 +92,16 @@ namespace IXDELIA.Controllers
 						}
 
 						break;
+					case "KeepCurrentStreamFile":
+						{
+							int handle = int.Parse(parms["handle"]);
+							var result = new Dictionary<string, string>();
+							result["oid"] = RecordingServiceProxy.GetInstance().KeepCurrentStreamFile(handle).ToString();
+							return new JsonResult(result);
+						}
+					case "CleanTempFilesForHandle":
+						RecordingServiceProxy.GetInstance().CleanTempFilesForHandle(int.Parse(parms["handle"]));
+						break;
 					case "FlushLogs":
 						RecordingServiceProxy.GetInstance().FlushLogs();
 						break;
