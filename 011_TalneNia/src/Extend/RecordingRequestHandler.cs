@@ -4034,6 +4034,9 @@ namespace TalneNia.Extend
 		{
 			Logger.Debug("StreamThumbnail()");
 
+			if(!SessionIsActive(parameters))
+				return InvalidSessionResponse(parameters);
+
 			if(!parameters.ContainsKey("recording_id"))
 				return InvalidArgsResponse(parameters);
 			if(!parameters.ContainsKey("seconds"))
