@@ -175,7 +175,10 @@ namespace TalneNia.Streaming
             sequence++;
             //delete old temp_target file
             RollingFile toDelete = RollingFile.Open(target, false);
-            int engineHandle = genericCapture == null ? handle : 0;
+            // The engine's streams (all but fast264) leave their buffer to the engine, which spares
+            // one kept as a recording; Stop may come again for the session's next stream.
+            bool engineStream = genericCapture == null;
+            int stoppedHandle = handle;
 
             if (handle != 0)
             {
@@ -212,12 +215,11 @@ namespace TalneNia.Streaming
 
             try
             {
-                // The engine deletes its stream's buffer, unless it was kept as a recording.
-                if (engineHandle != 0)
+                if (engineStream)
                 {
                     toDelete.SetManualDelete();
                     toDelete.Close();
-                    RecordingServiceProxy.GetInstance().CleanTempFilesForHandle(engineHandle);
+                    RecordingServiceProxy.GetInstance().CleanTempFilesForHandle(stoppedHandle);
                     return;
                 }
                 toDelete.Close();
