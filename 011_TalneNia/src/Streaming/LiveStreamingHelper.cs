@@ -175,6 +175,10 @@ namespace TalneNia.Streaming
             sequence++;
             //delete old temp_target file
             RollingFile toDelete = RollingFile.Open(target, false);
+            // The engine's streams (all but fast264) leave their buffer to the engine, which spares
+            // one kept as a recording; Stop may come again for the session's next stream.
+            bool engineStream = genericCapture == null;
+            int stoppedHandle = handle;
 
             if (handle != 0)
             {
@@ -211,6 +215,13 @@ namespace TalneNia.Streaming
 
             try
             {
+                if (engineStream)
+                {
+                    toDelete.SetManualDelete();
+                    toDelete.Close();
+                    RecordingServiceProxy.GetInstance().CleanTempFilesForHandle(stoppedHandle);
+                    return;
+                }
                 toDelete.Close();
                 File.Delete(target);
             }
