@@ -18,9 +18,20 @@ namespace Tests
     /// session fed keys as the web page sends them, its render list drawn from the skin with the data
     /// (ServerTests reaches /activity over HTTP).
     /// </summary>
-    public class ClientHostTests
+    public class ClientHostTests : IDisposable
     {
         private static Dictionary<UIController, string> sessions = new Dictionary<UIController, string>();
+        private List<XmlNode> addedFolders = new List<XmlNode>();
+
+        /// <summary>
+        /// The library folders a test added leave the settings, so the next save (and the server
+        /// reading it) does not list them.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (XmlNode folder in addedFolders)
+                folder.ParentNode.RemoveChild(folder);
+        }
 
         /// <summary>
         /// One /activity request of the session with one input, then the frame the page fetches after it.
@@ -39,7 +50,7 @@ namespace Tests
                 Activity(ui, "key", ((int)key).ToString());
         }
 
-        private static void AddLibraryFolder(string library, string folder, params string[] ffmpegOutputs)
+        private void AddLibraryFolder(string library, string folder, params string[] ffmpegOutputs)
         {
             Directory.CreateDirectory(folder);
             foreach (string output in ffmpegOutputs)
@@ -49,6 +60,7 @@ namespace Tests
             directory.SetAttribute("name", "Test " + library);
             directory.InnerText = folder;
             node.AppendChild(directory);
+            addedFolders.Add(directory);
             // The client shares the user data of the server, whose start makes the thumbs folder.
             Directory.CreateDirectory(TestEnvironment.UserData + "thumbs");
         }

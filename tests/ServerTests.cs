@@ -267,7 +267,10 @@ namespace Tests
             // Videos, then its first folder (when the library has more than one) and the clip in it.
             string reply = "";
             for (int i = 0; i < 3 && !reply.Contains("/stream"); i++)
+            {
                 reply = activity("key=" + (int)Keys.Enter);
+                client.GetAsync("activity?frame=1").Result.Dispose();
+            }
             string url = Regex.Match(reply, "\"url\": \"(/stream[^\"]+)\"").Groups[1].Value;
 
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
