@@ -647,7 +647,11 @@ namespace LandaRia.Players
 
         public virtual void ClearOSD()
         {
-            playbackProxy.HideOSD();
+            // A live channel change that rebuilds the proxy leaves none until the next refresh.
+            if (playbackProxy != null)
+            {
+                playbackProxy.HideOSD();
+            }
         }
 
         public virtual void PreNavigate()
