@@ -57,14 +57,14 @@ namespace LandaRia
 		}
 
 		/// <summary>
-		/// mpv has ended, on its own or through Stop: the controller drops its player and the menu
-		/// is drawn again.
+		/// mpv has ended on its own (end of the file or stream): on the window's thread the
+		/// controller has the proxy's owner end its playback, and the window is drawn again.
 		/// </summary>
-		public void PlayerStopped(IntPtr hwnd)
+		public void PlayerStopped(IPlaybackProxy proxy)
 		{
 			this.BeginInvoke((MethodInvoker)delegate
 			{
-				this.uiController.Notify("PLAYBACK_STOPPED", null);
+				this.uiController.PlaybackEnded(proxy);
 				this.renderRequested = true;
 			});
 		}

@@ -1871,6 +1871,26 @@ namespace NorveRix
 			}
 		}
 
+		/// <summary>
+		/// The host reports a proxy that reached the end of its file or stream: the player that
+		/// plays it moves on or stops as its own Stop does, music moves to the next track. A proxy
+		/// its owner has already stopped or replaced (a channel change) is left alone.
+		/// </summary>
+		public void PlaybackEnded(IPlaybackProxy proxy)
+		{
+			if (this.player != null && this.player.GetPlaybackProxy() == proxy)
+			{
+				if (this.player.PlaybackEnded())
+				{
+					this.player = null;
+				}
+			}
+			else if (MusicPlaybackManager.GetInstance().GetPlaybackProxy() == proxy)
+			{
+				MusicPlaybackManager.GetInstance().TrackEnded();
+			}
+		}
+
 		public LandaRia.Players.BasePlayer GetPlayer()
 		{
 			return this.player;

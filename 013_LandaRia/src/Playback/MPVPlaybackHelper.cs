@@ -76,8 +76,9 @@ namespace LandaRia.Playback
           int read = pipeClient.EndRead(ar);
           if (read == 0)
           {
-            // mpv closed its end: the file or stream has ended.
-            Stop();
+            // mpv closed its end on its own: the file or stream has ended. The host has its owner
+            // stop it on the window's thread, where SetOSD and SendCommand run.
+            ControllerForm.GetInstance().PlayerStopped(this);
             return;
           }
           // Assumes one read holds exactly one JSON message; a message longer than the 1024-byte
@@ -467,8 +468,8 @@ namespace LandaRia.Playback
 
     public void Stop()
     {
-      // Once mpv has gone (killed here or ended on its own) child and pipeClient are cleared, and
-      // the controller is notified.
+      // Asked for by the owner (mpv ending on its own is reported by ReadCallback): once mpv has
+      // gone child and pipeClient are cleared.
       if (child != null)
       {
         if (!child.HasExited)
@@ -483,7 +484,6 @@ namespace LandaRia.Playback
         File.Delete(osdFile);
 
       }
-      ControllerForm.GetInstance().PlayerStopped(hwnd);
     }
 
     public void Unmute()
