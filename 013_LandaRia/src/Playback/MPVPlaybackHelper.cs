@@ -34,6 +34,10 @@ namespace LandaRia.Playback
     Stream pipeClient;
 
     private double playbackPosition;
+    // Set by the first playback time mpv reports; a position asked for before then waits in
+    // startPosition.
+    private bool loaded;
+    private double startPosition;
     private double duration = 1;
     private bool paused;
     private static bool windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
@@ -102,6 +106,19 @@ namespace LandaRia.Playback
                 // Only property-change events for playback-time update the cached position;
                 // command replies are just logged.
                 playbackPosition = (Double)value;
+                // The first playback time: mpv has loaded the file, so a position asked for
+                // before then is sent now.
+                lock (this)
+                {
+                  if (!loaded)
+                  {
+                    loaded = true;
+                    if (startPosition != 0)
+                    {
+                      SetPosition(startPosition);
+                    }
+                  }
+                }
               }
               else if ((string)value == "duration" && ev.GetValue("data").Type != JTokenType.Null)
               {
@@ -454,6 +471,15 @@ namespace LandaRia.Playback
 
     public void SetPosition(double position)
     {
+      lock (this)
+      {
+        // mpv answers "property unavailable" until it has loaded the file.
+        startPosition = position;
+        if (!loaded)
+        {
+          return;
+        }
+      }
       SendCommand("{ \"command\": [\"set_property\", \"playback-time\", " + position.ToString(System.Globalization.CultureInfo.InvariantCulture) + "] }");
     }
 
