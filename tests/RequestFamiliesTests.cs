@@ -9,7 +9,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using LandaRia.Players;
 using NorveRix;
+using NorveRix.Players;
 using TalneNia;
 using TalneNia.Extend;
 using TalneNia.Visible;
@@ -349,6 +351,88 @@ namespace Tests
             RecordingServiceProxy.GetInstance().CancelRecording(recording);
             RecordingServiceProxy.GetInstance().DeleteRecording(recording);
             Channel.LoadByOID(recording.ChannelOID).Delete();
+        }
+
+        /// <summary>
+        /// The desktop host (ControllerForm): a window that draws when asked, and players whose
+        /// proxies cannot switch a live stream to another file, as its mpv ones.
+        /// </summary>
+        private class Desktop : FrontEndServices, IPlaybackProxyFactory
+        {
+            public void Render(bool forceRender)
+            {
+            }
+
+            public IPlaybackProxy StartVideoPlaybackProxy(string windowTarget, string filename, out string reason)
+            {
+                reason = "";
+                return new NullPlaybackProxy(filename);
+            }
+
+            public IPlaybackProxy StartMusicPlayerbackProxy(string windowTarget, string filename)
+            {
+                return new NullPlaybackProxy(filename);
+            }
+
+            public IPlaybackProxy StartLiveStreamPlaybackProxy(string windowTarget, string filename, int serviceType, out string reason)
+            {
+                return StartVideoPlaybackProxy(windowTarget, filename, out reason);
+            }
+
+            public bool SupportsLiveSwitching()
+            {
+                return false;
+            }
+        }
+
+        private static void Press(UIController ui, params Keys[] keys)
+        {
+            foreach (Keys key in keys)
+            {
+                ui.OnKeyDown(new KeyEventArgs(key));
+                ui.GetRenderList();
+            }
+        }
+
+        [Fact]
+        public void TheDesktopKeepsLiveTVAcrossChannelChangesAndAFilmPlayedToItsEndLeavesNoOnDemandRecording()
+        {
+            string film = server.Dir + "Ending.mp4";
+            Process.Start(new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -f lavfi -i testsrc=size=320x240:rate=25 -t 2 -vf noise=alls=100:allf=t -c:v mpeg2video \"" + film + "\"") { UseShellExecute = false }).WaitForExit();
+            File.AppendAllText(server.Dir + "playlist.m3u", "#EXTINF:-1 group-title=\"Films\",Ending\n" + film + "\n");
+            VODRequestHandler.GetInstance().UpdateExtras();
+            Assert.True(WaitFor(() => VOD.LoadAll().Any(v => v.Name == "Ending"), 10000));
+            Directory.CreateDirectory(server.Dir + "live");
+            Desktop desktop = new Desktop();
+            PlaybackProxyFactory.SetFactory(desktop);
+            UIController ui = new UIController(desktop);
+            ui.SetClientIdentifier("PC");
+
+            // PageUp stops the proxy of the channel left, whose end may still be reported; the
+            // mini guide's Watch tunes the first channel again. Each refresh builds the new proxy.
+            Assert.True(ui.PlayLiveTV(server.Channels[0]));
+            LiveTvPlayer player = (LiveTvPlayer)ui.GetPlayer();
+            ui.GetRenderList();
+            IPlaybackProxy first = ui.GetPlaybackProxy();
+            Press(ui, Keys.Prior);
+            ui.PlaybackEnded(first);
+            Assert.Same(player, ui.GetPlayer());
+            Assert.Equal(server.Channels[1].OID, player.GetCurrentChannel().OID);
+            Press(ui, Keys.M | Keys.Control, Keys.Up, Keys.Enter);
+            Assert.Same(player, ui.GetPlayer());
+            Assert.Equal(server.Channels[0].OID, player.GetCurrentChannel().OID);
+            ui.StopPlayback();
+
+            // The menu's On Demand, Films, the film after "Api Film"; it plays once 256 KiB are in.
+            Press(ui, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter, Keys.Enter, Keys.Down, Keys.Enter);
+            ScheduledRecording recording = ScheduledRecording.LoadAll().Single(r => r.Name == "Ending");
+            // The window's render timer asks the screen whether to draw, which starts the film.
+            Assert.True(WaitFor(() => { ui.NeedsRendering(); return ui.GetPlayer() is VideoPlayer; }, 20000));
+            // mpv reaches the end of the file.
+            ui.PlaybackEnded(ui.GetPlaybackProxy());
+            Assert.Null(ui.GetPlayer());
+            Assert.Null(ScheduledRecording.LoadByOID(recording.OID));
+            Assert.Null(Channel.LoadByOID(recording.ChannelOID));
         }
     }
 }
