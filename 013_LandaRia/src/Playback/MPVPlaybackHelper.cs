@@ -34,6 +34,10 @@ namespace LandaRia.Playback
     Stream pipeClient;
 
     private double playbackPosition;
+    // Set by the first playback time mpv reports; a position asked for before then waits in
+    // startPosition.
+    private bool loaded;
+    private double startPosition;
     private double duration = 1;
     private bool paused;
     private static bool windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
@@ -76,8 +80,9 @@ namespace LandaRia.Playback
           int read = pipeClient.EndRead(ar);
           if (read == 0)
           {
-            // mpv closed its end: the file or stream has ended.
-            Stop();
+            // mpv closed its end on its own: the file or stream has ended. The host has its owner
+            // stop it on the window's thread, where SetOSD and SendCommand run.
+            ControllerForm.GetInstance().PlayerStopped(this);
             return;
           }
           // Assumes one read holds exactly one JSON message; a message longer than the 1024-byte
@@ -101,6 +106,19 @@ namespace LandaRia.Playback
                 // Only property-change events for playback-time update the cached position;
                 // command replies are just logged.
                 playbackPosition = (Double)value;
+                // The first playback time: mpv has loaded the file, so a position asked for
+                // before then is sent now.
+                lock (this)
+                {
+                  if (!loaded)
+                  {
+                    loaded = true;
+                    if (startPosition != 0)
+                    {
+                      SetPosition(startPosition);
+                    }
+                  }
+                }
               }
               else if ((string)value == "duration" && ev.GetValue("data").Type != JTokenType.Null)
               {
@@ -453,6 +471,15 @@ namespace LandaRia.Playback
 
     public void SetPosition(double position)
     {
+      lock (this)
+      {
+        // mpv answers "property unavailable" until it has loaded the file.
+        startPosition = position;
+        if (!loaded)
+        {
+          return;
+        }
+      }
       SendCommand("{ \"command\": [\"set_property\", \"playback-time\", " + position.ToString(System.Globalization.CultureInfo.InvariantCulture) + "] }");
     }
 
@@ -467,8 +494,8 @@ namespace LandaRia.Playback
 
     public void Stop()
     {
-      // Once mpv has gone (killed here or ended on its own) child and pipeClient are cleared, and
-      // the controller is notified.
+      // Asked for by the owner (mpv ending on its own is reported by ReadCallback): once mpv has
+      // gone child and pipeClient are cleared.
       if (child != null)
       {
         if (!child.HasExited)
@@ -483,7 +510,6 @@ namespace LandaRia.Playback
         File.Delete(osdFile);
 
       }
-      ControllerForm.GetInstance().PlayerStopped(hwnd);
     }
 
     public void Unmute()
