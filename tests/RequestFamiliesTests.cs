@@ -11,7 +11,6 @@ using System.Threading;
 using System.Xml;
 using LandaRia.Players;
 using NorveRix;
-using NorveRix.Players;
 using TalneNia;
 using TalneNia.Extend;
 using TalneNia.Visible;
@@ -365,47 +364,6 @@ namespace Tests
             }
         }
 
-        /// <summary>
-        /// The desktop host (ControllerForm): a window that draws when asked, and players whose
-        /// proxies cannot switch a live stream to another file, as its mpv ones.
-        /// </summary>
-        private class Desktop : FrontEndServices, IPlaybackProxyFactory
-        {
-            public void Render(bool forceRender)
-            {
-            }
-
-            public IPlaybackProxy StartVideoPlaybackProxy(string windowTarget, string filename, out string reason)
-            {
-                reason = "";
-                return new NullPlaybackProxy(filename);
-            }
-
-            public IPlaybackProxy StartMusicPlayerbackProxy(string windowTarget, string filename)
-            {
-                return new NullPlaybackProxy(filename);
-            }
-
-            public IPlaybackProxy StartLiveStreamPlaybackProxy(string windowTarget, string filename, int serviceType, out string reason)
-            {
-                return StartVideoPlaybackProxy(windowTarget, filename, out reason);
-            }
-
-            public bool SupportsLiveSwitching()
-            {
-                return false;
-            }
-        }
-
-        private static void Press(UIController ui, params Keys[] keys)
-        {
-            foreach (Keys key in keys)
-            {
-                ui.OnKeyDown(new KeyEventArgs(key));
-                ui.GetRenderList();
-            }
-        }
-
         [Fact]
         public void TheDesktopKeepsLiveTVAcrossChannelChangesAndAFilmPlayedToItsEndLeavesNoOnDemandRecording()
         {
@@ -415,10 +373,9 @@ namespace Tests
             VODRequestHandler.GetInstance().UpdateExtras();
             Assert.True(WaitFor(() => VOD.LoadAll().Any(v => v.Name == "Ending"), 10000));
             Directory.CreateDirectory(server.Dir + "live");
-            Desktop desktop = new Desktop();
-            PlaybackProxyFactory.SetFactory(desktop);
-            UIController ui = new UIController(desktop);
-            ui.SetClientIdentifier("PC");
+            // A web session: its proxies, like the desktop's mpv ones, cannot switch a live stream
+            // to another file. An ended proxy is handed to UIController as the desktop window does.
+            UIController ui = ClientHostTests.StartClient();
 
             // PageUp stops the proxy of the channel left, whose end may still be reported; the
             // mini guide's Watch tunes the first channel again. Each refresh builds the new proxy.
@@ -426,17 +383,17 @@ namespace Tests
             LiveTvPlayer player = (LiveTvPlayer)ui.GetPlayer();
             ui.GetRenderList();
             IPlaybackProxy first = ui.GetPlaybackProxy();
-            Press(ui, Keys.Prior);
+            ClientHostTests.Press(ui, Keys.Prior);
             ui.PlaybackEnded(first);
             Assert.Same(player, ui.GetPlayer());
             Assert.Equal(server.Channels[1].OID, player.GetCurrentChannel().OID);
-            Press(ui, Keys.M | Keys.Control, Keys.Up, Keys.Enter);
+            ClientHostTests.Press(ui, Keys.M | Keys.Control, Keys.Up, Keys.Enter);
             Assert.Same(player, ui.GetPlayer());
             Assert.Equal(server.Channels[0].OID, player.GetCurrentChannel().OID);
             ui.StopPlayback();
 
             // The menu's On Demand, Films, the film after "Api Film"; it plays once 256 KiB are in.
-            Press(ui, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter, Keys.Enter, Keys.Down, Keys.Enter);
+            ClientHostTests.Press(ui, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter, Keys.Enter, Keys.Down, Keys.Enter);
             ScheduledRecording recording = ScheduledRecording.LoadAll().Single(r => r.Name == "Ending");
             // The window's render timer asks the screen whether to draw, which starts the film.
             Assert.True(WaitFor(() => { ui.NeedsRendering(); return ui.GetPlayer() is VideoPlayer; }, 20000));
