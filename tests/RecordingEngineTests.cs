@@ -22,10 +22,18 @@ namespace Tests
     public class RecordingEngineTests : EngineTestBase
     {
         readonly int[] ports = { FreeUdpPort(), FreeUdpPort() };
+        readonly string timeout = SettingsHelper.GetInstance().GetSetting("/Settings/Recording/LiveStreamTimeout", "60");
 
         public RecordingEngineTests()
         {
             Set("/Settings/Recording/LiveStreamTimeout", "3");
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            // The engines of the classes after this one hold their streams as long as configured.
+            Set("/Settings/Recording/LiveStreamTimeout", timeout);
         }
 
         static int FreeUdpPort()
