@@ -520,9 +520,10 @@ namespace TalneNia
 								}
 							}
 						}
+						int liveStreamTimeoutSeconds = SettingsHelper.GetInstance().GetSetting("/Settings/Recording/LiveStreamTimeout", 60);
 						foreach (LiveStream live in liveStreams.Values.ToList())
 						{
-							if (live.lastRenewal.AddSeconds(SettingsHelper.GetInstance().GetSetting("/Settings/Recording/LiveStreamTimeout", 60)) < now)
+							if (live.lastRenewal.AddSeconds(liveStreamTimeoutSeconds) < now)
 							{
 								Logger.Info("Live stream " + live.handle.ToString("X") + " was not renewed: stopping it");
 								StopStream(live.handle);
