@@ -144,6 +144,25 @@ namespace Tests
             return location;
         }
 
+        /// <summary>
+        /// The session's /activity reply to the query, as the page polls it.
+        /// </summary>
+        private string Activity(string query)
+        {
+            return client.GetAsync("activity?format=json&" + query).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>
+        /// A key as the page sends it, then the frame the page shows after each key (the menu moves
+        /// on its next frame); the reply to the key.
+        /// </summary>
+        private string Press(Keys key)
+        {
+            string reply = Activity("key=" + (int)key);
+            client.GetAsync("activity?frame=1").Result.Dispose();
+            return reply;
+        }
+
         [Fact]
         public void PagesSitBehindTheLoginAndAWrongPasswordIsRefused()
         {
@@ -241,14 +260,13 @@ namespace Tests
         {
             LogIn("secret");
 
-            Func<string, string> activity = query => client.GetAsync("activity?format=json&" + query).Result.Content.ReadAsStringAsync().Result;
-            Assert.Contains("\"screen\": \"SlideOut\"", activity(""));
+            Assert.Contains("\"screen\": \"SlideOut\"", Activity(""));
             byte[] frame = client.GetAsync("activity?frame=1").Result.Content.ReadAsByteArrayAsync().Result;
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, frame.Take(4));
 
             // Down moves the selection to the TV Guide; a click on it (in percent of the screen) opens it.
-            activity("key=" + (int)Keys.Down);
-            Assert.Contains("\"screen\": \"TV Guide\"", activity("click=10,30"));
+            Activity("key=" + (int)Keys.Down);
+            Assert.Contains("\"screen\": \"TV Guide\"", Activity("click=10,30"));
         }
 
         [Fact]
@@ -257,20 +275,13 @@ namespace Tests
             Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("activity?format=json").Result.StatusCode);
 
             LogIn("secret");
-            Func<string, string> activity = query => client.GetAsync("activity?format=json&" + query).Result.Content.ReadAsStringAsync().Result;
-            activity("");
+            Activity("");
             for (int i = 0; i < 6; i++)
-            {
-                activity("key=" + (int)Keys.Down);
-                client.GetAsync("activity?frame=1").Result.Dispose();
-            }
+                Press(Keys.Down);
             // Videos, then its first folder (when the library has more than one) and the clip in it.
             string reply = "";
             for (int i = 0; i < 3 && !reply.Contains("/stream"); i++)
-            {
-                reply = activity("key=" + (int)Keys.Enter);
-                client.GetAsync("activity?frame=1").Result.Dispose();
-            }
+                reply = Press(Keys.Enter);
             string url = Regex.Match(reply, "\"url\": \"(/stream[^\"]+)\"").Groups[1].Value;
 
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -286,16 +297,11 @@ namespace Tests
         public void AWebSessionMenuReachesTheDemo2PlugIn()
         {
             LogIn("secret");
-            Func<string, string> activity = query => client.GetAsync("activity?format=json&" + query).Result.Content.ReadAsStringAsync().Result;
-            activity("");
+            Activity("");
             // Loaded from Plugins/Demo2 beside the server, after Pictures in the menu layout.
-            // The page shows a new frame after each key, and the menu moves on its next frame.
             for (int i = 0; i < 9; i++)
-            {
-                activity("key=" + (int)Keys.Down);
-                client.GetAsync("activity?frame=1").Result.Dispose();
-            }
-            Assert.Contains("\"screen\": \"Demo2\"", activity("key=" + (int)Keys.Enter));
+                Press(Keys.Down);
+            Assert.Contains("\"screen\": \"Demo2\"", Activity("key=" + (int)Keys.Enter));
         }
     }
 }
