@@ -273,7 +273,11 @@ namespace Tests
             Assert.Equal("ok", server.Xml("method=recording.watched.set&recording_id=" + recording.OID + "&position=7&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
             Assert.Equal("7", server.Xml("method=recording.watched.get&recording_id=" + recording.OID + "&sid=" + server.Sid).SelectSingleNode("/rsp/position").InnerText);
 
-            Assert.Equal("ok", server.Xml("method=recording.transcode.initiate&recording_id=" + recording.OID + "&profile=240p - 500kbps&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
+            // At the bitrate setting.transcode.profile stores for the profile (the server log's ffmpeg line).
+            SettingsHelper.GetInstance().SetSetting("//Profile[@name='720p - 2Mbps']/VideoBitrate", "2500");
+            Logger.SetLogFileName("logs\\hls.log");
+            Assert.Equal("ok", server.Xml("method=recording.transcode.initiate&recording_id=" + recording.OID + "&profile=720p - 2Mbps&sid=" + server.Sid).SelectSingleNode("/rsp/@stat").Value);
+            Assert.Contains("-b:v 2500k ", File.ReadAllText(Path.Combine(TestEnvironment.UserData, "logs", "hls.log")));
             Assert.True(WaitFor(() => server.Text("method=recording.transcode.status&format=json&sid=" + server.Sid).Contains("complete"), 60000));
             ServiceResponseStream response;
             MemoryStream body = new MemoryStream();

@@ -67,6 +67,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AOneOffRecordingKeepsItsShowingWhenTheGuideIsStoredAgain()
+        {
+            // "Rerun News" every two hours; the later showing is kept, then the guide update stores
+            // the showings again under other OIDs.
+            Channel channel = server.Channels[0];
+            DateTime now = DateTime.UtcNow, start = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc).AddHours(8);
+            Func<string, int, EPGEvent> showing = (title, hours) => new EPGEvent() { ChannelOID = channel.OID, Title = title, StartTime = start.AddHours(hours), EndTime = start.AddHours(hours + 1) };
+            EPGManager.GetInstance().SaveChannelListings(new Dictionary<Channel, List<EPGEvent>> { { channel, new List<EPGEvent> { showing("Rerun News", 0), showing("Rerun News", -2) } } });
+            Assert.Equal("ok", Stat("method=recording.save&event_id=" + EPGEvent.LoadByNameAndTime(channel.OID, "Rerun News", start, start).OID));
+            EPGManager.GetInstance().SaveChannelListings(new Dictionary<Channel, List<EPGEvent>> { { channel, new List<EPGEvent> { showing("Weather", -3), showing("Rerun News", -2), showing("Rerun News", 0) } } });
+            RecordingServiceProxy.GetServiceInstance().UpdateOneOffRecordings();
+            ScheduledRecording kept = ScheduledRecording.LoadAll().Single(r => r.Name == "Rerun News");
+            Assert.Equal(start, kept.StartTime);
+            ScheduleHelperFactory.GetScheduleHelper().DeleteRecording(kept);
+        }
+
+        [Fact]
         public void AKeptLiveBufferStaysAndConflictsAndTimeoutFollowChanges()
         {
             SettingsHelper settings = SettingsHelper.GetInstance();

@@ -202,6 +202,23 @@ namespace Tests
             Assert.Equal(new System.DateTime(2024, 3, 10, 20, 15, 30), listing.StartTime);
             Assert.Equal(new System.DateTime(2024, 3, 10, 21, 45, 30), listing.EndTime);
             Assert.Equal(new[] { "Sports", "Football / Soccer" }, listing.Genres);
+
+            // The guide update stores the broadcast time (UTC) as it is on a server outside UTC.
+            string zone = System.Environment.GetEnvironmentVariable("TZ");
+            System.Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            System.TimeZoneInfo.ClearCachedData();
+            try
+            {
+                TalneNia.EPGManager.GetInstance().SaveChannelListings(new Dictionary<NorveRix.Channel, List<NorveRix.EPGEvent>> { { channel, eit.GetListings() } });
+                System.DateTime start = new System.DateTime(2024, 3, 10, 20, 15, 30, System.DateTimeKind.Utc);
+                Assert.NotNull(NorveRix.EPGEvent.LoadByNameAndTime(5, "Match", start, start));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("TZ", zone);
+                System.TimeZoneInfo.ClearCachedData();
+                TalneNia.EPGManager.GetInstance().EmptyEPGForChannel(channel);
+            }
         }
 
         [Fact]

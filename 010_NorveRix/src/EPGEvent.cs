@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 
@@ -250,13 +251,15 @@ namespace NorveRix
         }
 
         /// <summary>
-        /// The showing titled name on the channel that starts between from and to, or null.
+        /// The showing titled name on the channel that starts between from and to nearest the middle
+        /// of that window, or null.
         /// </summary>
         public static EPGEvent LoadByNameAndTime(int channelOID, string name, DateTime from, DateTime to)
         {
             List<EPGEvent> found = Load("select * from EPG_EVENT where channel_oid=@p0 and title=@p1 and start_time>=@p2 and start_time<=@p3 order by start_time",
                 channelOID, name, from.ToUniversalTime(), to.ToUniversalTime());
-            return found.Count > 0 ? found[0] : null;
+            DateTime middle = from.ToUniversalTime().AddTicks((to - from).Ticks / 2);
+            return found.OrderBy(e => (e.StartTime - middle).Duration()).FirstOrDefault();
         }
 
         /// <summary>

@@ -23,6 +23,7 @@ namespace TalneNia.Extend
 
         private ScheduledRecording recording;
         private string profile;
+        private string device;
         private int startSeconds;
         private string tempDirectory;
         private string prefix;
@@ -33,6 +34,7 @@ namespace TalneNia.Extend
         public TranscoderHLS(ScheduledRecording recording, Dictionary<string, string> parameters)
         {
             this.recording = recording;
+            device = parameters.ContainsKey("device") ? parameters["device"] : "PC";
             profile = parameters.ContainsKey("profile") ? parameters["profile"] : SettingsHelper.GetInstance().GetSetting("/Settings/WebServer/TranscodeProfile", "360p - 2Mbps");
             if (parameters.ContainsKey("pos"))
             {
@@ -56,7 +58,10 @@ namespace TalneNia.Extend
                 message = "Unknown transcode profile: " + profile;
                 return false;
             }
-            string bitrate = m.Groups[2].Value + m.Groups[3].Value;
+            // The bitrate the settings page stores for the profile of the session's device (kbit/s),
+            // else the one its name gives.
+            string bitrate = SettingsHelper.GetInstance().GetSetting("/Settings/WebServer/Profiles/Device[@name=\"" + device + "\"]/Profile[@name=\"" + profile + "\"]/VideoBitrate", "");
+            bitrate = bitrate != "" ? bitrate + "k" : m.Groups[2].Value + m.Groups[3].Value;
 
             Directory.CreateDirectory(tempDirectory);
             string args = "-hide_banner -loglevel error -y";

@@ -397,8 +397,8 @@ namespace TalneNia.TS
               int event_minute = BCDToInt(data[offset]); offset++;
               int event_seconds = BCDToInt(data[offset]); offset++;
               // The start time is a 16-bit MJD day followed by hours, minutes and seconds in BCD.
-              // For example, MJD 40588 with 0x12 0x30 0x00 gives 1970-01-02 12:30:00. The DateTime
-              // is built with unspecified kind, not as UTC.
+              // For example, MJD 40588 with 0x12 0x30 0x00 gives 1970-01-02 12:30:00 UTC, the time
+              // base the broadcast standard gives it.
               epgEvent.StartTime = MJD_TO_UNIX_TIME(event_mjd);
               epgEvent.StartTime = epgEvent.StartTime.AddSeconds(event_hour * 60 * 60 + event_minute * 60 + event_seconds);
 
@@ -908,7 +908,7 @@ namespace TalneNia.TS
     {
       // MJD 40587 is 1970-01-01, so each day after it adds 86400 seconds.
       long unixTime = (long)((mjd - 40587) * 86400.0);
-      DateTime UTCBaseTime = new DateTime(1970, 1, 1);
+      DateTime UTCBaseTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
       return UTCBaseTime.AddSeconds(unixTime);
     }
 
