@@ -55,8 +55,9 @@ namespace LandaRia.Playback
     }
 
     string lastOSDHash = "";
-    // The raw picture of the OSD that mpv reads on overlay-add.
+    // The raw picture of the OSD that mpv reads on overlay-add, and how many were written.
     string osdFile;
+    int osdCount;
     public void FakeOSD()
     {
     }
@@ -165,7 +166,14 @@ namespace LandaRia.Playback
       requestID++;
 
       byte[] messageBytes = System.Text.Encoding.ASCII.GetBytes(command);
-      pipeClient.Write(messageBytes, 0, messageBytes.Length);
+      try
+      {
+        pipeClient.Write(messageBytes, 0, messageBytes.Length);
+      }
+      catch (IOException)
+      {
+        // mpv has ended and closed its end: nothing is sent, and ReadCallback reports the end.
+      }
     }
 
     public bool PlayFile(IntPtr hwnd, string filename, out string reason)
@@ -180,6 +188,8 @@ namespace LandaRia.Playback
         cmdArgs = cmdArgs + "--vo=gpu,xv,x11 --ao=pulse,alsa,null ";
       }
       cmdArgs = cmdArgs + "--input-ipc-server=" + pipeName + " ";
+      // A song's cover art is not shown as video over the screens.
+      cmdArgs = cmdArgs + "--audio-display=no ";
       cmdArgs = cmdArgs + "\"" + filename + "\"";
 
       this.hwnd = hwnd;
@@ -270,7 +280,14 @@ namespace LandaRia.Playback
         catch (SocketException)
         {
           socket.Close();
-          if (DateTime.Now > until || child.HasExited)
+          if (child.HasExited)
+          {
+            // mpv has ended before its IPC server was up (a file it cannot play): nothing is sent
+            // to it, and the first read ends at once, as at the end of the file.
+            pipeClient = Stream.Null;
+            return;
+          }
+          if (DateTime.Now > until)
           {
             throw new TimeoutException("mpv IPC socket " + pipeName + " did not appear");
           }
@@ -464,8 +481,13 @@ namespace LandaRia.Playback
             }
           }
         }
+        // Each picture goes to a file of its own, so a file mpv may still be reading is never cut
+        // short; the one before is removed once the new one is handed over.
+        string previousFile = osdFile;
+        osdFile = Path.Combine(Path.GetTempPath(), "mpv-" + guid.ToString() + "-" + (++osdCount) + ".osd");
         File.WriteAllBytes(osdFile, osdImage.Bytes);
         SendCommand("{ \"command\": [\"overlay-add\", 0, 0, 0, " + JsonConvert.ToString(osdFile) + ", 0, \"bgra\", " + size.Width + ", " + size.Height + ", " + osdImage.RowBytes + "] }");
+        File.Delete(previousFile);
       }
     }
 
