@@ -43,12 +43,14 @@ namespace Tests
         [Fact]
         public void ATimeslotRuleOverMidnightSchedulesGoesWithItsRecordingsAndOverlapsCountConnections()
         {
-            // A 23:30-00:00 show kept by its time slot, then the rule deleted.
+            // A 23:30-00:00 show kept by its time slot, the rule's padding edited, then the rule deleted.
             DateTime start = DateTime.Today.AddDays(1).AddHours(23.5).ToUniversalTime();
             EPGEvent late = new EPGEvent() { ChannelOID = server.Channels[0].OID, Title = "Late Rules", StartTime = start, EndTime = start.AddMinutes(30) };
             late.Save();
             Assert.Equal("ok", Stat("method=recording.recurring.save&recurring_type=3&event_id=" + late.OID));
             int rule = ScheduledRecording.LoadAll().Single(r => r.EventOID == late.OID).RecurrenceOID;
+            Assert.Equal("ok", Stat("method=recording.recurring.save&recurring_type=3&event_id=" + late.OID + "&recurring_id=" + rule + "&pre_padding=2&post_padding=3"));
+            Assert.Equal(3, ScheduledRecording.LoadAllForRecurrenceOID(rule).Single().PostPadding);
             Assert.Equal("ok", Stat("method=recording.recurring.delete&recurring_id=" + rule));
             Assert.Empty(ScheduledRecording.LoadAllForRecurrenceOID(rule));
 

@@ -405,8 +405,8 @@ namespace TalneNia
 		}
 
 		/// <summary>
-		/// Schedules each showing the recurring recording matches that has no recording yet, and
-		/// drops its pending recordings of showings it no longer matches.
+		/// Schedules each showing the recurring recording matches that has no recording yet, gives
+		/// its other pending recordings the rule's values, and drops those of showings it no longer matches.
 		/// </summary>
 		public void UpdateSpecificRecurringRecording(RecurringRecording recurring)
 		{
@@ -416,8 +416,19 @@ namespace TalneNia
 			foreach (ScheduledRecording recording in existing)
 			{
 				bool stillMatches = events.Exists(e => e.ChannelOID == recording.ChannelOID && e.StartTime == recording.StartTime);
-				if (!stillMatches && (recording.Status == RecordingStatus.Pending || recording.Status == RecordingStatus.Conflict) && recording.StartTime > DateTime.UtcNow)
+				bool pending = recording.Status == RecordingStatus.Pending || recording.Status == RecordingStatus.Conflict;
+				if (!stillMatches && pending && recording.StartTime > DateTime.UtcNow)
 					recording.Delete();
+				else if (stillMatches && pending)
+				{
+					recording.Name = recurring.Name;
+					recording.PrePadding = recurring.PrePadding;
+					recording.PostPadding = recurring.PostPadding;
+					recording.Priority = recurring.Priority;
+					recording.Quality = recurring.Quality;
+					recording.MatchRules = DirectoryRules(recurring.RecordingDirectoryID);
+					recording.Save();
+				}
 			}
 
 			int added = 0;
