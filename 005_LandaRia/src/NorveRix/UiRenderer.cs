@@ -6,7 +6,8 @@ namespace NorveRix
 {
 	/// <summary>
 	/// Draws a render list onto a canvas: each element's picture is stretched over its rectangle,
-	/// which is given in percent of the screen, at the element's alpha, or as its overrides say. Used by the desktop window
+	/// which is given in percent of the screen, at the element's alpha, or as its overrides say; a drawn element's
+	/// forceRefresh is cleared. Used by the desktop window
 	/// and by the web client's frame.
 	/// </summary>
 	public static class UiRenderer
@@ -41,6 +42,7 @@ namespace NorveRix
 						rect.Right * width / 100f, rect.Bottom * height / 100f);
 					paint.Color = SKColors.White.WithAlpha((byte)System.Math.Min(alpha, 255));
 					canvas.DrawBitmap(element.image, target, paint);
+					element.forceRefresh = false;
 				}
 			}
 		}

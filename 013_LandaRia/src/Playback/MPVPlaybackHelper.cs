@@ -147,7 +147,14 @@ namespace LandaRia.Playback
           return;
         }
         Logger.Error(e.ToString());
-        // Rethrowing here propagates on the I/O completion thread, not the caller's.
+        if (e is IOException)
+        {
+          // mpv ended before reading all it was sent, so the connection was reset instead of
+          // closed: the end of playback, as a 0-byte read is.
+          ControllerForm.GetInstance().PlayerStopped(this);
+          return;
+        }
+        // Any other error is rethrown; that propagates on the I/O completion thread, not the caller's.
         throw;
       }
     }
