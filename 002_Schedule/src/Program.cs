@@ -74,8 +74,10 @@ namespace Schedule
             }
 
             // Parsed times are local, and the service is given UTC.
-            startTime = startTime.ToUniversalTime();
-            stopTime = stopTime.ToUniversalTime();
+            if (startTime != DateTime.MinValue)
+                startTime = startTime.ToUniversalTime();
+            if (stopTime != DateTime.MinValue)
+                stopTime = stopTime.ToUniversalTime();
             
             Channel ch = null;
 
