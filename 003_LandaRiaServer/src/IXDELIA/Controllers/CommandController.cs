@@ -258,6 +258,10 @@ namespace IXDELIA.Controllers
 			catch (Exception ex)
 			{
 				Logger.Error("CommandController.Get: " + ex.ToString());
+
+				var err = new Dictionary<string, string>();
+				err["result"] = "error";
+				return new JsonResult(err) { StatusCode = 500 };
 			}
 
 			var ret = new Dictionary<string, string>();
