@@ -162,7 +162,7 @@ namespace IXDELIA
 				}
 			}
 
-			var headerXforIP = context.Request.Headers["HTTP_X_FORWARDED_FOR"];
+			var headerXforIP = context.Request.Headers["X-Forwarded-For"];
 
 			if (!string.IsNullOrEmpty(headerXforIP))
 			{
@@ -368,7 +368,7 @@ namespace IXDELIA
 
 										string pHash = hashes.FirstOrDefault();
 										bool remembered = false;
-										if (finalHash == pHash)
+										if (finalHash != "fail" && finalHash == pHash)
 										{
 											// Login Success
 
