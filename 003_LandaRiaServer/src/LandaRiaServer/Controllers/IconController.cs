@@ -45,7 +45,7 @@ namespace LandaRiaServer.Controllers
                 }
                 if (file != null && System.IO.File.Exists(file))
                 {
-                    return new FileStreamResult(new FileStream(file, FileMode.Open), "image/jpeg");
+                    return new FileStreamResult(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read), "image/jpeg");
                 }
             }
             catch (Exception e)
