@@ -138,6 +138,12 @@ namespace LandaRiaServer.Controllers
 
         private string GetUserIP()
         {
+            string remoteIp = HttpContext.Connection.RemoteIpAddress.ToString();
+            if (!NetworkHelper.IsLocalAddress(remoteIp))
+            {
+                return remoteIp;
+            }
+
             StringValues stringValues = Request.Headers["X-Real-IP"];
             if (!string.IsNullOrEmpty((string)stringValues))
             {
@@ -152,7 +158,7 @@ namespace LandaRiaServer.Controllers
                 }
             }
 
-            stringValues = Request.Headers["HTTP_X_FORWARDED_FOR"];
+            stringValues = Request.Headers["X-Forwarded-For"];
             if (!string.IsNullOrEmpty((string)stringValues))
             {
                 var headers = stringValues.ToString().Split(new char[] { ',' });
