@@ -270,6 +270,10 @@ namespace NorveRix
 				catch (System.Exception)
 				{
 					// XML might be corrupt or something strange. Lets just move the file out of the way and load the defaults...
+					if (System.IO.File.Exists(config_filename.Replace(".xml", "-broken.xml")))
+					{
+						System.IO.File.Delete(config_filename.Replace(".xml", "-broken.xml"));
+					}
 					System.IO.File.Move(config_filename, config_filename.Replace(".xml", "-broken.xml"));
 					System.IO.File.Copy(GetDataDirectory() + "Config-master-dont-edit.xml", config_filename);
 					doc.Load(config_filename);
