@@ -86,12 +86,11 @@ namespace LandaRia.Libraries
 						// Filenames use dots where the folder name has spaces, so the folder name
 						// is compared in dotted form. Example: folder "My Show" matches file
 						// "My.Show.S01E02.Pilot".
-						if ( defaultSubtitle.StartsWith( directoryName.Replace( ' ', '.' ) ) )
+						if ( defaultSubtitle.Length > directoryName.Length && defaultSubtitle.StartsWith( directoryName.Replace( ' ', '.' ) ) )
 						{
 							// Skips the folder name plus one separator character, so
 							// "My.Show.S01E02.Pilot" becomes "S01E02.Pilot". An exact match with
-							// no trailing separator would make this index run past the end and
-							// throw.
+							// no trailing separator is left out by the length test above.
 							filenameOnly = defaultSubtitle.Substring( directoryName.Length + 1 );
 							// Checks the fixed shape "SxxExx." (season and episode as two digits
 							// each, then a dot), and the length test keeps index 6 in range. The
@@ -1056,9 +1055,9 @@ namespace LandaRia.Libraries
 							try
 							{
 								// Once the folder's last file is gone, the folder is removed
-								// recursively along with anything left in it. Failures are
+								// if nothing else is left in it. Failures are
 								// ignored.
-								Directory.Delete( Path.GetDirectoryName( delFilename ), true );
+								Directory.Delete( Path.GetDirectoryName( delFilename ) );
 							}
 							catch ( Exception )
 							{
