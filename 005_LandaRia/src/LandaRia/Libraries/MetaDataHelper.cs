@@ -504,13 +504,13 @@ namespace LandaRia.Libraries {
                         if (metadataXml.SelectSingleNode("/media/description") != null) {
                             metadataHelper.description = metadataXml.SelectSingleNode("/media/description").InnerText;
                         }
-                        if (metadataXml.SelectSingleNode("/details/duration") != null) {
+                        if (metadataXml.SelectSingleNode("/media/duration") != null) {
                             try {
-                                int durationSeconds = int.Parse(metadataXml.SelectSingleNode("/details/runtime").InnerText);
+                                int durationSeconds = int.Parse(metadataXml.SelectSingleNode("/media/duration").InnerText);
                                 metadataHelper.duration = ((int)(durationSeconds / 60)).ToString() + "";
                             }
                             catch (Exception) {
-                                metadataHelper.duration = metadataXml.SelectSingleNode("/details/runtime").InnerText;
+                                metadataHelper.duration = metadataXml.SelectSingleNode("/media/duration").InnerText;
                             }
 
                         }
