@@ -683,7 +683,7 @@ namespace LandaRia.Libraries
             var info = RecordingServiceProxy.GetInstance().GetExtraInfo("tag.info", fileName);
             // Only a reply that looks like a JSON object is parsed. Any other reply leaves the
             // empty defaults and the file name as the title.
-            if (info.StartsWith("{"))
+            if (info != null && info.StartsWith("{"))
             {
               JObject tag = JObject.Parse(info);
               album = (string)tag["album"];
@@ -692,16 +692,17 @@ namespace LandaRia.Libraries
               genre = (string)tag["genre"];
               artist = (string)tag["artist"];
               position = (string)tag["position"];
-              if (!string.IsNullOrEmpty(position))
+              int positionNumber;
+              if (!string.IsNullOrEmpty(position) && int.TryParse(position, out positionNumber))
               {
                 // if we have more than 95 items - we need more leading zeros
                 if (uiList.GetListObjects().Count > 95)
                 {
-                  position = int.Parse(position).ToString("D3");
+                  position = positionNumber.ToString("D3");
                 }
                 else
                 {
-                  position = int.Parse(position).ToString("D2");
+                  position = positionNumber.ToString("D2");
                 }
               }
             }
