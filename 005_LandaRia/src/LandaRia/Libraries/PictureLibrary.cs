@@ -561,7 +561,7 @@ namespace LandaRia.Libraries
 						if (selection > 0)
 						{
 							// If the previous entry is not an item (e.g. a folder), the selection
-							// does not move and the loop repeats without end.
+							// moves past it without activating it.
 							if (objects[selection-1] is UiList.ListItem)
 							{
 								retVal = true;
@@ -575,6 +575,11 @@ namespace LandaRia.Libraries
 									selectedItem = true;
 								}
 								UpdateSlideshowPosition();
+							}
+							else
+							{
+								selection--;
+								uiList.SetSelectionIndex(selection);
 							}
 						}
 						else
@@ -597,8 +602,8 @@ namespace LandaRia.Libraries
 						int selection = uiList.GetSelectionIndex();
 						if (selection + 1 < objects.Count)
 						{
-							// If the next entry is not an item, the selection does not move and
-							// this loop repeats without end.
+							// If the next entry is not an item, the selection moves past it
+							// without activating it.
 							if (objects[selection+1] is UiList.ListItem)
 							{
 								retVal = true;
@@ -612,6 +617,11 @@ namespace LandaRia.Libraries
 									selectedItem = true;
 								}
 								UpdateSlideshowPosition();
+							}
+							else
+							{
+								selection++;
+								uiList.SetSelectionIndex(selection);
 							}
 						}
 						else
@@ -637,6 +647,11 @@ namespace LandaRia.Libraries
 			if (eventName == "RELOAD_SETTINGS")
 			{
 				animationEnabled = SettingsHelper.GetInstance().GetSetting("/Settings/General/EnableAnimation", true);
+				if (animationEnabled && pictureElement != null && nextPictureElement == null)
+				{
+					nextPictureElement = new UiElement ("picture-preview", new RectangleF (0, 0, 100, 100), new SKBitmap((int)SkinHelper.GetScreenSize().Width, (int)SkinHelper.GetScreenSize().Height));
+					animationStartTime = DateTime.MinValue;
+				}
 			}
         }
 	}
