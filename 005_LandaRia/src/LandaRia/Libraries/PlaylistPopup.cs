@@ -48,7 +48,7 @@ namespace LandaRia.Libraries
             if (playList != null)
             {
                 // Guards against a position past the end of the list.
-                if (position < playList.Count)
+                if (position >= 0 && position < playList.Count)
                 {
                     currentMediaFile = playList[position];
                 }
@@ -238,10 +238,13 @@ namespace LandaRia.Libraries
                 List<UiList.ListObject> items = uiList.GetListObjects();
                 int position = uiList.GetSelectionIndex();
                 // Removes the entry from the display list and the playback queue at the same
-                // index, so both stay in step. This assumes the list is not empty.
-                items.RemoveAt(position);
-                uiList.SetListObjects(items, position);
-                MusicPlaybackManager.GetInstance().RemovePlaylistIndex(position);
+                // index, so both stay in step. Nothing is removed without a valid selection.
+                if (position >= 0 && position < items.Count)
+                {
+                    items.RemoveAt(position);
+                    uiList.SetListObjects(items, position);
+                    MusicPlaybackManager.GetInstance().RemovePlaylistIndex(position);
+                }
             }
             else
             {
