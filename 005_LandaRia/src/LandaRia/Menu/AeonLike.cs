@@ -141,6 +141,11 @@ namespace LandaRia.Menu
 				Initialise();
 			}
 			this.animationEnabled = SettingsHelper.GetInstance().GetSetting("/Settings/General/EnableAnimation", true);
+			if (PluginHelperFactory.GetPluginHelper().GetClientIdentifier().Contains("WebClient")
+				|| !SettingsHelper.GetInstance().GetSetting("/Direct3DAvailable", true))
+			{
+				this.animationEnabled = false;
+			}
 		}
 		
 		public void Deactivate()
