@@ -122,12 +122,16 @@ namespace LandaRia.Menu
             string mode = settingsHelper.GetSetting("/Settings/Version/Mode", "default");
             if (mode != "default")
             {
-                root = settingsHelper.GetSettingsNode("/Settings/CustomLayout[@mode=\"" + mode + "\"]");
+                // A mode with no CustomLayout keeps the standard MenuLayout.
+                XmlNode customRoot = settingsHelper.GetSettingsNode("/Settings/CustomLayout[@mode=\"" + mode + "\"]");
+                if (customRoot != null)
+                {
+                    root = customRoot;
+                }
             }
 
             List<string> menuItems = new List<string>();
-            // root is used without a null check, so the MenuLayout node, or the CustomLayout node
-            // for a non-default mode, must exist.
+            // root is used without a null check, so the MenuLayout node must exist.
             foreach (XmlNode node in root.ChildNodes)
             {
                 // Only MenuItem nodes whose enabled attribute is exactly "true" are kept. DVD is
@@ -445,8 +449,8 @@ namespace LandaRia.Menu
             bool foundControl = false;
 
             int index = 0;
-            // index counts only visible items, but it is stored as an index into the full ordered
-            // list. The two agree only when the window starts at 0 and does not wrap.
+            // index counts every item, so it is stored as an index into the full ordered
+            // list. This holds wherever the window starts and whether or not it wraps.
             foreach (string item in this.menuItemsOrdered)
             {
                 if (visibleMenuItems.Contains(item))
@@ -462,8 +466,8 @@ namespace LandaRia.Menu
                         nextSelectedMenuItem = index;
                         break;
                     }
-                    index++;
                 }
+                index++;
             }
 
 
@@ -728,6 +732,16 @@ namespace LandaRia.Menu
             {
                 this.visibleItems = 20;
                 this.Initialise();
+            }
+
+            if (this.nextSelectedMenuItem >= this.menuItemsOrdered.Count || this.selectedMenuItem >= this.menuItemsOrdered.Count)
+            {
+                this.selectedMenuItem = 0;
+                this.nextSelectedMenuItem = 0;
+            }
+            if (this.visibleStartIndex >= this.menuItemsOrdered.Count)
+            {
+                this.visibleStartIndex = 0;
             }
         }
 
