@@ -85,8 +85,12 @@ namespace LandaRia.Menu
       {
         string mode = SettingsHelper.GetInstance().GetSetting("/Settings/Version/Mode", "default");
         // The mode text goes straight into the XPath. A quote in it breaks the query, and a mode
-        // with no CustomLayout gives a null node, so the loop below throws.
-        node = SettingsHelper.GetInstance().GetSettingsNode("/Settings/CustomLayout[@mode=\"" + mode + "\"]");
+        // with no CustomLayout keeps the standard MenuLayout.
+        XmlNode customNode = SettingsHelper.GetInstance().GetSettingsNode("/Settings/CustomLayout[@mode=\"" + mode + "\"]");
+        if (customNode != null)
+        {
+          node = customNode;
+        }
       }
 
       List<string> enabledItems = new List<string>();
