@@ -94,6 +94,7 @@ namespace LandaRia.Players
           // it at the end.
           serverXml = comparison;
         }
+        serverXml = "Group:" + lastGroupIndex + "\r\n" + serverXml;
         if (serverXml == lastServerStatusXml)
         {
           // When tuner use is unchanged the cached list is returned, and reloaded stays false.
@@ -108,7 +109,7 @@ namespace LandaRia.Players
         {
           if (Int32.Parse(deviceNode.Attributes["oid"].InnerText) == occupiedCaptureSource)
           {
-            if (deviceNode.SelectNodes("Recording").Count > 0)
+            if (deviceNode.SelectNodes("Recording").Count > 0 || deviceNode.SelectSingleNode("LiveTV") != null)
             {
               reduceListForThisCaptureSource = true;
               break;
@@ -124,7 +125,7 @@ namespace LandaRia.Players
         if (reduceListForThisCaptureSource)
         {
           reducedList = true;
-          SortedDictionary<int, Channel> sortedChannels = new SortedDictionary<int, Channel>();
+          SortedDictionary<long, Channel> sortedChannels = new SortedDictionary<long, Channel>();
           List<TalneNia.Visible.CaptureSource> captureSources = TalneNia.Visible.CaptureSource.LoadAll();
           Dictionary<int,TalneNia.Visible.CaptureSource> captureSourceLookup = new Dictionary<int, TalneNia.Visible.CaptureSource>();
           foreach (TalneNia.Visible.CaptureSource captureSource in captureSources)
@@ -143,7 +144,7 @@ namespace LandaRia.Players
 
             if (oid == occupiedCaptureSource)
             {
-              if ((deviceNode.SelectNodes("Recording").Count) > 0 || deviceNode.SelectNodes("LiveTV").Count>1)
+              if ((deviceNode.SelectNodes("Recording").Count) > 0 || deviceNode.SelectNodes("LiveTV").Count>0)
               {
                 // The server is asked which channels this busy tuner can still show alongside its
                 // current use.
@@ -161,10 +162,9 @@ namespace LandaRia.Players
                     {
                       foundChannelOIDs.Add(channelOID);
                       Channel channel = Channel.LoadByOID(channelOID);
-                      // Sort key is Number*10 + Minor, so channel 5.2 gives 52. Minor values of 10
-                      // or more collide with the next number, and the later channel replaces the
-                      // earlier one.
-                      sortedChannels[channel.Number*10+channel.Minor] = channel;
+                      // Sort key holds Number in the high 32 bits and Minor in the low bits, so
+                      // channels sort by number then minor.
+                      sortedChannels[((long)channel.Number << 32) + channel.Minor] = channel;
                     }
                   }
                 }
@@ -177,7 +177,7 @@ namespace LandaRia.Players
                 List<Channel> channels = Channel.LoadForCaptureSource(oid);
                 foreach (Channel c in channels)
                 {
-                  sortedChannels[c.Number * 10 + c.Minor] = c;
+                  sortedChannels[((long)c.Number << 32) + c.Minor] = c;
                 }
               }
             }
@@ -196,7 +196,7 @@ namespace LandaRia.Players
                   {
                     foundChannelOIDs.Add(channelOID);
                     Channel channel = Channel.LoadByOID(channelOID);
-                    sortedChannels[channel.Number * 10 + channel.Minor] = channel;
+                    sortedChannels[((long)channel.Number << 32) + channel.Minor] = channel;
                   }
                 }
               }
@@ -207,17 +207,19 @@ namespace LandaRia.Players
               List<Channel> channels = Channel.LoadForCaptureSource(oid);
               foreach (Channel c in channels)
               {
-                sortedChannels[c.Number * 10 + c.Minor] = c;
+                sortedChannels[((long)c.Number << 32) + c.Minor] = c;
               }
             }
 
           }
 
           // Rebuilt in ascending key order, so channels come out sorted by number then minor.
+          HashSet<long> groupKeys = new HashSet<long>(availableChannels.Select(ch => ((long)ch.Number << 32) + ch.Minor));
           availableChannels = new List<Channel>();
-          foreach(int numMinor in sortedChannels.Keys)
+          foreach(long numMinor in sortedChannels.Keys)
           {
-            availableChannels.Add(sortedChannels[numMinor]);
+            if (groupKeys.Contains(numMinor))
+              availableChannels.Add(sortedChannels[numMinor]);
           }
         }
 
