@@ -181,9 +181,8 @@ namespace LandaRia.Players
             if (SettingsHelper.GetInstance().GetSetting("/Settings/Recording/ClientMode", false))
             {
                 string slipDurationStr = RecordingServiceProxy.GetInstance().GetExtraInfo("SlipDuration", "");
-                // An empty string still reaches int.Parse here and throws, so only a null result
-                // skips the server slip length.
-                if (slipDurationStr != null) // only null for old recording service software
+                // A null or empty result skips the server slip length.
+                if (!string.IsNullOrEmpty(slipDurationStr)) // only null for old recording service software
                 {
                     secondsBacklog = position - int.Parse(slipDurationStr);
                 }
