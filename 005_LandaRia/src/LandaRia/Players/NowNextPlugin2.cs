@@ -232,6 +232,7 @@ namespace LandaRia.Players
       // switch or refresh show "No Listings".
       nowEvents = new Dictionary<int, EPGEvent>();
       nextEvents = new Dictionary<int, EPGEvent>();
+      nextExpiry = DateTime.MaxValue;
       int maxPerChannel = 2;
       DateTime startTime = DateTime.Now.ToUniversalTime();
       DateTime endTime = startTime.AddHours(5);
