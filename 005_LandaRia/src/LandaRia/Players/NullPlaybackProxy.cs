@@ -115,7 +115,20 @@ namespace LandaRia.Players
             int threadId = Thread.CurrentThread.ManagedThreadId;
             // Overwrites any controller already registered for this thread, so the last
             // association per thread wins.
-            controllers[threadId]= controller;
+            lock (controllers)
+            {
+                controllers[threadId]= controller;
+            }
+        }
+
+        private static UIController GetController(int threadId)
+        {
+            lock (controllers)
+            {
+                UIController controller;
+                controllers.TryGetValue(threadId, out controller);
+                return controller;
+            }
         }
         #region IPlaybackProxy Members
 
@@ -128,9 +141,10 @@ namespace LandaRia.Players
         {
             paused = true;
             int threadId = Thread.CurrentThread.ManagedThreadId;
-            if (controllers.ContainsKey(threadId))
+            UIController controller = GetController(threadId);
+            if (controller != null)
             {
-                controllers[threadId].SetClientActivity("pause", null);
+                controller.SetClientActivity("pause", null);
             }
         }
 
@@ -138,18 +152,20 @@ namespace LandaRia.Players
         {
             paused = false;
             int threadId = Thread.CurrentThread.ManagedThreadId;
-            if (controllers.ContainsKey(threadId))
+            UIController controller = GetController(threadId);
+            if (controller != null)
             {
-                controllers[threadId].SetClientActivity("play", null);
+                controller.SetClientActivity("play", null);
             }
         }
 
         void IPlaybackProxy.Stop()
         {
             int threadId = Thread.CurrentThread.ManagedThreadId;
-            if (controllers.ContainsKey(threadId))
+            UIController controller = GetController(threadId);
+            if (controller != null)
             {
-                controllers[threadId].SetClientActivity("stop", null);
+                controller.SetClientActivity("stop", null);
             }
         }
 
@@ -280,10 +296,11 @@ namespace LandaRia.Players
                         }
                     }
                     int threadId = Thread.CurrentThread.ManagedThreadId;
-                    if (controllers.ContainsKey(threadId))
+                    UIController controller = GetController(threadId);
+                    if (controller != null)
                     {
                         Logger.Debug("Seek: " + position);
-                        controllers[threadId].SetClientActivity(temp, args);
+                        controller.SetClientActivity(temp, args);
                     }
                 }
                 else
@@ -312,10 +329,11 @@ namespace LandaRia.Players
                         }
                     }
                     int threadId = Thread.CurrentThread.ManagedThreadId;
-                    if (controllers.ContainsKey(threadId))
+                    UIController controller = GetController(threadId);
+                    if (controller != null)
                     {
                         Logger.Debug("Seek: " + position);
-                        controllers[threadId].SetClientActivity(temp, args);
+                        controller.SetClientActivity(temp, args);
                     }
                 }
             }
@@ -338,9 +356,10 @@ namespace LandaRia.Players
         {
             muted = true;
             int threadId = Thread.CurrentThread.ManagedThreadId;
-            if (controllers.ContainsKey(threadId))
+            UIController controller = GetController(threadId);
+            if (controller != null)
             {
-                controllers[threadId].SetClientActivity("mute", null);
+                controller.SetClientActivity("mute", null);
             }
         }
 
@@ -348,9 +367,10 @@ namespace LandaRia.Players
         {
             muted = false;
             int threadId = Thread.CurrentThread.ManagedThreadId;
-            if (controllers.ContainsKey(threadId))
+            UIController controller = GetController(threadId);
+            if (controller != null)
             {
-                controllers[threadId].SetClientActivity("unmute", null);
+                controller.SetClientActivity("unmute", null);
             }
         }
 
@@ -545,14 +565,15 @@ namespace LandaRia.Players
             if (doc.SelectSingleNode("/AudioStream/PID") != null)
             {
                 int threadId = Thread.CurrentThread.ManagedThreadId;
-                if (controllers.ContainsKey(threadId))
+                UIController controller = GetController(threadId);
+                if (controller != null)
                 {
                     Dictionary<string, string> args = new Dictionary<string, string>();
                     args["id"] = doc.SelectSingleNode("/AudioStream/PID").InnerText;
                     // Every audio entry built by GetAudioStreamList has a Language element, so
                     // this lookup expects one to be present.
                     args["language"] = doc.SelectSingleNode("/AudioStream/Language").InnerText;
-                    controllers[threadId].SetClientActivity("audio", args);
+                    controller.SetClientActivity("audio", args);
                 }
             }
         }
@@ -706,7 +727,8 @@ namespace LandaRia.Players
             if (doc.SelectSingleNode("/SubtitleStream/PID") != null)
             {
                 int threadId = Thread.CurrentThread.ManagedThreadId;
-                if (controllers.ContainsKey(threadId))
+                UIController controller = GetController(threadId);
+                if (controller != null)
                 {
                     Dictionary<string, string> args = new Dictionary<string, string>();
                     args["type"] = doc.SelectSingleNode("/SubtitleStream/Type").InnerText;
@@ -718,7 +740,7 @@ namespace LandaRia.Players
                     {
                         args["language"] = doc.SelectSingleNode("/SubtitleStream/Language").InnerText;
                     }
-                    controllers[threadId].SetClientActivity("subtitle", args);
+                    controller.SetClientActivity("subtitle", args);
                 }
             }
         }
