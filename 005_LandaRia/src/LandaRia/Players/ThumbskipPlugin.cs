@@ -467,7 +467,7 @@ namespace LandaRia.Players
                         selectedSeconds = GetDuration() - slipSeconds;
                     }
                 }
-                if (lastReload < DateTime.UtcNow.AddSeconds(5))
+                if (lastReload.AddSeconds(5) < DateTime.UtcNow)
                 {
                     lastReload = DateTime.UtcNow;                    
                     string thumbnailPath = Path.ChangeExtension(filename, "thumbnails");
