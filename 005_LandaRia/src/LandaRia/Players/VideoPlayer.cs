@@ -681,11 +681,11 @@ namespace LandaRia.Players
                         }
                         // The season/episode prefix is skipped when the subtitle already begins
                         // with "Season N ". Example: Season 2, Episode 5 gives "Title - (S02E05)
-                        // Subtitle". A null Subtitle throws here and is caught by the outer
-                        // handler.
+                        // Subtitle". A null Subtitle is treated as not starting with the
+                        // prefix.
                         if (epgEvent.Season != 0 || epgEvent.Episode != 0)
                         {
-                            if (!epgEvent.Subtitle.StartsWith("Season " + epgEvent.Season + " "))
+                            if (epgEvent.Subtitle == null || !epgEvent.Subtitle.StartsWith("Season " + epgEvent.Season + " "))
                             {
                                 args["@title"] = epgEvent.Title + " - (S" + epgEvent.Season.ToString("D2") + "E" + epgEvent.Episode.ToString("D2") + ") " + epgEvent.Subtitle;
                             }
