@@ -32,6 +32,7 @@ namespace LandaRia.TV
         private void InitList()
         { 
             // Collect the event IDs that are already scheduled.
+            alreadyScheduledEventIDs.Clear();
             foreach(ScheduledRecording sr in ScheduledRecording.LoadAll(true, false))
             {
                 // Recordings with no cached event details are skipped, so they are never marked as
