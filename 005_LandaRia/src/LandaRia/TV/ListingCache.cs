@@ -174,7 +174,7 @@ namespace LandaRia.TV
 				{
 					isVisible = true;
 				}
-				else if (listing.EndTime >= visibleStartTime && listing.EndTime < visibleEndTime)
+				else if (listing.EndTime > visibleStartTime && listing.EndTime < visibleEndTime)
 				{
 					isVisible = true;
 				}
