@@ -337,7 +337,7 @@ namespace LandaRia.TV
             }
             else if (existingRecurringRecording is object)
             {
-                currentTime = existingRecurringRecording.StartTime;
+                currentTime = existingRecurringRecording.StartTime.ToLocalTime();
                 if (currentTime.Minute % 10 != 0)
                 {
                     var customTimeString = currentTime.ToShortTimeString();
@@ -387,7 +387,7 @@ namespace LandaRia.TV
             }
             else if (existingRecurringRecording is object)
             {
-                currentTime = existingRecurringRecording.EndTime;
+                currentTime = existingRecurringRecording.EndTime.ToLocalTime();
                 if (currentTime.Minute % 10 != 0 | customValueUsed)
                 {
                     var customTimeString = currentTime.ToShortTimeString();
@@ -651,7 +651,7 @@ namespace LandaRia.TV
                         {
                             chosenChannel = channels[checked(uiChannel.SelectedIndex - 1)];
                         }
-                        else if (channels.Count > 0 && uiRecordingType.SelectedIndex != 1)
+                        else if (channels.Count > 0 && uiRecordingType.SelectedIndex == 0)
                         {
                             chosenChannel = channels[0];
                         }
@@ -1064,7 +1064,7 @@ namespace LandaRia.TV
         {
             if (e.KeyCode == Keys.Left)
             {
-                if (uiAdvanceRules.PossibleValues[0].ToLower() != "none")
+                if (uiAdvanceRules.PossibleValues[0].ToLower() != "none" && uiAdvanceRules.PossibleValues[0].Length > 0)
                 {
                     string currentString = uiAdvanceRules.PossibleValues[0];
                     currentString = currentString.Substring(0, currentString.Length - 1);
