@@ -287,6 +287,7 @@ namespace LandaRia.TV
                     if (autoplayRecording.Status == RecordingStatus.Failed)
                     {
                         PluginHelperFactory.GetPluginHelper().ShowMessage(autoplayRecording.FailureReason);
+                        autoplayTime = DateTime.MinValue;
                     }
                     else if (autoplayRecording.Status == RecordingStatus.Recording && autoplayRecording.Filename != null)
                     {
