@@ -1672,6 +1672,7 @@ namespace LandaRia.TV
                 }
                 else if (command == "ToggleSortMode")
                 {
+                    lastButton = "Sort";
                     ShowSortPopup();
                     return true;
                 }
@@ -2800,6 +2801,11 @@ namespace LandaRia.TV
                 {
                     this.showingGroupings = true;
                     LoadList(uiVisibleList, this.recordingView);
+                    uiVisibleList.SetSelectionIndex(lastGroupIndex);
+                }
+                else if (recordingView == RecordingView.ALTERNATE_READY_RECORDINGS && !showingGroupings)
+                {
+                    SetGroupedView();
                     uiVisibleList.SetSelectionIndex(lastGroupIndex);
                 }
                 else
