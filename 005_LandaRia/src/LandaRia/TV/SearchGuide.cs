@@ -552,8 +552,8 @@ namespace LandaRia.TV
 
         if (!i.Contains(location))
         {
-          this.uiButtonStrip.VisibleUntil = DateTime.MinValue;
-          this.uiButtonStrip.Selected = false;
+          DeSelectButtonStrip();
+          this.listFirstLetter.Alpha = 255;
           return true;
         }
       }
