@@ -40,6 +40,7 @@ namespace LandaRia.TV
         private List<string> descriptionPages = new List<string>();
         private int descriptionPageIndex = 0;
         private bool overVideoMode = false;
+        private volatile bool reloadArgs;
 
         public ShowDetailsPopup(EPGEvent epgEvent, ScheduledRecording existingScheduledRecording)
         {
@@ -299,6 +300,8 @@ namespace LandaRia.TV
             }
 
             string finalText = (string)args["@description"];
+            descriptionPages.Clear();
+            descriptionPageIndex = 0;
             // The unpaged description is page one unless paging below splits it into more pages.
             descriptionPages.Add(finalText);
 
@@ -613,6 +616,11 @@ namespace LandaRia.TV
             // new args.
             if (this.refreshArtwork)
             {
+                if (this.reloadArgs)
+                {
+                    this.reloadArgs = false;
+                    this.LoadArgs();
+                }
                 this.args["@refresh_date"] = DateTime.Now.ToString();
                 this.popupBackground.Args = this.args;
                 this.popupBackground.NeedsRendering();
@@ -739,9 +747,11 @@ namespace LandaRia.TV
                         pup2.SetPluginCallback(this);
                         PluginHelperFactory.GetPluginHelper().ActivatePopup(pup2);
                         // The return skips the close-and-notify step below because the conflict
-                        // popup is now active; unlike the other paths, callback is not
-                        // null-checked here.
-                        this.callback.PluginCallback(this, "Out", null);
+                        // popup is now active.
+                        if (this.callback != null)
+                        {
+                            this.callback.PluginCallback(this, "Out", null);
+                        }
                         return true; // there is a seperate logical path for this case and we don't need the code below
                     }
                     PluginHelperFactory.GetPluginHelper().ActivatePopup(null);
@@ -1214,10 +1224,11 @@ namespace LandaRia.TV
                 parameters["@entity"] = entity;
                 refreshArtwork = true;
                 // The event is serialised again after the download; if the text differs, the
-                // metadata changed the event and the args are rebuilt from it.
+                // metadata changed the event and the args are rebuilt from it on the next render pass.
                 if (initialMetaData != epgEvent.ToString())
                 {
-                    this.LoadArgs();
+                    this.reloadArgs = true;
+                    refreshArtwork = true;
                 }
               }
             }
