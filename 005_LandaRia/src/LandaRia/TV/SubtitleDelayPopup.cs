@@ -49,14 +49,14 @@ namespace LandaRia.TV
                     // currentIndex at 0.
                     if (SettingsHelper.GetInstance().GetSetting("/Settings/Subtitles/TeletextSubtitlesPESDelay", 5000) == (int)listItem["@delay"])
                     {
-                        currentIndex = i - 1;
+                        currentIndex = i;
                     }
                 }
                 else
                 {
                     if (SettingsHelper.GetInstance().GetSetting("/Settings/Subtitles/DVBSubtitlesPESDelay", 1000) == (int)listItem["@delay"])
                     {
-                        currentIndex = i - 1;
+                        currentIndex = i;
                     }
                 }
             }
