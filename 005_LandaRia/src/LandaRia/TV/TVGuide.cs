@@ -410,8 +410,8 @@ namespace LandaRia.TV
         {
             while (true)
             {
-                // The whole artwork lookup, including any metadata plugin call, runs while holding
-                // the previewQueue lock. UpdateGuide's Enqueue is not locked.
+                // The queue and the image cache are used under the previewQueue lock, which
+                // UpdateGuide also takes; the lock is let go during the metadata plugin call.
                 lock (previewQueue)
                 {
                     EPGEvent itemToPreload = null;
@@ -432,6 +432,7 @@ namespace LandaRia.TV
                             if (SettingsHelper.GetInstance().GetSetting("/Settings/General/DownloadMetadata", true) == true)
                             {
                                 // Get the artwork
+                                Monitor.Exit(previewQueue);
                                 try
                                 {
                                     String title = itemToPreload.Title;
@@ -454,6 +455,7 @@ namespace LandaRia.TV
                                 {
                                     //Ignore
                                 }
+                                Monitor.Enter(previewQueue);
                             }
                             // Try again to get the new artwork
                             filename = GetImageFilename(itemToPreload.Title);
@@ -907,13 +909,16 @@ namespace LandaRia.TV
 
                                     if (previewStatic != null)
                                     {
-                                        if (!channelShowImageCache.ContainsKey(epgEvent.ChannelOID))
-                                            channelShowImageCache[epgEvent.ChannelOID] = new Dictionary<long, string>();
-                                        Dictionary<long, string> cache = channelShowImageCache[epgEvent.ChannelOID];
-
-                                        if (!cache.ContainsKey(epgEvent.StartTime.Ticks))
+                                        lock (previewQueue)
                                         {
-                                            previewQueue.Enqueue(epgEvent);
+                                            if (!channelShowImageCache.ContainsKey(epgEvent.ChannelOID))
+                                                channelShowImageCache[epgEvent.ChannelOID] = new Dictionary<long, string>();
+                                            Dictionary<long, string> cache = channelShowImageCache[epgEvent.ChannelOID];
+
+                                            if (!cache.ContainsKey(epgEvent.StartTime.Ticks))
+                                            {
+                                                previewQueue.Enqueue(epgEvent);
+                                            }
                                         }
                                     }
                                 }
@@ -959,10 +964,9 @@ namespace LandaRia.TV
                                         textFlags = NorveRix.Shim.TextHelper.TextFlags.WordWrap;
                                     textHelper.DrawText(canvas, text, r2, guideFont, textFlags, false);
 
-                                    // The significance key is looked up with an indexer. Any
-                                    // Significance value other than the five keys loaded in
-                                    // InitSkin throws KeyNotFoundException.
-                                    if (epgEvent.Significance != "" && significatIndicators[epgEvent.Significance] != null)
+                                    // Only Significance values matching the five keys loaded in
+                                    // InitSkin draw a significance indicator.
+                                    if (epgEvent.Significance != "" && significatIndicators.ContainsKey(epgEvent.Significance) && significatIndicators[epgEvent.Significance] != null)
                                     {
                                         SKRect r = new SKRect(dest.Left, dest.Top, dest.Right, dest.Bottom);
                                         r.Left = r.Right - r.Height;
@@ -1504,7 +1508,7 @@ namespace LandaRia.TV
 								callback.PluginCallback(this, "Close", null);
 						}
 					}
-					else
+					else if (channels.Count > 0)
 					{
 						PluginHelperFactory.GetPluginHelper().PlayLiveTV(channels[selectedChannelIndex]);
 						if (callback != null)
@@ -1687,6 +1691,8 @@ namespace LandaRia.TV
 
 	    private void ShowEventDetails()
 	    {
+	        if (selectedShowIndex == SELECT_UNDEFINED || selectedChannelListings == null)
+	            return;
 	        EPGEvent epgEvent = selectedChannelListings[selectedShowIndex];
             LoadScheduledRecordings();
             ScheduledRecording recording = null;
@@ -2210,15 +2216,17 @@ namespace LandaRia.TV
 					Logger.Debug("PLAYBACK_STOPPED@3.1");
 					groupIndex = groups.IndexOf(Remembered.GetValue("LastChannelGroup", "All Channels"));
 					// SetGroup resets the selection, so the previous channel and scroll position
-					// are restored afterwards. This assumes the group still has at least that many
-					// channels.
+					// are restored afterwards, when the group still has that many channels.
 					int preChannelIndex = this.selectedChannelIndex;
 					int visibleChannelIndex = this.visibleChannelIndex;
 					Logger.Debug("PLAYBACK_STOPPED@3.1.1");
 					SetGroup(groups[groupIndex]);
 					Logger.Debug("PLAYBACK_STOPPED@3.1.2 (" + this.selectedChannelIndex + ")");
-					this.selectedChannelIndex = preChannelIndex;
-                    this.visibleChannelIndex = visibleChannelIndex;
+					if (preChannelIndex < channels.Count && visibleChannelIndex < channels.Count)
+					{
+						this.selectedChannelIndex = preChannelIndex;
+						this.visibleChannelIndex = visibleChannelIndex;
+					}
 					if (channels.Count>0)
 					    selectedChannelListings = listingCache.GetListings(channels[selectedChannelIndex]);
 					selectedShowIndex = SELECT_UNDEFINED;
