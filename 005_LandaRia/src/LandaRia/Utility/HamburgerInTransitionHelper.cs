@@ -60,11 +60,11 @@ namespace LandaRia.Utility
             {
                 // Screensaver transitions are pushed 5 s into the past, so the first frame already
                 // counts as finished.
-                if (zoomOutRenderList != null && zoomOutRenderList[0].name.ToLower().StartsWith("screensaver"))
+                if (zoomOutRenderList != null && zoomOutRenderList.Count > 0 && zoomOutRenderList[0].name.ToLower().StartsWith("screensaver"))
                 {
                     animationStartTime = DateTime.Now.AddSeconds(-5);
                 }
-                else if (zoomInRenderList != null && zoomInRenderList[0].name.ToLower().StartsWith("screensaver"))
+                else if (zoomInRenderList != null && zoomInRenderList.Count > 0 && zoomInRenderList[0].name.ToLower().StartsWith("screensaver"))
                 {
                     animationStartTime = DateTime.Now.AddSeconds(-5);
                 }
@@ -85,6 +85,13 @@ namespace LandaRia.Utility
                 if (zoomOutRenderList != null)
                 {
                     foreach (UiElement element in zoomOutRenderList)
+                    {
+                        element.overrides = null;
+                    }
+                }
+                if (zoomInRenderList != null)
+                {
+                    foreach (UiElement element in zoomInRenderList)
                     {
                         element.overrides = null;
                     }
