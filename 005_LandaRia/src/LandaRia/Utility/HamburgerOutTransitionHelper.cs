@@ -57,11 +57,11 @@ namespace LandaRia.Utility
             if (animating)
             {
                 // Screensaver transitions skip the animation by starting 5 s in the past.
-                if (zoomOutRenderList != null && zoomOutRenderList[0].name.ToLower().StartsWith("screensaver"))
+                if (zoomOutRenderList != null && zoomOutRenderList.Count > 0 && zoomOutRenderList[0].name.ToLower().StartsWith("screensaver"))
                 {
                     animationStartTime = DateTime.Now.AddSeconds(-5);
                 }
-                else if (zoomInRenderList != null && zoomInRenderList[0].name.ToLower().StartsWith("screensaver"))
+                else if (zoomInRenderList != null && zoomInRenderList.Count > 0 && zoomInRenderList[0].name.ToLower().StartsWith("screensaver"))
                 {
                     animationStartTime = DateTime.Now.AddSeconds(-5);
                 }
@@ -75,9 +75,8 @@ namespace LandaRia.Utility
             TimeSpan elapsed = new TimeSpan(DateTime.Now.Ticks - animationStartTime.Ticks);
             if (elapsed.TotalMilliseconds > animationDurationMS)
             {
-                // The else means that when both lists exist, only the outgoing list's overrides
-                // are cleared here. The incoming list keeps the override from its last animated
-                // frame.
+                // When both lists exist, both lists' overrides are cleared here, so no element
+                // keeps the override from its last animated frame.
                 if (zoomOutRenderList != null)
                 {
                     foreach (UiElement element in zoomOutRenderList)
@@ -85,7 +84,7 @@ namespace LandaRia.Utility
                         element.overrides = null;
                     }
                 }
-                else if (zoomInRenderList != null)
+                if (zoomInRenderList != null)
                 {
                     foreach (UiElement element in zoomInRenderList)
                     {
