@@ -171,6 +171,7 @@ namespace NorveRix.Base
                     {
                         uiButtonStrip.Selected = false;
                         uiButtonStrip.VisibleUntil = DateTime.MinValue;
+                        uiList.Alpha = 255;
                         uiList.Selected = true;
                     }
                     else
@@ -243,6 +244,8 @@ namespace NorveRix.Base
                 {
                     uiButtonStrip.VisibleUntil = DateTime.MinValue;
                     uiButtonStrip.Selected = false;
+                    uiList.Alpha = 255;
+                    uiList.Selected = true;
                     return true;
                 }
             }
