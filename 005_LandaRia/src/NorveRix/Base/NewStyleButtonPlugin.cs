@@ -282,13 +282,15 @@ namespace NorveRix.Base
         }
 
         /// <summary>
-        /// Throws if Initialise never ran, since both fields are still null.
+        /// Skips either field that is still null, as when Initialise never ran.
         /// </summary>
         public virtual void Dispose()
         {
-            uiButtonStrip.Dispose();
+            if (uiButtonStrip != null)
+                uiButtonStrip.Dispose();
 
-            skinHelper.Dispose();
+            if (skinHelper != null)
+                skinHelper.Dispose();
         }
 
         #endregion
