@@ -144,7 +144,9 @@ namespace NorveRix.Controls.ListRenderers {
 					break;
 
 					case Keys.Return: {
-						callback.ActivateItem(listObjects[selectedItemIndex]);
+						if(selectedItemIndex >= 0 && selectedItemIndex < listObjects.Count) {
+							callback.ActivateItem(listObjects[selectedItemIndex]);
+						}
 					}
 					break;
 
