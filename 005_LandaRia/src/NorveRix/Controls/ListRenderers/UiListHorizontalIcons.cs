@@ -93,7 +93,7 @@ namespace NorveRix.Controls.ListRenderers
             originalY = skinHelper.GetElementLocation("IconItem").Y;
             originalX = skinHelper.GetElementLocation("IconItem").X;
 
-            XmlNode backgroundNode = skinHelper.GetElementNode("backgroundElementName");
+            XmlNode backgroundNode = skinHelper.GetElementNode(backgroundElementName);
             if (backgroundNode != null)
             {
                 if (backgroundNode.Attributes.GetNamedItem("visibleItems") != null)
@@ -318,9 +318,12 @@ namespace NorveRix.Controls.ListRenderers
                     }
 
                     break;
-                // Nothing guards against an empty list here.
+                // Nothing is activated when the list is empty.
                 case Keys.Return:
-                    callback.ActivateItem(listObjects[selectedItemIndex]);
+                    if (listObjects.Count > 0)
+                    {
+                        callback.ActivateItem(listObjects[selectedItemIndex]);
+                    }
                     break;
                 default:
                     handled = false;
