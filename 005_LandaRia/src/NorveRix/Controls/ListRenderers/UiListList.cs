@@ -440,11 +440,12 @@ namespace NorveRix.Controls.ListRenderers
                         itemUiCacheAging.RemoveAt(itemUiCacheAging.Count - 1);
 
                         item.Name = elementImageName;
+                        item.ElementName = elementImageName;
                         item.Args = lo.properties;
                         if (lo.properties.ContainsKey("@name"))
                         {
-                            // The item name is appended to the element name as it stands, which on
-                            // a reused element already carries an earlier suffix.
+                            // The item name is appended to the element name, which on a reused
+                            // element has first been reset to the base name.
                             item.ElementName += (String)lo["@name"];
                         }
                     }
