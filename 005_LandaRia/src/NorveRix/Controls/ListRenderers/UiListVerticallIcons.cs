@@ -79,9 +79,8 @@ namespace NorveRix.Controls.ListRenderers
             originalY = skinHelper.GetElementLocation("IconItem").Y;
             originalX = skinHelper.GetElementLocation("IconItem").X;
 
-            // The lookup uses the literal text, not the variable, so only an element with that
-            // exact name can set visibleItems.
-            XmlNode viewNode = skinHelper.GetElementNode("backgroundElementName");
+            // The background element can set visibleItems.
+            XmlNode viewNode = skinHelper.GetElementNode(backgroundElementName);
             if (viewNode != null)
             {
                 if (viewNode.Attributes.GetNamedItem("visibleItems") != null)
@@ -135,8 +134,8 @@ namespace NorveRix.Controls.ListRenderers
             base.SetListObjects(listObjects, selectedItemIndex);
             if (selectedItemIndex >= visibleStartIndex + (rows * columns))
             {
-                // This divides by rows, not columns, so the start need not lie at a row boundary.
-                visibleStartIndex = (selectedItemIndex / rows) * rows;
+                // This divides by columns, so the start lies at a row boundary.
+                visibleStartIndex = (selectedItemIndex / columns) * columns;
             }
         }
 
@@ -219,7 +218,7 @@ namespace NorveRix.Controls.ListRenderers
                             nextSelectedItemIndex = 0;
                         }
                         // Paging moves the window a whole grid. The forward page clamps to the
-                        // last item, then rounds down by rows.
+                        // last item, then rounds down to a row start.
                         visibleStartIndex = visibleStartIndex - (rows * columns);
                         if (visibleStartIndex < 0)
                         {
@@ -239,7 +238,7 @@ namespace NorveRix.Controls.ListRenderers
                         if (visibleStartIndex > (listObjects.Count - 1))
                         {
                             visibleStartIndex = listObjects.Count - 1;
-                            visibleStartIndex = (visibleStartIndex / rows) * rows;
+                            visibleStartIndex = (visibleStartIndex / columns) * columns;
                         }
                         break;
                     }
@@ -286,8 +285,9 @@ namespace NorveRix.Controls.ListRenderers
                     }
                 case Keys.Return:
                     {
-                        // No bounds check is made, so Enter on an empty grid throws.
-                        callback.ActivateItem(listObjects[selectedItemIndex]);
+                        // Enter on an empty grid has nothing to activate.
+                        if (selectedItemIndex >= 0 && selectedItemIndex < listObjects.Count)
+                            callback.ActivateItem(listObjects[selectedItemIndex]);
                         break;
                     }
                 default:
