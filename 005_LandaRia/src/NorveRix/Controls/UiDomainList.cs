@@ -205,6 +205,9 @@ namespace NorveRix.Controls
                     break;
             }
 
+            if (ret && callback != null)
+                callback.SelectedDomainValue(this, selectedValueIndex, possibleValues[selectedValueIndex]);
+
             return ret;
         }
 
