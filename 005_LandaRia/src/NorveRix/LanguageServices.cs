@@ -135,8 +135,7 @@ namespace NorveRix
         return "";
       }
 
-      // Escaped text is used both in the XPath literal and in the XML written out, so quotes and
-      // angle brackets cannot break either.
+      // Escaped text is used in the XML written out, so quotes and angle brackets cannot break it.
       string textString = System.Security.SecurityElement.Escape(text);
       if (translationDocument == null)
       {
@@ -163,10 +162,9 @@ namespace NorveRix
       }
       string result = text;
 
-      // Apostrophes are restored because the XPath literal is delimited by double quotes; a double
-      // quote stays escaped as &quot;, so such text never matches.
-      string xpathText = textString.Replace("&apos;", "'");
-      string xpath = "/Translations/Translation[@original=\"" + xpathText + "\"]";
+      // The unescaped text is compared, as attribute values are stored unescaped once parsed.
+      string xpathText = XPathLiteral(text);
+      string xpath = "/Translations/Translation[@original=" + xpathText + "]";
       XmlNode node = translationDocument.SelectSingleNode(xpath);
       if (node != null)
       {
@@ -199,6 +197,19 @@ namespace NorveRix
       // Misses are cached as the original text too, so later calls skip the XPath search.
       translationCache[text] = result;
       return result;
+    }
+
+    private static string XPathLiteral(string value)
+    {
+      if (value.IndexOf('"') < 0)
+      {
+        return "\"" + value + "\"";
+      }
+      if (value.IndexOf('\'') < 0)
+      {
+        return "'" + value + "'";
+      }
+      return "concat(\"" + value.Replace("\"", "\",'\"',\"") + "\")";
     }
   }
 }
