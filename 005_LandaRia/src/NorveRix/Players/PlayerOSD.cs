@@ -950,6 +950,7 @@ namespace NorveRix.Players
 					if (clicked != null)
 					{
 						// snap to the 5, 15, 25 etc boundaries
+						if (nextSeekPosition < 0) nextSeekPosition = playbackProxy.GetPosition();
 						nextSeekPosition = (int)nextSeekPosition / 10 * 10;
 						nextSeekPosition = nextSeekPosition + 5;
 						Logger.Debug("Selected thumb is at: " + nextSeekPosition.ToString());
