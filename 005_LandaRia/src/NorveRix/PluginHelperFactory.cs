@@ -17,16 +17,19 @@ namespace NorveRix
     public static IPluginHelper GetPluginHelper()
     {
       var key = Thread.CurrentThread.ManagedThreadId;
-      if (perThreadSingletons.ContainsKey(key))
+      lock (perThreadSingletons)
       {
-        return perThreadSingletons[key];
-      }
+        if (perThreadSingletons.ContainsKey(key))
+        {
+          return perThreadSingletons[key];
+        }
 
-      // A thread with no helper of its own gets whichever registered helper the dictionary
-      // enumerates first; null only when none is set.
-      foreach (var otherKey in perThreadSingletons.Keys)
-      {
-        return perThreadSingletons[otherKey];
+        // A thread with no helper of its own gets whichever registered helper the dictionary
+        // enumerates first; null only when none is set.
+        foreach (var otherKey in perThreadSingletons.Keys)
+        {
+          return perThreadSingletons[otherKey];
+        }
       }
 
       Logger.Error("PluginHelperFactory.GetPluginHelper() unable to find helper for this reaquest");
@@ -39,7 +42,10 @@ namespace NorveRix
     public static void SetPluginHelper(IPluginHelper pluginHelper)
     {
       var key = Thread.CurrentThread.ManagedThreadId;
-      perThreadSingletons[key] = pluginHelper;
+      lock (perThreadSingletons)
+      {
+        perThreadSingletons[key] = pluginHelper;
+      }
     }
   }
 }
