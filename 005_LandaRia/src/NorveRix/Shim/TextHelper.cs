@@ -92,13 +92,13 @@ namespace NorveRix.Shim
                 .TextColor(paint.Color)
                 .FontFamily(style)
                 .FontItalic(paint.Typeface.IsItalic)
-                .FontSize(paint.TextSize)
-                .Add(text);
+                .FontSize(paint.TextSize);
 
             if (paint.Typeface.IsBold)
             {
                 rich.FontWeight(paint.Typeface.FontWeight);
             }
+            rich.Add(text);
 
             rich.MaxWidth = area.Width;
 
@@ -124,7 +124,7 @@ namespace NorveRix.Shim
                     {
                         break;
                     }
-                    plainText += line.Value + " ";
+                    plainText += line.Value + "\n";
                 }
                 // The rebuilt string is not given a font weight, so bold styling applies only when
                 // no trimming happened.
