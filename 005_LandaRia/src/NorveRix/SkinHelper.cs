@@ -339,7 +339,7 @@ namespace NorveRix
         {
             foreach (SKBitmap image in imageCache.Values)
             {
-                image.Dispose();
+                image?.Dispose();
             }
             imageCache.Clear();
         }
@@ -609,12 +609,12 @@ namespace NorveRix
         /// <summary>
         /// Positions shaped text by its measured width and font metrics. Ascent is negative in
         /// Skia, so Top places the baseline at rect.Top - Ascent, and Center puts the middle of the
-        /// ascent-to-descent box on rect.MidY. The typeface is disposed at the end together with
-        /// the shaper.
+        /// ascent-to-descent box on rect.MidY. The shaper is disposed at the end, and the
+        /// typeface is left to its owner.
         /// </summary>
         public void DrawTextInRect(SKCanvas canvas, string text, SKRect rect, SKFont font, SKPaint paint, SKTextAlign hAlign, VerticalTextAlign vAlign)
         {
-            using (SKTypeface typeface = paint.Typeface ?? SKTypeface.Default)
+            SKTypeface typeface = paint.Typeface ?? SKTypeface.Default;
             using (SKShaper shaper = new SKShaper(typeface))
             {
                 float textWidth = shaper.Shape(text, font).Width;
@@ -1038,6 +1038,7 @@ namespace NorveRix
                     if (parameters.ContainsKey(source))
                     {
                         SKBitmap sourceImage = null;
+                        bool ownsSourceImage = false;
 
                         if (parameters.ContainsKey(source) && parameters[source] is SKBitmap)
                         {
@@ -1078,6 +1079,7 @@ namespace NorveRix
                         if (sourceImage == null && parameters.ContainsKey(source) && parameters[source] is String)
                         {
                             String tempSource = (String)parameters[source];
+                            ownsSourceImage = true;
                             if (tempSource.EndsWith(".svg"))
                             {
                                 sourceImage = new SKBitmap((int)w, (int)h, false);
@@ -1106,6 +1108,7 @@ namespace NorveRix
                                             bitmapCanvas.DrawPicture(svg.Picture, ref transform1);
                                         }
                                     }
+                                    svg.Dispose();
                                 }
                             }
                             else {
@@ -1224,6 +1227,10 @@ namespace NorveRix
                             {
                                 Logger.Error("Unexpected error in DrawImage: " + e.Message);
                             }
+                        }
+                        if (ownsSourceImage && sourceImage != null)
+                        {
+                            sourceImage.Dispose();
                         }
                     }
                 }
@@ -2049,7 +2056,7 @@ namespace NorveRix
             XmlNode element = skinDocument.SelectSingleNode(xpath);
             if (element == null)
             {
-                return globalSkinHelper.GetNamedFontColor(name);
+                return this != globalSkinHelper ? globalSkinHelper.GetNamedFontColor(name) : paint;
             }
 
             if (element.Attributes.GetNamedItem("color") != null)
