@@ -391,7 +391,10 @@ namespace NorveRix
 			else
 			{
 				bool backgroundHidden = false;
-				renderList.Add(this.backgroundElement);
+				if (this.backgroundElement != null)
+				{
+					renderList.Add(this.backgroundElement);
+				}
 
 				if (this.transitionHelper != null)
 				{
@@ -2466,7 +2469,7 @@ namespace NorveRix
 							json += "{\"url\":\"" + this.EscapeForJSON(line) + "\"}\r\n";
 							i += 1;
 						}
-						json += "]";
+						json += "]" + toe + "\r\n";
 					}
 					else if (result == "exit" || result == "stop" || result == "pause" || result == "play" || result == "audio" || result == "subtitle" || result == "mute" || result == "unmute")
 					{
