@@ -57,7 +57,9 @@ namespace DeviceHostWindows.Devices {
           string executable = tuningDoc.SelectSingleNode("/tuning/locator/blaster_executable").InnerText;
           if (executable != null && executable != "") {
             command = tuningDoc.SelectSingleNode("/tuning/locator/blaster_executable").InnerText;
-            args = tuningDoc.SelectSingleNode("/tuning/locator/blaster_args").InnerText;
+            if (tuningDoc.SelectSingleNode("/tuning/locator/blaster_args") != null) {
+              args = tuningDoc.SelectSingleNode("/tuning/locator/blaster_args").InnerText;
+            }
           }
         }
 
@@ -142,6 +144,7 @@ namespace DeviceHostWindows.Devices {
         if (activeStreams.Count == 0) {
           Logger.Info("No more streams active. Stopping device.");
           recorder.Stop();
+          recorder.DestroyGraph();
           recorder = null;
           currentChannelNumber = 0;
           currentFile.Clear();
