@@ -59,7 +59,7 @@ namespace DeviceHostWindows.Devices {
           string executable = tuningDoc.SelectSingleNode("/tuning/locator/blaster_executable").InnerText;
           if (executable != null && executable != "") {
             command = tuningDoc.SelectSingleNode("/tuning/locator/blaster_executable").InnerText;
-            args = tuningDoc.SelectSingleNode("/tuning/locator/blaster_args").InnerText;
+            args = tuningDoc.SelectSingleNode("/tuning/locator/blaster_args") != null ? tuningDoc.SelectSingleNode("/tuning/locator/blaster_args").InnerText : "";
           }
         }
 
@@ -151,6 +151,7 @@ namespace DeviceHostWindows.Devices {
         if (activeStreams.Count == 0) {
           Logger.Info("No more streams active. Stopping device.");
           recorder.Stop();
+          recorder.DestroyGraph();
           recorder = null;
           currentChannelNumber = 0;
           currentFile.Clear();
