@@ -62,9 +62,9 @@ namespace NorveRix
                 else
                 {
                     String userDataDir = SettingsHelper.GetInstance().GetUserDataDirectory();
-                    // This path uses the fixed name ixdelia.db3 rather than the configured filename
+                    // This path uses the configured filename
                     // checked in the constructor.
-                    string dbfile = userDataDir + "ixdelia.db3";
+                    string dbfile = userDataDir + SettingsHelper.GetInstance().GetDatabaseFilename();
 
                     connection = new Microsoft.Data.Sqlite.SqliteConnection("Filename="+dbfile);
                     connection.Open();
