@@ -192,7 +192,8 @@ namespace NorveRix
                 if (System.IO.File.Exists(filename))
                 {
                     FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-                    result = Image.FromStream(fs, false);
+                    MemoryStream ms = new MemoryStream(new BinaryReader(fs).ReadBytes((int)fs.Length));
+                    result = Image.FromStream(ms, false);
                     fs.Close();
                     fs.Dispose();
                 }
@@ -251,22 +252,25 @@ namespace NorveRix
                         result = LoadImageNonLocking(dataDirectory + "Thumbs\\" + hash + ".jpg");
                     }
 
-                    // Every disk load is enqueued. Past 200 entries the oldest image is disposed
+                    // Every successful disk load is enqueued. Past 200 entries the oldest image is disposed
                     // and its key removed, so callers must not keep evicted images.
-                    thumbnailCache[hash] = result;
-                    thumbnailDisposeQueue.Enqueue(result);
-                    thumbnailDisposeKeynamQueue.Enqueue(hash);
-                    while (thumbnailDisposeQueue.Count > 200)
+                    if (result != null)
                     {
-                        Image imageToDispose = (Image)thumbnailDisposeQueue.Dequeue();
-                        imageToDispose.Dispose();
+                        thumbnailCache[hash] = result;
+                        thumbnailDisposeQueue.Enqueue(result);
+                        thumbnailDisposeKeynamQueue.Enqueue(hash);
+                        while (thumbnailDisposeQueue.Count > 200)
+                        {
+                            Image imageToDispose = (Image)thumbnailDisposeQueue.Dequeue();
+                            imageToDispose.Dispose();
 
-                        string keyName = (string)thumbnailDisposeKeynamQueue.Dequeue();
-                        thumbnailCache.Remove(keyName);
+                            string keyName = (string)thumbnailDisposeKeynamQueue.Dequeue();
+                            thumbnailCache.Remove(keyName);
+                        }
+
+
+                        return result;
                     }
-
-
-                    return result;
                 }
             }
 
@@ -288,6 +292,12 @@ namespace NorveRix
                 else
                 {
                     img = LoadImageNonLocking(sourceFile);
+                }
+
+                if (img == null)
+                {
+                    bWrito = false;
+                    img = new Bitmap(width, height);
                 }
 
                 if (requiresAutoRotation)
@@ -361,9 +371,18 @@ namespace NorveRix
 
             gen.Dispose();
 
-            // Generated images go into the table but not the dispose queues, so they are never
-            // evicted.
+            // Generated images are enqueued like disk loads and evicted the same way.
             thumbnailCache[hash] = generatedImage;
+            thumbnailDisposeQueue.Enqueue(generatedImage);
+            thumbnailDisposeKeynamQueue.Enqueue(hash);
+            while (thumbnailDisposeQueue.Count > 200)
+            {
+                Image imageToDispose = (Image)thumbnailDisposeQueue.Dequeue();
+                imageToDispose.Dispose();
+
+                string keyName = (string)thumbnailDisposeKeynamQueue.Dequeue();
+                thumbnailCache.Remove(keyName);
+            }
             Logger.Debug("Loading disk file: " + cacheFileNameAndSettings + " (and cached to " + dataDirectory + "Thumbs\\" + hash + ".jpg)");
             if (bWrito)
             {
