@@ -654,10 +654,10 @@ namespace NorveRix
 					filename = resourceDirectory + filename;
 				}
 				if (File.Exists(filename)) {
-					// The stream is closed after decoding. GDI+ may need the stream for the
-					// image's lifetime, so formats that decode lazily can fail later when drawn.
+					// The file is read into memory and closed; GDI+ keeps the memory stream for the
+					// image's lifetime.
 					FileStream s = new FileStream(filename, FileMode.Open, FileAccess.Read);
-					tmpImg = Image.FromStream(s, false);
+					tmpImg = Image.FromStream(new MemoryStream(new BinaryReader(s).ReadBytes((int)s.Length)), false);
 					s.Close();
 					s.Dispose();
 				}
@@ -694,10 +694,6 @@ namespace NorveRix
 					// we'll load the callback and treat it like one....
 					if ((parameters.ContainsKey(filename)) && (parameters[filename] is Image)) {
 						tImage = (Image)parameters[filename];
-						if (parameters.Contains("@name2") && (string) parameters["@name2"] == "300") {
-							tImage.Save("d:\\temp\\tt\\300-" + count300 + ".jpg");
-							count300++;
-						}
 					} else {
 						// Call the callback to get the actual image...
 						try {
