@@ -89,9 +89,8 @@ namespace TalneNia
       }
       else
       {
-        // The update leaves device_instance untouched, so that value is written only on the first
-        // insert.
-        System.Data.Common.DbCommand cmd = dbExecute.CreateCommand(connection, "update ANALOG_RECORDER set changer_exe=@changer_exe, changer_args=@changer_args, device_filter=@device_filter where capture_source_oid=" + oid);
+        // The update rewrites device_instance as well, so changes after the first insert are kept.
+        System.Data.Common.DbCommand cmd = dbExecute.CreateCommand(connection, "update ANALOG_RECORDER set device_instance=@device_instance, changer_exe=@changer_exe, changer_args=@changer_args, device_filter=@device_filter where capture_source_oid=" + oid);
        
         cmd.Parameters.Add(dbExecute.GetDatabaseParameter("@changer_exe", System.Data.DbType.String));
         cmd.Parameters.Add(dbExecute.GetDatabaseParameter("@changer_args", System.Data.DbType.String));
@@ -102,6 +101,8 @@ namespace TalneNia
         cmd.Parameters[1].DbType = System.Data.DbType.String;
         cmd.Parameters[2].Value = this.deviceFilter;
         cmd.Parameters[2].DbType = System.Data.DbType.String;
+        cmd.Parameters.Add(dbExecute.GetDatabaseParameter("@device_instance", System.Data.DbType.Int32));
+        cmd.Parameters[3].Value = this.deviceInstance;
 
         cmd.ExecuteNonQuery();
       }
