@@ -283,6 +283,12 @@ namespace TalneNia
                int index = target.Parent.Nodes.IndexOf(target);
                TreeNode addedNode = target.Parent.Nodes.Insert(index, n.Text);
                addedNode.Tag = n.Tag;
+               ((List<Channel>)n.Parent.Tag).Remove((Channel)n.Tag);
+               List<Channel> targetList = (List<Channel>)target.Parent.Tag;
+               if (!targetList.Contains((Channel)n.Tag))
+               {
+                  targetList.Add((Channel)n.Tag);
+               }
                n.Parent.Nodes.Remove(n);
             }
             Logger.Debug("Channel group->group tree drag");
