@@ -317,12 +317,16 @@ namespace TalneNia
 		{
 			DatabaseHelper dbh = DatabaseHelper.GetInstance();
 
-			if(oid == 0)
+			oid = captureSourceOID;
+			DbCommand updateCmnd = dbh.CreateCommand(connection, "update DRI_RECORDER set device_identifier=@device_identifier where capture_source_oid="+oid);
+			updateCmnd.Parameters.Add(dbh.GetDatabaseParameter("@device_identifier", System.Data.DbType.String));
+			updateCmnd.Parameters[0].Value = DeviceIdentifier ?? "";
+			if(updateCmnd.ExecuteNonQuery() == 0)
 			{
 				//Create from scratch
 				oid = captureSourceOID;
 				// Single quotes are doubled so the identifier can be embedded in the SQL literal.
-				// A row is inserted only when no OID has been assigned yet.
+				// A row is inserted only when none exists yet for this capture source.
 				DbCommand cmnd = dbh.CreateCommand(connection, "insert into DRI_RECORDER (capture_source_oid, device_identifier) values ("+oid+", '"+(DeviceIdentifier ?? "").Replace("'", "''")+"')");
 				cmnd.ExecuteNonQuery();
 			}
@@ -707,6 +711,8 @@ namespace TalneNia
 									if(!recorder.BuildGraph(deviceIdentifier, 0, target, ref reason))
 									{
 										Logger.Debug("Failed to build DRI graph: "+reason);
+										recorder = null;
+										currentTuning = null;
 										bool entered = false;
 										try
 										{
@@ -727,6 +733,9 @@ namespace TalneNia
 									if(!recorder.Run(ref reason))
 									{
 										Logger.Debug("Failed to run DRI graph: "+reason);
+										recorder.DestroyGraph();
+										recorder = null;
+										currentTuning = null;
 										bool entered = false;
 										try
 										{
@@ -819,19 +828,36 @@ namespace TalneNia
 							catch (ArgumentNullException ane)
 							{
 								Logger.Error("ArgumentNullException: "+ane.ToString());
+								throw;
 							}
 							catch (SocketException se)
 							{
 								Logger.Error("SocketException: "+se.ToString());
+								throw;
 							}
 							catch (Exception ee)
 							{
 								Logger.Error("Unexpected exception: "+ee.ToString());
+								throw;
 							}
 						}
 						catch (Exception e)
 						{
 							Logger.Error(e.ToString());
+							if(sender != null)
+							{
+								sender.Close();
+								sender = null;
+							}
+							if(recorder != null)
+							{
+								recorder.Stop();
+								recorder.DestroyGraph();
+								recorder = null;
+							}
+							currentTuning = null;
+							reason = "RTSP session failed";
+							return 0;
 						}
 
 						Logger.Debug("DRI-M@1");
@@ -912,6 +938,7 @@ namespace TalneNia
 			catch(Exception e)
 			{
 				Logger.Error(e.ToString());
+				return 0;
 			}
 
 			return handle;
