@@ -484,6 +484,14 @@ namespace TalneNia
 		                            if (descriptorsIncluded != 0)
 		                            {
 		                                int descriptorLength = data[byteIndex];
+		                                byteIndex += 1;
+		                                for (int j = 0; j < descriptorLength; j++)
+		                                {
+		                                    byteIndex += 1;
+		                                    int s_descriptor_length = data[byteIndex];
+		                                    byteIndex += 1;
+		                                    byteIndex += s_descriptor_length;
+		                                }
 		                            }
 		                        }
 		                    }
@@ -753,6 +761,7 @@ namespace TalneNia
 			{
 				MessageBox.Show("CableCard FDC not found. Scanning is not possible at this time.");
 				Close();
+				return;
 			}
 			else
 			{
