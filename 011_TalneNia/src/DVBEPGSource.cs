@@ -166,7 +166,7 @@ namespace TalneNia
 
 										string year = mSky.Groups["Year"].Value;
 
-										evt.OriginalAirDate = new DateTime(int.Parse(year), 1, 1).ToUniversalTime();
+										evt.OriginalAirDate = new DateTime(int.Parse(year), 1, 1, 0, 0, 0, DateTimeKind.Utc);
 									}
 									catch (Exception)
 									{
@@ -503,10 +503,11 @@ namespace TalneNia
 					}
 				}
 
-				// This always holds here, because the outer if tested the same flag. If no DVB-S
+				// The flag always holds here, because the outer if tested it, so this runs
+				// whenever a Freesat locator was found. If no DVB-S
 				// or SAT>IP source was found, capSrcOID stays 0 and that value is used for the
 				// mapping.
-				if (shouldGrabFreesatLocally)
+				if (shouldGrabFreesatLocally && freesatLocator != null)
 				{
 					NorveRix.Logger.Debug("About to setup freesat channel locator");
 
