@@ -98,7 +98,7 @@ namespace TalneNia
       
 
         // When no file matches the stored one, the first list is selected by default.
-        if (comboBoxCountry.SelectedIndex == -1)
+        if (comboBoxCountry.SelectedIndex == -1 && comboBoxCountry.Items.Count > 0)
         {
           comboBoxCountry.SelectedIndex = 0;
         }
