@@ -177,6 +177,7 @@ namespace TalneNia
 
       // Maps the stored DiSEqC code to the list order: 1 is single, 2 is tone, 4 is four-way, 5 is
       // shared-cable. Any other code shows as single.
+      comboBoxLNBType.SelectedIndexChanged -= comboBoxLNBType_SelectedIndexChanged;
       if (digitalRecorder.DiSEqC == 1)
       {
         comboBoxLNBType.SelectedIndex = 0;
@@ -198,6 +199,7 @@ namespace TalneNia
       }
       else
         comboBoxLNBType.SelectedIndex = 0;
+      comboBoxLNBType.SelectedIndexChanged += comboBoxLNBType_SelectedIndexChanged;
 
       ShowSatelliteSettingsDVBS();
     }
