@@ -279,9 +279,9 @@ namespace TalneNia
 					int lnbIndex = 0;
 					foreach (LNB lnb in lnbs)
 					{
-						DbCommand insertLnbCmd = db.CreateCommand(connection, "insert into DIGITAL_RECORDER_LNB (capture_source_oid, lnb_index, ini_file, lnb_low_osc, lnb_high_osc, lnb_switch) values (" + oid.ToString() + ", " + lnbIndex.ToString() + ", @ini_file, " + lnbLowOsc.ToString() + ", " + lnbHighOsc.ToString() + ", " + lnbSwitch.ToString() + ")");
+						DbCommand insertLnbCmd = db.CreateCommand(connection, "insert into DIGITAL_RECORDER_LNB (capture_source_oid, lnb_index, ini_file, lnb_low_osc, lnb_high_osc, lnb_switch) values (" + oid.ToString() + ", " + lnbIndex.ToString() + ", @ini_file, " + lnb.lnbLowOsc.ToString() + ", " + lnb.lnbHighOsc.ToString() + ", " + lnb.lnbSwitch.ToString() + ")");
 						insertLnbCmd.Parameters.Add(db.GetDatabaseParameter("@ini_file", System.Data.DbType.String));
-						insertLnbCmd.Parameters[0].Value = iniFile ?? "";
+						insertLnbCmd.Parameters[0].Value = lnb.iniFile ?? "";
 						insertLnbCmd.Parameters[0].DbType = System.Data.DbType.String;
 						insertLnbCmd.ExecuteNonQuery();
 						lnbIndex++;
