@@ -167,8 +167,10 @@ namespace TalneNia
         // are not recognised during a scan.
         String key = mapping.SID + ":" + mapping.ONID + ":" + mapping.TSID;
 
-        if (digitalRecoder.DeviceStandard == "QAM")
-          key = mapping.tuning; // as QAM channels don't have TSIDs or SIDs.
+        // The scan key is the tuning before its provider element is added, so that element is
+        // left out here.
+        if (digitalRecoder.DeviceStandard == "QAM" || digitalRecoder.DeviceStandard == "ATSC")
+          key = System.Text.RegularExpressions.Regex.Replace(mapping.tuning, "  <provider>.*?</provider>\r\n", ""); // as QAM channels don't have TSIDs or SIDs.
 
         channelHash[key] = channel;
       }
@@ -747,8 +749,8 @@ namespace TalneNia
                     string key = sid + ":" + onid + ":" + tsid;
 
                     // QAM and ATSC keys are the whole tuning string, matching LoadChannels, which
-                    // keys QAM by mapping.tuning. If the two sides build the key differently,
-                    // existing channels show up as duplicates.
+                    // keys them by mapping.tuning less its provider element. If the two sides
+                    // build the key differently, existing channels show up as duplicates.
                     if (digitalRecoder.DeviceStandard == "QAM"
                     || digitalRecoder.DeviceStandard == "ATSC")
                     {
@@ -786,7 +788,7 @@ namespace TalneNia
                       // provider is never null here, so an empty provider element is added even
                       // when no name was found.
                       if (provider != null)
-                        tuning = tuning.Replace("</tuning>", "  <provider>" + provider + "</provider>\r\n</tuning>");
+                        tuning = tuning.Replace("</tuning>", "  <provider>" + System.Security.SecurityElement.Escape(provider) + "</provider>\r\n</tuning>");
                       ChannelMapping mapping = new ChannelMapping(digitalRecoder.CaptureSourceOID, 0, tuning, serviceType);
 
                       Channel channel = new Channel();
@@ -852,11 +854,11 @@ namespace TalneNia
                           // first.
                           string providerKey = provider + ":" + channelIndex;
                           // The provider list shares the same ListViewItem object as the alpha
-                          // list. The found-order list builds a separate item, so check state set
-                          // through one view is not carried into the found view.
+                          // list. The found-order list shares it as well, so check state set
+                          // through one view is carried into the others.
                           sortedChannelListProvider[providerKey] = sortedChannelListAlpha[startKey];
                         }
-                        sortedChannelListFound[channelIndex] = new ListViewItem(new string[] { name, typeString + encryptedText, mapping.ReadableSummary(), mapping.Provider });
+                        sortedChannelListFound[channelIndex] = sortedChannelListAlpha[startKey];
 
                         ListViewItem item = listViewChannels.Items.Add(sortedChannelListAlpha[startKey]);
                         if (!encrypted)
@@ -898,7 +900,7 @@ namespace TalneNia
                       if (channel.OID != 0)
                       {
                         if (provider != null)
-                          tuning = tuning.Replace("</tuning>", "  <provider>" + provider + "</provider>\r\n</tuning>");
+                          tuning = tuning.Replace("</tuning>", "  <provider>" + System.Security.SecurityElement.Escape(provider) + "</provider>\r\n</tuning>");
                         string updatedText = "";
                         string existingTuning = channel.GetChannelMapping(digitalRecoder.CaptureSourceOID).tuning;
                         ChannelMapping mapping = new ChannelMapping(digitalRecoder.CaptureSourceOID, 0, tuning, serviceType);
@@ -917,7 +919,7 @@ namespace TalneNia
                         string startKey = channel.Name + ":" + mapping.TSID + ":" + mapping.SID;
 
                         sortedChannelListAlpha[startKey] = new ListViewItem(new string[] { name, typeString + encryptedText, mapping.ReadableSummary(), mapping.Provider });
-                        sortedChannelListFound[channelIndex] = new ListViewItem(new string[] { name, typeString + encryptedText, mapping.ReadableSummary(), mapping.Provider });
+                        sortedChannelListFound[channelIndex] = sortedChannelListAlpha[startKey];
 
                         ListViewItem item = listViewChannels.Items.Add(sortedChannelListAlpha[startKey]);
                         item.Checked = true;
