@@ -37,6 +37,7 @@ namespace TalneNia.EPGSource {
     public virtual Dictionary<Channel, List<EPGEvent>> UpdateEPG(IEPGUpdateCallback callback) {
       Logger.Debug("About to do DVB EPG update");
       LoadTuningPlan();
+      results = new Dictionary<Channel, List<EPGEvent>>();
       ProcessTuningPlan(tuningPlan, callback);
       if (SettingsHelper.GetInstance().GetSetting("/Settings/General/EnhanceListingsFromOnlineData", true)) {
         ExtraMetadataHelper em = new ExtraMetadataHelper();
@@ -81,6 +82,9 @@ namespace TalneNia.EPGSource {
       List<CaptureSource> captureSourcesUsed = new List<CaptureSource>();
 
       foreach (ChannelMapping mapping in tuningPlan) {
+        if (dh) {
+          break;
+        }
         captureSource = null;
         Logger.Debug("Checking " + mapping.Locator + " for listings");
         // Every mapping in the plan must have an entry here, or the lookup throws and aborts the
@@ -492,10 +496,15 @@ namespace TalneNia.EPGSource {
         }
       }
 
-      // Each call replaces results with only this batch's accepted listings, so what UpdateEPG
-      // returns holds the listings from the last scan whose GetListings returned events, not all
-      // of them merged.
-      results = accepted;
+      // Each call merges this batch's accepted listings into results, so what UpdateEPG
+      // returns holds the listings from all scans whose GetListings returned events.
+      foreach (KeyValuePair<Channel, List<EPGEvent>> entry in accepted) {
+        if (results.ContainsKey(entry.Key)) {
+          results[entry.Key].AddRange(entry.Value);
+        } else {
+          results[entry.Key] = entry.Value;
+        }
+      }
       Logger.Debug(wrongChannels.ToString() + " events for unknown channels");
     }
 
