@@ -33,7 +33,7 @@ namespace TalneNia
 			// The name falls back to one taken from the file name; a <name> or <title> element
 			// overrides it.
 			string name = filename.Substring(filename.LastIndexOf(Path.DirectorySeparatorChar) + 1);
-			name = name.Substring(0, name.LastIndexOf('.') - 1);
+			name = name.LastIndexOf('.') >= 0 ? name.Substring(0, name.LastIndexOf('.')) : name;
 			// <name> takes precedence over <title>.
 			if (recordingNode.SelectSingleNode("name") != null)
 			{
