@@ -153,6 +153,10 @@ namespace TalneNia.Extend.RequestHandlers
                     string newfile = originalFilename.Replace(".ts", "-" + nextChunk + ".ts");
                     if (File.Exists(newfile))
                     {
+                        if ((file.Position + chunkLength) < file.Length)
+                        {
+                            break;
+                        }
                         n = file.Read(chunk, 0, chunkLength);
                         file.Close();
 
@@ -188,7 +192,10 @@ namespace TalneNia.Extend.RequestHandlers
             {
                 Logger.Error("Unable to read full chunk from " + currentFilename + ". Wanted " + chunkLength + " bytes, but only got " + n + " bytes. File length now=" + file.Length);
                 finished = true;
-                return;
+                if (n <= 0)
+                {
+                    return;
+                }
             }
 
             lastDataSent = DateTime.Now;
