@@ -266,7 +266,7 @@ namespace TalneNia.Extend
             }
             if (sessionPermissions.ContainsKey(sid))
             {
-                validatedSessions.Remove(sid);
+                sessionPermissions.Remove(sid);
             }
 
             DatabaseHelper dbHelper = DatabaseHelper.GetInstance();
@@ -418,10 +418,7 @@ namespace TalneNia.Extend
                 {
                     if (allowAllAccess || Utility.NetworkHelper.IsLocalAddress(clientIP))
                     {
-                        if (validatedSessionsIP.ContainsKey(sessionKey))
-                        {
-                            validatedSessionsIP[sessionKey] = clientIP;
-                        }
+                        validatedSessionsIP[sessionKey] = clientIP;
                         validatedSessions[sessionKey] = DateTime.Now.AddMinutes(timeoutMinutes);
                         return true;
                     }
@@ -489,7 +486,21 @@ namespace TalneNia.Extend
                     }
                     else if (failedReqCount > 10)
                     {
-                        Thread.Sleep(2500);
+                        Monitor.Exit(this);
+                        try
+                        {
+                            Thread.Sleep(2500);
+                        }
+                        finally
+                        {
+                            Monitor.Enter(this);
+                        }
+                        failedLoginCounts.TryGetValue(clientIP, out failedReqCount);
+                        if (failedReqCount > 20)
+                        {
+                            Logger.Error("Rejecting user login attempt. More than 20 failed attempts.");
+                            return false;
+                        }
                     }
 
                     if (globalFailedCount > 50)
