@@ -187,7 +187,9 @@ namespace TalneNia.Extend
                     return;
                 }
 
-                long fileLength = fi.Length;
+                // The recording's size, which the last segment's end is compared to below.
+                FileInfo streamInfo = new FileInfo(m_transportStreamFile);
+                long fileLength = streamInfo.Exists ? streamInfo.Length : 0;
 
                 using (TextReader tr = new StreamReader(m3uPath))
                 {
@@ -221,6 +223,7 @@ namespace TalneNia.Extend
                             if (fileLength != last.Offset + last.Length)
                             {
                                 last.Fixed = false;   // reset the last segment as unfix
+                                segments[segments.Count - 1] = last;
                             }
                         }
                     }
@@ -314,7 +317,7 @@ namespace TalneNia.Extend
 			{
 				// Find latest segment in m3u file
 				Segment current = Segment.Empty;
-				// Takes the first known segment as the position to extend. It is removed from the
+				// Takes the last known segment as the position to extend. It is removed from the
 				// list and re-added when it is cut.
 				while (ThreadRun && current.IsEmpty)
 				{
@@ -323,8 +326,8 @@ namespace TalneNia.Extend
 					{
 						if (m_Segments.Count > 0)
 						{
-							current = m_Segments[0];
-							m_Segments.RemoveAt(0);
+							current = m_Segments[m_Segments.Count - 1];
+							m_Segments.RemoveAt(m_Segments.Count - 1);
 							break;
 						}
 					}
