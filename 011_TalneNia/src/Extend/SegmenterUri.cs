@@ -165,12 +165,19 @@ namespace TalneNia.Extend
                         int queryIdx = uri.IndexOf('?');
                         if (queryIdx >= 0)
                         {
+                            file = uri.Substring(0, queryIdx);
                             uri = uri.Substring(queryIdx + 1);
                         }
                         long offset = 0;
                         long len = 0;
 
                         string[] parameters = uri.Split(new char[] { '&' });
+                        // Segment.Uri writes "file&o=..&s=..", so without a '?' the file is the
+                        // part before the first '&'.
+                        if (queryIdx < 0)
+                        {
+                            file = parameters[0];
+                        }
 
                         foreach (string it in parameters)
                         {
@@ -189,9 +196,8 @@ namespace TalneNia.Extend
                         return new Segment(file, offset, len);
                     }
                 }
-                // A line that is neither a comment nor EXTINF skips two lines, so the reader stays
-                // paired on tag/URI lines. A comment line also skips two.
-                row = m_TextReader.ReadLine();
+                // A line that is neither a comment nor EXTINF skips one line, as does a comment
+                // line, so the next EXTINF line is not passed over.
                 row = m_TextReader.ReadLine();
             }
 
