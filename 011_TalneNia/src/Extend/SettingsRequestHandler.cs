@@ -1177,7 +1177,7 @@ namespace TalneNia.Extend
                 device = parameters["device"];
             }
 
-            XmlNodeList nodes = helper.GetSettingsNodes("/Settings/WebServer/Profiles/Device[@name=\"" + device + "\"]/*");
+            XmlNodeList nodes = helper.GetSettingsNodes("/Settings/WebServer/Profiles/Device[@name=" + XPathLiteral(device) + "]/*");
             string body = "";
 
             body += "<?xml version=\"1.0\" encoding=\"utf-8\" ?>\r\n";
@@ -2864,6 +2864,15 @@ namespace TalneNia.Extend
             return hash;
         }
 
+        private static string XPathLiteral(string value)
+        {
+            if (!value.Contains("\""))
+                return "\"" + value + "\"";
+            if (!value.Contains("'"))
+                return "'" + value + "'";
+            return "concat(\"" + value.Replace("\"", "\", '\"', \"") + "\")";
+        }
+
         private bool StartsWithNumber(String str)
         {
             decimal result;
@@ -3774,7 +3783,7 @@ namespace TalneNia.Extend
                 foreach (Channel channel in channels)
                 {
                     buffer += "  <channel name=\"" + SecurityElement.Escape(channel.Name) + "\" number=\"" + channel.FormattedNumber + "\">\n";
-                    buffer += channel.Mappings[0].tuning + "\n";
+                    buffer += channel.GetChannelMapping(source.OID).tuning + "\n";
                     buffer += channel.EPGMapping;
                     buffer += "  </channel>\n";
 
