@@ -203,6 +203,7 @@ namespace TalneNia
         {
             Logger.Info("ExtendRecorder.StartStream(" + target + ")");
             reason = null;
+            ChannelMapping previousMapping = currentMapping;
             currentMapping = channelMapping;
 
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
@@ -222,6 +223,12 @@ namespace TalneNia
             string input_url = url.Replace("http:", "HTTP:") + "/service/services?method=channel.transcode.initiate&device=iPhone&channel_id=" + channelId + "&sid=" + sid;
 
             // setup and run the graph
+            if (recorderBase != null && (previousMapping == null || previousMapping.tuning != channelMapping.tuning))
+            {
+                Logger.Info("Channel changed, rebuilding graph");
+                recorderBase.DestroyGraph();
+                recorderBase = null;
+            }
             if (recorderBase == null)
             {
                 Logger.Info("Creating graph");
