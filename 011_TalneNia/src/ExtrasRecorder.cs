@@ -179,7 +179,7 @@ namespace TalneNia
 					return true;
 			}
 
-			int activeCount = activeStreamTargets.Count;
+			int activeCount = new HashSet<GenericCapture>(activeRecorders.Values).Count;
 			// The handle being replaced counts as freed when checking against the limit.
 			if (ignoreHandle != 0)
 				activeCount -= 1;
@@ -296,7 +296,7 @@ namespace TalneNia
 				}
 			}
 
-			int activeCount = activeStreamTargets.Count;
+			int activeCount = new HashSet<GenericCapture>(activeRecorders.Values).Count;
 
 			if (activeCount + 1 > maxConnections)
 			{
