@@ -54,7 +54,7 @@ namespace TalneNia
                         // settings panel asks for one.
                         if (dynamicChannelNode.Attributes["name"].InnerText == "{channel-name}")
                         {
-                            parms.Add(new NorveRix.ScannerParameter("lineup", NorveRix.ScannerParameterType.SingleString, null, true));
+                            parms.Add(new NorveRix.ScannerParameter("epg", NorveRix.ScannerParameterType.SingleString, null, true));
                         }
                     }
                 }
