@@ -53,7 +53,10 @@ namespace TalneNia
         {
             if (e.Data != null)
             {
-                lines.Enqueue(e.Data);
+                lock (lines)
+                {
+                    lines.Enqueue(e.Data);
+                }
                 status = e.Data;
             }
         }
@@ -73,7 +76,10 @@ namespace TalneNia
             {
                 status = e.Data;
             }
-            lines.Enqueue(e.Data);
+            lock (lines)
+            {
+                lines.Enqueue(e.Data);
+            }
         }
 
         #region IChannelScanner Members
@@ -206,7 +212,7 @@ namespace TalneNia
 
         public bool IsScanComplete()
         {
-            return (scanning || xmlSourcedChannels.Count > 0);
+            return (!scanning || xmlSourcedChannels.Count > 0);
         }
 
         /// <summary>
@@ -225,9 +231,17 @@ namespace TalneNia
             {
                 try
                 {
-                    while (lines.Count > 0)
+                    while (true)
                     {
-                        string line = lines.Dequeue(); ;
+                        string line;
+                        lock (lines)
+                        {
+                            if (lines.Count == 0)
+                            {
+                                break;
+                            }
+                            line = lines.Dequeue();
+                        }
                         if (line.StartsWith("SCANNING"))
                         {
                             //SCANNING: 527250000 (us-bcast:20)
@@ -312,10 +326,11 @@ namespace TalneNia
 
                                 int number = int.Parse(channelSubNumber);
                                 // A channel number of "0" means none was given, so the program
-                                // number is used instead.
-                                if (channelNumber != "0")
+                                // number is used instead, as it is when the number is not a plain integer.
+                                int parsedNumber;
+                                if (channelNumber != "0" && int.TryParse(channelNumber, out parsedNumber))
                                 {
-                                    number = int.Parse(channelNumber);
+                                    number = parsedNumber;
                                 }
                                 int subOrder = 1;
                                 ChannelMapping channelMapping = new ChannelMapping(hdhrRecoder.CaptureSourceOID, number, tuning, subOrder);
