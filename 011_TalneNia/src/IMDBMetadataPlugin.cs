@@ -435,7 +435,8 @@ namespace TalneNia
           doc.LoadXml(result);
 
           //Download poster
-          String posterUrl = doc.SelectSingleNode("/Data/Series/poster").InnerText;
+          XmlNode posterNode = doc.SelectSingleNode("/Data/Series/poster");
+          String posterUrl = posterNode != null ? posterNode.InnerText : "";
           if (posterUrl.Length > 0)
           {
             string url2 = TheTVDBMetadataPlugin.LegacyURL() + "banners/" + posterUrl;
@@ -452,7 +453,8 @@ namespace TalneNia
             Logger.Debug("Downloaded artwork for: '" + name + "' from: " + url2);
           }
 
-          String backgroundUrl = doc.SelectSingleNode("/Data/Series/banner").InnerText;
+          XmlNode bannerNode = doc.SelectSingleNode("/Data/Series/banner");
+          String backgroundUrl = bannerNode != null ? bannerNode.InnerText : "";
           if (backgroundUrl.Length > 0)
           {
 
@@ -474,7 +476,8 @@ namespace TalneNia
 
           }
 
-          String fanartUrl = doc.SelectSingleNode("/Data/Series/fanart").InnerText;
+          XmlNode fanartNode = doc.SelectSingleNode("/Data/Series/fanart");
+          String fanartUrl = fanartNode != null ? fanartNode.InnerText : "";
           if (fanartUrl.Length > 0)
           {
             Logger.Debug("Has fanart at: " + fanartUrl);
