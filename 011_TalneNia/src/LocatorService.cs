@@ -73,7 +73,16 @@ namespace TalneNia
                     while (!shutdown)
                     {
                         Logger.Debug("Waiting for broadcast");
-                        byte[] bytes = listener.Receive(ref groupEP);
+                        byte[] bytes;
+                        try
+                        {
+                            bytes = listener.Receive(ref groupEP);
+                        }
+                        catch (SocketException se) when (se.SocketErrorCode == SocketError.ConnectionReset)
+                        {
+                            Logger.Error("Service locator receive failed: " + se.Message);
+                            continue;
+                        }
                         if (SettingsHelper.GetInstance().GetSetting("/Settings/AdvertiseServiceLocation", true))
                         {
                             string broadcastMsg = string.Format("Received broadcast from {0} : {1}", groupEP.ToString(), Encoding.ASCII.GetString(bytes, 0, bytes.Length));
