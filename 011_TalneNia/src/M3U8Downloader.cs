@@ -329,9 +329,9 @@ namespace TalneNia
                                     Uri uri = new Uri(baseUrl);
                                     if (streamUri.StartsWith("/"))
                                     {
-                                        // Root-relative audio URIs keep scheme and host only,
-                                        // while video URIs also keep the port.
-                                        streamUri = uri.Scheme + "://" + uri.Host + streamUri;
+                                        // Root-relative audio URIs keep scheme, host and port,
+                                        // like video URIs.
+                                        streamUri = uri.Scheme + "://" + uri.Host + ":" + uri.Port + streamUri;
                                     }
                                     else
                                     {
@@ -679,7 +679,7 @@ namespace TalneNia
         /// downloads the rest in order, and writes them out. It stops on Stop or after 90 s of
         /// errors without a processed playlist.
         /// </summary>
-        private async void WorkerThread()
+        private void WorkerThread()
         {
             DateTime lastKnownGood = DateTime.Now;
             int seq = 0;
@@ -699,7 +699,7 @@ namespace TalneNia
                 {
                     string m3u8;
                     if (url.StartsWith("http"))
-                        m3u8 = await DownloadM3U8(url);
+                        m3u8 = DownloadM3U8(url).GetAwaiter().GetResult();
                     else
                         m3u8 = GetM3U8FromFile(url);
 
@@ -714,6 +714,7 @@ namespace TalneNia
                         string curentEncryptionType = null;
                         string currentEncriptionKeyURL = null;
                         long offset = 0;
+                        long nextOffset = 0;
                         int size = 0;
                         //   #EXT-X-BYTERANGE:512667 @ 32487284
                         foreach (var line in lines)
@@ -748,11 +749,11 @@ namespace TalneNia
                                 // Without an explicit IV, the IV is the media sequence as a
                                 // 128-bit big-endian number. For sequence 300 the hex is
                                 // "0000012C", so the last four bytes are 00 00 01 2C. The value is
-                                // the sequence parsed so far, shared by every segment in this
+                                // the sequence parsed so far plus the segment's position in this
                                 // pass.
                                 if (current.encryptionIV == null)
                                 {
-                                    string strIV = "0x000000000000000000000000" + currentMediaSequence.ToString("X8");
+                                    string strIV = "0x000000000000000000000000" + (currentMediaSequence + segments.Count).ToString("X8");
                                     iv = new byte[16];
                                     for (int j = 0; j < 16; j++)
                                     {
@@ -769,8 +770,8 @@ namespace TalneNia
                                 var pair = line.Substring(line.IndexOf(":") + 1);
                                 if (pair.Contains("@"))
                                 {
-                                    // The form is "size@offset". Only that form sets a range; a
-                                    // bare size without '@' is ignored.
+                                    // The form is "size@offset". A bare size without '@' starts
+                                    // where the previous range ended.
                                     var toks = pair.Split('@');
                                     if (toks.Length == 2)
                                     {
@@ -778,6 +779,12 @@ namespace TalneNia
                                         offset = long.Parse(toks[1]);
                                     }
                                 }
+                                else
+                                {
+                                    size = int.Parse(pair.Trim());
+                                    offset = nextOffset;
+                                }
+                                nextOffset = offset + size;
                             }
                             else if (line.StartsWith("#EXT-X-KEY:"))
                             {
@@ -850,7 +857,7 @@ namespace TalneNia
                         {
                             urlNumber++;
                             Segment skipped = segments.Dequeue();
-                            string skippedSegmentIdentifier = "URL#-" + (this.currentMediaSequence + urlNumber).ToString() + ":" + skipped.offset.ToString();
+                            string skippedSegmentIdentifier = "URL#-" + (this.currentMediaSequence + urlNumber - 1).ToString() + ":" + skipped.offset.ToString();
                             if (!recentlyProcessed.Contains(skippedSegmentIdentifier))
                             {
                                 recentlyProcessed.Enqueue(skippedSegmentIdentifier);
@@ -885,12 +892,12 @@ namespace TalneNia
                                 }
 
                                 DateTime startTime = DateTime.UtcNow;
-                                var response = await client.SendAsync(request);
+                                var response = client.SendAsync(request).GetAwaiter().GetResult();
                                 if (response.IsSuccessStatusCode)
                                 {
 
 
-                                var buff=await response.Content.ReadAsByteArrayAsync();
+                                var buff=response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
                                 {
                                         var timeTaken = DateTime.UtcNow - startTime;
                                         Logger.Verbose("downloading [" + segmentIdentifier + "] took " + timeTaken.TotalMilliseconds.ToString() + "ms");
@@ -902,8 +909,8 @@ namespace TalneNia
                                                         // The key is fetched again for every encrypted
                                                         // segment. A failed key response is not checked, and
                                                         // its body is used as the key.
-                                                        var aesKeyResponse = await client.GetAsync(segment.encryptionKeyURL);
-                                                        key = await aesKeyResponse.Content.ReadAsByteArrayAsync();
+                                                        var aesKeyResponse = client.GetAsync(segment.encryptionKeyURL).GetAwaiter().GetResult();
+                                                        key = aesKeyResponse.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
                 
                                                     iv = segment.encryptionIV;
                                                     // Decrypts with ISO10126 padding. Its removal reads
