@@ -17,6 +17,7 @@ namespace TalneNia.Metadata
 		public SchedulesDirectMetadataPlugin()
 		{
 			SchedulesDirectMetadataPlugin.hasSchedulesDirectChannels = false;
+			SchedulesDirectMetadataPlugin.doneCheck = false;
 		}
 
 		public string Name
@@ -113,8 +114,8 @@ namespace TalneNia.Metadata
 
 		public string GetMetadataForRecording(ScheduledRecording recording)
 		{
-			// The channel scan runs once per process. The flags are static, so every instance
-			// shares the result.
+			// The channel scan runs once, and again after a new instance is created. The flags are
+			// static, so every instance shares the result.
 			if (!doneCheck)
 			{
 				List<Channel> channelList = Channel.LoadAll();
@@ -235,6 +236,11 @@ namespace TalneNia.Metadata
 			}
 
 			HttpResponseMessage servicesResponse = await sharedHttpClient.SendAsync(httpRequestMessage1);
+			if (!servicesResponse.IsSuccessStatusCode)
+			{
+				Logger.Debug("SD metadata request returned " + (int)servicesResponse.StatusCode);
+				return new List<MetadataSearchResult>();
+			}
 
 			foreach (JObject artworkInfo in JArray.Parse(await servicesResponse.Content.ReadAsStringAsync()))
 			{
