@@ -59,7 +59,14 @@ namespace TalneNia
         }
         catch { }
         if (child != null)
-          child.Kill();
+        {
+          try
+          {
+            if (!child.HasExited)
+              child.Kill();
+          }
+          catch (InvalidOperationException) { }
+        }
       }
     }
 
