@@ -219,6 +219,17 @@ namespace TalneNia.Recorders
 
 		public void StopScan()
 		{
+			if( this.workerThread != null )
+			{
+				try
+				{
+					this.workerThread.Abort();
+				}
+				catch( Exception )
+				{
+				}
+				this.workerThread.Join();
+			}
 			scanComplete = true;
 		}
 
