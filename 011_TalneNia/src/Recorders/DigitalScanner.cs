@@ -474,6 +474,7 @@ namespace TalneNia.Recorders
                 if (result != 0)
                 {
                     recorder.StopStream(result);
+                    result = 0;
                 }
 
                 try
@@ -521,6 +522,11 @@ namespace TalneNia.Recorders
             }
             catch (Exception e)
             {
+                if (result != 0)
+                {
+                    try { recorder.StopStream(result); }
+                    catch (Exception stopError) { Logger.Error("Failed to stop stream: " + stopError.Message); }
+                }
                 SetStatus("Error: " + e.Message);
                 scanComplete = true;
             }
