@@ -175,6 +175,19 @@ namespace TalneNia
             else
             {
                 Logger.Debug("Received uncompressed text from SchedulesDirect");
+                var xmlResponse = "<xtvdResponse";
+                var xmlResponseEnd = "</xtvdResponse>";
+                string xml = Encoding.ASCII.GetString(response).Replace("xsi:", "");
+                xml = xml.Replace("xmlns='urn:TMSWebServices' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' schemaLocation='urn:TMSWebServices http://docs.tms.tribune.com/tech/xml/schemas/tmsxtvd.xsd'", "");
+                if (xml.Contains(xmlResponse))
+                {
+                    xml = xml.Substring(xml.IndexOf(xmlResponse));
+                }
+                if (xml.Contains(xmlResponseEnd))
+                {
+                    xml = xml.Substring(0, xml.IndexOf(xmlResponseEnd) + xmlResponseEnd.Length);
+                }
+                File.WriteAllText(SettingsHelper.GetInstance().GetDataDirectory() + "schedulesdirect.xml", xml);
             }
         }
 
@@ -344,7 +357,7 @@ namespace TalneNia
 
                             // Reset the input
                             responseStream.Seek(0, SeekOrigin.Begin);
-                            compressedStream = new GZipStream(responseStream, CompressionMode.Decompress);
+                            compressedStream = encoding == "deflate" ? (Stream)new InflaterInputStream(responseStream) : new GZipStream(responseStream, CompressionMode.Decompress);
 
                         }
                         source = compressedStream;
