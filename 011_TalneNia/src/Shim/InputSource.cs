@@ -48,8 +48,10 @@ namespace TalneNia.Shim
                 streamHandle = InputSource.nextHandle;
 
                 // A string target is wrapped in a new OutputSink, which creates the file and map
-                // immediately.
-                writers[streamHandle] = new OutputSink(target);
+                // immediately. The map is replaced, never changed, so Write can enumerate it.
+                Dictionary<int, ITSWriter> copy = new Dictionary<int, ITSWriter>(writers);
+                copy[streamHandle] = new OutputSink(target);
+                writers = copy;
     
                 InputSource.nextHandle++;
             }
@@ -65,7 +67,9 @@ namespace TalneNia.Shim
             {
                 streamHandle = InputSource.nextHandle;
 
-                writers[streamHandle] = sink;
+                Dictionary<int, ITSWriter> copy = new Dictionary<int, ITSWriter>(writers);
+                copy[streamHandle] = sink;
+                writers = copy;
 
                 InputSource.nextHandle++;
             }
@@ -94,14 +98,14 @@ namespace TalneNia.Shim
             if (shutdown) return;
             try
             {
-                // Write locks this instance, while StartStream and StopStream lock classLock. The
-                // writer map is therefore changed under a different lock than the one iteration
-                // uses.
+                // Write locks this instance, while StartStream and StopStream lock classLock. They
+                // replace the writer map rather than change it, so the map enumerated here stays
+                // whole.
                 lock (this)
                 {
-                    foreach (int handle in writers.Keys)
+                    foreach (ITSWriter writer in writers.Values)
                     {
-                        writers[handle].Write(data, offset, length);
+                        writer.Write(data, offset, length);
                     }
                 }
             }
@@ -119,7 +123,9 @@ namespace TalneNia.Shim
                 if (writers.ContainsKey(handle))
                 {
                     writers[handle].Close();
-                    writers.Remove(handle);
+                    Dictionary<int, ITSWriter> copy = new Dictionary<int, ITSWriter>(writers);
+                    copy.Remove(handle);
+                    writers = copy;
                 }
                 if (writers.Count == 0)
                 {
