@@ -77,6 +77,12 @@ namespace TalneNia.Shim
 						string v = h.Substring(h.IndexOf('=')+1);
 						if(k=="User-Agent")
 							req.UserAgent = v;
+						else if(k=="Referer")
+							req.Referer = v;
+						else if(k=="Accept")
+							req.Accept = v;
+						else if(WebHeaderCollection.IsRestricted(k))
+							Logger.Debug("skipping restricted header: " + k);
 						else
                         	req.Headers.Add(k, v);
                     }
@@ -146,11 +152,13 @@ namespace TalneNia.Shim
                             Logger.Debug("relative");
                         }
 
+                        resp.Close();
                         return ConnectToURL(url, depth);
                     }
                     else if (resp.StatusCode != HttpStatusCode.OK &&
                             resp.StatusCode != HttpStatusCode.PartialContent)
                     {
+                        resp.Close();
                         return null;
                     }
                     else
@@ -297,6 +305,7 @@ namespace TalneNia.Shim
                                 if (len > 0)
                                 {
                                     Write(buffer, 0, len);
+                                    errorCount = 0;
                                 }
                             } while (!shutdown && len > 0);
                         }
@@ -336,7 +345,7 @@ namespace TalneNia.Shim
 
                         // The first 8 failures retry almost at once, failures 9 to 15 wait 5
                         // seconds, and failures 16 to 30 wait 25 seconds. The 31st failure gives
-                        // up. The counter is never reset.
+                        // up. The counter is reset whenever data arrives.
                         errorCount++;
 
                         if (errorCount > 30)
