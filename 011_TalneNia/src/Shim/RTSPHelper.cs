@@ -207,6 +207,8 @@ namespace TalneNia.Shim
 							// cannot hang the caller.
 							if( !this.tcpClient.ConnectAsync( uri.Host, uri.Port ).Wait( 2500 ) )
 							{
+								this.tcpClient.Close();
+								this.tcpClient = null;
 								reason = "Failed to connect to device";
 								return( null );
 							}
@@ -264,6 +266,11 @@ namespace TalneNia.Shim
 					catch( Exception e )
 					{
 						Logger.Error( "Unexpected error starting RTSP: " + e.ToString() );
+						if( this.tcpClient != null && !this.tcpClient.Connected )
+						{
+							this.tcpClient.Close();
+							this.tcpClient = null;
+						}
 					}
 				}
 			}
@@ -339,12 +346,15 @@ namespace TalneNia.Shim
 				// TEARDOWN is sent before the sockets close, since it needs the TCP control
 				// connection.
 				String sendUri = contentBase + "/stream=" + this.streamID;
-				Send( "TEARDOWN " + sendUri );
-				StopTSDelivery();
+				lock( this )
+				{
+					Send( "TEARDOWN " + sendUri );
+				}
 			}
 			catch( Exception )
 			{
 			}
+			StopTSDelivery();
 			if( keepAliveThread != null )
 			{
 				// Waking the wait handle ends the keep-alive loop at once rather than after its 20
@@ -374,7 +384,10 @@ namespace TalneNia.Shim
 		{
 			try
 			{
-				Send( "PLAY " + url );
+				lock( this )
+				{
+					Send( "PLAY " + url );
+				}
 			}
 			catch( Exception e )
 			{
@@ -388,8 +401,11 @@ namespace TalneNia.Shim
 			{
 				// Keeps the URL up to and including the query mark and appends the pid, for
 				// example "...?addpids=18".
-				String sendUri = this.url.Substring( 0, this.url.IndexOf( "?" ) + 1 ) + "addpids=" + pid.ToString();
-				Send( "PLAY " + sendUri );
+				lock( this )
+				{
+					String sendUri = this.url.Substring( 0, this.url.IndexOf( "?" ) + 1 ) + "addpids=" + pid.ToString();
+					Send( "PLAY " + sendUri );
+				}
 			}
 			catch( Exception e )
 			{
@@ -401,8 +417,11 @@ namespace TalneNia.Shim
 		{
 			try
 			{
-				String sendUri = this.url.Substring( 0, this.url.IndexOf( "?" ) + 1 ) + "addpids=" + String.Join( ",", pids );
-				Send( "PLAY " + sendUri );
+				lock( this )
+				{
+					String sendUri = this.url.Substring( 0, this.url.IndexOf( "?" ) + 1 ) + "addpids=" + String.Join( ",", pids );
+					Send( "PLAY " + sendUri );
+				}
 			}
 			catch( Exception e )
 			{
@@ -416,14 +435,14 @@ namespace TalneNia.Shim
 		/// </summary>
 		public void StartTSDelivery( TSProcessor tsProcessor, UdpClient udpClient )
 		{
+			if( this.workerThread != null )
+			{
+				StopTSDelivery();
+			}
 			lock( this )
 			{
 				this.tsProcessor = tsProcessor;
 				this.udpClient = udpClient;
-				if( this.workerThread != null )
-				{
-					StopTSDelivery();
-				}
 				if( this.workerThread == null )
 				{
 					this.workerThread = new Thread( WorkerThread );
