@@ -133,6 +133,7 @@ namespace TalneNia.Streaming
                     // It uses an InputSourceHTTP that reads the live stream back from this server.
                     genericCapture = new GenericCapture();
                     genericCapture.BuildGraph("LIVE-264-" + uniqueExtra, 0, target, out reason);
+                    uniqueExtra++;
 
                     string sessionID = SecurityHelper.GetInstance().CreateTempSession();  //extra session, active for this machine
                     SecurityHelper.GetInstance().AllOtherIPs(sessionID);  //extra session to whitelist
