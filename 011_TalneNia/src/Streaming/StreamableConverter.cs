@@ -49,6 +49,7 @@ namespace TalneNia.Streaming
                     {
                         targetFormat = "m3u8";
                     }
+                    target = source.Replace(".ts", ".temp." + targetFormat);
                 }
 
                 string[] tokens = trancodeSetting.Split(new char[] { ' ', '-' }, StringSplitOptions.RemoveEmptyEntries);
@@ -79,6 +80,10 @@ namespace TalneNia.Streaming
                 string VIDEO_CODEC = "libx264";
                 string AUDIO_CODEC = "aac -strict experimental -ac 2 -ab 128k";
                 string DEINTERLACING = "-vf yadif=0:-1:0";
+                if (videoSize != "")
+                {
+                    DEINTERLACING += ",scale=" + videoSize;
+                }
                 string HARDWARE="";
                 string GENPTS = "";
 
