@@ -129,7 +129,10 @@ namespace TalneNia.Streaming
             string path = "LIVE&" + file;
             string sid;
             ChannelMapping mapping = null;
+            Native.Transcoder transcoder = null;
 
+            try
+            {
             lock (this)
             {
                 Logger.Debug("about to start stream...");
@@ -156,10 +159,7 @@ namespace TalneNia.Streaming
             Thread.Sleep(1000);
             RecordingServiceProxy.GetInstance().RenewStream(handle);
             nextRenewal = DateTime.Now.AddSeconds(RENEWAL_SECONDS);
-            Native.Transcoder transcoder = null;
 
-            try
-            {
                 // Used when a parameter is absent or fails to parse.
                 int bitrate = 2500;
                 string resolutionTemp;
@@ -251,8 +251,14 @@ namespace TalneNia.Streaming
                 failure = ex.Message;
                 waitHandle.Set();
             }
-            transcoder.Stop();
-            RecordingServiceProxy.GetInstance().StopStream(handle);
+            if (transcoder != null)
+            {
+                transcoder.Stop();
+            }
+            if (handle != 0)
+            {
+                RecordingServiceProxy.GetInstance().StopStream(handle);
+            }
         }
 
         /// <summary>
