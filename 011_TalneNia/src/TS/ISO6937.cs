@@ -28,11 +28,11 @@ namespace TalneNia.TS
         }
 
         /// <summary>
-        /// Bytes 0xC0 to 0xDF inclusive start a two-byte sequence when another byte follows.
+        /// Bytes 0xC0 to 0xCF inclusive start a two-byte sequence when another byte follows.
         /// </summary>
         public static bool IsCombining(byte c)
         {
-            return ((c >= 0xC0) && (c <= 0xDF));
+            return ((c >= 0xC0) && (c <= 0xCF));
         }
 
         /// <summary>
@@ -258,8 +258,7 @@ namespace TalneNia.TS
                 case 0xbd: return (char)0xbd;
                 case 0xbe: return (char)0xbe;
                 case 0xbf: return (char)0xbf;
-                // Cases from 0xD0 to 0xDF lie in the combining range, so they are only reached
-                // when such a byte is the last one in the input.
+                // Cases from 0xD0 to 0xDF are standalone symbols outside the combining range.
                 case 0xd0: return (char)0x2015;
                 case 0xd1: return (char)0xb9;
                 case 0xd2: return (char)0x2117;
