@@ -132,8 +132,8 @@ namespace TalneNia.TS {
                         return false;
                     }
 
-                    data_len -= payload_size;
-                    data_offset += payload_size;
+                    data_len -= payload_size + 1;
+                    data_offset += payload_size + 1;
 
                     if (NorveRix.Logger.VerboseEnabled()) {
                         NorveRix.Logger.Verbose("adaptationField");
