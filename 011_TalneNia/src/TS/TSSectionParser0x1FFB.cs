@@ -183,7 +183,7 @@ namespace TalneNia.TS
                         xml = "";
                         services = new List<Service>();
                         collectingData = true;
-                        reportedVersion = 0;
+                        reportedVersion = -1;
                     }
                 version = versionNum;
 
