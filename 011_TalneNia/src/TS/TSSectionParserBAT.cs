@@ -22,6 +22,7 @@ namespace TalneNia.TS
     {
         private bool capturing = false;
         private List<LCN> lcns = new List<LCN>();
+        private Dictionary<int, List<LCN>> bouquetLcns = new Dictionary<int, List<LCN>>();
         /// <summary>
         /// Keyed by "sid:tsid", and the first entry seen wins. Unlike lcns, this map is never
         /// cleared, so it keeps entries across versions and repeated cycles.
@@ -58,16 +59,20 @@ namespace TalneNia.TS
             var last_section_number = data[7];
             var version_number = (data[5] & 0x3E) >> 1;
             version = version_number;
+            var bouquet_id = (data[3] << 8) | data[4];
 
-            // A new cycle starts only at section 0. Sections arriving before any section 0 is seen
-            // are dropped.
+            // A new cycle of a bouquet starts only at its section 0. Sections arriving before that
+            // bouquet's section 0 is seen are dropped.
             if (section_number == 0)
             {
                 lcns = new List<LCN>();
+                bouquetLcns[bouquet_id] = lcns;
                 capturing = true;
             }
-            else if (!capturing)
+            else if (!capturing || !bouquetLcns.ContainsKey(bouquet_id))
                 return false;
+            else
+                lcns = bouquetLcns[bouquet_id];
 
             // The CRC is 4 bytes. The length is reduced here but not used after this point.
             length -= 4;
@@ -205,13 +210,13 @@ namespace TalneNia.TS
                 i += 6 + transportDescriptorsLength;
             }
 
-            // XML is written only at the last section and includes every LCN from this cycle.
+            // XML is written only at the last section and includes every LCN from each bouquet's latest cycle.
             // channelid is added only when it is nonzero, which means only OpenTV entries.
             if (section_number == last_section_number)
             {
                 var xml = "";
                 xml += "<bat>" + "\n";
-                foreach (var lcn in lcns)
+                foreach (var lcn in bouquetLcns.Values.SelectMany(l => l))
                     if (lcn.channel_id != 0)
                         xml += "  <lcn channelid=\"" + lcn.channel_id + "\" tsid=\"" + lcn.tsid + "\" onid=\"" + lcn.onid + "\" sid=\"" + lcn.sid + "\">" + lcn.number + "</lcn>" + "\n";
                     else
