@@ -710,9 +710,9 @@ namespace TalneNia.TS
               // lastListing is updated only when an event is kept.
               if (datails != null)
               {
-                // This indexer needs a short descriptor in the datails language. If only an
-                // extended descriptor set datails, the lookup throws KeyNotFoundException.
-                epgEvent.Title = title[datails];
+                // The datails title is used only when a short descriptor exists in that language;
+                // otherwise the title set during the descriptor loop is kept.
+                if (title.ContainsKey(datails)) epgEvent.Title = title[datails];
                 if (title.Count > 1 && datails != preferredLangDVBEPG && title.ContainsKey(preferredLangDVBEPG))
                 {
                   epgEvent.Title = title[preferredLangDVBEPG];
@@ -726,7 +726,7 @@ namespace TalneNia.TS
                 }
 
                 string langBestDescription = datails;
-                epgEvent.Description = description[datails];
+                epgEvent.Description = description.ContainsKey(datails) ? description[datails] : "";
                 // The preferred language replaces the default only when more than one language is
                 // present. If its text is empty, the first non-empty description in insertion
                 // order is used instead.
