@@ -177,7 +177,7 @@ namespace TalneNia
 						//http://static.tvmaze.com/uploads/images/original_untouched/18/46477.jpg
 
 						string imagesURL = ApiURL() + "shows/" + showID.ToString() + "/images";
-						string data = DoGETRequest(imagesURL, token);
+						string data = DoGETRequest(imagesURL, null);
 						var images = Newtonsoft.Json.Linq.JArray.Parse(data);
 						foreach (Newtonsoft.Json.Linq.JObject obj in images)
 						{
@@ -233,7 +233,7 @@ namespace TalneNia
 						//http://static.tvmaze.com/uploads/images/original_untouched/52/131779.jpg
 
 						string each = ApiURL() + "shows/" + showID.ToString() + "/seasons";
-						string data21 = DoGETRequest(each, token);
+						string data21 = DoGETRequest(each, null);
 						var seasons = Newtonsoft.Json.Linq.JArray.Parse(data21);
 						foreach (Newtonsoft.Json.Linq.JObject season in seasons)
 						{
@@ -385,7 +385,10 @@ namespace TalneNia
 									try
 									{
 										int thetvdb = (int)externals["thetvdb"];
-										thetvdbLookup[id] = thetvdb;
+										lock(thetvdbLookup)
+										{
+											thetvdbLookup[id] = thetvdb;
+										}
 									}
 									catch (Exception)
 									{
@@ -539,7 +542,7 @@ namespace TalneNia
 			{
 				Logger.Debug("Downloading (themoviedb): " + sourceURL);
 				var result = DownloadFileAsync(sourceURL, filename).Result;
-				return true;
+				return result;
 			}
 			catch (Exception ex)
 			{
@@ -836,10 +839,6 @@ namespace TalneNia
 		public List<MetadataSearchResult> Search(EPGEvent epgEvent)
 		{
 			RefreshToken();
-			if (token == null)
-			{
-				return new List<MetadataSearchResult>();
-			}
 
 			List<MetadataSearchResult> results = new List<MetadataSearchResult>();
 			name = epgEvent.Title;
@@ -912,7 +911,7 @@ namespace TalneNia
 
 				string searchURL = ApiURL() + "search/shows?q=" + Uri.EscapeDataString(showName);
 				Logger.Verbose(searchURL);
-				string data = DoGETRequest(searchURL, token);
+				string data = DoGETRequest(searchURL, null);
 				var shows = Newtonsoft.Json.Linq.JArray.Parse(data);
 				if (shows != null)
 				{
@@ -933,7 +932,7 @@ namespace TalneNia
 							try
 							{
 								string imagesURL = ApiURL() + "shows/" + id.ToString() + "/images";
-								string data2 = DoGETRequest(imagesURL, token);
+								string data2 = DoGETRequest(imagesURL, null);
 								var images = Newtonsoft.Json.Linq.JArray.Parse(data2);
 								foreach (Newtonsoft.Json.Linq.JObject obj in images)
 								{
