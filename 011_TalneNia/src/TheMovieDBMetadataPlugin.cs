@@ -271,6 +271,7 @@ namespace TalneNia
             if (entity.landscapeURL == null)
               entity.landscapeURL = entity.fanartURL;
           }
+          return true;
         }
       }
       catch (Exception ex)
@@ -379,7 +380,7 @@ namespace TalneNia
       CheckConfiguration();
       try
       {
-        string fileName = (string)result.args["name"];
+        string fileName = string.Join("_", ((string)result.args["name"] ?? "").Split(Path.GetInvalidFileNameChars()));
         WebClient client = new WebClient();
         string url = ApiURL() + "movie/" + result.args["id"]?.ToString() + "?api_key=" + apiKey;
         JObject obj = JObject.Parse(client.DownloadString(url));
