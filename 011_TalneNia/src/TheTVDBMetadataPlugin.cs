@@ -165,7 +165,7 @@ namespace TalneNia
         if (response!=null && response!="")
         {
           var json = JObject.Parse(response);
-          token=(string)json["data"]["token"];
+          token=(string)json.SelectToken("data.token");
           tokenAllocationTime=DateTime.Now;
         }
       }
@@ -687,7 +687,7 @@ namespace TalneNia
       try
       {
         bool result=DownloadFileAsync(sourceURL, filename).Result;
-        return (true);
+        return (result);
       }
       catch (Exception ex)
       {
@@ -1039,7 +1039,7 @@ namespace TalneNia
           download.Add(Task.Factory.StartNew(() => {
             try
             {
-              string posterFilename=ShowsFile(NorveRix.SettingsHelper.GetInstance().GetUserDataDirectory(), name+ ".jpg");
+              string posterFilename=ShowsFile(NorveRix.SettingsHelper.GetInstance().GetUserDataDirectory(), title+ ".jpg");
               Task<bool> downloaded=DownloadFileAsync(entity.posterURL, posterFilename);
               if(downloaded.Result)
               {
@@ -1058,7 +1058,7 @@ namespace TalneNia
           download.Add(Task.Factory.StartNew(() => {
             try
             {
-              string bannerFilename=ShowsFile(NorveRix.SettingsHelper.GetInstance().GetUserDataDirectory(), name+ ".banner.jpg");
+              string bannerFilename=ShowsFile(NorveRix.SettingsHelper.GetInstance().GetUserDataDirectory(), title+ ".banner.jpg");
               Task<bool> downloaded=DownloadFileAsync(entity.bannerURL, bannerFilename);
               if(downloaded.Result)
               {
@@ -1077,7 +1077,7 @@ namespace TalneNia
           download.Add(Task.Factory.StartNew(() => {
             try
             {
-              string fanartFilename=ShowsFile(NorveRix.SettingsHelper.GetInstance().GetUserDataDirectory(), name+ ".fanart.jpg");
+              string fanartFilename=ShowsFile(NorveRix.SettingsHelper.GetInstance().GetUserDataDirectory(), title+ ".fanart.jpg");
               Task<bool> downloaded=DownloadFileAsync(entity.fanartURL, fanartFilename);
               if(downloaded.Result)
               {
@@ -1096,9 +1096,9 @@ namespace TalneNia
           Task.WaitAll(download.ToArray(), 10000);
         }
 
-        string metadataFilename=ShowsFile(NorveRix.SettingsHelper.GetInstance().GetUserDataDirectory(), name+"-catalog.xml");
+        string metadataFilename=ShowsFile(NorveRix.SettingsHelper.GetInstance().GetUserDataDirectory(), title+"-catalog.xml");
         MetadataManager.GetInstance().WriteCatalog(metadataFilename, entity, new List<string>());
-        EventBus.GetInstance().Notify("RELOAD_METADATA", name);
+        EventBus.GetInstance().Notify("RELOAD_METADATA", title);
       }
       catch (Exception)
       {
