@@ -230,9 +230,9 @@ namespace TalneNia.Utility
                                 FrameRate = 60.0;
                                 if (jObject["FrameRate"] != null)
                                 {
-                                    // Parsing uses the current culture, so a culture with a
-                                    // decimal comma can misread "29.970".
-                                    FrameRate = double.Parse((string)jObject["FrameRate"]);
+                                    // Parsing uses the invariant culture, so "29.970" reads
+                                    // the same under any current culture.
+                                    FrameRate = double.Parse((string)jObject["FrameRate"], CultureInfo.InvariantCulture);
                                 }
                                 // A missing Width or Height throws and jumps to the outer catch,
                                 // so the remaining tracks are not read.
@@ -287,7 +287,12 @@ namespace TalneNia.Utility
                                         }
                                         if (jObject["ID"] != null)
                                         {
-                                            mediaInfoAudioStream.Id = int.Parse((string)jObject["ID"]);
+                                            string audioId = (string)jObject["ID"];
+                                            if (audioId.Contains("-"))
+                                            {
+                                                audioId = audioId.Substring(0, audioId.IndexOf("-"));
+                                            }
+                                            mediaInfoAudioStream.Id = int.Parse(audioId);
                                         }
                                         AudioStreams.Add(mediaInfoAudioStream);
                                     }
