@@ -19,6 +19,10 @@ namespace TalneNia.Utility
             // local addresses and "fe" also covers link-local.
             if (clientIP.Contains(":") == true)
             {
+                if (clientIP.ToLower().StartsWith("::ffff:") == true && localPattern.Match(clientIP.Substring(7)).Success == true)
+                {
+                    return true;
+                }
                 if (clientIP.ToLower().StartsWith("fe") == true || clientIP.ToLower().StartsWith("fd") == true || clientIP.ToLower().StartsWith("fc") == true)
                 {
                     return true;
