@@ -224,6 +224,7 @@ namespace TalneNia.Utility
                 // The last entry in the map list is used as the oldest segment; Read moves to the
                 // entry before it when a segment runs out.
                 currentFilename = fileList[fileList.Count - 1];
+                fileOffset = long.Parse(nodes[nodes.Count - 1].SelectSingleNode("offset").InnerText);
                 Logger.Debug("Opening " + currentFilename);
                 reader = File.Open(currentFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
