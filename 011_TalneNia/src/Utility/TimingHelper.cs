@@ -2,6 +2,7 @@ namespace TalneNia.Utility
 {
   using System;
   using System.Collections.Generic;
+  using System.Globalization;
   using System.IO;
   using System.Linq;
   using NorveRix;
@@ -87,9 +88,9 @@ namespace TalneNia.Utility
             Double time = 0d;
             // prefer best_effort_timestamp_time, fall back to pts_time
             if (frame["best_effort_timestamp_time"] != null)
-              time = double.Parse((string)frame["best_effort_timestamp_time"]);
+              time = double.Parse((string)frame["best_effort_timestamp_time"], CultureInfo.InvariantCulture);
             else
-              time = double.Parse((string)frame["pts_time"]);
+              time = double.Parse((string)frame["pts_time"], CultureInfo.InvariantCulture);
             UInt64 offset = (UInt64)frame["pkt_pos"];
             // lets normalize it at 0.0 seconds...
             if (seekOffsets.Count == 0)
@@ -131,12 +132,12 @@ namespace TalneNia.Utility
                   && (parts[3].StartsWith("side") || parts[3] == "timecode")
                   ))
               {
-                pts_time = Double.Parse(parts[1]);
+                pts_time = Double.Parse(parts[1], CultureInfo.InvariantCulture);
                 pkt_pos = UInt64.Parse(parts[2]);
               }
               else if (parts.Length == 2) // something new, without date...
               {
-                pts_time = Double.Parse(parts[0]);
+                pts_time = Double.Parse(parts[0], CultureInfo.InvariantCulture);
                 pkt_pos = UInt64.Parse(parts[1]);
               }
 
