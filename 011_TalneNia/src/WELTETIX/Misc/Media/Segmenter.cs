@@ -168,9 +168,10 @@ namespace WELTETIX.Misc.Media
                 if (fileInfo.Length == 0)
                     return;
 
-                // The playlist's byte size is compared to the last segment's end below; a mismatch
+                // The recording's byte size is compared to the last segment's end below; a mismatch
                 // marks that segment open.
-                long duration = fileInfo.Length;
+                FileInfo streamInfo = new FileInfo(m_transportStreamFile);
+                long duration = streamInfo.Exists ? streamInfo.Length : 0;
 
                 using (TextReader reader = new StreamReader(m3uPath))
                 {
@@ -197,7 +198,10 @@ namespace WELTETIX.Misc.Media
                             {
                                 Segment lastSeg = segments[segments.Count - 1];
                                 if ((duration) != (lastSeg.Offset + lastSeg.Length))
+                                {
                                     lastSeg.Fixed = false;
+                                    segments[segments.Count - 1] = lastSeg;
+                                }
                             }
                         }
 
@@ -289,16 +293,16 @@ namespace WELTETIX.Misc.Media
             try
             {
                 Segment currentSegment = Segment.Empty;
-                // Waits until a seed segment is added by Addfile; it is removed and rebuilt as the
-                // first fixed segment.
+                // Waits until a segment is loaded or added by Addfile; the last one is removed and
+                // extended, then re-added once it is cut.
                 while (ThreadRun && currentSegment.IsEmpty)
                 {
                     lock (m_Segments)
                     {
                         if (m_Segments.Count > 0)
                         {
-                            currentSegment = m_Segments[0];
-                            m_Segments.RemoveAt(0);
+                            currentSegment = m_Segments[m_Segments.Count - 1];
+                            m_Segments.RemoveAt(m_Segments.Count - 1);
                             break;
                         }
                     }
