@@ -154,9 +154,9 @@ namespace WELTETIX.Misc.Media
 
         /// <summary>
         /// Returns the segment for the next #EXTINF entry. The line that follows it is taken as the
-        /// file. Only the o= and s= parameters are read, and any that are missing or fail to parse
-        /// stay 0. On return, row is the line after the file line, or null, and Segment.Empty is
-        /// returned at end of input.
+        /// file, cut at its first '?' or ampersand. Only the o= and s= parameters are read, and any
+        /// that are missing or fail to parse stay 0. On return, row is the line after the file line,
+        /// or null, and Segment.Empty is returned at end of input.
         /// </summary>
         public Segment ReadSegment(ref string row)
         {
@@ -177,7 +177,7 @@ namespace WELTETIX.Misc.Media
 
                         if (paramIndex >= 0 )
                         {
-                            rc.Remove(paramIndex);
+                            rc = rc.Remove(paramIndex);
                             file = file.Substring(paramIndex + 1);
                         }
 
@@ -185,6 +185,10 @@ namespace WELTETIX.Misc.Media
                         long nLength = 0;
 
                         string[] parameters = file.Split('&');
+                        // Segment.Uri writes "file&o=..&s=..", so without a '?' the file is the
+                        // part before the first '&'.
+                        if (paramIndex < 0)
+                            rc = parameters[0];
                         foreach (string parameter in parameters)
                         {
                             if (!Param2Value(parameter, TvUriParam.Offset, ref nOffset))
@@ -199,7 +203,6 @@ namespace WELTETIX.Misc.Media
                 }
 
                 // not a comment, not a start row? go to next
-                row = m_TextReader.ReadLine();
                 row = m_TextReader.ReadLine();
             };
 
