@@ -153,6 +153,7 @@ namespace Cassini
 				Logger.Debug("Not all bytes read");
 
 				// the rolling log has probably rolled over, so we need to reopen new file/s
+				FileStream oldFile = null;
 				try
 				{
 					if (sharedMemoryHelper != null)
@@ -162,9 +163,11 @@ namespace Cassini
 						xmlDoc.XmlResolver = null;
 						xmlDoc.LoadXml(filesXml);
 						List<string> newFileList = new List<string>();
-						// The old stream is closed before the list is walked, so the first listed
+						XmlNode firstFileNode = xmlDoc.SelectSingleNode("/Files/File");
+						if (firstFileNode != null && previousFileList.Count > 0 && firstFileNode.InnerText == previousFileList[0]) return bytesRead;
+						// The old stream is set aside before the list is walked, so the first listed
 						// file becomes the new current file.
-						if (file != null) file.Close();
+						oldFile = file;
 						file = null;
 						XmlNodeList filenames = xmlDoc.SelectNodes("/Files/File");
 						foreach (XmlNode filenameNode in filenames)
@@ -183,6 +186,12 @@ namespace Cassini
 								bytesRead += newBytesRead;
 							}
 						}
+						if (file == null)
+						{
+							file = oldFile;
+							return bytesRead;
+						}
+						if (oldFile != null) oldFile.Close();
 
 						// free up memory we are no longer using
 						foreach (string oldFilename in previousFileList)
@@ -208,6 +217,8 @@ namespace Cassini
 				catch (Exception)
 				{
 					// just ignore it
+					if (file == null) file = oldFile;
+					else if (oldFile != null) oldFile.Close();
 				}
 			}
 
