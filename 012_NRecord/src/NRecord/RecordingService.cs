@@ -30,6 +30,7 @@ namespace NRecord
 		Cassini.Server webserver;
 
 		System.Threading.Thread serviceLocatedThread;
+		UdpClient locatorClient;
 
 		private System.ComponentModel.IContainer components;
 
@@ -149,6 +150,7 @@ namespace NRecord
 
 			   // Setup our listener
 			   UdpClient client = new UdpClient( 16891 );
+			   locatorClient = client;
 			   // Receive overwrites anyIP with the sender's endpoint, so each reply goes back to
 			   // the client that broadcast.
 			   IPEndPoint anyIP = new IPEndPoint( IPAddress.Any, 16891 );
@@ -159,8 +161,19 @@ namespace NRecord
 				  {
 						Logger.Debug("Waiting for broadcast");
 						// Blocks until a datagram arrives; the shutdown flag is only checked
-						// between datagrams, which is why OnShutdown also aborts the thread.
-						byte []buf = client.Receive(ref anyIP);
+						// between datagrams, which is why OnShutdown also aborts the thread and
+						// closes the socket. A reset reported for an earlier reply is
+						// logged and the listener carries on.
+						byte []buf;
+						try
+						{
+							buf = client.Receive(ref anyIP);
+						}
+						catch (SocketException se) when (se.SocketErrorCode == SocketError.ConnectionReset)
+						{
+							Logger.Error("Service locator receive failed: " + se.Message);
+							continue;
+						}
 
 					          // In client mode requests are still received but never answered.
 					          if ( !SettingsHelper.GetInstance().GetSetting("/Settings/Recording/ClientMode", false) )
@@ -199,7 +212,7 @@ namespace NRecord
 			   }
 			   catch (Exception ex)
 			   {
-				  Console.WriteLine(ex.ToString());
+				  Logger.Error("Service locator listener stopped: " + ex.ToString());
 			   }
 			   finally
 			   {
@@ -262,8 +275,8 @@ namespace NRecord
 		}
 
 		/// <summary>
-		/// Abort is needed because the listener may be blocked in Receive; Join waits for its
-		/// finally block to close the socket.
+		/// Closing the socket is needed because the listener may be blocked in Receive; Join waits
+		/// for its finally block to close the socket.
 		/// </summary>
 		protected override void OnShutdown()
 		{
@@ -271,6 +284,8 @@ namespace NRecord
 			{
 				shutdown = true;
 				serviceLocatedThread.Abort();
+				UdpClient locator = locatorClient;
+				if (locator != null) locator.Close();
 				serviceLocatedThread.Join();
 			}
 
