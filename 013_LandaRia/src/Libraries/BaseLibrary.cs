@@ -147,6 +147,10 @@ namespace LandaRia.Libraries
                             {
                                 string dir = (string)properties["@directory"];
 
+                                // If directory ends with VIDEO_TS, vaguely assume this is a DVD
+                                if (dir.ToLower().EndsWith("video_ts"))
+                                    dir = dir.Substring(0, dir.Length - "video_ts".Length);
+
                                 if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()))
                                     dir += Path.DirectorySeparatorChar;
 
@@ -615,7 +619,7 @@ namespace LandaRia.Libraries
 
 							// If directory ends with VIDEO_TS, vaguely assume this is a DVD
                             if (dir.ToLower().EndsWith("video_ts"))
-                                dir = dir.Substring(0, dir.IndexOf("video_ts"));
+                                dir = dir.Substring(0, dir.Length - "video_ts".Length);
 
 							if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()))
 								dir += Path.DirectorySeparatorChar;
