@@ -197,8 +197,8 @@ namespace LandaRia.Libraries
                 {
                     pictureElement = new UiElement("picture-preview", new RectangleF(0, 0, 100, 100), new Bitmap((int)SkinHelper.GetScreenSize().Width, (int)SkinHelper.GetScreenSize().Height));
 
-                    // The second element exists only if animation was on when the first picture
-                    // was opened. Every later use of it is guarded by animationEnabled.
+                    // The second element exists only if animation is on; a settings reload that
+                    // enables animation creates it. Every later use of it is guarded by animationEnabled.
                     if (animationEnabled)
                     {
                         nextPictureElement = new UiElement("picture-preview", new RectangleF(0, 0, 100, 100), new Bitmap((int)SkinHelper.GetScreenSize().Width, (int)SkinHelper.GetScreenSize().Height));
@@ -297,6 +297,7 @@ namespace LandaRia.Libraries
 
                 if (e.KeyCode == Keys.Up)
                 {                    
+                    if (currentImage == null) return true;
                     // The rotation changes the in-memory image, so it stays until another picture
                     // is loaded. It is redrawn, and cross-faded when animation is on.
                     currentImage.RotateFlip(RotateFlipType.Rotate90FlipNone);
@@ -315,6 +316,7 @@ namespace LandaRia.Libraries
                 }
                 if (e.KeyCode == Keys.Down)
                 {                    
+                    if (currentImage == null) return true;
                     currentImage.RotateFlip(RotateFlipType.Rotate270FlipNone);
                     UiElement element = pictureElement;
                     if (animationEnabled)
@@ -388,6 +390,11 @@ namespace LandaRia.Libraries
             if (eventName == "RELOAD_SETTINGS")
             {                
                 animationEnabled = SettingsHelper.GetInstance().GetSetting("/Settings/General/EnableAnimation", true);
+                if (animationEnabled && pictureElement != null && nextPictureElement == null)
+                {
+                    nextPictureElement = new UiElement("picture-preview", new RectangleF(0, 0, 100, 100), new Bitmap((int)SkinHelper.GetScreenSize().Width, (int)SkinHelper.GetScreenSize().Height));
+                    animationStartTime = DateTime.MinValue;
+                }
             }
         }
 
