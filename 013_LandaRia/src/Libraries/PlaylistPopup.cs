@@ -59,7 +59,7 @@ namespace LandaRia.Libraries
 
             Hashtable extras = new Hashtable();
             // Need to show an initial UI - setup a playing file to start with ...
-            if (playList != null && position < playList.Count)
+            if (playList != null && position >= 0 && position < playList.Count)
             {
                 currentMediaFile = playList[position];
                 // Any failure while reading tags leaves only the fields set so far. The popup is
@@ -87,7 +87,9 @@ namespace LandaRia.Libraries
                         foreach (IPicture pict in tagLibFile.Tag.Pictures)
                         {
                             System.IO.MemoryStream ms = new System.IO.MemoryStream(pict.Data.Data);
-                            Image previewImage = new Bitmap(ms);
+                            Bitmap decoded = new Bitmap(ms);
+                            Image previewImage = new Bitmap(decoded);
+                            decoded.Dispose();
                             ms.Dispose();
                             extras["@previewImage"] = previewImage;
                             extras["@hasPreviewImage"] = true;
@@ -152,7 +154,7 @@ namespace LandaRia.Libraries
             List<string> playList = MusicPlaybackManager.GetInstance().GetPlayList(out position);
             // An empty playlist, or a position past its end, shows "Nothing..." and forces a
             // redraw.
-            if (playList != null && position < playList.Count)
+            if (playList != null && position >= 0 && position < playList.Count)
             {
                 if (playList[position] != currentMediaFile)
                 {
@@ -182,7 +184,9 @@ namespace LandaRia.Libraries
                             foreach (IPicture pict in tagLibFile.Tag.Pictures)
                             {
                                 System.IO.MemoryStream ms = new System.IO.MemoryStream(pict.Data.Data);
-                                Image previewImage = new Bitmap(ms);
+                                Bitmap decoded = new Bitmap(ms);
+                                Image previewImage = new Bitmap(decoded);
+                                decoded.Dispose();
                                 ms.Dispose();
                                 extras["@previewImage"] = previewImage;
                                 extras["@hasPreviewImage"] = true;
@@ -283,11 +287,14 @@ namespace LandaRia.Libraries
                 int index = uiList.GetSelectionIndex();
                 // The list row is removed first, then playback is told to drop the same index, so
                 // both stay aligned by position. This branch leaves "handled" false.
+                if (index >= 0 && index < objects.Count)
+                {
                 objects.RemoveAt(index);
 
                 uiList.SetListObjects(objects, index);
 
                 MusicPlaybackManager.GetInstance().RemovePlaylistIndex(index);
+                }
 
             }
             else
