@@ -235,10 +235,11 @@ namespace LandaRia.Menu
     {
       bool consumed = false;
       
-      // Hit test runs across every item, including ones not currently drawn, stopping at the first
-      // match.
+      // Hit test runs across the items currently drawn, stopping at the first match.
       foreach (string menuItem in menuItemsOrdered)
       {
+        if (!IsDrawn(menuItemsOrdered.IndexOf(menuItem)))
+          continue;
         UiControl control = menuItemControls[menuItem];
         if (control.OnClick(location))
         {
@@ -267,6 +268,14 @@ namespace LandaRia.Menu
         }
       }
       return consumed;
+    }
+
+    private bool IsDrawn(int itemIndex)
+    {
+      int count = menuItemsOrdered.Count;
+      int reach = (animationEnabled && animating) ? 3 : 2;
+      int offset = ((itemIndex - selectedMenuItem) % count + count) % count;
+      return offset <= reach || offset >= count - reach;
     }
 
     public bool OnDblClick(PointF location)
