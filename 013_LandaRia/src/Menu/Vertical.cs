@@ -43,6 +43,7 @@ namespace LandaRia.Menu
         private int visibleItems = 6;
         private int visibleStartIndex = 0;
         private int selectedMenuItem = 0;
+        private int firstDrawnItem = 0;
         /// <summary>
         /// Key handling writes only this field; GetRenderList copies it into selectedMenuItem, so a
         /// selection change takes effect on the next draw.
@@ -208,6 +209,7 @@ namespace LandaRia.Menu
                         firstItem = this.menuItemsOrdered.Count - 1;
                     }
                 }
+                this.firstDrawnItem = firstItem;
                 int item = firstItem;
                 for (int onItem = 0; onItem < this.visibleItems; onItem++)
                 {
@@ -228,6 +230,7 @@ namespace LandaRia.Menu
             {
                 this.selectedMenuItem = this.nextSelectedMenuItem;
                 int firstItem = this.visibleStartIndex;
+                this.firstDrawnItem = firstItem;
                 int item = firstItem;
                 for (int onItem = 0; onItem < this.visibleItems; onItem++)
                 {
@@ -263,8 +266,15 @@ namespace LandaRia.Menu
         public bool OnClick(PointF location)
         {
             bool processEvent = false;
-            foreach (string name in this.menuItemsOrdered)
+            int item = this.firstDrawnItem;
+            for (int onItem = 0; onItem < this.visibleItems && this.menuItemsOrdered.Count > 0; onItem++)
             {
+                string name = this.menuItemsOrdered[item];
+                item++;
+                if (item >= this.menuItemsOrdered.Count)
+                {
+                    item = 0;
+                }
                 UiControl normalControl = this.menuItemNormalControls[name];
                 if (normalControl.OnClick(location))
                 {
