@@ -296,7 +296,7 @@ namespace LandaRia.Playback {
             List<string> streamList = new List<string>();
 
             XmlDocument xmlDocument = new XmlDocument();
-            string currentMetadata = playbackNative.GetCurrentMetadata();
+            string currentMetadata = playbackNative != null ? playbackNative.GetCurrentMetadata() : null;
             if(currentMetadata != null)
             {
                 string prototypeStream;
@@ -756,8 +756,8 @@ namespace LandaRia.Playback {
         }
 
         /// <summary>
-        /// A pid of 0 means pick one automatically: any DVB subtitle PID first, then the last page
-        /// in the preferred language. Only if nothing is found is the secondary language tried.
+        /// A pid of 0 means pick one automatically: the last page in the preferred language. Only
+        /// if nothing is found is the secondary language tried.
         /// Returns false when no subtitle stream exists.
         /// </summary>
         public bool EnableDVBSubtitles(int pid)
@@ -788,10 +788,8 @@ namespace LandaRia.Playback {
                             {
                                 if (subNode.Name == "page")
                                 {
-                                    // Once a pid is set, the pid == 0 test is false. So the last
-                                    // stream with a preferred-language page wins, or else the
-                                    // first subtitle stream seen.
-                                    if (pid == 0 || subNode.Attributes["lang"].InnerText == preferredLanguage)
+                                    // The last stream with a preferred-language page wins.
+                                    if (subNode.Attributes["lang"].InnerText == preferredLanguage)
                                     {
                                         pid = subtitlingPID;
                                         Logger.Debug("Selecting DVB Subtitle PID: " + pid.ToString());
@@ -800,8 +798,8 @@ namespace LandaRia.Playback {
                             }
                         }
                     }
-                    // This second pass only runs when the first found no subtitle stream at all.
-                    // The first pass already takes any stream, so this pass finds nothing new.
+                    // This second pass only runs when no preferred-language page was found; it
+                    // takes the last secondary-language stream, or else the first stream seen.
                     if (pid == 0)
                     {
                         foreach (XmlNode node in nodeList)
