@@ -61,7 +61,7 @@ namespace LandaRia.Players
                     foreach (XmlNode tvNode in devNode.SelectNodes("LiveTV"))
                     {
                         // compare value of handle against handle parameter
-                        if (existingHandle != 0 && tvNode.Attributes["handle"].InnerText != existingHandle.ToString("X"))
+                        if (existingHandle == 0 || tvNode.Attributes["handle"].InnerText != existingHandle.ToString("X"))
                         {
                             fragment += Environment.NewLine + tvNode.InnerXml;
                         }
@@ -86,7 +86,7 @@ namespace LandaRia.Players
                     if (captureSourceOID == ourCardOID)
                     {
                         XmlNodeList tmpList = XN.SelectNodes("Recording");
-                        if (tmpList.Count <= 0)
+                        if (tmpList.Count <= 0 && XN.SelectSingleNode("LiveTV") == null)
                         {
                             continue;
                         }
@@ -122,7 +122,7 @@ namespace LandaRia.Players
 
                         if (captureSourceOID == ourCardOID)
                         {
-                            if ((XN.SelectNodes("Recording").Count > 0) || (XN.SelectNodes("LiveTV").Count > 1))
+                            if ((XN.SelectNodes("Recording").Count > 0) || (XN.SelectNodes("LiveTV").Count > 0))
                             {
                                 string availableChannelList = ScheduleHelperFactory.GetScheduleHelper().GetMultiAvailable(captureSourceOID);
                                 if (availableChannelList != null)
