@@ -23,9 +23,13 @@ namespace LandaRia.Players
         public bool PlayDVD(String path, out String reason)
         {
             reason = "";
-            // The reason text comes back from the proxy, but this method returns true whatever the
-            // proxy reports.
+            // The reason text comes back from the proxy; no proxy (MVP mode) or a non-empty reason
+            // means the proxy failed to start and this method returns false.
             playbackProxy = PlaybackProxyFactory.StartDVDPlaybackProxy(window, path, out reason);
+            if (playbackProxy == null || !String.IsNullOrEmpty(reason))
+            {
+                return false;
+            }
             dvdPath = path;
             EventBus.GetInstance().Notify("PLAYING_DVD", path);
             return true;
