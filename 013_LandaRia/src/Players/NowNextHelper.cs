@@ -32,9 +32,11 @@ namespace LandaRia.Players
                 NorveRix.DatabaseHelper helper = NorveRix.DatabaseHelper.GetInstance();
                 System.Data.Common.DbConnection conn = helper.GetConnection();
 
+                System.Data.Common.DbCommand comm = null;
+                System.Data.Common.DbDataReader reader = null;
                 try
                 {
-                    System.Data.Common.DbCommand comm = helper.CreateCommand( conn,
+                    comm = helper.CreateCommand( conn,
                         "select * from EPG_EVENT where channel_oid=" + channel.OID + " and start_time<? and end_time>?" );
                     comm.Parameters.Add( helper.GetDatabaseParameter( "@start_time", System.Data.DbType.DateTime ) );
                     comm.Parameters.Add( helper.GetDatabaseParameter( "@end_time", System.Data.DbType.DateTime ) );
@@ -48,7 +50,7 @@ namespace LandaRia.Players
                     comm.Parameters[1].Value = new System.DateTime( atTime.Year, atTime.Month, atTime.Day,
                         atTime.Hour, atTime.Minute, atTime.Second );
                     comm.Parameters[1].DbType = System.Data.DbType.DateTime;
-                    System.Data.Common.DbDataReader reader = comm.ExecuteReader();
+                    reader = comm.ExecuteReader();
                     // Only the first matching row is taken; if overlapping guide entries exist,
                     // which one wins depends on the database's row order.
                     if (reader.Read())
@@ -97,6 +99,13 @@ namespace LandaRia.Players
                 catch (System.Exception ex)
                 {
                     NorveRix.Logger.Error( "Unexpected error loading now/next: " + ex.ToString() );
+                }
+                finally
+                {
+                    if (reader != null)
+                        reader.Close();
+                    if (comm != null)
+                        comm.Dispose();
                 }
                 // Runs after the catch block, so the connection is returned even when the query
                 // fails, but not if FreeConnection itself or the logger throws.
