@@ -110,7 +110,8 @@ namespace LandaRia.Players
                     if (next != null && sr.EventOID == next.OID)
                     {
                         recordingNext = sr;
-                        break;
+                        if (recordingNow != null)
+                            break;
                     }
                 }
             }
