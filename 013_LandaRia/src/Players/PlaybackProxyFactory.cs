@@ -267,7 +267,7 @@ namespace LandaRia.Players
                 // repeated empty lists hide it only once.
                 if (renderList.Count == 0)
                 {
-                    playbackNative.HideOSD();
+                    HideOSD();
                 }
                 else
                 {
@@ -656,11 +656,9 @@ namespace LandaRia.Players
                             {
                                 if (page.Name == "page")
                                 {
-                                    // Because pid is 0 on entry, the first page of any subtitling
-                                    // stream matches, so pid becomes nonzero and no further search
-                                    // follows. After that, later pages in the preferred language
-                                    // override it, and the last match wins.
-                                    if (pid == 0 || page.Attributes["lang"].InnerText == preferedLanguage)
+                                    // Only pages in the preferred language match, and the last
+                                    // match wins.
+                                    if (page.Attributes["lang"].InnerText == preferedLanguage)
                                     {
                                         pid = defaultPid;
                                         Logger.Debug("Selecting DVB Subtitle PID: " + pid);
