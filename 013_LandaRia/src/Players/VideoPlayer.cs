@@ -91,6 +91,11 @@ namespace LandaRia.Players
 
       playbackProxy = PlaybackProxyFactory.StartVideoPlaybackProxy(window, filename, out reason);
 
+      if (playbackProxy == null)
+      {
+        return false;
+      }
+
       // The stored path is the one actually played, possibly the "-decrypt.ts" variant. The
       // database lookup, cover art, EDL file and saved position all use this path.
       this.filename = filename;
