@@ -223,6 +223,7 @@ namespace LandaRia.ScreenSavers
 
                     photoGraphics.DrawImage(photo, new Rectangle(padX, padY, widthToUse, heightToUse));
                     photoGraphics.Dispose();
+                    photo.Dispose();
 
                     photoUiElement.forceRefresh = true;
                     // Without animation the new photo shows at once. With animation it fades in,
