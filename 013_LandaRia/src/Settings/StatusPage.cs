@@ -66,10 +66,11 @@ namespace LandaRia.Settings
         // While the server cannot be reached, polling slows to every 8 seconds; result stays
         // empty.
         timer1.Interval = 8000;
+        return;
       }
-      // The tree is rebuilt only when the status text changes, so nodes do not flicker on every
-      // 300 ms tick.
-      if (result != lastStatus)
+      // The tree is rebuilt only when a status text arrives (the remote helper gives null when
+      // the server cannot be reached) and has changed, so nodes do not flicker on every 300 ms tick.
+      if (result != null && result != lastStatus)
       {
         treeViewStatus.Nodes.Clear();
         TreeNode deviceNode = treeViewStatus.Nodes.Add("Devices");
