@@ -117,6 +117,7 @@ namespace LandaRia.Subtitles
                             if (!currentPageCompositionSegment.clutTable.ContainsKey((int)regionSegment.clut_id))
                             {
                                 Logger.Error("clut_id is not in table");
+                                continue;
                             }
                             CLUT clut = (CLUT)currentPageCompositionSegment.clutTable[(int)regionSegment.clut_id];
                             byte[] backgroundbitmap = regionSegment.pixelBuffer;
@@ -197,7 +198,7 @@ namespace LandaRia.Subtitles
 
                 int m2 = m;
                 int xpos = regionObject.object_horizontal_position;
-                int xmax = region.region_width - regionObject.object_horizontal_position;
+                int xmax = region.region_width;
 
                 // 7.2.5
                 while (b.HasMoreData() && !endofstream)
@@ -410,7 +411,7 @@ namespace LandaRia.Subtitles
                         int a9 = b.GetByte();
                         if (a9 != 0)
                         {
-                            int pixelCode = (int)b.GetByte();
+                            int pixelCode = a9;
 
                             if (xpos++ < xmax)
                             {
@@ -419,7 +420,6 @@ namespace LandaRia.Subtitles
                         }
                         else
                         {
-                            b.GetByte(); // skip a byte
                             a9 = b.GetByte();
                             if ((a9 & 0x80) == 0)
                             {
@@ -436,13 +436,12 @@ namespace LandaRia.Subtitles
                                 }
                                 else
                                 {
-                                    b.GetByte(); // skip a byte
                                     endofstream = true;
                                 }
                             }
                             else
                             {
-                                short run_length_1_127 = (short)(b.GetByte() & 0x7F);
+                                short run_length_1_127 = (short)(a9 & 0x7F);
                                 int pixelCode = (int)b.GetByte();
                                 for (int ydelta = 0; ydelta < run_length_1_127; ydelta++)
                                 {
@@ -457,14 +456,20 @@ namespace LandaRia.Subtitles
                     else if (data_type_value == 0x20)
                     {
                         // map table, ignored
+                        for (int i = 0; i < 2; i++) b.GetByte();
+                        if (b.HasMoreData()) data_type_value = (int)b.GetByte();
                     }
                     else if (data_type_value == 0x21)
                     {
                         // map table, ignored
+                        for (int i = 0; i < 4; i++) b.GetByte();
+                        if (b.HasMoreData()) data_type_value = (int)b.GetByte();
                     }
                     else if (data_type_value == 0x22)
                     {
                         // map table, ignored
+                        for (int i = 0; i < 16; i++) b.GetByte();
+                        if (b.HasMoreData()) data_type_value = (int)b.GetByte();
                     }
                     else if (data_type_value == 0xf0)
                     {
@@ -722,7 +727,7 @@ namespace LandaRia.Subtitles
                                             int YValue = (((int)data[k] & 0xFC) >> 2);
                                             int crValue = (((int)data[k] & 0x03) << 2) | ((int)(data[k + 1] & 0xc0) >> 6);
                                             int cbValue = (((int)data[k + 1] & 0x3C) >> 2);
-                                            int TValue = (int)(255 - data[k++]);
+                                            int TValue = (int)(255 - ((data[k + 1] & 0x03) << 6));
                                             k += 2;
 
                                             byte B = (byte)((float)YValue + (1.402 * (crValue - 128)));
