@@ -839,7 +839,7 @@ namespace LandaRia.TV
                                 PluginHelperFactory.GetPluginHelper().PlayLiveTV(channels[selectedChannelIndex]);
                             }
                         }
-                        else
+                        else if (channels.Count > 0)
                         {
                             PluginHelperFactory.GetPluginHelper().PlayLiveTV(channels[selectedChannelIndex]);
                         }
@@ -1260,7 +1260,7 @@ namespace LandaRia.TV
        public void Notify(string eventName, object eventArg)
        {
            // The channel list and listing cache are rebuilt, but the selection and visible indexes
-           // are kept. Those indexes may then point past a shorter channel list.
+           // are kept. Indexes that point past a shorter channel list are reset to the first channel.
            if (eventName == "RELOAD_SETTINGS" || eventName == "PLAYBACK_STOPPED")
            {
                visibleMinutes = SettingsHelper.GetInstance().GetSetting("/Settings/General/VisibleGuideMinutes", 180);
@@ -1287,6 +1287,14 @@ namespace LandaRia.TV
                }
                
                listingCache = new ListingCache();
+               if ((selectedChannelIndex >= channels.Count) || (visibleChannelIndex >= channels.Count))
+               {
+                   selectedChannelIndex = 0;
+                   visibleChannelIndex = 0;
+                   selectedRowIndex = 0;
+                   selectedShowIndex = SELECT_UNDEFINED;
+                   selectedChannelListings = (channels.Count > 0) ? listingCache.GetListings(channels[0]) : null;
+               }
                UpdateGuide();
            }
            else if (eventName == "RELOAD_RECORDINGS")
