@@ -314,9 +314,13 @@ namespace LandaRia.Utility
 
       		// Lock the texture for writing
       		DataRectangle textureData = texture.LockRectangle(0, new Rectangle(0, 0, originalBitmapSize.Width, originalBitmapSize.Height), LockFlags.None);
-	  		// The copy is size×4 bytes as one block, assuming texture pitch equals width×4.
-	  		int count = originalBitmapSize.Width * originalBitmapSize.Height*4;
-      		textureData.Data.WriteRange(new IntPtr(srcPtr.ToPointer()), count);
+	  		// The copy runs row by row, width×4 bytes each, honouring texture pitch and bitmap stride.
+	  		int count = originalBitmapSize.Width*4;
+	  		for (int y = 0; y < originalBitmapSize.Height; y++)
+	  		{
+	  		  textureData.Data.Position = (long)y * textureData.Pitch;
+	  		  textureData.Data.WriteRange(new IntPtr((byte*)srcPtr.ToPointer() + (long)y * SourceData.Stride), count);
+	  		}
       		texture.UnlockRectangle(0);
 
       		// Unlock the Bitmap...
