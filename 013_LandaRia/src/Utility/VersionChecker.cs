@@ -46,7 +46,7 @@ namespace LandaRia.Utility
           // test always passes.
           if (s.GetSetting("/Settings/Version/LastChecked", "0") != "0")
           {
-            last = new DateTime((long)s.GetSetting("/Settings/Version/LastChecked", 0));
+            last = new DateTime(long.Parse(s.GetSetting("/Settings/Version/LastChecked", "0")));
           }
           int daysbetweenchecks = s.GetSetting("/Settings/Version/DaysBetweenChecks", 0);
           // With the default of 0 days, every run checks. Example: last check Monday 10:00 and 2
