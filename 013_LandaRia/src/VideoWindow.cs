@@ -35,12 +35,13 @@ namespace LandaRia
             }
             else
             {                
-                // The screensaver system command is logged here and its result set to zero before
-                // it is passed to base.WndProc.
+                // The screensaver system command is logged here, its result set to zero, and it is
+                // not passed to base.WndProc.
                 if (m.Msg == WM_SYSCOMMAND && m.WParam.ToInt32() == SC_SCREENSAVE)
                 {
                     Logger.Debug("Stopping windows screen saver from starting...");
                     m.Result = System.IntPtr.Zero;
+                    return;
                 }
                 else if(m.Msg == WM_APPCOMMAND)
                 {
