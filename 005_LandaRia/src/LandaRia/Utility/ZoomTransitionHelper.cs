@@ -39,11 +39,11 @@ namespace LandaRia.Utility
             {
                 // Screensaver transitions start 5 s in the past, so each phase ends on its first
                 // frame.
-                if (zoomOutRenderList != null && zoomOutRenderList[0].name.ToLower().StartsWith("screensaver"))
+                if (zoomOutRenderList != null && zoomOutRenderList.Count > 0 && zoomOutRenderList[0].name.ToLower().StartsWith("screensaver"))
                 {
                     animationStartTime = DateTime.Now.AddSeconds(-5);
                 }
-                else if (zoomInRenderList != null && zoomInRenderList[0].name.ToLower().StartsWith("screensaver"))
+                else if (zoomInRenderList != null && zoomInRenderList.Count > 0 && zoomInRenderList[0].name.ToLower().StartsWith("screensaver"))
                 {
                     animationStartTime = DateTime.Now.AddSeconds(-5);
                 }
