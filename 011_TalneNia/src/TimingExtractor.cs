@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using NorveRix;
 
@@ -48,7 +49,7 @@ namespace TalneNia
                     string[] parts = e.Data.Split(',');
                     double time;
                     ulong offset;
-                    if (parts.Length >= 3 && parts[0] == "frame" && double.TryParse(parts[1], out time) && ulong.TryParse(parts[2], out offset))
+                    if (parts.Length >= 3 && parts[0] == "frame" && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out time) && ulong.TryParse(parts[2], out offset))
                     {
                         timing.WriteLine("frame," + parts[1] + "," + parts[2]);
                     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Newtonsoft.Json.Linq;
 
@@ -130,7 +131,7 @@ namespace NorveRix.Utility
 
               if (split.Length == 3)
               {
-                double pts_time = double.Parse(split[1]);
+                double pts_time = double.Parse(split[1], CultureInfo.InvariantCulture);
                 ulong pts = ulong.Parse(split[2]);
 
                 if (seekOffsets.Count == 0 && pts_time > 5.0)
@@ -142,7 +143,7 @@ namespace NorveRix.Utility
               }
               else if (split.Length == 2)
               {
-                double pts_time = double.Parse(split[0]);
+                double pts_time = double.Parse(split[0], CultureInfo.InvariantCulture);
                 ulong pts = ulong.Parse(split[1]);
 
                 if (seekOffsets.Count == 0 && pts_time > 5.0)
