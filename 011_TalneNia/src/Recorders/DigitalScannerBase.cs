@@ -307,13 +307,13 @@ namespace TalneNia.Recorders
                 ChannelMapping mapping = channel.GetChannelMapping(captureSourceOID);
 
                 // The key is "SID:ONID:TSID". Example: SID 1, ONID 2, TSID 3 gives "1:2:3". QAM
-                // and ATSC key by the tuning string instead, so scanned services must be hashed
-                // the same way to match.
+                // and ATSC key by the tuning string instead, without line breaks and without the
+                // provider element the scan adds after building its key, so the two match.
                 string hash = mapping.SID.ToString() + ":" + mapping.ONID.ToString() + ":" + mapping.TSID.ToString();
 
                 if (deviceStandard == "QAM" || deviceStandard == "ATSC")
                 {
-                    hash = mapping.tuning;
+                    hash = System.Text.RegularExpressions.Regex.Replace(mapping.tuning.Replace("\r\n", ""), "  <provider>.*?</provider>", "");
                 }
 
                 // A later channel with the same key replaces an earlier one, so the last channel
