@@ -21,7 +21,26 @@ namespace Tests
             settings.Reload();
 
             Assert.Equal(7000, settings.GetSetting("/Settings/General/SlideshowDelay", 5000));
-            Assert.Contains("<SlideshowDelay>7000</SlideshowDelay>", File.ReadAllText(settings.GetUserDataDirectory() + "config.xml"));
+            string config = settings.GetUserDataDirectory() + "config.xml";
+            Assert.Contains("<SlideshowDelay>7000</SlideshowDelay>", File.ReadAllText(config));
+
+            // A corrupt config.xml is moved aside and the defaults load, a second time too.
+            string saved = File.ReadAllText(config);
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    File.WriteAllText(config, "<Settings>");
+                    settings.Reload();
+                }
+                Assert.Equal(5000, settings.GetSetting("/Settings/General/SlideshowDelay", 0));
+                Assert.True(File.Exists(settings.GetUserDataDirectory() + "config-broken.xml"));
+            }
+            finally
+            {
+                File.WriteAllText(config, saved);
+                settings.Reload();
+            }
         }
 
         [Fact]

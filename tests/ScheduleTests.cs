@@ -106,8 +106,20 @@ namespace Tests
             Assert.Equal(-1, Schedule(out output, "-channel", "1798", "-start", "now", "-minutes", "30"));
             Assert.Contains("Unable to find channel 1798.", output);
 
-            Assert.Equal(-1, Schedule(out output, "-channel", "1799", "-stop", "2030-1-2 10:00"));
-            Assert.Contains("Start time was not specified", output);
+            // West of UTC too: the unset start is not shifted into a time.
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(-1, Schedule(out output, "-channel", "1799", "-stop", "2030-1-2 10:00"));
+                Assert.Contains("Start time was not specified", output);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
 
             Assert.Equal(-1, Schedule(out output, "-channel", "1799", "-start", "2030-1-2 10:00", "-name", "No End"));
             Assert.Contains("Either stop time or duration must be specified.", output);

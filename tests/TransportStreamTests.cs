@@ -124,6 +124,13 @@ namespace Tests
             doc.LoadXml(sdt.GetXML());
             Assert.Equal(new string('N', 200), doc.SelectSingleNode("services/service[@id='1']/service_name").InnerText);
             Assert.Equal("Second", doc.SelectSingleNode("services/service[@id='2']/service_name").InnerText);
+
+            // An adaptation field (length 1, no flags) before the pointer field is skipped whole.
+            byte[] adapted = new byte[] { 0x47, 0x40, 0x11, 0x30, 1, 0x00 }
+                .Concat(Packets(0x11, 0, Sdt(0, 0, Service(3, Encoding.ASCII.GetBytes("Third"))))[0].Skip(4).Take(182)).ToArray();
+            TSSectionParserSDT withField = new TSSectionParserSDT(0x11);
+            withField.AddData(adapted, 0, 188);
+            Assert.Contains("<service_name>Third</service_name>", withField.GetXML());
         }
 
         [Fact]
@@ -245,6 +252,16 @@ namespace Tests
             Assert.Equal("Local news", listing.Description);
             Assert.Equal(new System.DateTime(2024, 3, 10, 20, 0, 0), listing.StartTime);
             Assert.Equal(1800, (listing.EndTime - listing.StartTime).TotalSeconds);
+
+            // The terrestrial VCT, version 0, names source 3's channel 7.1 "WXYZ" (service 5).
+            byte[] channel = { 0, (byte)'W', 0, (byte)'X', 0, (byte)'Y', 0, (byte)'Z', 0, 0, 0, 0, 0, 0,
+                0xF0, 0x1C, 0x01, 0x04, 0, 0, 0, 0, 0x12, 0x34, 0x00, 0x05, 0x0D, 0x02, 0x00, 0x03, 0xFC, 0x00 };
+            byte[] vct = Section(0xC8, 0x1234, 0, 0, new byte[] { 0, 1 }.Concat(channel).Concat(new byte[] { 0xFC, 0x00 }).ToArray());
+            vct[5] = 0xC1; // version 0 (the CRC is not checked)
+            TSSectionParser0x1FFB psip = new TSSectionParser0x1FFB(0x1FFB);
+            psip.AddData(Packets(0x1FFB, 0, vct)[0], 0, 188);
+            Assert.Contains("<service id=\"5\" tsid=\"4660\">", psip.GetXML());
+            Assert.Contains("<channel_number>7.1</channel_number>", psip.GetXML());
         }
 
         /// <summary>
