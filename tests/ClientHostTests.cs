@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
 using System.Xml;
 using LandaRia.Libraries;
 using LandaRia.Players;
@@ -106,6 +108,29 @@ namespace Tests
         }
 
         [Fact]
+        public void DeletingTheVideosOfAFolderFromItsDetailsKeepsItsOtherFiles()
+        {
+            string folder = TestEnvironment.UserData + "videos-" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
+            string show = folder + "Clip" + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(show);
+            AddLibraryFolder("VideoLibrary", folder, "-f lavfi -i testsrc=size=160x120:rate=25 -t 1 \"" + show + "Clip.mp4\"");
+            // One video named as its folder; a description makes the folder open its details.
+            File.Copy(show + "Clip.mp4", show + "Clip.S01E01.mp4");
+            foreach (string name in new[] { "Clip", "Clip.S01E01" })
+                File.WriteAllText(show + name + ".xml", "<Title><Description>About</Description></Title>");
+            File.WriteAllText(show + "notes.txt", "keep");
+            UIController ui = StartClient();
+            Open(ui, 6);
+            Press(ui, Keys.Enter);
+            Assert.NotEqual("Videos", ui.GetActiveScreen());
+            // The button strip's Delete, OK; the strip stays on Delete for the second video.
+            Press(ui, Keys.Left, Keys.Left, Keys.Right, Keys.Enter, Keys.Enter, Keys.Enter, Keys.Enter);
+            Assert.Equal("Videos", ui.GetActiveScreen());
+            Assert.False(File.Exists(show + "Clip.mp4"));
+            Assert.True(File.Exists(show + "notes.txt"));
+        }
+
+        [Fact]
         public void AQuickRecordFromTheGuideDetailsIsPending()
         {
             // Numbered below the other tests' channels, so the guide starts on it.
@@ -201,21 +226,40 @@ namespace Tests
             Assert.Equal(new[] { folder + "One.mp3", folder + "Two.mp3" }, ui.GetPlayListFiles(out int index));
             Assert.Equal(0, index);
             MusicPlaybackManager.GetInstance().Stop();
+            // One song alone goes to the page as a playlist with the song's tags, in valid JSON.
+            SettingsHelper.GetInstance().SetOverride("/Settings/General/AutoQueueAudioTracks", "false");
+            try
+            {
+                string json = WebClientHelper.GetInstance(new Dictionary<string, string> { { "sid", sessions[ui] } }).GetActivity(new Dictionary<string, string> { { "key", ((int)Keys.Enter).ToString() }, { "format", "json" } });
+                JsonElement activity = JsonDocument.Parse(json).RootElement;
+                Assert.EndsWith("One.mp3", activity.GetProperty("playlist")[0].GetProperty("url").GetString());
+                Assert.Equal("One", activity.GetProperty("title").GetString());
+            }
+            finally
+            {
+                SettingsHelper.GetInstance().RemoveOverride("/Settings/General/AutoQueueAudioTracks");
+            }
         }
 
         [Fact]
         public void PicturesStartASlideshow()
         {
             string folder = TestEnvironment.UserData + "pictures-" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
+            // A subfolder, listed before the pictures.
+            Directory.CreateDirectory(folder + "Sub");
             AddLibraryFolder("PictureLibrary", folder, "-f lavfi -i testsrc=size=320x240 -frames:v 1 \"" + folder + "A.jpg\"", "-f lavfi -i testsrc=size=320x240 -frames:v 1 \"" + folder + "B.jpg\"");
 
             UIController ui = StartClient();
             Open(ui, 8);
             Assert.Equal("Pictures", ui.GetActiveScreen());
-            Press(ui, Keys.Enter);
+            // The last picture, then the one before it.
+            Press(ui, Keys.Next, Keys.Enter, Keys.Left);
             List<UiElement> frame = ui.GetRenderList();
             Assert.Contains(frame, e => e != null && e.name == "picture-preview" && e.image != null);
             Assert.Contains(frame, e => e != null && e.name == "SlideshowPosition");
+            // Left again meets the subfolder: the picture view closes (no endless loop).
+            Assert.True(Task.Run(() => Press(ui, Keys.Left)).Wait(TimeSpan.FromSeconds(20)));
+            Assert.DoesNotContain(ui.GetRenderList(), e => e != null && e.name == "SlideshowPosition");
         }
 
         [Fact]

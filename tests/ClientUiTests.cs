@@ -21,6 +21,8 @@ namespace Tests
             // The default skin ships in the build output.
             Assert.True(File.Exists(settings.GetSkinDirectory() + "Global.xml"));
             Assert.True(new SkinHelper("Popups\\MessageBox.xml").ElementIsDefined("MessageBox"));
+            // A font defined nowhere gives a plain paint, not an endless fall-back to Global.
+            Assert.NotNull(new SkinHelper("Popups\\MessageBox.xml").GetNamedFontColor("NoSuchFont"));
 
             WithSkin(new[]
             {
