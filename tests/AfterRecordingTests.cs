@@ -283,6 +283,12 @@ namespace Tests
             Assert.Single(RecurringRecording.LoadAll(), r => r.Name == "Backup Rule" && r.MatchRules.Contains("<Title>Backup Show</Title>"));
             // A second import finds the recording already there.
             Assert.Equal("No recordings imported.", ExportImport.ImportRecordings(recordings));
+            // Without <name> the name is the file's, less its extension; a file with none imports too.
+            File.WriteAllText(dir + "Show.ts", "");
+            File.WriteAllText(dir + "NoExt", "");
+            string rest = "</filename><channel>C</channel><startTime>2026-01-01T20:00:00Z</startTime><endTime>2026-01-01T21:00:00Z</endTime></recording>";
+            Assert.Equal("2 recordings imported.", ExportImport.ImportRecordings("<recordings><recording><filename>" + dir + "Show.ts" + rest + "<recording><filename>" + dir + "NoExt" + rest + "</recordings>"));
+            Assert.Equal("Show", ScheduledRecording.LoadCompleted().Single(r => r.Filename == dir + "Show.ts").Name);
         }
 
         static string Request(int port, string request)

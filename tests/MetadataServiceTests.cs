@@ -76,6 +76,10 @@ namespace Tests
             new ExtraMetadataHelper().PopulateExtraMetadata(new List<EPGEvent> { listing });
             Assert.Equal("Low Tide", listing.Subtitle);
             Assert.Equal(new DateTime(2019, 3, 11), listing.OriginalAirDate);
+
+            // A result found by one instance is saved under its show's name by another.
+            new TheTVDBMetadataPlugin().Download(new TheTVDBMetadataPlugin().Search("Night Ferry")[0]);
+            Assert.True(File.Exists(shows + "Night Ferry-catalog.xml"));
         }
 
         [Fact]
@@ -99,7 +103,7 @@ namespace Tests
             EPGEvent film = new EPGEvent { Title = "The Quiet Field", StartTime = DateTime.UtcNow, EndTime = DateTime.UtcNow.AddMinutes(100) };
             MetadataEntity entity = new MetadataEntity(null, film.Title, film);
 
-            plugin.LookupMetadata(entity);
+            Assert.True(plugin.LookupMetadata(entity));
 
             Assert.Equal("A farmer listens for the rain.", entity.description);
             string poster = Path.Combine(TestEnvironment.UserData, "field.jpg");

@@ -222,6 +222,29 @@ namespace Tests
         }
 
         [Fact]
+        public void AnExtrasSourceCountsItsConnectionsNotItsRecordingsAgainstItsLimit()
+        {
+            ExtrasRecorder recorder = new ExtrasRecorder() { MaxConnections = 2 };
+            ChannelMapping a = new ChannelMapping(0, 1, "<tuning><locator><command>sleep</command><args>2</args></locator></tuning>", 0);
+            ChannelMapping b = new ChannelMapping(0, 2, "<tuning><locator><command>sleep</command><args>3</args></locator></tuning>", 0);
+            Channel channelB = new Channel();
+            channelB.SetChannelMapping(0, b);
+            string reason;
+            try
+            {
+                // Two recordings of one channel share a connection, so a second channel still gets one.
+                Assert.NotEqual(0, recorder.StartStream(a, dir + "a1.ts", out reason));
+                Assert.NotEqual(0, recorder.StartStream(a, dir + "a2.ts", out reason));
+                Assert.True(recorder.IsLiveTVPossibleNow(channelB, 0));
+                Assert.True(recorder.StartStream(b, dir + "b.ts", out reason) != 0, reason);
+            }
+            finally
+            {
+                recorder.StopAllStreams();
+            }
+        }
+
+        [Fact]
         public void ALiveStreamGrowsItsTimeshiftFileWhileRenewedAndStops()
         {
             string[] files = WritePlaylist("Live");
