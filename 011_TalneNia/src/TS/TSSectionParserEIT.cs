@@ -413,7 +413,7 @@ namespace TalneNia.TS
               int descriptors_loop_length = ((data[offset] & 0x0F) << 8) | data[offset + 1];
               offset += 2;
 
-              string datails = null;
+              string detailsLanguage = null;
               Dictionary<string, string> title = new Dictionary<string, string>();
               Dictionary<string, string> description = new Dictionary<string, string>();
               Dictionary<string, string> description_ext = new Dictionary<string, string>();
@@ -525,11 +525,11 @@ namespace TalneNia.TS
 
                   if(useDescription && text_length > 0 && items_end + 1 + text_length <= descriptor_end)
                   {
-                    // datails holds the language of the first short or extended descriptor seen.
+                    // detailsLanguage holds the language of the first short or extended descriptor seen.
                     // Its title and description are used as the defaults after the loop.
-                    if(datails == null)
+                    if(detailsLanguage == null)
                     {
-                      datails = language;
+                      detailsLanguage = language;
                     }
 
                     if(!description_ext.ContainsKey(language))
@@ -549,9 +549,9 @@ namespace TalneNia.TS
                   language += (char)data[offset];
                   language += (char)data[offset+1];
                   language += (char)data[offset+2];
-                  if(datails == null)
+                  if(detailsLanguage == null)
                   {
-                    datails = language;
+                    detailsLanguage = language;
                   }
 
                   bool uniqueIdRequired = false;
@@ -706,27 +706,27 @@ namespace TalneNia.TS
 
               offset = descriptors_loop_end;
 
-              // An event with no short or extended descriptor has no datails and is dropped.
+              // An event with no short or extended descriptor has no detailsLanguage and is dropped.
               // lastListing is updated only when an event is kept.
-              if (datails != null)
+              if (detailsLanguage != null)
               {
-                // The datails title is used only when a short descriptor exists in that language;
+                // The detailsLanguage title is used only when a short descriptor exists in that language;
                 // otherwise the title set during the descriptor loop is kept.
-                if (title.ContainsKey(datails)) epgEvent.Title = title[datails];
-                if (title.Count > 1 && datails != preferredLangDVBEPG && title.ContainsKey(preferredLangDVBEPG))
+                if (title.ContainsKey(detailsLanguage)) epgEvent.Title = title[detailsLanguage];
+                if (title.Count > 1 && detailsLanguage != preferredLangDVBEPG && title.ContainsKey(preferredLangDVBEPG))
                 {
                   epgEvent.Title = title[preferredLangDVBEPG];
                 }
 
                 string subtitle = null;
-                if (datails == "deu" && !string.IsNullOrEmpty(epgEvent.Description))
+                if (detailsLanguage == "deu" && !string.IsNullOrEmpty(epgEvent.Description))
                 {
                   // the extended info is stored in the German short decription feild
                   subtitle = epgEvent.Description;
                 }
 
-                string langBestDescription = datails;
-                epgEvent.Description = description.ContainsKey(datails) ? description[datails] : "";
+                string langBestDescription = detailsLanguage;
+                epgEvent.Description = description.ContainsKey(detailsLanguage) ? description[detailsLanguage] : "";
                 // The preferred language replaces the default only when more than one language is
                 // present. If its text is empty, the first non-empty description in insertion
                 // order is used instead.
