@@ -24,7 +24,7 @@ namespace TalneNia
 		int dropTime = 1000;
 		Queue<int> iniLNBs = new Queue<int>();
 
-		DigitalRecorder digitalRecoder;
+		DigitalRecorder digitalRecorder;
 		IniReader iniReader;
 		int transponderCount;
 		int transponderIndex;
@@ -41,9 +41,9 @@ namespace TalneNia
 		int streamHandle;
 		StreamWriter lastScanWriter;
 
-		public DigitalScanningController(DigitalRecorder digitalRecoder)
+		public DigitalScanningController(DigitalRecorder digitalRecorder)
 		{
-			this.digitalRecoder = digitalRecoder;
+			this.digitalRecorder = digitalRecorder;
 		}
 
 		/// <summary>
@@ -62,16 +62,16 @@ namespace TalneNia
 
 			iniFiles.Clear();
 			iniLNBs.Clear();
-			if (digitalRecoder.DeviceStandard == "DVB-S")
+			if (digitalRecorder.DeviceStandard == "DVB-S")
 			{
 				// For DVB-S, one ini file is queued for each configured LNB slot up to the DiSEqC
 				// count. The slot index is queued alongside it, so iniFiles and iniLNBs must
 				// always be dequeued together.
-				for (int i = 0; i < digitalRecoder.DiSEqC; i++)
+				for (int i = 0; i < digitalRecorder.DiSEqC; i++)
 				{
-					if (digitalRecoder.LNBs[i].iniFile != "")
+					if (digitalRecorder.LNBs[i].iniFile != "")
 					{
-						iniFiles.Enqueue(digitalRecoder.LNBs[i].iniFile);
+						iniFiles.Enqueue(digitalRecorder.LNBs[i].iniFile);
 						iniLNBs.Enqueue(i);
 					}
 				}
@@ -80,25 +80,25 @@ namespace TalneNia
 			{
 				// When no ini file is set, a default list is chosen for DVB-T, ATSC and QAM, and
 				// it is written back to the recorder. Any other standard keeps the empty path.
-				if (digitalRecoder.IniFile == "")
+				if (digitalRecorder.IniFile == "")
 				{
-					if(digitalRecoder.DeviceStandard == "DVB-T")
+					if(digitalRecorder.DeviceStandard == "DVB-T")
 					{
-						digitalRecoder.IniFile = SettingsHelper.GetInstance().GetDataDirectory()
+						digitalRecorder.IniFile = SettingsHelper.GetInstance().GetDataDirectory()
 							+ "tuning\\DVB-T\\All Countries - All Regions.ini";
 					}
-					else if(digitalRecoder.DeviceStandard == "ATSC")
+					else if(digitalRecorder.DeviceStandard == "ATSC")
 					{
-						digitalRecoder.IniFile = SettingsHelper.GetInstance().GetDataDirectory()
+						digitalRecorder.IniFile = SettingsHelper.GetInstance().GetDataDirectory()
 							+ "tuning\\ATSC\\ATSC.ini";
 					}
-					else if(digitalRecoder.DeviceStandard == "QAM")
+					else if(digitalRecorder.DeviceStandard == "QAM")
 					{
-						digitalRecoder.IniFile = SettingsHelper.GetInstance().GetDataDirectory()
+						digitalRecorder.IniFile = SettingsHelper.GetInstance().GetDataDirectory()
 							+ "tuning\\QAM\\qam.ini";
 					}
 				}
-				iniFiles.Enqueue(digitalRecoder.IniFile);
+				iniFiles.Enqueue(digitalRecorder.IniFile);
 				iniLNBs.Enqueue(0);
 			}
 
@@ -119,11 +119,11 @@ namespace TalneNia
 					// must be set before this call. The call also updates the status text.
 					string tuningString = GetTuningString(0, 0, 0, 0, 0, 0, false);
 
-					ChannelMapping channelMapping = new ChannelMapping(digitalRecoder.CaptureSourceOID, 0, tuningString, 1);
+					ChannelMapping channelMapping = new ChannelMapping(digitalRecorder.CaptureSourceOID, 0, tuningString, 1);
 
 					if (channelMapping != null)
 					{
-						streamHandle = digitalRecoder.StartStream(channelMapping, "c:\\nowhere\\scan.ts", out reason);
+						streamHandle = digitalRecorder.StartStream(channelMapping, "c:\\nowhere\\scan.ts", out reason);
 
 						if (streamHandle == 0)
 							return false;
@@ -139,9 +139,9 @@ namespace TalneNia
 
 		public void StopScan()
 		{
-			if (digitalRecoder != null)
+			if (digitalRecorder != null)
 			{
-				digitalRecoder.StopAllStreams();
+				digitalRecorder.StopAllStreams();
 			}
 
 			scanComplete = true;
@@ -181,11 +181,11 @@ namespace TalneNia
 
 				string metadata = null;
 
-				metadata = digitalRecoder.GetStreamMetadata();
+				metadata = digitalRecorder.GetStreamMetadata();
 
-				if (digitalRecoder.DeviceStandard == "QAM")
+				if (digitalRecorder.DeviceStandard == "QAM")
 				{
-					metadata = digitalRecoder.GetStreamMetadataFromPMT();
+					metadata = digitalRecorder.GetStreamMetadataFromPMT();
 				}
 					
 				// A transponder is processed once usable metadata (more than 5 characters) arrives
@@ -196,7 +196,7 @@ namespace TalneNia
 					try
 					{
 						XmlDocument doc = new XmlDocument();
-						string status = digitalRecoder.GetStatus();
+						string status = digitalRecorder.GetStatus();
 						doc.LoadXml(status);
 						XmlNodeList nl = doc.SelectNodes("Device");
 
@@ -216,7 +216,7 @@ namespace TalneNia
 					{
 						if (metadata == null || metadata == "")
 						{
-							metadata = digitalRecoder.GetStreamMetadataFromPMT();
+							metadata = digitalRecorder.GetStreamMetadataFromPMT();
 						}
 					}
 			
@@ -306,7 +306,7 @@ namespace TalneNia
 										// channel.
 										string key = sid + ":" + onid + ":" + tsid;
 
-										if (digitalRecoder.DeviceStandard == "QAM" || digitalRecoder.DeviceStandard == "ATSC")
+										if (digitalRecorder.DeviceStandard == "QAM" || digitalRecorder.DeviceStandard == "ATSC")
 										{
 											key = tuningString;
 
@@ -337,7 +337,7 @@ namespace TalneNia
 										// written to the last-scan log.
 										if (!channelHash.ContainsKey(key))
 										{
-											ChannelMapping cm = new ChannelMapping(digitalRecoder.CaptureSourceOID,
+											ChannelMapping cm = new ChannelMapping(digitalRecorder.CaptureSourceOID,
 												0, tuningString, serviceType);
 
 											Channel channel = new Channel();
@@ -352,7 +352,7 @@ namespace TalneNia
 												channel.Number = major;
 
 											channel.Minor = minor;
-											channel.SetChannelMapping(digitalRecoder.CaptureSourceOID, cm);
+											channel.SetChannelMapping(digitalRecorder.CaptureSourceOID, cm);
 
 											string tx = sid + ":" + tsid + ":" + onid;
 
@@ -364,7 +364,7 @@ namespace TalneNia
 											string epgXml = "";
 											epgXml += "<epg>\r\n";
 											epgXml += "  <source>DVB/ATSC EPG</source>\r\n";
-											epgXml += "  <capture_source>" + digitalRecoder.CaptureSourceOID + "</capture_source>\r\n";
+											epgXml += "  <capture_source>" + digitalRecorder.CaptureSourceOID + "</capture_source>\r\n";
 											epgXml += "  <readable_source>" + System.Security.SecurityElement.Escape(tx) + "</readable_source>\r\n";
 											epgXml += "  <mapping>" + sid + ":" + tsid + ":" + onid + "</mapping>\r\n";
 											epgXml += "</epg>\r\n";
@@ -375,7 +375,7 @@ namespace TalneNia
 											string tx2 = "";
 											tx2 += "<epg>\r\n";
 											tx2 += "  <source>DVB/ATSC EPG</source>\r\n";
-											tx2 += "  <capture_source>" + digitalRecoder.CaptureSourceOID + "</capture_source>\r\n";
+											tx2 += "  <capture_source>" + digitalRecorder.CaptureSourceOID + "</capture_source>\r\n";
 											tx2 += "  <readable_source>" + System.Security.SecurityElement.Escape(tx) + "</readable_source>\r\n";
 											tx2 += "  <mapping>" + sid + ":" + tsid + ":" + onid + "</mapping>\r\n";
 											// Same as epgXml but with the tuning block appended,
@@ -418,12 +418,12 @@ namespace TalneNia
 											// this scan and not yet saved is left as it is.
 											if (channel.OID != 0)
 											{
-												string existingTuning = channel.GetChannelMapping(digitalRecoder.CaptureSourceOID).tuning;
+												string existingTuning = channel.GetChannelMapping(digitalRecorder.CaptureSourceOID).tuning;
 
-												ChannelMapping cm = new ChannelMapping(digitalRecoder.CaptureSourceOID,
+												ChannelMapping cm = new ChannelMapping(digitalRecorder.CaptureSourceOID,
 													0, tuningString, serviceType);
 
-												channel.SetChannelMapping(digitalRecoder.CaptureSourceOID, cm);
+												channel.SetChannelMapping(digitalRecorder.CaptureSourceOID, cm);
 
 												channel.Save();
 												addedChannels.Add(channel);
@@ -519,7 +519,7 @@ namespace TalneNia
 
 						string tuningString = GetTuningString(0, 0, 0, 0, 0, 0, false);
 
-						ChannelMapping channelMapping = new ChannelMapping(digitalRecoder.CaptureSourceOID, 0, tuningString, 1);
+						ChannelMapping channelMapping = new ChannelMapping(digitalRecorder.CaptureSourceOID, 0, tuningString, 1);
 
 						// The new stream is started before the old one is stopped. If StartStream
 						// throws, the outer catch logs it, and the same transponder is tried again
@@ -530,13 +530,13 @@ namespace TalneNia
 
 						if (channelMapping != null)
 						{
-							streamHandle = digitalRecoder.StartStream(channelMapping, "c:\\nowhere\\null.ts", out reason);
+							streamHandle = digitalRecorder.StartStream(channelMapping, "c:\\nowhere\\null.ts", out reason);
 						}
 
 						
 						if (oldHandle != 0)
 						{
-							digitalRecoder.StopStream(oldHandle);
+							digitalRecorder.StopStream(oldHandle);
 						}
 
 						tunedSince = DateTime.Now;
@@ -549,9 +549,9 @@ namespace TalneNia
 
 						try
 						{
-							if (digitalRecoder != null)
+							if (digitalRecorder != null)
 							{
-								digitalRecoder.StopAllStreams();
+								digitalRecorder.StopAllStreams();
 							}
 						}
 						catch (Exception) { }
@@ -599,11 +599,11 @@ namespace TalneNia
 			string tuningString = "";
 
 			tuningString += "<tuning>\r\n";
-			tuningString += "  <type>" + digitalRecoder.DeviceStandard.Replace(">", "") + "</type>\r\n";
+			tuningString += "  <type>" + digitalRecorder.DeviceStandard.Replace(">", "") + "</type>\r\n";
 
 			string status = "";
 
-			if (digitalRecoder.DeviceStandard == "DVB-T")
+			if (digitalRecorder.DeviceStandard == "DVB-T")
 			{
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
 				string[] tuningParts = tuningData.Split(',');
@@ -655,7 +655,7 @@ namespace TalneNia
 
 				status = "Scanning: " + frequency + "KHz (" + bandwidth + "MHz b/w" + offsetDescription + ")";
 			}
-			else if(digitalRecoder.DeviceStandard == "DVB-S" || digitalRecoder.DeviceStandard == "SAT>IP")
+			else if(digitalRecorder.DeviceStandard == "DVB-S" || digitalRecorder.DeviceStandard == "SAT>IP")
 			{
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
 
@@ -673,20 +673,20 @@ namespace TalneNia
 				tuningString += "    <symbol_rate>" + symbolrate + "</symbol_rate>\r\n";
 				tuningString += "    <fec>" + fec + "</fec>\r\n";
 
-				if (digitalRecoder.DiSEqC == 5)
+				if (digitalRecorder.DiSEqC == 5)
 				{
 					tuningString += "    <diseqc_type>unicable</diseqc_type>\r\n";
-					tuningString += "    <unicable_slot>" + digitalRecoder.UnicableSlot + "</unicable_slot>\r\n";
-					tuningString += "    <unicable_freq>" + digitalRecoder.UnicableSlotFreq + "</unicable_freq>\r\n";
+					tuningString += "    <unicable_slot>" + digitalRecorder.UnicableSlot + "</unicable_slot>\r\n";
+					tuningString += "    <unicable_freq>" + digitalRecorder.UnicableSlotFreq + "</unicable_freq>\r\n";
 				}
 				else
-					tuningString += "    <diseqc_type>" + digitalRecoder.DiSEqC + "</diseqc_type>\r\n";
+					tuningString += "    <diseqc_type>" + digitalRecorder.DiSEqC + "</diseqc_type>\r\n";
 
 				// The LNB element is 1-based, while the LNBs array index is 0-based.
 				tuningString += "    <lnb>" + (currentLNB + 1) + "</lnb>\r\n";
-				tuningString += "    <lowosc>" + digitalRecoder.LNBs[currentLNB].lnbLowOsc + "</lowosc>\r\n";
-				tuningString += "    <highosc>" + digitalRecoder.LNBs[currentLNB].lnbHighOsc + "</highosc>\r\n";
-				tuningString += "    <switch>" + digitalRecoder.LNBs[currentLNB].lnbSwitch + "</switch>\r\n";
+				tuningString += "    <lowosc>" + digitalRecorder.LNBs[currentLNB].lnbLowOsc + "</lowosc>\r\n";
+				tuningString += "    <highosc>" + digitalRecorder.LNBs[currentLNB].lnbHighOsc + "</highosc>\r\n";
+				tuningString += "    <switch>" + digitalRecorder.LNBs[currentLNB].lnbSwitch + "</switch>\r\n";
 
 				if (tuningParts.Length > 4 && tuningParts[4] != "DVB-S")
 				{
@@ -742,7 +742,7 @@ namespace TalneNia
 
 				tuningString += "  </locator>\r\n";
 			}
-			else if (digitalRecoder.DeviceStandard == "DVB-C")
+			else if (digitalRecorder.DeviceStandard == "DVB-C")
 			{
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
 				string[] tuningParts = tuningData.Split(',');
@@ -761,7 +761,7 @@ namespace TalneNia
 
 				status = "Scanning: " + frequency + "/" + symboldrate + "/" + modulation;
 			}
-			else if (digitalRecoder.DeviceStandard == "ATSC")
+			else if (digitalRecorder.DeviceStandard == "ATSC")
 			{
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
 				string[] tuningParts = tuningData.Split(',');
@@ -774,7 +774,7 @@ namespace TalneNia
 				status = "Scanning physical channel " + physicalChannel;
 			}
 			//QAM Scanning Parameters
-			else if (digitalRecoder.DeviceStandard == "QAM")
+			else if (digitalRecorder.DeviceStandard == "QAM")
 			{
 				Logger.Debug("About GetTuningString() : " + transponderIndex);
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
@@ -816,7 +816,7 @@ namespace TalneNia
 		{
 			string name = "Unknown " + sid;
 
-			if (digitalRecoder.DeviceStandard == "DVB-T")
+			if (digitalRecorder.DeviceStandard == "DVB-T")
 			{
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
 				string[] tuningParts = tuningData.Split(',');
@@ -824,7 +824,7 @@ namespace TalneNia
 
 				name = "Unknown " + frequency + "." + sid;
 			}
-			else if (digitalRecoder.DeviceStandard == "DVB-C")
+			else if (digitalRecorder.DeviceStandard == "DVB-C")
 			{
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
 				string[] tuningParts = tuningData.Split(',');
@@ -832,13 +832,13 @@ namespace TalneNia
 
 				name = "Unknown " + frequency + "." + sid;
 			}
-			else if (digitalRecoder.DeviceStandard == "DVB-S")
+			else if (digitalRecorder.DeviceStandard == "DVB-S")
 			{
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
 
 				name = "Unknown " + tuningData + "." + sid;
 			}
-			else if (digitalRecoder.DeviceStandard == "ATSC")
+			else if (digitalRecorder.DeviceStandard == "ATSC")
 			{
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
 				string[] tuningParts = tuningData.Split(',');
@@ -846,7 +846,7 @@ namespace TalneNia
 
 				name = "Unknown " + physicalChannel + "." + sid;
 			}
-			else if (digitalRecoder.DeviceStandard == "QAM")
+			else if (digitalRecorder.DeviceStandard == "QAM")
 			{
 				string tuningData = iniReader.ReadString("DVB", transponderIndex.ToString());
 				string[] tuningParts = tuningData.Split(',');
@@ -862,17 +862,17 @@ namespace TalneNia
 		{
 			List<string> groups = new List<string>();
 
-			if (digitalRecoder.DeviceStandard == "DVB-T")
+			if (digitalRecorder.DeviceStandard == "DVB-T")
 			{
 				groups.Add("Digital Channels");
 				groups.Add("DVB-T Channels");
 			}
-			else if (digitalRecoder.DeviceStandard == "DVB-C")
+			else if (digitalRecorder.DeviceStandard == "DVB-C")
 			{
 				groups.Add("Digital Channels");
 				groups.Add("DVB-C Channels");
 			}
-			else if (digitalRecoder.DeviceStandard == "DVB-S")
+			else if (digitalRecorder.DeviceStandard == "DVB-S")
 			{
 				groups.Add("Digital Channels");
 				groups.Add("DVB-S Channels");
@@ -883,12 +883,12 @@ namespace TalneNia
 
 				groups.Add(type);
 			}
-			else if (digitalRecoder.DeviceStandard == "ATSC")
+			else if (digitalRecorder.DeviceStandard == "ATSC")
 			{
 				groups.Add("Digital Channels");
 				groups.Add("ATSC Channels");
 			}
-			else if (digitalRecoder.DeviceStandard == "QAM")
+			else if (digitalRecorder.DeviceStandard == "QAM")
 			{
 				groups.Add("Digital Channels");
 				groups.Add("Clear QAM Channels");

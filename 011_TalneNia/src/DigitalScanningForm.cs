@@ -44,7 +44,7 @@ namespace TalneNia
     private ColumnHeader columnHeader2;
     private Button buttonCancel;
     private Dictionary<string, Channel> channelHash = new Dictionary<string, Channel>();
-    private DigitalRecorder digitalRecoder;
+    private DigitalRecorder digitalRecorder;
 
     private IniReader iniReader;
     private int transponderCount;
@@ -91,10 +91,10 @@ namespace TalneNia
          IntPtr wParam, ref LVITEM lParam);
 
 
-    public DigitalScanningForm(DigitalRecorder digitalRecoder)
+    public DigitalScanningForm(DigitalRecorder digitalRecorder)
     {
-      this.digitalRecoder = digitalRecoder;
-      iniReader = new IniReader(digitalRecoder.IniFile);
+      this.digitalRecorder = digitalRecorder;
+      iniReader = new IniReader(digitalRecorder.IniFile);
       InitializeComponent();
     }
 
@@ -118,7 +118,7 @@ namespace TalneNia
       // lastscan.xml is opened here and closed with its closing tag in OnClosing. Every service
       // found is written inside the device element.
       lastScanWriter = File.CreateText(SettingsHelper.GetInstance().GetDataDirectory() + "lastscan.xml");
-      lastScanWriter.WriteLine("<device oid=\"" + digitalRecoder.CaptureSourceOID + "\">");
+      lastScanWriter.WriteLine("<device oid=\"" + digitalRecorder.CaptureSourceOID + "\">");
 
       LoadChannels();
 
@@ -127,7 +127,7 @@ namespace TalneNia
       scanningTime = SettingsHelper.GetInstance().GetSetting("/Settings/General/ScanCollectionMS", 4500);
 
       // DVB-S gets 7000 ms added on top of the configured collection time.
-      if (digitalRecoder.DeviceStandard == "DVB-S")
+      if (digitalRecorder.DeviceStandard == "DVB-S")
       {
         // DVB-S scanning tends to be a little slower, so extend the general channel
         // collection time to give us a bit more chance to find all relevant metadata
@@ -135,7 +135,7 @@ namespace TalneNia
         scanningTime += 7000; 
       }
 
-      if (digitalRecoder.DeviceStandard == "QAM")
+      if (digitalRecorder.DeviceStandard == "QAM")
       {
         dropTime = 2000; // QAM is slower
       }
@@ -145,7 +145,7 @@ namespace TalneNia
       Logger.Debug("ScanDropTime: " + dropTime);
 
       // Offset retries are only enabled for DVB-T devices with a non-zero DiSEqC field.
-      if (digitalRecoder.DeviceStandard == "DVB-T" && digitalRecoder.DiSEqC != 0)
+      if (digitalRecorder.DeviceStandard == "DVB-T" && digitalRecorder.DiSEqC != 0)
       {
         scanOffsets = true;
       }
@@ -159,17 +159,17 @@ namespace TalneNia
 
     private void LoadChannels()
     {
-      List<Channel> channels = Channel.LoadForCaptureSource(digitalRecoder.CaptureSourceOID);
+      List<Channel> channels = Channel.LoadForCaptureSource(digitalRecorder.CaptureSourceOID);
       foreach (Channel channel in channels)
       {
-        ChannelMapping mapping = channel.GetChannelMapping(digitalRecoder.CaptureSourceOID);
+        ChannelMapping mapping = channel.GetChannelMapping(digitalRecorder.CaptureSourceOID);
         // The key shape must match the one built in timer1_Tick. Otherwise channels already saved
         // are not recognised during a scan.
         String key = mapping.SID + ":" + mapping.ONID + ":" + mapping.TSID;
 
         // The scan key is the tuning before its provider element is added, so that element is
         // left out here.
-        if (digitalRecoder.DeviceStandard == "QAM" || digitalRecoder.DeviceStandard == "ATSC")
+        if (digitalRecorder.DeviceStandard == "QAM" || digitalRecorder.DeviceStandard == "ATSC")
           key = System.Text.RegularExpressions.Regex.Replace(mapping.tuning, "  <provider>.*?</provider>\r\n", ""); // as QAM channels don't have TSIDs or SIDs.
 
         channelHash[key] = channel;
@@ -210,9 +210,9 @@ namespace TalneNia
       // The ini files and LNB indexes are queued in pairs and dequeued together, so currentLNB
       // always refers to the LNB that owns the current ini file. LNBs without an ini file are
       // skipped.
-      if (digitalRecoder.DeviceStandard == "DVB-S" || digitalRecoder.DeviceStandard == "SAT>IP")
+      if (digitalRecorder.DeviceStandard == "DVB-S" || digitalRecorder.DeviceStandard == "SAT>IP")
       {
-        int diseqc = digitalRecoder.DiSEqC;
+        int diseqc = digitalRecorder.DiSEqC;
         if (diseqc > 4)
           diseqc = 4;
 
@@ -220,16 +220,16 @@ namespace TalneNia
         // starts.
         for (int i = 0; i < diseqc; i++)
         {
-          if (digitalRecoder.LNBs[i].iniFile != "")
+          if (digitalRecorder.LNBs[i].iniFile != "")
           {
-            iniFiles.Enqueue(digitalRecoder.LNBs[i].iniFile);
+            iniFiles.Enqueue(digitalRecorder.LNBs[i].iniFile);
             iniLNBs.Enqueue(i);
           }
         }
       }
       else
       {
-        iniFiles.Enqueue(digitalRecoder.IniFile);
+        iniFiles.Enqueue(digitalRecorder.IniFile);
         iniLNBs.Enqueue(0);
       }
 
@@ -250,13 +250,13 @@ namespace TalneNia
           // The first tune is built from transponder 1 of the file that was just loaded.
           // GetTuningString reads transponderIndex, so that index must be set before this call.
           string tunestring = GetTuningString(0, 0, 0, 0, 0, 0, false);
-          ChannelMapping chanMap = new ChannelMapping(digitalRecoder.CaptureSourceOID, 0, tunestring, 1);
+          ChannelMapping chanMap = new ChannelMapping(digitalRecorder.CaptureSourceOID, 0, tunestring, 1);
           if (chanMap != null)
           {
             string error;
             // A handle of 0 means the device failed to start. The timer is then never started, so
             // the scan does not go on.
-            streamHandle = digitalRecoder.StartStream(chanMap, @"c:\nowhere\scan.ts", out error);
+            streamHandle = digitalRecorder.StartStream(chanMap, @"c:\nowhere\scan.ts", out error);
             if (streamHandle == 0)
             {
               MessageBox.Show("Unable to start device:\r\n\r\n" + error);
@@ -299,11 +299,11 @@ namespace TalneNia
 
       tuning += "<tuning>\r\n";
       // ">" is removed so that "SAT>IP" can be stored in the type element.
-      tuning += "  <type>" + digitalRecoder.DeviceStandard.Replace(">","") + "</type>\r\n";
+      tuning += "  <type>" + digitalRecorder.DeviceStandard.Replace(">","") + "</type>\r\n";
 
       string status = "";
 
-      if (digitalRecoder.DeviceStandard == "DVB-T")
+      if (digitalRecorder.DeviceStandard == "DVB-T")
       {
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
         string[] parts = transponderInfo.Split(new char[] { ',' });
@@ -349,7 +349,7 @@ namespace TalneNia
 
         status = "Scanning: " + frequency + "KHz (" + bandwidth + "MHz b/w" + extra + ")";
       }
-      else if (digitalRecoder.DeviceStandard == "DVB-S" || digitalRecoder.DeviceStandard == "SAT>IP")
+      else if (digitalRecorder.DeviceStandard == "DVB-S" || digitalRecorder.DeviceStandard == "SAT>IP")
       {
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
         Logger.Debug(transponderInfo);
@@ -369,23 +369,23 @@ namespace TalneNia
         // A DiSEqC value of 5 means unicable, which uses slot and slot frequency instead of a
         // numbered DiSEqC type. StartScanning caps the number of LNB files at 4 for the same
         // reason.
-        if (digitalRecoder.DiSEqC == 5)
+        if (digitalRecorder.DiSEqC == 5)
         {
           tuning += "    <diseqc_type>unicable</diseqc_type>\r\n";
-          tuning += "    <unicable_slot>" + digitalRecoder.UnicableSlot   +"</unicable_slot>\r\n";
-          tuning += "    <unicable_freq>" + digitalRecoder.UnicableSlotFreq + "</unicable_freq>\r\n";
+          tuning += "    <unicable_slot>" + digitalRecorder.UnicableSlot   +"</unicable_slot>\r\n";
+          tuning += "    <unicable_freq>" + digitalRecorder.UnicableSlotFreq + "</unicable_freq>\r\n";
         }
         else
         {
-          tuning += "    <diseqc_type>" + digitalRecoder.DiSEqC + "</diseqc_type>\r\n";
+          tuning += "    <diseqc_type>" + digitalRecorder.DiSEqC + "</diseqc_type>\r\n";
         }
 
         // The LNB number in the tuning string is 1-based, while currentLNB indexes the LNBs array
         // from 0.
         tuning += "    <lnb>" + (currentLNB + 1) + "</lnb>\r\n";
-        tuning += "    <lowosc>" + digitalRecoder.LNBs[currentLNB].lnbLowOsc + "</lowosc>\r\n";
-        tuning += "    <highosc>" + digitalRecoder.LNBs[currentLNB].lnbHighOsc + "</highosc>\r\n";
-        tuning += "    <switch>" + digitalRecoder.LNBs[currentLNB].lnbSwitch + "</switch>\r\n";
+        tuning += "    <lowosc>" + digitalRecorder.LNBs[currentLNB].lnbLowOsc + "</lowosc>\r\n";
+        tuning += "    <highosc>" + digitalRecorder.LNBs[currentLNB].lnbHighOsc + "</highosc>\r\n";
+        tuning += "    <switch>" + digitalRecorder.LNBs[currentLNB].lnbSwitch + "</switch>\r\n";
         
         // The fifth field is optional. A plain "DVB-S" value, or no fifth field, gives a locator
         // without modulation and a status without the S2 suffix.
@@ -443,7 +443,7 @@ namespace TalneNia
 
         tuning += "  </locator>\r\n";
       }
-      else if (digitalRecoder.DeviceStandard == "DVB-C")
+      else if (digitalRecorder.DeviceStandard == "DVB-C")
       {
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
         string[] parts = transponderInfo.Split(new char[] { ',' });
@@ -462,7 +462,7 @@ namespace TalneNia
 
         status = "Scanning: " + frequency + "/" + rate + "/" + mod;
       }
-      else if (digitalRecoder.DeviceStandard == "ATSC")
+      else if (digitalRecorder.DeviceStandard == "ATSC")
       {
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
         string[] parts = transponderInfo.Split(new char[] { ',' });
@@ -475,7 +475,7 @@ namespace TalneNia
 
         status = "Scanning physical channel " + physicalChannel;
       }
-      else if (digitalRecoder.DeviceStandard == "QAM")
+      else if (digitalRecorder.DeviceStandard == "QAM")
       {
         Logger.Debug("About GetTuningString() : " + transponderIndex);
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
@@ -518,7 +518,7 @@ namespace TalneNia
     {
       string name = "Unknown " + sid;
 
-      if (digitalRecoder.DeviceStandard == "DVB-T")
+      if (digitalRecorder.DeviceStandard == "DVB-T")
       {
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
         string[] parts = transponderInfo.Split(new char[] { ',' });
@@ -527,7 +527,7 @@ namespace TalneNia
 
         name = "Unknown " + frequency + "." + sid;
       }
-      else if (digitalRecoder.DeviceStandard == "DVB-C")
+      else if (digitalRecorder.DeviceStandard == "DVB-C")
       {
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
         string[] parts = transponderInfo.Split(new char[] { ',' });
@@ -536,13 +536,13 @@ namespace TalneNia
 
         name = "Unknown " + frequency + "." + sid;
       }
-      else if (digitalRecoder.DeviceStandard == "DVB-S")
+      else if (digitalRecorder.DeviceStandard == "DVB-S")
       {
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
 
         name = "Unknown " + transponderInfo + "." + sid;
       }
-      else if (digitalRecoder.DeviceStandard == "ATSC")
+      else if (digitalRecorder.DeviceStandard == "ATSC")
       {
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
         string[] parts = transponderInfo.Split(new char[] { ',' });
@@ -551,7 +551,7 @@ namespace TalneNia
 
         name = "Unknown " + physicalChannel + "." + sid;
       }
-      else if (digitalRecoder.DeviceStandard == "QAM")
+      else if (digitalRecorder.DeviceStandard == "QAM")
       {
         string transponderInfo = iniReader.ReadString("DVB", transponderIndex.ToString());
         string[] parts = transponderInfo.Split(new char[] { ',' });
@@ -567,17 +567,17 @@ namespace TalneNia
     {
       List<string> groups = new List<string>();
 
-      if (digitalRecoder.DeviceStandard == "DVB-T")
+      if (digitalRecorder.DeviceStandard == "DVB-T")
       {
         groups.Add("Digital Channels");
         groups.Add("DVB-T Channels");
       }
-      else if (digitalRecoder.DeviceStandard == "DVB-C")
+      else if (digitalRecorder.DeviceStandard == "DVB-C")
       {
         groups.Add("Digital Channels");
         groups.Add("DVB-C Channels");
       }
-      else if (digitalRecoder.DeviceStandard == "DVB-S")
+      else if (digitalRecorder.DeviceStandard == "DVB-S")
       {
         groups.Add("Digital Channels");
         groups.Add("DVB-S Channels");
@@ -585,12 +585,12 @@ namespace TalneNia
         string satType = iniReader.ReadString("SATTYPE", "2");
         groups.Add(satType);
       }
-      else if (digitalRecoder.DeviceStandard == "ATSC")
+      else if (digitalRecorder.DeviceStandard == "ATSC")
       {
         groups.Add("Digital Channels");
         groups.Add("ATSC Channels");
       }
-      else if (digitalRecoder.DeviceStandard == "QAM")
+      else if (digitalRecorder.DeviceStandard == "QAM")
       {
         groups.Add("Digital Channels");
         groups.Add("Clear QAM Channels");
@@ -616,12 +616,12 @@ namespace TalneNia
         }
 
         string streamMetadata = null;
-        streamMetadata = digitalRecoder.GetStreamMetadata();
+        streamMetadata = digitalRecorder.GetStreamMetadata();
 
         // For QAM, the PMT result replaces the general metadata.
-        if (digitalRecoder.DeviceStandard == "QAM")
+        if (digitalRecorder.DeviceStandard == "QAM")
         {
-          streamMetadata = digitalRecoder.GetStreamMetadataFromPMT();
+          streamMetadata = digitalRecorder.GetStreamMetadataFromPMT();
         }
 
         // A transponder is finished when the collection window has run out, or as soon as metadata
@@ -632,7 +632,7 @@ namespace TalneNia
           try
           {
             XmlDocument doc = new XmlDocument();
-            String status = digitalRecoder.GetStatus();
+            String status = digitalRecorder.GetStatus();
             doc.LoadXml(status);
 
             XmlNodeList nodes = doc.SelectNodes("Device");
@@ -660,7 +660,7 @@ namespace TalneNia
             // If the window ran out and nothing has arrived, the PMT is tried as a last resort.
             if (streamMetadata == null || streamMetadata == "")
             {
-              streamMetadata = digitalRecoder.GetStreamMetadataFromPMT();
+              streamMetadata = digitalRecorder.GetStreamMetadataFromPMT();
             }
           }
             
@@ -751,8 +751,8 @@ namespace TalneNia
                     // QAM and ATSC keys are the whole tuning string, matching LoadChannels, which
                     // keys them by mapping.tuning less its provider element. If the two sides
                     // build the key differently, existing channels show up as duplicates.
-                    if (digitalRecoder.DeviceStandard == "QAM"
-                    || digitalRecoder.DeviceStandard == "ATSC")
+                    if (digitalRecorder.DeviceStandard == "QAM"
+                    || digitalRecorder.DeviceStandard == "ATSC")
                     {
                       key = tuning;
 
@@ -789,7 +789,7 @@ namespace TalneNia
                       // when no name was found.
                       if (provider != null)
                         tuning = tuning.Replace("</tuning>", "  <provider>" + System.Security.SecurityElement.Escape(provider) + "</provider>\r\n</tuning>");
-                      ChannelMapping mapping = new ChannelMapping(digitalRecoder.CaptureSourceOID, 0, tuning, serviceType);
+                      ChannelMapping mapping = new ChannelMapping(digitalRecorder.CaptureSourceOID, 0, tuning, serviceType);
 
                       Channel channel = new Channel();
                       channel.Name = displayName;
@@ -800,7 +800,7 @@ namespace TalneNia
                       if (major != 0)
                         channel.Number = major;
                       channel.Minor = minor;
-                      channel.SetChannelMapping(digitalRecoder.CaptureSourceOID, mapping);
+                      channel.SetChannelMapping(digitalRecorder.CaptureSourceOID, mapping);
 
                       string displayText = sid + ":" + tsid + ":" + onid;
                       if (displayName != "")
@@ -809,7 +809,7 @@ namespace TalneNia
                       string epgmapping = "";
                       epgmapping += "<epg>\r\n";
                       epgmapping += "  <source>DVB/ATSC EPG</source>\r\n";
-                      epgmapping += "  <capture_source>" + digitalRecoder.CaptureSourceOID + "</capture_source>\r\n";
+                      epgmapping += "  <capture_source>" + digitalRecorder.CaptureSourceOID + "</capture_source>\r\n";
                       epgmapping += "  <readable_source>" + System.Security.SecurityElement.Escape(displayText) + "</readable_source>\r\n";
                       epgmapping += "  <mapping>" + sid + ":" + tsid + ":" + onid + "</mapping>\r\n";                      
                       epgmapping += "</epg>\r\n";
@@ -820,7 +820,7 @@ namespace TalneNia
                       string description = "";
                       description += "<epg>\r\n";
                       description += "  <source>DVB/ATSC EPG</source>\r\n";
-                      description += "  <capture_source>" + digitalRecoder.CaptureSourceOID + "</capture_source>\r\n";
+                      description += "  <capture_source>" + digitalRecorder.CaptureSourceOID + "</capture_source>\r\n";
                       description += "  <readable_source>" + System.Security.SecurityElement.Escape(displayText) + "</readable_source>\r\n";
                       description += "  <mapping>" + sid + ":" + tsid + ":" + onid + "</mapping>\r\n";
                       description += tuning;
@@ -902,8 +902,8 @@ namespace TalneNia
                         if (provider != null)
                           tuning = tuning.Replace("</tuning>", "  <provider>" + System.Security.SecurityElement.Escape(provider) + "</provider>\r\n</tuning>");
                         string updatedText = "";
-                        string existingTuning = channel.GetChannelMapping(digitalRecoder.CaptureSourceOID).tuning;
-                        ChannelMapping mapping = new ChannelMapping(digitalRecoder.CaptureSourceOID, 0, tuning, serviceType);
+                        string existingTuning = channel.GetChannelMapping(digitalRecorder.CaptureSourceOID).tuning;
+                        ChannelMapping mapping = new ChannelMapping(digitalRecorder.CaptureSourceOID, 0, tuning, serviceType);
                         // Comparing the old tuning with the new one is what marks a row
                         // "(updated)". This matters because the provider element is added before
                         // the comparison, so a provider change alone counts as an update.
@@ -912,7 +912,7 @@ namespace TalneNia
                           updatedText = " (updated)";
                         }
                       
-                        channel.SetChannelMapping(digitalRecoder.CaptureSourceOID, mapping);
+                        channel.SetChannelMapping(digitalRecorder.CaptureSourceOID, mapping);
                         channel.Save();
 
                         string name = channel.Name + updatedText;
@@ -1029,17 +1029,17 @@ namespace TalneNia
           if (transponderIndex <= transponderCount)
           {
             string tunestring = GetTuningString(0, 0, 0, 0, 0, 0, false);
-            ChannelMapping chanMap = new ChannelMapping(digitalRecoder.CaptureSourceOID, 0, tunestring, 1);
+            ChannelMapping chanMap = new ChannelMapping(digitalRecorder.CaptureSourceOID, 0, tunestring, 1);
             int oldHandle = streamHandle;
             if (chanMap != null)
             {
               string error;
-              streamHandle = digitalRecoder.StartStream(chanMap, @"c:\nowhere\null.ts", out error);
+              streamHandle = digitalRecorder.StartStream(chanMap, @"c:\nowhere\null.ts", out error);
             }
 
             // A handle of 0 means no stream was started, so there is nothing to stop.
             if (oldHandle != 0)
-              digitalRecoder.StopStream(oldHandle);
+              digitalRecorder.StopStream(oldHandle);
             tunedSince = DateTime.Now;
           }
           else
@@ -1092,7 +1092,7 @@ namespace TalneNia
                   foreach (ListViewItem item in listViewChannels.Items)
                   {
                     Channel channel = (Channel)item.Tag;
-                    ChannelMapping chan = channel.GetChannelMapping(digitalRecoder.CaptureSourceOID);
+                    ChannelMapping chan = channel.GetChannelMapping(digitalRecorder.CaptureSourceOID);
                     string keyChannel = chan.TSID + ":" + chan.SID;
 
                     if (keyChannel == lcnKey)
@@ -1110,9 +1110,9 @@ namespace TalneNia
 
             try
             {
-              if (digitalRecoder != null)
+              if (digitalRecorder != null)
               {
-                digitalRecoder.StopAllStreams();
+                digitalRecorder.StopAllStreams();
               }
             }
             catch (Exception)
@@ -1134,9 +1134,9 @@ namespace TalneNia
     private void OnClosing(object sender, FormClosingEventArgs e)
     {
       timer1.Stop();
-      if (digitalRecoder != null)
+      if (digitalRecorder != null)
       {
-        digitalRecoder.StopAllStreams();
+        digitalRecorder.StopAllStreams();
       }
     }
 
@@ -1148,9 +1148,9 @@ namespace TalneNia
       {
         if (MessageBox.Show("Do you want to delete all existing channels, before proceeding with the channel scan?", "Delete Existing Channels?", MessageBoxButtons.YesNo) == DialogResult.Yes)
         {
-          List<Channel> channels = Channel.LoadForCaptureSource(digitalRecoder.CaptureSourceOID);
+          List<Channel> channels = Channel.LoadForCaptureSource(digitalRecorder.CaptureSourceOID);
           foreach (Channel channel in channels)
-            channel.DeleteMapping(digitalRecoder.CaptureSourceOID);
+            channel.DeleteMapping(digitalRecorder.CaptureSourceOID);
 
           listViewChannels.Items.Clear();
           channelHash = new Dictionary<string, Channel>();
@@ -1167,7 +1167,7 @@ namespace TalneNia
         foreach (ListViewItem item in listViewChannels.SelectedItems)
         {
           Channel channel = (Channel)item.Tag;
-          channel.DeleteMapping(digitalRecoder.CaptureSourceOID);
+          channel.DeleteMapping(digitalRecorder.CaptureSourceOID);
         }
 
         LoadChannels();
@@ -1192,7 +1192,7 @@ namespace TalneNia
           {
             if (combine)
             {
-              ChannelMapping mapping = chan.GetChannelMapping(digitalRecoder.CaptureSourceOID);
+              ChannelMapping mapping = chan.GetChannelMapping(digitalRecorder.CaptureSourceOID);
               // When auto-combine is on, a new channel whose tuning matches a channel on another
               // device reuses that channel. This device's mapping is added to it, so no duplicate
               // is created.
@@ -1202,7 +1202,7 @@ namespace TalneNia
               {
                 Logger.Debug("Channel '" + chan.Name + "' already present on another capture device. Combining.");
                 chan = existing;
-                chan.SetChannelMapping(digitalRecoder.CaptureSourceOID, mapping);
+                chan.SetChannelMapping(digitalRecorder.CaptureSourceOID, mapping);
               }            
             }
             channels.Add(chan);
@@ -1277,14 +1277,14 @@ namespace TalneNia
     private void enableEncryptedToolStripMenuItem_Click(object sender, EventArgs e)
     {
       foreach (ListViewItem item in listViewChannels.Items)
-        if (((Channel)item.Tag).GetChannelMapping(digitalRecoder.CaptureSourceOID).Encrypted == true)
+        if (((Channel)item.Tag).GetChannelMapping(digitalRecorder.CaptureSourceOID).Encrypted == true)
           item.Checked = true;
     }
 
     private void disableEncryptedToolStripMenuItem_Click(object sender, EventArgs e)
     {
       foreach (ListViewItem item in listViewChannels.Items)
-        if (((Channel)item.Tag).GetChannelMapping(digitalRecoder.CaptureSourceOID).Encrypted == true)
+        if (((Channel)item.Tag).GetChannelMapping(digitalRecorder.CaptureSourceOID).Encrypted == true)
           item.Checked = false;
     }
 
@@ -1292,7 +1292,7 @@ namespace TalneNia
     {
       foreach (ListViewItem item in listViewChannels.Items)
       {
-        ChannelMapping mapping = ((Channel)item.Tag).GetChannelMapping(digitalRecoder.CaptureSourceOID);
+        ChannelMapping mapping = ((Channel)item.Tag).GetChannelMapping(digitalRecorder.CaptureSourceOID);
         // Types 2 and 10 are the values labelled as radio in timer1_Tick.
         if (mapping.serviceType == 2 || mapping.serviceType == 10)
           item.Checked = true;
@@ -1303,7 +1303,7 @@ namespace TalneNia
     {
       foreach (ListViewItem item in listViewChannels.Items)
       {
-        ChannelMapping mapping = ((Channel)item.Tag).GetChannelMapping(digitalRecoder.CaptureSourceOID);
+        ChannelMapping mapping = ((Channel)item.Tag).GetChannelMapping(digitalRecorder.CaptureSourceOID);
         if (mapping.serviceType == 2 || mapping.serviceType == 10)
           item.Checked = false;
       }
