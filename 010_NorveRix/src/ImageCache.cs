@@ -179,6 +179,24 @@ namespace NorveRix
         }
 
         /// <summary>
+        /// Caches an image under its hash, disposing the oldest image and its key past 200 entries.
+        /// </summary>
+        void AddToCache(string hash, Image image)
+        {
+            thumbnailCache[hash] = image;
+            thumbnailDisposeQueue.Enqueue(image);
+            thumbnailDisposeKeynamQueue.Enqueue(hash);
+            while (thumbnailDisposeQueue.Count > 200)
+            {
+                Image imageToDispose = (Image)thumbnailDisposeQueue.Dequeue();
+                imageToDispose.Dispose();
+
+                string keyName = (string)thumbnailDisposeKeynamQueue.Dequeue();
+                thumbnailCache.Remove(keyName);
+            }
+        }
+
+        /// <summary>
         /// Reads through a stream that is then closed, so the file is not left locked by the
         /// returned Image.
         /// </summary>
@@ -256,17 +274,7 @@ namespace NorveRix
                     // and its key removed, so callers must not keep evicted images.
                     if (result != null)
                     {
-                        thumbnailCache[hash] = result;
-                        thumbnailDisposeQueue.Enqueue(result);
-                        thumbnailDisposeKeynamQueue.Enqueue(hash);
-                        while (thumbnailDisposeQueue.Count > 200)
-                        {
-                            Image imageToDispose = (Image)thumbnailDisposeQueue.Dequeue();
-                            imageToDispose.Dispose();
-
-                            string keyName = (string)thumbnailDisposeKeynamQueue.Dequeue();
-                            thumbnailCache.Remove(keyName);
-                        }
+                        AddToCache(hash, result);
 
 
                         return result;
@@ -372,17 +380,7 @@ namespace NorveRix
             gen.Dispose();
 
             // Generated images are enqueued like disk loads and evicted the same way.
-            thumbnailCache[hash] = generatedImage;
-            thumbnailDisposeQueue.Enqueue(generatedImage);
-            thumbnailDisposeKeynamQueue.Enqueue(hash);
-            while (thumbnailDisposeQueue.Count > 200)
-            {
-                Image imageToDispose = (Image)thumbnailDisposeQueue.Dequeue();
-                imageToDispose.Dispose();
-
-                string keyName = (string)thumbnailDisposeKeynamQueue.Dequeue();
-                thumbnailCache.Remove(keyName);
-            }
+            AddToCache(hash, generatedImage);
             Logger.Debug("Loading disk file: " + cacheFileNameAndSettings + " (and cached to " + dataDirectory + "Thumbs\\" + hash + ".jpg)");
             if (bWrito)
             {
