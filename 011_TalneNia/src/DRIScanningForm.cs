@@ -291,6 +291,24 @@ namespace TalneNia
 		}
 
 		/// <summary>
+		/// Skips a count byte and that many descriptors (tag byte, length byte, then length bytes of
+		/// body), returning the index after them.
+		/// </summary>
+		private static int SkipDescriptors(byte[] data, int byteIndex)
+		{
+			int descriptorCount = data[byteIndex];
+			byteIndex += 1;
+			for (int j = 0; j < descriptorCount; j++)
+			{
+				byteIndex += 1;
+				int descriptorLength = data[byteIndex];
+				byteIndex += 1;
+				byteIndex += descriptorLength;
+			}
+			return byteIndex;
+		}
+
+		/// <summary>
 		/// PSIP table parser derived from http://www.hauppauge.co.uk/support/psip_enabling_dcr2000_quickstart.html
 		/// and sample source code from "PSIP_Decode_and_StreamTest.zip"
 		/// </summary>
@@ -395,17 +413,7 @@ namespace TalneNia
 		                            else if (s_byteIndex != 0 && majorityCommentary.Length > 0) // 0 means "NOT USED" (p.24)
 		                                Logger.Debug("NTT application_ID:" + s_byteIndex + " name:" + majorityCommentary);
 		                            
-		                            int s_descriptorLength = data[byteIndex];
-		                            byteIndex += 1;
-		                            // Each descriptor is skipped as tag byte, length byte, then
-		                            // length bytes of body.
-		                            for (int j = 0; j < s_descriptorLength; j++)
-		                            {
-		                                byteIndex += 1;
-		                                int s_descriptor_length = data[byteIndex];
-		                                byteIndex += 1;
-		                                byteIndex += s_descriptor_length;
-		                            }
+		                            byteIndex = SkipDescriptors(data, byteIndex);
 		                        }
 		                    }
 		                }
@@ -483,15 +491,7 @@ namespace TalneNia
 		                            
 		                            if (descriptorsIncluded != 0)
 		                            {
-		                                int descriptorLength = data[byteIndex];
-		                                byteIndex += 1;
-		                                for (int j = 0; j < descriptorLength; j++)
-		                                {
-		                                    byteIndex += 1;
-		                                    int s_descriptor_length = data[byteIndex];
-		                                    byteIndex += 1;
-		                                    byteIndex += s_descriptor_length;
-		                                }
+		                                byteIndex = SkipDescriptors(data, byteIndex);
 		                            }
 		                        }
 		                    }
