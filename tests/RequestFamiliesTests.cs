@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -239,6 +240,29 @@ namespace Tests
                 byte[] data = File.ReadAllBytes(file);
                 Assert.Equal(0x47, data[0]);
                 Assert.Equal(0x47, data[188]);
+
+                // A fast264 stream for a client that reached the server under another name: the
+                // server reads the channel back from itself.
+                using (HttpClient client = new HttpClient())
+                using (CancellationTokenSource giveUp = new CancellationTokenSource(30000))
+                {
+                    XmlDocument initiate = new XmlDocument();
+                    initiate.LoadXml(client.GetStringAsync(other.Url + "service?method=session.initiate&ver=1.0&device=web").Result);
+                    string sid = initiate.SelectSingleNode("/rsp/sid").InnerText;
+                    string digest = ServerTests.MD5(":4a7d1ed414474e4033ac29ccb8653d9b:" + initiate.SelectSingleNode("/rsp/salt").InnerText);
+                    Assert.Contains("stat=\"ok\"", client.GetStringAsync(other.Url + "service?method=session.login&sid=" + sid + "&md5=" + digest).Result);
+                    HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, other.Url + "service?method=channel.transcode.initiate&profile=fast264&channel_id=" + server.Channels[0].OID + "&sid=" + sid);
+                    request.Headers.Host = "192.0.2.1:9";
+                    using (HttpResponseMessage response = client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, giveUp.Token).Result)
+                    using (Stream body = response.Content.ReadAsStream())
+                    {
+                        data = new byte[4 * 188];
+                        for (int read = 0, n = 1; read < data.Length && n > 0; read += n)
+                            n = body.ReadAsync(data, read, data.Length - read, giveUp.Token).Result;
+                        // The copy starts where the read-back stream was when it joined.
+                        Assert.Contains(Enumerable.Range(0, 188), i => data[i] == 0x47 && data[i + 188] == 0x47 && data[i + 376] == 0x47);
+                    }
+                }
             }
         }
 

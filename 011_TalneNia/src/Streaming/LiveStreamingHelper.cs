@@ -138,7 +138,7 @@ namespace TalneNia.Streaming
                     string sessionID = SecurityHelper.GetInstance().CreateTempSession();  //extra session, active for this machine
                     SecurityHelper.GetInstance().AllOtherIPs(sessionID);  //extra session to whitelist
 
-                    InputSourceHTTP input_source = new InputSourceHTTP("http://" + parameters["host_callback"] + "/live?channel_id=" + parameters["channel_id"] + "&profile=fast264&sid=" + sessionID);
+                    InputSourceHTTP input_source = new InputSourceHTTP("http://127.0.0.1:" + SettingsHelper.GetInstance().GetSetting("/Settings/WebServer/Port", 8866) + "/live?channel_id=" + parameters["channel_id"] + "&profile=fast264&sid=" + sessionID);
 
                     genericCapture.SetBaseSource(input_source);
                     handle = genericCapture.StartStream(temp_target, out reason);
