@@ -436,7 +436,7 @@ namespace LandaRia.Players
             }
 
             // Only direct proxies get live mode and the VOD aspect ratio handling.
-            if (playbackProxy is PlaybackProxyFactory)
+            if (!(playbackProxy is NullPlaybackProxy))
             {
                 liveMode = true;
 
@@ -722,7 +722,7 @@ namespace LandaRia.Players
                     {
                         ShowStatusMessage("Recording");
                         int scheduleRecordingOID = RecordingServiceProxy.GetInstance().KeepCurrentStreamFile(streamHandle);
-                        if (playbackProxy is PlaybackProxyFactory)
+                        if (!(playbackProxy is NullPlaybackProxy))
                         {
                             ScheduledRecording.LoadByOID(scheduleRecordingOID);
                             EventBus.GetInstance().Notify("RELOAD_RECORDINGS");
