@@ -41,6 +41,26 @@ namespace Tests
         }
 
         [Fact]
+        public void NowAndNextAreLookedUpAgainFiveSecondsAfterAMiss()
+        {
+            Channel channel = new Channel { OID = 9311 };
+            LandaRia.Players.NowNextHelper helper = new LandaRia.Players.NowNextHelper();
+            DateTime at = DateTime.UtcNow;
+            EPGEvent next;
+            Assert.Null(helper.GetCachedNow(at, channel, out next));
+            new EPGEvent { ChannelOID = channel.OID, Title = "Late Guide", StartTime = at.AddMinutes(-10), EndTime = at.AddMinutes(20) }.Save();
+
+            // A screen that asks every second still gets the programme once five seconds pass.
+            EPGEvent now = null;
+            for (int i = 0; i < 8 && now == null; i++)
+            {
+                System.Threading.Thread.Sleep(1000);
+                now = helper.GetCachedNow(at, channel, out next);
+            }
+            Assert.Equal("Late Guide", now?.Title);
+        }
+
+        [Fact]
         public void VisibleConditionsHideNodesByTheirParameters()
         {
             string element = "<Element name=\"Vis\" location=\"0,0\" size=\"10,10\">" +

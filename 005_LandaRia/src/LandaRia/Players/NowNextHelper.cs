@@ -122,10 +122,10 @@ namespace LandaRia.Players
             Logger.Error("Unexpected error loading now/next: " + e.ToString());
           }
           helper.FreeConnection(connection);
-        }
 
-        // Recorded whether the load succeeded or failed, so failures are throttled as well.
-        lastLoadAttempt[channel.OID] = System.DateTime.Now;
+          // Recorded whether the load succeeded or failed, so failures are throttled as well.
+          lastLoadAttempt[channel.OID] = System.DateTime.Now;
+        }
       }
 
       if (nowList.ContainsKey(channel.OID) == true)
