@@ -45,6 +45,11 @@ namespace NorveRix.Base
 
         }
 
+        public override bool NeedsRendering()
+        {
+            return uiList.NeedsRendering() || base.NeedsRendering();
+        }
+
         public override List<UiElement> GetRenderList()
         {
             // List elements come first and buttons after, so buttons are drawn above the list.
