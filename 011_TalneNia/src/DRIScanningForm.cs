@@ -732,9 +732,9 @@ namespace TalneNia
 				{
 					textBoxStatus.Text = listViewChannels.Items.Count + " channels found";
 					textBoxQuality.Text = "Scanning...";
-					// The next timer tick requests page 21, not page 1. Each later tick moves
-					// forward one page for as long as this method returns true.
-					cetonPage = 21;
+					// The next timer tick requests page 1. Each later tick moves forward one
+					// page for as long as this method returns true.
+					cetonPage = 1;
 					useCetonChannelList = true;
 					timer1.Start();
 					return;
