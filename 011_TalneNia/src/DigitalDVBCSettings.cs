@@ -125,17 +125,19 @@ namespace TalneNia
           // comboBoxCountry_SelectedIndexChanged, which rebuilds the region list.
           if (digitalRecorder.IniFile != null && digitalRecorder.IniFile.ToLower() == iniFilePath.ToLower())
           {
-            comboBoxCountry.SelectedIndex = i;
+            comboBoxCountry.SelectedIndex = comboBoxCountry.Items.IndexOf(country);
           }
 
           if (comboBoxCountry.Text == country)
           {
-            string region = iniReader.ReadString("CABTYPE", "2");
-            int j = comboBoxRegion.Items.Add(new IniMapping(region, iniFilePath));
-
-            if (digitalRecorder.IniFile != null && digitalRecorder.IniFile.ToLower() == iniFilePath.ToLower())
+            // The country handler has listed this country's regions already; only this file's
+            // region is selected.
+            foreach (IniMapping mapping in comboBoxRegion.Items)
             {
-              comboBoxRegion.SelectedIndex = j;
+              if (digitalRecorder.IniFile != null && digitalRecorder.IniFile.ToLower() == iniFilePath.ToLower() && mapping.iniFile == iniFilePath)
+              {
+                comboBoxRegion.SelectedItem = mapping;
+              }
             }
           }
         }

@@ -93,17 +93,20 @@ namespace TalneNia
           {
             // Setting SelectedIndex raises comboBoxCountry_SelectedIndexChanged, which rebuilds
             // the region list.
-            comboBoxCountry.SelectedIndex = selected;
+            comboBoxCountry.SelectedIndex = comboBoxCountry.Items.IndexOf(countryName);
           }
 
           if (comboBoxCountry.Text == countryName)
           {
-            string regionName = iniReader.ReadString("TERTYPE", "2");
-            int index = comboBoxRegion.Items.Add(new IniMapping(regionName, file));
-            if (digitalRecorder.IniFile != null &&
-                digitalRecorder.IniFile.ToLower() == file.ToLower())
+            // The country handler has listed this country's regions already; only this file's
+            // region is selected.
+            foreach (IniMapping mapping in comboBoxRegion.Items)
             {
-              comboBoxRegion.SelectedIndex = index;
+              if (digitalRecorder.IniFile != null &&
+                  digitalRecorder.IniFile.ToLower() == file.ToLower() && mapping.iniFile == file)
+              {
+                comboBoxRegion.SelectedItem = mapping;
+              }
             }
           }
         }
