@@ -129,6 +129,12 @@ namespace Tests
                 XmlDocument recorded = ServiceInformation(recording.Filename);
                 Assert.Null(recorded.SelectSingleNode("service_information/services"));
                 Assert.Equal(2, recorded.SelectNodes("service_information/pmt[@service_id='4164']/stream").Count);
+
+                // Naming the found channel's groups left the scanner a SAT>IP one, so it scans again.
+                Assert.True(scanner.StartScan(new Dictionary<string, string> { { "scanType", "one-sat" }, { "satA", "Astra-19.2E" } }, out status), status);
+                giveUp = DateTime.Now.AddSeconds(30);
+                while (!scanner.ScanComplete() && DateTime.Now < giveUp)
+                    Thread.Sleep(250);
             }
         }
 
@@ -144,6 +150,8 @@ namespace Tests
             List<string> regions = (List<string>)Assert.Single(scanner.GetScanParameters()).args;
             Assert.Contains("uk-CrystalPalace", regions);
             string status;
+            Assert.False(scanner.StartScan(new Dictionary<string, string> { { "region", "uk-Nowhere" } }, out status));
+            Assert.Equal("unknown region uk-Nowhere", status);
             Assert.True(scanner.StartScan(new Dictionary<string, string> { { "region", "uk-CrystalPalace" } }, out status), status);
             DateTime giveUp = DateTime.Now.AddSeconds(60);
             while (!scanner.ScanComplete() && DateTime.Now < giveUp)

@@ -171,8 +171,13 @@ namespace TalneNia.Recorders
 
                 String region = parameters["region"];
 
-                // The indexer throws if the region is not in optionLookup. Unlike the satellite
-                // path, no ContainsKey check is made here.
+                if (!optionLookup.ContainsKey(region))
+                {
+                    Logger.Debug("Digital StartScan has an unknown 'region'");
+                    reason = "unknown region " + region;
+                    SetStatus("Unknown region " + region);
+                    return false;
+                }
                 String file = optionLookup[region];
 
 
@@ -354,42 +359,40 @@ namespace TalneNia.Recorders
         public virtual List<string> GetDefaultGroups()
         {
             List<string> defaultGroups = new List<string>();
+            string standard = deviceStandard;
 
-            if (deviceStandard == "SAT>IP")
+            if (standard == "SAT>IP")
             {
-                // This overwrites the field itself, not a local copy. After this call the scanner
-                // reports the remapped standard everywhere, and a later StartScan takes the
-                // broadcast branch.
-                deviceStandard = "DVB-S"; // Remap to construct defaults
+                standard = "DVB-S"; // Remap to construct defaults
 
                 if (unicableSlot == 1)
-                    deviceStandard = "DVB-T";
+                    standard = "DVB-T";
                 else if (unicableSlot == 2)
-                    deviceStandard = "DVB-C";
+                    standard = "DVB-C";
 
             }
 
-            if (deviceStandard == "DVB-T")
+            if (standard == "DVB-T")
             {
                 defaultGroups.Add("Digital Channels");
                 defaultGroups.Add("DVB-T Channels");
             }
-            else if (deviceStandard == "DVB-C")
+            else if (standard == "DVB-C")
             {
                 defaultGroups.Add("Digital Channels");
                 defaultGroups.Add("DVB-C Channels");
             }
-            else if (deviceStandard == "DVB-S")
+            else if (standard == "DVB-S")
             {
                 defaultGroups.Add("Digital Channels");
                 defaultGroups.Add("DVB-S Channels");
             }
-            else if (deviceStandard == "ATSC")
+            else if (standard == "ATSC")
             {
                 defaultGroups.Add("Digital Channels");
                 defaultGroups.Add("ATSC Channels");
             }
-            else if (deviceStandard == "QAM")
+            else if (standard == "QAM")
             {
                 defaultGroups.Add("Digital Channels");
                 defaultGroups.Add("Clear QAM Channels");
