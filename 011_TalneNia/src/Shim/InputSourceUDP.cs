@@ -29,13 +29,13 @@ namespace TalneNia.Shim
 			{
 				this.listenEndPoint = new IPEndPoint( ipAddress, uri.Port );
 			}
+			this.receivingUdpClient.Client.Bind( this.listenEndPoint );
 			Byte[] addrBytes = ipAddress.GetAddressBytes();
 			if( ( addrBytes[ 0 ] & 0xF0 ) == 0xE0 )
 			{
 				Logger.Debug( "udp multicast" );
 				this.receivingUdpClient.JoinMulticastGroup( ipAddress, 10 );
 			}
-			this.receivingUdpClient.Client.Bind( this.listenEndPoint );
 			this.workerThread = new Thread( this.WorkerThread );
 			this.workerThread.Name = "InputSourceUDP Thread";
 			this.workerThread.IsBackground = true;
