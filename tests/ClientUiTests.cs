@@ -60,6 +60,36 @@ namespace Tests
             Assert.Equal("Late Guide", now?.Title);
         }
 
+        private class OnePes : IDVBSubtitleData
+        {
+            public byte[] Pes;
+            public bool EnableDVBSubtitles(int pid) { return true; }
+            public byte[] GetDVBSubtitlePES() { byte[] pes = Pes; Pes = null; return pes; }
+        }
+
+        [Fact]
+        public void ADvbSubtitleObjectOfTwoBitPixelsEndsItsDrawing()
+        {
+            // A page (state: mode change) with one 8x2 region of 2-bit depth holding one object,
+            // whose field is a 2-bit pixel-code string (data type 0x10).
+            OnePes source = new OnePes { Pes = new byte[] {
+                0x00, 0x00, 0x01, 0xBD, 0x00, 0x00, 0x80, 0x00, 0x00, 0x20, 0x00,
+                0x0F, 0x10, 0x00, 0x01, 0x00, 0x08, 0x05, 0x08, 0x00, 0xFF, 0x00, 0x00, 0x00, 0x00,
+                0x0F, 0x11, 0x00, 0x01, 0x00, 0x10, 0x00, 0x00, 0x00, 0x08, 0x00, 0x02, 0x24, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
+                0x0F, 0x13, 0x00, 0x01, 0x00, 0x0B, 0x00, 0x00, 0x00, 0x00, 0x04, 0x00, 0x00, 0x10, 0x40, 0x00, 0xF0,
+                0x0F, 0x80, 0x00, 0x01, 0x00, 0x00, 0xFF } };
+            SettingsHelper.GetInstance().SetOverride("/Settings/Subtitles/DVBSubtitlesPESDelay", "0");
+            LandaRia.Subtitles.DVBSubtitleRenderer renderer = new LandaRia.Subtitles.DVBSubtitleRenderer(source, SKColors.Transparent, 0x30);
+            System.Threading.Tasks.Task shown = System.Threading.Tasks.Task.Run(() =>
+            {
+                renderer.SetStreamPosition(0);
+                System.Threading.Thread.Sleep(50);
+                renderer.SetStreamPosition(0);
+            });
+            Assert.True(shown.Wait(10000));
+            Assert.Null(source.Pes);
+        }
+
         [Fact]
         public void VisibleConditionsHideNodesByTheirParameters()
         {

@@ -248,6 +248,10 @@ namespace LandaRia.Subtitles
                         stuff_bits;              '0000'
                         }
                         */
+                        // 2-bit strings are not decoded, and only reading one finds its end, so the
+                        // rest of this object is skipped.
+                        Logger.Error("Unsupported DVB Subtitle data_type=" + data_type_value);
+                        return k;
                     }
                     else if (data_type_value == 0x11)
                     {
