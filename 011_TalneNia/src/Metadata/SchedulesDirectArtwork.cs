@@ -333,7 +333,7 @@ namespace TalneNia.Metadata
         string unused="";
         string lineup = SchedulesDirectJSONEPGSource.GetToken(out unused);
         // With no token the method returns before any request is made.
-        if (lineup == null) return; // ? login locked out
+        if (lineup == null) { connection.Close(); return; } // ? login locked out
         string url = SchedulesDirectJSONEPGSource.BASE_URL + "/metadata/programs/?token=" + lineup;
 
         int countMV = 0;
@@ -611,9 +611,9 @@ namespace TalneNia.Metadata
             transaction.Commit();
             transCommand.Dispose();
           }
-
-          connection.Close();
         }
+
+        connection.Close();
       }
       catch (Exception e) {
         Logger.Error("Unexpected error in SchedulesDirectArtwork: " + e.ToString());
