@@ -132,25 +132,25 @@ namespace DeviceHostWindows.Devices {
           currentLocator = newLocator;
         }
 
-      }
-      Logger.Debug("StartStream@4()");
-      // A zero service id, including a missing service_id element, takes the fake-handle path
-      // instead of the recorder.
-      if (sid != 0) {
-        Logger.Debug("StartStream@5()");
-        lock (locker) {
-          Logger.Debug("StartStream@6()");
-          handle = recorder.StartStream(target, sid);
+        Logger.Debug("StartStream@4()");
+        // A zero service id, including a missing service_id element, takes the fake-handle path
+        // instead of the recorder.
+        if (sid != 0) {
+          Logger.Debug("StartStream@5()");
+          lock (locker) {
+            Logger.Debug("StartStream@6()");
+            handle = recorder.StartStream(target, sid);
+          }
+        } else {
+          // if no sid, must give a fake handle because this is a network listen scan only stream and there's no DVR and no LIVE, so don't give it a real tuner handle
+          handle = nextScanFakeHandle;
+          nextScanFakeHandle++;
         }
-      } else {
-        // if no sid, must give a fake handle because this is a network listen scan only stream and there's no DVR and no LIVE, so don't give it a real tuner handle
-        handle = nextScanFakeHandle;
-        nextScanFakeHandle++;
+        // Still under the tuning lock, so a stop can't take the recorder away before the start,
+        // and concurrent starts don't touch these collections at once.
+        activeHandles.Add(handle);
+        activeHandleTargets[handle] = target;
       }
-      // Handles are added outside the lock, so concurrent starts touch these collections
-      // unsynchronised.
-      activeHandles.Add(handle);
-      activeHandleTargets[handle] = target;
 
       Logger.Debug("StartStream()@exit handle=" + handle);
       return handle;
