@@ -57,6 +57,8 @@ namespace Tests
             ChannelMapping mapping = loaded.GetChannelMapping(1);
             Assert.NotNull(mapping);
             Assert.Contains("474000", mapping.tuning);
+            // A channel with no guide mapping yet gets one naming its capture source.
+            Assert.Contains("<capture_source>1</capture_source>", loaded.UpdateEpgMapping(1));
         }
 
         [Fact]

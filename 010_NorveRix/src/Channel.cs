@@ -139,12 +139,12 @@ namespace NorveRix
         }
 
         /// <summary>
-        /// DeSerialiazeEpgMapping can return null, so with an empty or unparsable epgMapping the
-        /// property set below throws outside the try. Serialization failures return null.
+        /// An empty or unparsable epgMapping is updated as an empty mapping. Serialization
+        /// failures return null.
         /// </summary>
         public string UpdateEpgMapping(int? captureSourceOid = null)
         {
-            Epg_Mapping mapping = DeSerialiazeEpgMapping();
+            Epg_Mapping mapping = DeSerialiazeEpgMapping() ?? new Epg_Mapping();
 
             if (captureSourceOid != null)
                 mapping.CaptureSource = captureSourceOid.ToString();
