@@ -93,6 +93,19 @@ namespace Tests
         }
 
         [Fact]
+        public void TransportAndNetworkIdsKeepAllSixteenBits()
+        {
+            byte[] body = new byte[] { 0xA1, 0x23, 0xFF }.Concat(Service(7, Encoding.ASCII.GetBytes("High"))).ToArray();
+            TSSectionParserSDT sdt = new TSSectionParserSDT(0x11, true);
+            foreach (byte[] packet in Packets(0x11, 0, Section(0x42, 0xC345, 0, 0, body)))
+                sdt.AddData(packet, 0, 188);
+
+            TSSectionParserSDT.Service service = Assert.Single(sdt.GetOpenTVServices());
+            Assert.Equal(0xC345, service.tsid);
+            Assert.Equal(0xA123, service.onid);
+        }
+
+        [Fact]
         public void SectionsAreReassembledAcrossPacketsAndDroppedOnAGap()
         {
             // Section 0 is longer than one packet; section 1 starts in the packet that ends

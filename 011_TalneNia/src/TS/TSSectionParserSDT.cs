@@ -85,8 +85,8 @@ namespace TalneNia.TS
 
             Logger.Debug("Got SDT (" + section_number.ToString() + " of " + last_section_number.ToString() + ")");
 
-            int transport_id = (((data[3] & 0X1f) << 8) + data[4]);
-            int on_id = (data[8] & 0X1f) << 8 | data[9];
+            int transport_id = ((data[3] << 8) + data[4]);
+            int on_id = data[8] << 8 | data[9];
 
             int pos = 11;
 
