@@ -14,6 +14,7 @@ namespace TalneNia.Extend
         private static SecurityHelper singleton = new SecurityHelper();
         private bool allowAllAccess;
         private int globalFailedCount;
+        private DateTime globalFailedTime;
 
         [Flags]
         public enum Permissions
@@ -503,7 +504,8 @@ namespace TalneNia.Extend
                         }
                     }
 
-                    if (globalFailedCount > 50)
+                    // The lock on all addresses lasts until 15 minutes pass with no failed attempt.
+                    if (globalFailedCount > 50 && globalFailedTime > DateTime.Now.AddMinutes(-15))
                     {
                         Logger.Error("Rejecting user login attempt. More than 50 failed attempts from various ipaddress");
                         return false;
@@ -536,6 +538,7 @@ namespace TalneNia.Extend
                         failedReqCount++;
                         failedLoginCounts[clientIP] = failedReqCount;
                         globalFailedCount++;
+                        globalFailedTime = DateTime.Now;
 
                         validatedSessions[sessionKey] = DateTime.MinValue;
                         validatedSessionsIP[sessionKey] = clientIP;
