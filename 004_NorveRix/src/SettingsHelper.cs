@@ -358,6 +358,19 @@ namespace NorveRix
 			return dbFileName;
 		}
 
+		/// <summary>
+		/// Quotes a value as an XPath string literal. A value holding both quote kinds becomes a
+		/// concat() with each " spliced in as '"'.
+		/// </summary>
+		public static string XPathLiteral(string value)
+		{
+			if (!value.Contains("\""))
+				return "\"" + value + "\"";
+			if (!value.Contains("'"))
+				return "'" + value + "'";
+			return "concat(\"" + value.Replace("\"", "\", '\"', \"") + "\")";
+		}
+
 		public string GetInstallDirectory()
 		{
 			return installDirectory;

@@ -163,7 +163,7 @@ namespace NorveRix
       string result = text;
 
       // The unescaped text is compared, as attribute values are stored unescaped once parsed.
-      string xpathText = XPathLiteral(text);
+      string xpathText = SettingsHelper.XPathLiteral(text);
       string xpath = "/Translations/Translation[@original=" + xpathText + "]";
       XmlNode node = translationDocument.SelectSingleNode(xpath);
       if (node != null)
@@ -197,19 +197,6 @@ namespace NorveRix
       // Misses are cached as the original text too, so later calls skip the XPath search.
       translationCache[text] = result;
       return result;
-    }
-
-    private static string XPathLiteral(string value)
-    {
-      if (value.IndexOf('"') < 0)
-      {
-        return "\"" + value + "\"";
-      }
-      if (value.IndexOf('\'') < 0)
-      {
-        return "'" + value + "'";
-      }
-      return "concat(\"" + value.Replace("\"", "\",'\"',\"") + "\")";
     }
   }
 }

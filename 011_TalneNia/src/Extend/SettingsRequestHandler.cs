@@ -1177,7 +1177,7 @@ namespace TalneNia.Extend
                 device = parameters["device"];
             }
 
-            XmlNodeList nodes = helper.GetSettingsNodes("/Settings/WebServer/Profiles/Device[@name=" + XPathLiteral(device) + "]/*");
+            XmlNodeList nodes = helper.GetSettingsNodes("/Settings/WebServer/Profiles/Device[@name=" + SettingsHelper.XPathLiteral(device) + "]/*");
             string body = "";
 
             body += "<?xml version=\"1.0\" encoding=\"utf-8\" ?>\r\n";
@@ -2862,15 +2862,6 @@ namespace TalneNia.Extend
                 hash += sub.GetHashCode().ToString("X8");
             }
             return hash;
-        }
-
-        private static string XPathLiteral(string value)
-        {
-            if (!value.Contains("\""))
-                return "\"" + value + "\"";
-            if (!value.Contains("'"))
-                return "'" + value + "'";
-            return "concat(\"" + value.Replace("\"", "\", '\"', \"") + "\")";
         }
 
         private bool StartsWithNumber(String str)
