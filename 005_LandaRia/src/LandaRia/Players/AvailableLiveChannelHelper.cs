@@ -20,6 +20,14 @@ namespace LandaRia.Players
     private static List<Channel> lastChannelList;
 
     /// <summary>
+    /// Number in the high 32 bits and Minor in the low bits, so channels sort by number then minor.
+    /// </summary>
+    private static long SortKey(Channel channel)
+    {
+      return ((long)channel.Number << 32) + channel.Minor;
+    }
+
+    /// <summary>
     /// existingHandle is the caller's own live TV session, or 0; its own session is ignored so it
     /// does not count as a conflict. reloaded is true when the list was rebuilt, and reducedList is
     /// true when it is not the full list.
@@ -162,9 +170,7 @@ namespace LandaRia.Players
                     {
                       foundChannelOIDs.Add(channelOID);
                       Channel channel = Channel.LoadByOID(channelOID);
-                      // Sort key holds Number in the high 32 bits and Minor in the low bits, so
-                      // channels sort by number then minor.
-                      sortedChannels[((long)channel.Number << 32) + channel.Minor] = channel;
+                      sortedChannels[SortKey(channel)] = channel;
                     }
                   }
                 }
@@ -177,7 +183,7 @@ namespace LandaRia.Players
                 List<Channel> channels = Channel.LoadForCaptureSource(oid);
                 foreach (Channel c in channels)
                 {
-                  sortedChannels[((long)c.Number << 32) + c.Minor] = c;
+                  sortedChannels[SortKey(c)] = c;
                 }
               }
             }
@@ -196,7 +202,7 @@ namespace LandaRia.Players
                   {
                     foundChannelOIDs.Add(channelOID);
                     Channel channel = Channel.LoadByOID(channelOID);
-                    sortedChannels[((long)channel.Number << 32) + channel.Minor] = channel;
+                    sortedChannels[SortKey(channel)] = channel;
                   }
                 }
               }
@@ -207,14 +213,14 @@ namespace LandaRia.Players
               List<Channel> channels = Channel.LoadForCaptureSource(oid);
               foreach (Channel c in channels)
               {
-                sortedChannels[((long)c.Number << 32) + c.Minor] = c;
+                sortedChannels[SortKey(c)] = c;
               }
             }
 
           }
 
           // Rebuilt in ascending key order, so channels come out sorted by number then minor.
-          HashSet<long> groupKeys = new HashSet<long>(availableChannels.Select(ch => ((long)ch.Number << 32) + ch.Minor));
+          HashSet<long> groupKeys = new HashSet<long>(availableChannels.Select(SortKey));
           availableChannels = new List<Channel>();
           foreach(long numMinor in sortedChannels.Keys)
           {
