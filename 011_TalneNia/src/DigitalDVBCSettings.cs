@@ -107,34 +107,27 @@ namespace TalneNia
       if (digitalRecorder.DeviceStandard == "DVB-C")
       {
         string tuningDvbCDir = SettingsHelper.GetInstance().GetDataDirectory() + "Tuning\\DVB-C";
-        int i = -1;
         foreach (string iniFilePath in Directory.GetFiles(tuningDvbCDir))
         {
           IniReader iniReader = new IniReader(iniFilePath);
           string country = iniReader.ReadString("CABTYPE", "1");
 
       
-          // Several scan files share a country, so each country is added once. i keeps the index
-          // of the last country added.
+          // Several scan files share a country, so each country is added once.
           if (!comboBoxCountry.Items.Contains(country))
           {
-            i = comboBoxCountry.Items.Add(country);
+            comboBoxCountry.Items.Add(country);
           }
 
           // Paths compare case-insensitively. Selecting the country raises
-          // comboBoxCountry_SelectedIndexChanged, which rebuilds the region list.
+          // comboBoxCountry_SelectedIndexChanged, which rebuilds the region list; this file's
+          // region is then selected in it.
           if (digitalRecorder.IniFile != null && digitalRecorder.IniFile.ToLower() == iniFilePath.ToLower())
           {
             comboBoxCountry.SelectedIndex = comboBoxCountry.Items.IndexOf(country);
-          }
-
-          if (comboBoxCountry.Text == country)
-          {
-            // The country handler has listed this country's regions already; only this file's
-            // region is selected.
             foreach (IniMapping mapping in comboBoxRegion.Items)
             {
-              if (digitalRecorder.IniFile != null && digitalRecorder.IniFile.ToLower() == iniFilePath.ToLower() && mapping.iniFile == iniFilePath)
+              if (mapping.iniFile == iniFilePath)
               {
                 comboBoxRegion.SelectedItem = mapping;
               }

@@ -74,7 +74,6 @@ namespace TalneNia
       {
         string directory = NorveRix.SettingsHelper.GetInstance().GetDataDirectory() + @"Tuning\DVB-T";
 
-        int selected = -1;
         string[] files = Directory.GetFiles(directory);
 
         foreach (string file in files)
@@ -84,7 +83,7 @@ namespace TalneNia
 
           if (!comboBoxCountry.Items.Contains(countryName))
           {
-            selected = comboBoxCountry.Items.Add(countryName);
+            comboBoxCountry.Items.Add(countryName);
           }
 
           // Paths are compared case-insensitively.
@@ -92,18 +91,11 @@ namespace TalneNia
               digitalRecorder.IniFile.ToLower() == file.ToLower())
           {
             // Setting SelectedIndex raises comboBoxCountry_SelectedIndexChanged, which rebuilds
-            // the region list.
+            // the region list; this file's region is then selected in it.
             comboBoxCountry.SelectedIndex = comboBoxCountry.Items.IndexOf(countryName);
-          }
-
-          if (comboBoxCountry.Text == countryName)
-          {
-            // The country handler has listed this country's regions already; only this file's
-            // region is selected.
             foreach (IniMapping mapping in comboBoxRegion.Items)
             {
-              if (digitalRecorder.IniFile != null &&
-                  digitalRecorder.IniFile.ToLower() == file.ToLower() && mapping.iniFile == file)
+              if (mapping.iniFile == file)
               {
                 comboBoxRegion.SelectedItem = mapping;
               }
