@@ -137,10 +137,8 @@ namespace DeviceHostWindows.Devices {
         // instead of the recorder.
         if (sid != 0) {
           Logger.Debug("StartStream@5()");
-          lock (locker) {
-            Logger.Debug("StartStream@6()");
-            handle = recorder.StartStream(target, sid);
-          }
+          Logger.Debug("StartStream@6()");
+          handle = recorder.StartStream(target, sid);
         } else {
           // if no sid, must give a fake handle because this is a network listen scan only stream and there's no DVR and no LIVE, so don't give it a real tuner handle
           handle = nextScanFakeHandle;
