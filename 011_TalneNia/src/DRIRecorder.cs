@@ -324,7 +324,6 @@ namespace TalneNia
 			if(updateCmnd.ExecuteNonQuery() == 0)
 			{
 				//Create from scratch
-				oid = captureSourceOID;
 				// Single quotes are doubled so the identifier can be embedded in the SQL literal.
 				// A row is inserted only when none exists yet for this capture source.
 				DbCommand cmnd = dbh.CreateCommand(connection, "insert into DRI_RECORDER (capture_source_oid, device_identifier) values ("+oid+", '"+(DeviceIdentifier ?? "").Replace("'", "''")+"')");

@@ -1228,7 +1228,6 @@ namespace LandaRia.TV
                 if (initialMetaData != epgEvent.ToString())
                 {
                     this.reloadArgs = true;
-                    refreshArtwork = true;
                 }
               }
             }
