@@ -62,6 +62,33 @@ namespace Tests
         }
 
         [Fact]
+        public void GroupMembersAreReplacedAndAddedInOrder()
+        {
+            List<Channel> channels = new List<Channel>();
+            for (int i = 0; i < 4; i++)
+            {
+                Channel channel = new Channel { Name = "Grouped " + i, Number = 400 - i };
+                channel.SetChannelMapping(1, new ChannelMapping(1, 40 + i, "<tuning><type>IPTV</type></tuning>", 1, ""));
+                channels.Add(channel);
+            }
+            Channel.SaveAll(channels);
+            SettingsHelper.GetInstance().SetOverride("/Settings/General/AllowCustomSortWithGroup", "true");
+            try
+            {
+                Channel.SaveGroupMemberships("Grouped", new List<Channel> { channels[0], channels[1] });
+                Channel.SaveGroupMemberships("Grouped", new List<Channel> { channels[1], channels[2] });
+                Assert.Single(Channel.LoadByOID(channels[1].OID).Groups);
+                // A channel as the client loads it, its groups not read yet.
+                Channel.AddGroupMembership("Grouped", Channel.LoadByOID(channels[3].OID));
+                Assert.Equal(new[] { "Grouped 1", "Grouped 2", "Grouped 3" }, Channel.LoadForGroup("Grouped").Select(c => c.Name));
+            }
+            finally
+            {
+                SettingsHelper.GetInstance().SetOverride("/Settings/General/AllowCustomSortWithGroup", "false");
+            }
+        }
+
+        [Fact]
         public void LoggedLineReachesTheLogFile()
         {
             Logger.SetLogFileName("logs\\test.log");

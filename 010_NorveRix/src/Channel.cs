@@ -263,12 +263,13 @@ namespace NorveRix
                         tuning, serviceType, cachedInfo);
                     channel.SetChannelMapping(captureSourceOID, channelMapping);
                 }
+                reader.Close();
             }
             catch
             {
                 Logger.Debug("error");
             }
-
+            conn.Close();
 
             return toReturn;
 		}
@@ -305,15 +306,13 @@ namespace NorveRix
                 groupCmd.Prepare();
                 groupCmd.Transaction = trans;
 
-                DbCommand delGroupChannelCmd = helper.CreateCommand(conn, "delete from CHANNEL_GROUP where channel_oid=@channel_oid");
-                delGroupChannelCmd.Parameters.Add(helper.GetDatabaseParameter("@channel_oid", DbType.Int32));
+                DbCommand delGroupChannelCmd = helper.CreateCommand(conn, "delete from CHANNEL_GROUP where group_oid=@group_oid");
+                delGroupChannelCmd.Parameters.Add(helper.GetDatabaseParameter("@group_oid", DbType.Int32));
                 delGroupChannelCmd.Prepare();
                 delGroupChannelCmd.Transaction = trans;
                 
-                // An existing group runs the delete by channel_oid with the group oid as its
-                // value, so it removes the group rows of the channel whose oid equals that group
-                // oid, not this group's members. A later insert can add a row for a channel that
-                // is already a member.
+                // An existing group loses its old members first; the list below is its new
+                // membership.
                 int groupOID = 0;
                 if (groupNames.ContainsKey(group))
                 {
@@ -477,19 +476,14 @@ namespace NorveRix
                 // A null channel makes sure the group name exists without adding any member.
                 if (channel != null)
                 {
-                    DbCommand groupCmd = helper.CreateCommand(conn, "insert into CHANNEL_GROUP (channel_oid, group_oid, sort) values (@channel_oid,@group_oid,@sort)");
+                    // The channel sorts after the group's last member.
+                    DbCommand groupCmd = helper.CreateCommand(conn, "insert into CHANNEL_GROUP (channel_oid, group_oid, sort) select @channel_oid, @group_oid, coalesce(max(sort), 0) + 1 from CHANNEL_GROUP where group_oid=@group_oid");
                     groupCmd.Parameters.Add(helper.GetDatabaseParameter("@channel_oid", DbType.Int32));
                     groupCmd.Parameters.Add(helper.GetDatabaseParameter("@group_oid", DbType.Int32));
-                    groupCmd.Parameters.Add(helper.GetDatabaseParameter("@sort", DbType.Int32));
                     groupCmd.Parameters[0].Value = channel.oid;
                     groupCmd.Parameters[0].DbType = DbType.Int32;
                     groupCmd.Parameters[1].Value = groupOID;
                     groupCmd.Parameters[1].DbType = DbType.Int32;
-                    // This uses the groups field directly, not the Groups property, so it throws
-                    // if the groups were never loaded. The channel's group count plus one is used
-                    // as its sort position, for example 3 when it is already in two groups.
-                    groupCmd.Parameters[2].Value = channel.groups.Count + 1;
-                    groupCmd.Parameters[2].DbType = DbType.Int32;
                     groupCmd.ExecuteNonQuery();
                 }
 
