@@ -91,6 +91,28 @@ namespace Tests
         }
 
         [Fact]
+        public void PicturesInFoldersNamedApartOnlyByAccentsAreCachedApart()
+        {
+            SKBitmap[] shown = new SKBitmap[2];
+            SKColor[] colors = { SKColors.Red, SKColors.Blue };
+            string[] folders = { "M\u00fcller", "M\u00e4ller" };
+            for (int i = 0; i < 2; i++)
+            {
+                string folder = Path.Combine(TestEnvironment.UserData, "pictures", folders[i]);
+                Directory.CreateDirectory(folder);
+                using (SKBitmap picture = new SKBitmap(8, 8))
+                using (FileStream file = File.Create(Path.Combine(folder, "cover.png")))
+                {
+                    picture.Erase(colors[i]);
+                    picture.Encode(file, SKEncodedImageFormat.Png, 100);
+                }
+                shown[i] = ImageCache.GetInstance().GetImage(Path.Combine(folder, "cover.png"), 4, 4, true, false);
+            }
+            Assert.Equal(SKColors.Red, shown[0].GetPixel(2, 2));
+            Assert.Equal(SKColors.Blue, shown[1].GetPixel(2, 2));
+        }
+
+        [Fact]
         public void VisibleConditionsHideNodesByTheirParameters()
         {
             string element = "<Element name=\"Vis\" location=\"0,0\" size=\"10,10\">" +

@@ -79,8 +79,7 @@ namespace NorveRix
 
 		/// <summary>
 		/// The hex digits are not zero-padded, so a digest can give a string shorter than 32
-		/// characters. Input is ASCII-encoded, so non-ASCII path characters turn into '?' and such
-		/// paths can share a key.
+		/// characters.
 		/// </summary>
 		private static string GenerateHash(string sDataToHash) 
 		{
@@ -88,8 +87,7 @@ namespace NorveRix
 			string[]    sHashBytes = new String[16];
 			MD5CryptoServiceProvider PasswordCrypto = new MD5CryptoServiceProvider();
 			byte[]      btHash;
-			ASCIIEncoding ASCIIEncoding = new ASCIIEncoding();
-			byte[]      bDataToHash = ASCIIEncoding.GetBytes(sDataToHash);
+			byte[]      bDataToHash = Encoding.UTF8.GetBytes(sDataToHash);
 
 			// Generate hash and store it in the byte array
 			btHash = PasswordCrypto.ComputeHash(bDataToHash);

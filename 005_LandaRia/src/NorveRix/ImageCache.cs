@@ -77,7 +77,7 @@ namespace NorveRix
 
             string[] sHashNumbers = new string[16];
             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-            byte[] data = Encoding.ASCII.GetBytes(sDataToHash);
+            byte[] data = Encoding.UTF8.GetBytes(sDataToHash);
             data = md5.ComputeHash(data);
 
             // Each byte is written with "X" and no padding, so 0x0A becomes "A" and the hash part
